@@ -6,11 +6,11 @@ using System.Linq;
 using System.Runtime.Serialization.Json;
 using App = ShikamaruMod.ShikamaruPack;
 using UnityEngine;
-using ClipData = ShikamaruMod.ShikamaruPack.ClipData;
+using ClipData = ShikamaruMod.ClipData;
 using Object = UnityEngine.Object;
-using ModelData = ShikamaruMod.ShikamaruPack.ModelData;
-using PoseData = ShikamaruMod.ShikamaruPack.PoseData;
-using FrameData = ShikamaruMod.ShikamaruPack.FrameData;
+using ModelData = ShikamaruMod.ModelData;
+using PoseData = ShikamaruMod.PoseData;
+using FrameData = ShikamaruMod.FrameData;
 
 namespace ShikamaruMod;
 

@@ -1,0 +1,234 @@
+// Stand-in for the game's EntityStates.EntityState family: the state objects an EntityStateMachine
+// runs (OnEnter, FixedUpdate/Update, OnExit), with the body's components at hand, interrupt
+// priorities and the OnSerialize/OnDeserialize pair used for state sync.
+using System;
+using RoR2;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace EntityStates
+{
+    // Order matters: a state can be interrupted by a new state of at least its minimum priority.
+    public enum InterruptPriority
+    {
+        Any,
+        Skill,
+        PrioritySkill,
+        Pain,
+        Stun,
+        Frozen,
+        Vehicle,
+        Death
+    }
+
+    // A state type kept as data (a skill's activationState, a machine's main state).
+    [Serializable]
+    public struct SerializableEntityStateType
+    {
+        [SerializeField] private string _typeName;
+
+        public SerializableEntityStateType(Type stateType) { _typeName = stateType != null ? stateType.AssemblyQualifiedName : null; }
+        public SerializableEntityStateType(string typeName) { _typeName = typeName; }
+
+        public string typeName => _typeName;
+
+        public Type stateType
+        {
+            get { return string.IsNullOrEmpty(_typeName) ? null : Type.GetType(_typeName); }
+            set { _typeName = value != null ? value.AssemblyQualifiedName : null; }
+        }
+
+        // A new instance of the type, or null when none is set.
+        public EntityState Instantiate()
+        {
+            Type t = stateType;
+            return t != null && typeof(EntityState).IsAssignableFrom(t) ? (EntityState)Activator.CreateInstance(t) : null;
+        }
+
+        public override string ToString() => stateType != null ? stateType.Name : "(none)";
+    }
+
+    public class EntityState
+    {
+        public EntityStateMachine outer;
+        public float fixedAge;
+        public float age;
+
+        protected GameObject gameObject => outer ? outer.gameObject : null;
+        protected Transform transform => outer ? outer.transform : null;
+        protected bool isAuthority => outer && ActorUtil.HasEffectiveAuthority(outer.gameObject);
+
+        // The body's components, looked up once per machine.
+        protected CharacterBody characterBody => outer ? outer.commonComponents.characterBody : null;
+        protected HealthComponent healthComponent => outer ? outer.commonComponents.healthComponent : null;
+        protected CharacterMotor characterMotor => outer ? outer.commonComponents.characterMotor : null;
+        protected CharacterDirection characterDirection => outer ? outer.commonComponents.characterDirection : null;
+        protected InputBankTest inputBank => outer ? outer.commonComponents.inputBank : null;
+        protected SkillLocator skillLocator => outer ? outer.commonComponents.skillLocator : null;
+        protected ModelLocator modelLocator => outer ? outer.commonComponents.modelLocator : null;
+        protected TeamComponent teamComponent => outer ? outer.commonComponents.teamComponent : null;
+        protected Rigidbody rigidbody => outer ? outer.commonComponents.rigidbody : null;
+        protected RigidbodyMotor rigidbodyMotor => outer ? outer.commonComponents.rigidbodyMotor : null;
+
+        public virtual void OnEnter() { }
+        public virtual void OnExit() { }
+
+        public virtual void FixedUpdate() { fixedAge += Time.fixedDeltaTime; }
+        public virtual void Update() { age += Time.deltaTime; }
+
+        public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
+
+        public virtual void OnSerialize(NetworkWriter writer) { }
+        public virtual void OnDeserialize(NetworkReader reader) { }
+
+        protected T GetComponent<T>() where T : Component => outer ? outer.GetComponent<T>() : null;
+        protected Component GetComponent(Type type) => outer ? outer.GetComponent(type) : null;
+
+        protected Transform GetModelTransform() => modelLocator ? modelLocator.modelTransform : null;
+
+        protected Animator GetModelAnimator()
+        {
+            Transform t = GetModelTransform();
+            return t ? t.GetComponent<Animator>() : null;
+        }
+
+        protected void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration)
+        {
+            Animator a = GetModelAnimator();
+            if (a) a.CrossFadeInFixedTime(animationStateName, crossfadeDuration, a.GetLayerIndex(layerName));
+        }
+
+        public override string ToString() => GetType().Name;
+    }
+
+    // A state on a character: the body's stats read at entry, aim helpers.
+    public class BaseState : EntityState
+    {
+        protected float damageStat;
+        protected float attackSpeedStat = 1f;
+        protected float moveSpeedStat;
+        protected float critStat;
+
+        protected bool isGrounded => characterMotor && characterMotor.isGrounded;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            CharacterBody b = characterBody;
+            if (b)
+            {
+                damageStat = b.damage;
+                attackSpeedStat = b.attackSpeed;
+                moveSpeedStat = b.moveSpeed;
+                critStat = b.crit;
+            }
+        }
+
+        protected Ray GetAimRay()
+        {
+            if (inputBank) return new Ray(inputBank.aimOrigin, inputBank.aimDirection);
+            return new Ray(transform.position, transform.forward);
+        }
+
+        // Turns the body toward the aim for a while (the direction component follows the aim).
+        protected void StartAimMode(float duration = 2f, bool snap = false)
+        {
+            StartAimMode(GetAimRay(), duration, snap);
+        }
+
+        protected void StartAimMode(Ray aimRay, float duration = 2f, bool snap = false)
+        {
+            if (characterDirection && aimRay.direction != Vector3.zero)
+            {
+                Vector3 flat = aimRay.direction;
+                flat.y = 0f;
+                if (flat.sqrMagnitude > 0f)
+                {
+                    if (snap) characterDirection.forward = flat.normalized;
+                    characterDirection.moveVector = flat.normalized;
+                }
+            }
+            if (characterBody) characterBody.SetAimTimer(duration);
+        }
+
+        protected bool RollCrit() => characterBody && characterBody.RollCrit();
+    }
+
+    // A state started by a skill: knows its slot and whether that slot's key is held.
+    public class BaseSkillState : BaseState
+    {
+        public GenericSkill activatorSkillSlot;
+
+        public bool IsKeyDownAuthority()
+        {
+            if (!activatorSkillSlot || !inputBank || !skillLocator) return false;
+            switch (skillLocator.FindSkillSlot(activatorSkillSlot))
+            {
+                case SkillSlot.Primary: return inputBank.skill1.down;
+                case SkillSlot.Secondary: return inputBank.skill2.down;
+                case SkillSlot.Utility: return inputBank.skill3.down;
+                case SkillSlot.Special: return inputBank.skill4.down;
+                default: return false;
+            }
+        }
+    }
+
+    // Nothing happens; idle machines rest here.
+    public class Idle : EntityState
+    {
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
+    }
+
+    // The placeholder a machine holds before its first real state.
+    public class Uninitialized : EntityState { }
+
+    // A spawning body (drops in, then goes to the main state).
+    public class SpawnTeleporterState : BaseState
+    {
+        public static float duration = 0.5f;
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (fixedAge >= duration && isAuthority) outer.SetNextStateToMain();
+        }
+
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
+    }
+
+    // Frozen solid: no movement for the duration.
+    public class FrozenState : BaseState
+    {
+        public float freezeDuration = 0.35f;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            if (characterMotor) characterMotor.velocity = Vector3.zero;
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (characterMotor) characterMotor.moveDirection = Vector3.zero;
+            if (fixedAge >= freezeDuration && isAuthority) outer.SetNextStateToMain();
+        }
+
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Frozen;
+    }
+
+    // Stunned: the body stands still for the duration.
+    public class StunState : BaseState
+    {
+        public float stunDuration = 0.35f;
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (characterMotor) characterMotor.moveDirection = Vector3.zero;
+            if (fixedAge >= stunDuration && isAuthority) outer.SetNextStateToMain();
+        }
+
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Frozen;
+    }
+}

@@ -1,0 +1,34 @@
+// Stand-in for R2API's PrefabAPI: a renamed copy of a prefab that stays a prefab (inactive in the
+// hierarchy, its components not running), with a fresh network asset id when it is networked.
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace R2API
+{
+    public static class PrefabAPI
+    {
+        static readonly List<GameObject> networkPrefabs = new List<GameObject>();
+
+        /// <summary>Prefabs registered for the network, handed to ClientScene when content loads.</summary>
+        public static IReadOnlyList<GameObject> NetworkPrefabs => networkPrefabs;
+
+        public static GameObject InstantiateClone(GameObject g, string nameToSet, bool registerNetwork = true)
+        {
+            // Cloned straight under the prefab holder, so no Awake runs on the copy.
+            GameObject clone = Object.Instantiate(g, RoR2.LegacyResourcesAPI.PrefabHolder);
+            clone.name = nameToSet;
+            NetworkIdentity id = clone.GetComponent<NetworkIdentity>();
+            if (id) id.SetAssetId(NetworkHash128.FromName(nameToSet));
+            if (registerNetwork) RegisterNetworkPrefab(clone);
+            return clone;
+        }
+
+        public static void RegisterNetworkPrefab(GameObject g)
+        {
+            if (g && !networkPrefabs.Contains(g)) networkPrefabs.Add(g);
+        }
+
+        public static bool IsPrefabHashed(GameObject g) => networkPrefabs.Contains(g);
+    }
+}

@@ -1,0 +1,129 @@
+// Stand-in for the game's RoR2.CharacterAI.BaseAI and AISkillDriver: a plain monster brain on a
+// master. Each fixed step it aims its body's input bank at the nearest living enemy body, walks
+// toward it, and presses the skill of the first driver whose conditions hold (else primary).
+using UnityEngine;
+
+namespace RoR2.CharacterAI
+{
+    public class AISkillDriver : MonoBehaviour
+    {
+        public enum MovementType { Stop, ChaseMoveTarget, StrafeMovetarget, FleeMoveTarget }
+        public enum ButtonPressType { Hold, Abstain, TapContinuous }
+        public enum TargetType { CurrentEnemy, NearestFriendlyInSkillRange, CurrentLeader, Custom }
+        public enum AimType { None, AtMoveTarget, AtCurrentEnemy, AtCurrentLeader, MoveDirection }
+
+        public string customName;
+        public SkillSlot skillSlot = SkillSlot.None;
+        public bool requireSkillReady;
+        public float minDistance;
+        public float maxDistance = float.PositiveInfinity;
+        public float minUserHealthFraction = float.NegativeInfinity;
+        public float maxUserHealthFraction = float.PositiveInfinity;
+        public bool selectionRequiresTargetLoS;
+        public MovementType movementType = MovementType.ChaseMoveTarget;
+        public TargetType moveTargetType = TargetType.CurrentEnemy;
+        public AimType aimType = AimType.AtCurrentEnemy;
+        public ButtonPressType buttonPressType = ButtonPressType.Hold;
+        public bool shouldSprint;
+        public bool noRepeat;
+    }
+
+    public class BaseAI : MonoBehaviour
+    {
+        public float enemySearchRange = 200f;
+        public float stopDistance = 3f;
+        [System.NonSerialized] public CharacterBody currentEnemy;
+        [System.NonSerialized] public AISkillDriver selectedSkilldriverName;
+
+        [System.NonSerialized] private CharacterMaster master;
+        [System.NonSerialized] private bool tap;
+
+        private void Awake() { master = GetComponent<CharacterMaster>(); }
+
+        public CharacterBody body => master ? master.GetBody() : null;
+
+        // The nearest living body on another team within range.
+        public CharacterBody FindEnemy(CharacterBody self)
+        {
+            CharacterBody best = null;
+            float near = enemySearchRange * enemySearchRange;
+            TeamIndex team = self.teamComponent ? self.teamComponent.teamIndex : TeamIndex.None;
+            foreach (CharacterBody b in CharacterBody.readOnlyInstancesList)
+            {
+                if (!b || b == self || !b.healthComponent || !b.healthComponent.alive) continue;
+                TeamIndex t = b.teamComponent ? b.teamComponent.teamIndex : TeamIndex.None;
+                if (t == team && team != TeamIndex.None) continue;
+                float d = (b.corePosition - self.corePosition).sqrMagnitude;
+                if (d < near) { near = d; best = b; }
+            }
+            return best;
+        }
+
+        private void FixedUpdate()
+        {
+            if (!master) master = GetComponent<CharacterMaster>();
+            CharacterBody self = body;
+            if (!self || !self.inputBank || !self.healthComponent || !self.healthComponent.alive) return;
+            InputBankTest bank = self.inputBank;
+            currentEnemy = FindEnemy(self);
+            if (!currentEnemy)
+            {
+                bank.moveVector = Vector3.zero;
+                bank.PushSkills(false, false, false, false);
+                bank.sprint.PushState(false);
+                bank.jump.PushState(false);
+                return;
+            }
+
+            Vector3 to = currentEnemy.corePosition - self.corePosition;
+            float dist = to.magnitude;
+            AISkillDriver driver = Choose(self, dist);
+            selectedSkilldriverName = driver;
+
+            Vector3 flat = new Vector3(to.x, 0f, to.z);
+            Vector3 dir = flat.sqrMagnitude > 1e-4f ? flat.normalized : Vector3.zero;
+            AISkillDriver.MovementType move = driver ? driver.movementType : AISkillDriver.MovementType.ChaseMoveTarget;
+            switch (move)
+            {
+                case AISkillDriver.MovementType.Stop: bank.moveVector = Vector3.zero; break;
+                case AISkillDriver.MovementType.FleeMoveTarget: bank.moveVector = -dir; break;
+                case AISkillDriver.MovementType.StrafeMovetarget: bank.moveVector = Vector3.Cross(Vector3.up, dir); break;
+                default: bank.moveVector = dist > stopDistance ? dir : Vector3.zero; break;
+            }
+            // Aim at the enemy, or along the walk.
+            AISkillDriver.AimType aim = driver ? driver.aimType : AISkillDriver.AimType.AtCurrentEnemy;
+            if (aim == AISkillDriver.AimType.MoveDirection && bank.moveVector.sqrMagnitude > 0f) bank.aimDirection = bank.moveVector;
+            else if (aim != AISkillDriver.AimType.None) bank.aimDirection = currentEnemy.corePosition - bank.aimOrigin;
+            bank.sprint.PushState(driver && driver.shouldSprint);
+            bank.jump.PushState(false);
+
+            SkillSlot slot = driver ? driver.skillSlot : SkillSlot.Primary;
+            bool press = driver == null || driver.buttonPressType == AISkillDriver.ButtonPressType.Hold
+                || (driver.buttonPressType == AISkillDriver.ButtonPressType.TapContinuous && (tap = !tap));
+            bank.PushSkills(press && slot == SkillSlot.Primary, press && slot == SkillSlot.Secondary,
+                press && slot == SkillSlot.Utility, press && slot == SkillSlot.Special);
+        }
+
+        // The first driver (in component order) whose distance, health and readiness fit.
+        private AISkillDriver Choose(CharacterBody self, float dist)
+        {
+            AISkillDriver[] drivers = GetComponents<AISkillDriver>();
+            float hp = self.healthComponent.combinedHealthFraction;
+            foreach (AISkillDriver d in drivers)
+            {
+                if (!d.enabled) continue;
+                if (dist < d.minDistance || dist > d.maxDistance) continue;
+                if (hp < d.minUserHealthFraction || hp > d.maxUserHealthFraction) continue;
+                if (d.requireSkillReady)
+                {
+                    GenericSkill s = self.skillLocator ? self.skillLocator.GetSkill(d.skillSlot) : null;
+                    if (!s || !s.IsReady()) continue;
+                }
+                if (d.selectionRequiresTargetLoS && currentEnemy
+                    && Physics.Linecast(self.corePosition, currentEnemy.corePosition, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;
+                return d;
+            }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,167 @@
+// Stand-in for the game's RoR2.CharacterMaster, Inventory, PlayerCharacterMasterController,
+// CharacterDeathBehavior and SetStateOnHurt: the master spawns and links its body; death and
+// stun put the body's state machines into the right states.
+using System;
+using System.Collections.Generic;
+using EntityStates;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace RoR2
+{
+    public class CharacterMaster : MonoBehaviour
+    {
+        public GameObject bodyPrefab;
+        public bool spawnOnStart;
+        public bool isBoss;
+        [SerializeField] private TeamIndex _teamIndex = TeamIndex.Monster;
+        [NonSerialized] public Loadout loadout = new Loadout();
+
+        [NonSerialized] private GameObject bodyInstanceObject;
+
+        public TeamIndex teamIndex
+        {
+            get => _teamIndex;
+            set
+            {
+                _teamIndex = value;
+                CharacterBody b = GetBody();
+                if (b && b.teamComponent) b.teamComponent.teamIndex = value;
+            }
+        }
+
+        public Inventory inventory => GetComponent<Inventory>();
+        public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
+        public bool hasBody => bodyInstanceObject;
+
+        public GameObject GetBodyObject() => bodyInstanceObject ? bodyInstanceObject : null;
+        public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
+
+        // Instantiates the body prefab and links it: master, team, loadout skills.
+        public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
+        {
+            if (!bodyPrefab) return null;
+            GameObject go = UnityEngine.Object.Instantiate(bodyPrefab, position, rotation);
+            go.SetActive(true);
+            CharacterBody b = go.GetComponent<CharacterBody>();
+            if (b) b.master = this;
+            TeamComponent t = go.GetComponent<TeamComponent>();
+            if (t) t.teamIndex = _teamIndex;
+            bodyInstanceObject = go;
+            if (loadout != null && b) loadout.ApplyToBody(b);
+            if (NetworkServer.active && go.GetComponent<NetworkIdentity>()) NetworkServer.Spawn(go);
+            return b;
+        }
+    }
+
+    // Item stacks held by a master.
+    public class Inventory : MonoBehaviour
+    {
+        [NonSerialized] private readonly Dictionary<ItemIndex, int> items = new Dictionary<ItemIndex, int>();
+        public event Action onInventoryChanged;
+
+        public int GetItemCount(ItemIndex itemIndex)
+        {
+            int n;
+            return items.TryGetValue(itemIndex, out n) ? n : 0;
+        }
+
+        public int GetItemCount(ItemDef itemDef) => itemDef ? GetItemCount(itemDef.itemIndex) : 0;
+
+        public void GiveItem(ItemIndex itemIndex, int count = 1)
+        {
+            if (count <= 0) return;
+            items[itemIndex] = GetItemCount(itemIndex) + count;
+            Changed();
+        }
+
+        public void GiveItem(ItemDef itemDef, int count = 1) { if (itemDef) GiveItem(itemDef.itemIndex, count); }
+
+        public void RemoveItem(ItemIndex itemIndex, int count = 1)
+        {
+            int n = GetItemCount(itemIndex) - count;
+            if (n > 0) items[itemIndex] = n; else items.Remove(itemIndex);
+            Changed();
+        }
+
+        private void Changed()
+        {
+            onInventoryChanged?.Invoke();
+            CharacterMaster m = GetComponent<CharacterMaster>();
+            CharacterBody b = m ? m.GetBody() : null;
+            if (b) b.MarkAllStatsDirty();
+        }
+    }
+
+    // Marks a master as the local player's: the host writes its body's input bank.
+    public class PlayerCharacterMasterController : MonoBehaviour
+    {
+        public CharacterMaster master => GetComponent<CharacterMaster>();
+        public CharacterBody body => master ? master.GetBody() : null;
+    }
+
+    // On death: the death state on its machine, the other listed machines to Idle.
+    public class CharacterDeathBehavior : MonoBehaviour
+    {
+        public EntityStateMachine deathStateMachine;
+        public SerializableEntityStateType deathState = new SerializableEntityStateType(typeof(GenericCharacterDeath));
+        public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
+
+        public void OnDeath()
+        {
+            if (!deathStateMachine) deathStateMachine = EntityStateMachine.FindByCustomName(gameObject, "Body");
+            if (deathStateMachine)
+            {
+                EntityState s = deathState.Instantiate() ?? new GenericCharacterDeath();
+                deathStateMachine.SetNextState(s);
+            }
+            if (idleStateMachine != null)
+                foreach (EntityStateMachine m in idleStateMachine)
+                    if (m) m.SetNextState(new Idle());
+        }
+    }
+
+    // Puts the body's machine into stun or freeze on request (or from damage types).
+    public class SetStateOnHurt : MonoBehaviour
+    {
+        public EntityStateMachine targetStateMachine;
+        public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
+        public SerializableEntityStateType hurtState;
+        public float hitThreshold = 0.1f;
+        public bool canBeHitStunned = true;
+        public bool canBeStunned = true;
+        public bool canBeFrozen = true;
+
+        private void Awake()
+        {
+            if (!targetStateMachine) targetStateMachine = EntityStateMachine.FindByCustomName(gameObject, "Body");
+        }
+
+        private void IdleOthers()
+        {
+            if (idleStateMachine == null) return;
+            foreach (EntityStateMachine m in idleStateMachine) if (m) m.SetNextState(new Idle());
+        }
+
+        public void SetStun(float duration)
+        {
+            if (!canBeStunned || !targetStateMachine) return;
+            if (targetStateMachine.SetInterruptState(new StunState { stunDuration = duration }, InterruptPriority.Stun)) IdleOthers();
+        }
+
+        public void SetFrozen(float duration)
+        {
+            if (!canBeFrozen || !targetStateMachine) return;
+            if (targetStateMachine.SetInterruptState(new FrozenState { freezeDuration = duration }, InterruptPriority.Frozen)) IdleOthers();
+        }
+
+        // A hit worth more than hitThreshold of full health plays the hurt state, if there is one.
+        internal void OnTakeDamageServer(DamageReport report)
+        {
+            if (!canBeHitStunned || !targetStateMachine || report.victim == null) return;
+            if (report.damageDealt < report.victim.fullCombinedHealth * hitThreshold) return;
+            EntityState s = hurtState.Instantiate();
+            if (s != null) targetStateMachine.SetInterruptState(s, InterruptPriority.Pain);
+        }
+    }
+}

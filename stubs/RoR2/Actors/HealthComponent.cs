@@ -1,0 +1,355 @@
+// Stand-in for the game's RoR2.HealthComponent and its damage types (DamageInfo, DamageType,
+// DamageTypeCombo, DamageReport, DamageDealtMessage, GlobalEventManager, ProcChainMask): health,
+// shield and barrier, damage with armour, death events, healing and regeneration.
+using System;
+using EntityStates;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace RoR2
+{
+    [Flags]
+    public enum DamageType : uint
+    {
+        Generic = 0,
+        NonLethal = 1,
+        BypassArmor = 2,
+        ResetCooldownsOnKill = 4,
+        SlowOnHit = 8,
+        Stun1s = 16,
+        Freeze2s = 32,
+        BypassOneShotProtection = 64,
+        Silent = 128,
+        BypassBlock = 256,
+        FallDamage = 512,
+        AOE = 1024
+    }
+
+    [Flags]
+    public enum DamageTypeExtended : uint
+    {
+        Generic = 0
+    }
+
+    [Flags]
+    public enum DamageSource : uint
+    {
+        NoneSpecified = 0,
+        Primary = 1,
+        Secondary = 2,
+        Utility = 4,
+        Special = 8,
+        Equipment = 16,
+        Hazard = 32
+    }
+
+    [Serializable]
+    public struct DamageTypeCombo
+    {
+        public DamageType damageType;
+        public DamageTypeExtended damageTypeExtended;
+        public DamageSource damageSource;
+
+        public DamageTypeCombo(DamageType type, DamageTypeExtended extended, DamageSource source)
+        {
+            damageType = type;
+            damageTypeExtended = extended;
+            damageSource = source;
+        }
+
+        public static DamageTypeCombo Generic => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
+
+        public static implicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo(type, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
+        public static DamageTypeCombo operator |(DamageTypeCombo a, DamageType b) { a.damageType |= b; return a; }
+        public static DamageType operator &(DamageTypeCombo a, DamageType b) => a.damageType & b;
+
+        public bool Has(DamageType t) => (damageType & t) != 0;
+        public override string ToString() => damageType + "/" + damageSource;
+    }
+
+    public enum DamageColorIndex : byte
+    {
+        Default,
+        Poison,
+        CritHeal,
+        Item,
+        Fragile,
+        WeakPoint,
+        Heal,
+        Bleed,
+        DeathMark,
+        SuperBleed,
+        Count
+    }
+
+    // Which proc effects already happened in a chain (kept as bits).
+    [Serializable]
+    public struct ProcChainMask
+    {
+        public uint mask;
+        public void AddProc(int procType) { mask |= 1u << procType; }
+        public void RemoveProc(int procType) { mask &= ~(1u << procType); }
+        public bool HasProc(int procType) => (mask & (1u << procType)) != 0;
+    }
+
+    public class DamageInfo
+    {
+        public GameObject attacker;
+        public GameObject inflictor;
+        public float damage;
+        public bool crit;
+        public Vector3 position;
+        public Vector3 force;
+        public float procCoefficient = 1f;
+        public DamageTypeCombo damageType;
+        public DamageColorIndex damageColorIndex;
+        public HurtBox inflictedHurtbox;
+        public ProcChainMask procChainMask;
+        public bool rejected;
+        public bool canRejectForce = true;
+    }
+
+    public class DamageReport
+    {
+        public readonly DamageInfo damageInfo;
+        public readonly HealthComponent victim;
+        public readonly CharacterBody victimBody;
+        public readonly CharacterMaster victimMaster;
+        public readonly TeamIndex victimTeamIndex;
+        public readonly bool victimIsBoss;
+        public readonly GameObject attacker;
+        public readonly CharacterBody attackerBody;
+        public readonly CharacterMaster attackerMaster;
+        public readonly TeamIndex attackerTeamIndex;
+        public readonly float damageDealt;
+        public readonly float combinedHealthBeforeDamage;
+        public readonly DamageTypeCombo damageType;
+
+        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
+        {
+            this.damageInfo = damageInfo;
+            this.victim = victim;
+            this.damageDealt = damageDealt;
+            this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;
+            damageType = damageInfo.damageType;
+            victimBody = victim ? victim.body : null;
+            victimMaster = victimBody ? victimBody.master : null;
+            victimTeamIndex = victimBody && victimBody.teamComponent ? victimBody.teamComponent.teamIndex : TeamIndex.None;
+            victimIsBoss = victimBody && victimBody.isBoss;
+            attacker = damageInfo.attacker;
+            attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
+            attackerMaster = attackerBody ? attackerBody.master : null;
+            attackerTeamIndex = attackerBody && attackerBody.teamComponent ? attackerBody.teamComponent.teamIndex : TeamIndex.None;
+        }
+    }
+
+    // What clients are told about each dealt damage (numbers, kill credit).
+    public class DamageDealtMessage
+    {
+        public GameObject victim;
+        public GameObject attacker;
+        public float damage;
+        public bool crit;
+        public Vector3 position;
+        public DamageTypeCombo damageType;
+        public DamageColorIndex damageColorIndex;
+        public bool hitLowHealth;
+    }
+
+    public class GlobalEventManager : MonoBehaviour
+    {
+        private static GlobalEventManager _instance;
+
+        // The scene's manager, made on first use.
+        public static GlobalEventManager instance
+        {
+            get
+            {
+                if (!_instance) _instance = new GameObject("GlobalEventManager").AddComponent<GlobalEventManager>();
+                return _instance;
+            }
+        }
+
+        public static event Action<DamageReport> onCharacterDeathGlobal;
+        public static event Action<DamageReport> onServerDamageDealt;
+        public static event Action<DamageDealtMessage> onClientDamageNotified;
+
+        private void Awake() { if (!_instance) _instance = this; }
+
+        // On-hit effects of a landed hit (no items exist here): the stun and freeze damage types.
+        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim)
+        {
+            if (damageInfo.procCoefficient <= 0f || !victim) return;
+            SetStateOnHurt s = victim.GetComponent<SetStateOnHurt>();
+            if (s && (damageInfo.damageType.damageType & DamageType.Stun1s) != 0) s.SetStun(1f);
+            if (s && (damageInfo.damageType.damageType & DamageType.Freeze2s) != 0) s.SetFrozen(2f * damageInfo.procCoefficient);
+        }
+
+        // Effects of any landed hit, enemy or not: none without items.
+        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { }
+
+        internal static void ServerDamageDealt(DamageReport report)
+        {
+            onServerDamageDealt?.Invoke(report);
+            DamageInfo di = report.damageInfo;
+            var m = new DamageDealtMessage
+            {
+                victim = report.victim ? report.victim.gameObject : null,
+                attacker = di.attacker,
+                damage = report.damageDealt,
+                crit = di.crit,
+                position = di.position,
+                damageType = di.damageType,
+                damageColorIndex = di.damageColorIndex
+            };
+            onClientDamageNotified?.Invoke(m);
+        }
+
+        internal static void ServerCharacterDeath(DamageReport report)
+        {
+            onCharacterDeathGlobal?.Invoke(report);
+        }
+    }
+
+    public class HealthComponent : MonoBehaviour
+    {
+        [NonSerialized] public float health = -1f;
+        [NonSerialized] public float shield;
+        [NonSerialized] public float barrier;
+        public bool godMode;
+        public bool dontShowHealthbar;
+
+        [NonSerialized] private CharacterBody _body;
+        public CharacterBody body => _body ? _body : (_body = GetComponent<CharacterBody>());
+        public float fullHealth => body ? body.maxHealth : 100f;
+        public float fullShield => body ? body.maxShield : 0f;
+        public float fullCombinedHealth => fullHealth + fullShield;
+        public float combinedHealth => health + shield + barrier;
+        public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
+        public bool alive => health > 0f;
+        [field: NonSerialized] public float timeSinceLastHit { get; private set; } = float.PositiveInfinity;
+
+        [NonSerialized] private float regenAccumulator;
+        [NonSerialized] private bool deathSent;
+
+        // Full health and shield (the body's Start calls this once its stats exist).
+        public void ResetToFull()
+        {
+            health = fullHealth;
+            shield = fullShield;
+            deathSent = false;
+        }
+
+        // A health component without a body starts full here (a body does it after its stats).
+        private void Start() { if (health < 0f && !body) ResetToFull(); }
+
+        private void FixedUpdate()
+        {
+            float dt = Time.fixedDeltaTime;
+            timeSinceLastHit += dt;
+            if (!NetworkServer.active || !alive) return;
+            // Regeneration, in whole steps so tiny rates still add up.
+            float r = body ? body.regen : 0f;
+            if (r > 0f && health < fullHealth)
+            {
+                regenAccumulator += r * dt;
+                health = Mathf.Min(fullHealth, health + regenAccumulator);
+                regenAccumulator = 0f;
+            }
+            // Shield refills after 7 s without damage; barrier decays.
+            if (timeSinceLastHit >= 7f && shield < fullShield) shield = Mathf.Min(fullShield, shield + fullShield * 0.5f * dt);
+            if (barrier > 0f) barrier = Mathf.Max(0f, barrier - fullCombinedHealth / 30f * dt);
+        }
+
+        private bool Invincible()
+        {
+            if (godMode || !body) return godMode;
+            BuffDef hidden = RoR2Content.Buffs.HiddenInvincibility;
+            return hidden && body.HasBuff(hidden);
+        }
+
+        // Server: armour, crit, barrier then shield then health, force, reports and death.
+        public void TakeDamage(DamageInfo damageInfo)
+        {
+            if (!NetworkServer.active || damageInfo == null) return;
+            if (!alive || Invincible()) { damageInfo.rejected = true; return; }
+
+            float amount = damageInfo.damage;
+            CharacterBody attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
+            if (damageInfo.crit) amount *= 2f;
+            if (damageInfo.inflictedHurtbox) amount *= damageInfo.inflictedHurtbox.damageModifier == HurtBox.DamageModifier.Weak ? 1.5f : 1f;
+            if ((damageInfo.damageType.damageType & DamageType.BypassArmor) == 0 && body)
+            {
+                float armor = body.armor;
+                amount *= armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
+            }
+            amount = Mathf.Max(0f, amount);
+            if ((damageInfo.damageType.damageType & DamageType.NonLethal) != 0)
+                amount = Mathf.Min(amount, Mathf.Max(0f, combinedHealth - 1f));
+
+            float before = combinedHealth;
+            float left = amount;
+            float fromBarrier = Mathf.Min(barrier, left); barrier -= fromBarrier; left -= fromBarrier;
+            float fromShield = Mathf.Min(shield, left); shield -= fromShield; left -= fromShield;
+            health -= left;
+            if (health < 0f) health = 0f;
+            timeSinceLastHit = 0f;
+
+            ApplyForce(damageInfo);
+
+            var report = new DamageReport(damageInfo, this, amount, before);
+            GlobalEventManager.ServerDamageDealt(report);
+            if (alive)
+            {
+                SetStateOnHurt s = GetComponent<SetStateOnHurt>();
+                if (s) s.OnTakeDamageServer(report);
+            }
+            else Death(report);
+        }
+
+        private void ApplyForce(DamageInfo damageInfo)
+        {
+            if (damageInfo.force == Vector3.zero || !body) return;
+            if (body.characterMotor) body.characterMotor.ApplyForce(damageInfo.force, false, false);
+            else if (body.rigidbody && !body.rigidbody.isKinematic) body.rigidbody.velocity += damageInfo.force / Mathf.Max(1f, body.rigidbody.mass);
+        }
+
+        private void Death(DamageReport report)
+        {
+            if (deathSent) return;
+            deathSent = true;
+            CharacterDeathBehavior d = GetComponent<CharacterDeathBehavior>();
+            if (d) d.OnDeath();
+            GlobalEventManager.ServerCharacterDeath(report);
+        }
+
+        // Server: kills the body outright, credited to the killer.
+        public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageType = default(DamageTypeCombo))
+        {
+            if (!NetworkServer.active || !alive) return;
+            var di = new DamageInfo
+            {
+                attacker = killerOverride,
+                inflictor = inflictorOverride,
+                damage = combinedHealth,
+                position = body ? body.corePosition : transform.position,
+                damageType = damageType,
+                procCoefficient = 0f
+            };
+            float before = combinedHealth;
+            health = 0f; shield = 0f; barrier = 0f;
+            var report = new DamageReport(di, this, before, before);
+            GlobalEventManager.ServerDamageDealt(report);
+            Death(report);
+        }
+
+        // Server: adds health up to the maximum; returns what was added.
+        public float Heal(float amount, ProcChainMask procChainMask = default(ProcChainMask), bool nonRegen = true)
+        {
+            if (!NetworkServer.active || !alive || amount <= 0f) return 0f;
+            float before = health;
+            health = Mathf.Min(fullHealth, health + amount);
+            return health - before;
+        }
+    }
+}

@@ -1,0 +1,99 @@
+// Stand-in for the game's RoR2.TeamIndex, TeamComponent, FriendlyFireManager, HurtBox and
+// HurtBoxGroup: which side a body is on, and the colliders that take its hits.
+using System;
+using UnityEngine;
+
+namespace RoR2
+{
+    public enum TeamIndex : sbyte
+    {
+        None = -1,
+        Neutral = 0,
+        Player = 1,
+        Monster = 2,
+        Lunar = 3,
+        Void = 4,
+        Count = 5
+    }
+
+    public class TeamComponent : MonoBehaviour
+    {
+        [SerializeField] private TeamIndex _teamIndex = TeamIndex.None;
+
+        public TeamIndex teamIndex
+        {
+            get => _teamIndex;
+            set => _teamIndex = value;
+        }
+    }
+
+    // Friendly fire is off: a direct hit lands only on another team (or a teamless target).
+    public static class FriendlyFireManager
+    {
+        public enum FriendlyFireMode { Off, FriendlyFire, FreeForAll }
+        public static FriendlyFireMode friendlyFireMode = FriendlyFireMode.Off;
+
+        public static bool ShouldDirectHitProceed(HealthComponent victim, TeamIndex attackerTeamIndex)
+        {
+            if (!victim) return false;
+            if (friendlyFireMode != FriendlyFireMode.Off) return true;
+            CharacterBody b = victim.body;
+            TeamIndex vt = b && b.teamComponent ? b.teamComponent.teamIndex : TeamIndex.None;
+            return vt == TeamIndex.None || attackerTeamIndex == TeamIndex.None || vt != attackerTeamIndex;
+        }
+    }
+
+    // A collider that takes hits for a health component.
+    public class HurtBox : MonoBehaviour
+    {
+        public enum DamageModifier { Normal, SniperTarget, Weak, Barrier }
+
+        public HealthComponent healthComponent;
+        public HurtBoxGroup hurtBoxGroup;
+        public bool isBullseye;
+        public bool isSniperTarget;
+        public DamageModifier damageModifier;
+        public short indexInGroup = -1;
+        [SerializeField] private TeamIndex _teamIndex = TeamIndex.None;
+        private Collider _collider;
+
+        private void Awake()
+        {
+            if (!healthComponent) healthComponent = GetComponentInParent<HealthComponent>();
+            if (!hurtBoxGroup) hurtBoxGroup = GetComponentInParent<HurtBoxGroup>();
+        }
+
+        public Collider collider => _collider ? _collider : (_collider = GetComponent<Collider>());
+
+        // The team of the body it belongs to, else its own setting.
+        public TeamIndex teamIndex
+        {
+            get
+            {
+                CharacterBody b = healthComponent ? healthComponent.body : null;
+                return b && b.teamComponent ? b.teamComponent.teamIndex : _teamIndex;
+            }
+            set => _teamIndex = value;
+        }
+    }
+
+    // The model's hurtboxes, with the main one (aimed at, shown on the HUD).
+    public class HurtBoxGroup : MonoBehaviour
+    {
+        public HurtBox[] hurtBoxes = new HurtBox[0];
+        public HurtBox mainHurtBox;
+        public int bullseyeCount;
+
+        private void Awake()
+        {
+            if (hurtBoxes == null || hurtBoxes.Length == 0) hurtBoxes = GetComponentsInChildren<HurtBox>(true);
+            for (int i = 0; i < hurtBoxes.Length; i++)
+            {
+                if (!hurtBoxes[i]) continue;
+                hurtBoxes[i].hurtBoxGroup = this;
+                hurtBoxes[i].indexInGroup = (short)i;
+            }
+            if (!mainHurtBox && hurtBoxes.Length > 0) mainHurtBox = hurtBoxes[0];
+        }
+    }
+}

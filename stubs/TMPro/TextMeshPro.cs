@@ -1,0 +1,49 @@
+// Stand-in for TextMesh Pro (TMPro): text components as data holders that keep what is set
+// (nothing is laid out or drawn). Colour and raycastTarget come from UnityEngine.UI.Graphic.
+using System;
+using UnityEngine;
+
+namespace TMPro
+{
+    [Flags]
+    public enum FontStyles
+    {
+        Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16,
+        SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512
+    }
+
+    public enum TextAlignmentOptions
+    {
+        TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, Midline
+    }
+
+    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+
+    public class TMP_FontAsset : ScriptableObject
+    {
+        public Material material;
+    }
+
+    public abstract class TMP_Text : UnityEngine.UI.Graphic
+    {
+        private string m_text = "";
+
+        public virtual string text { get => m_text; set => m_text = value ?? ""; }
+        public TMP_FontAsset font { get; set; }
+        public Material fontSharedMaterial { get; set; }
+        public float fontSize { get; set; } = 36f;
+        public FontStyles fontStyle { get; set; }
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public TextOverflowModes overflowMode { get; set; }
+        public bool enableWordWrapping { get; set; } = true;
+        public bool richText { get; set; } = true;
+        public float characterSpacing { get; set; }
+        public float lineSpacing { get; set; }
+        public float outlineWidth { get; set; }
+        public Color32 outlineColor { get; set; } = new Color32(0, 0, 0, 255);
+
+        public void SetText(string value) { text = value; }
+    }
+
+    public class TextMeshProUGUI : TMP_Text { }
+}

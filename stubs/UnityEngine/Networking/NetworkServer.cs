@@ -1,0 +1,197 @@
+// Stand-in for Unity's UNET NetworkServer, NetworkClient and ClientScene for one process that is
+// server and local client at once: one table of spawned identities; messages either way are
+// queued as bytes and handled in Sync(), which the host runs each frame (Host.AfterFixed).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Networking
+{
+    public static class NetworkServer
+    {
+        public static bool active { get; set; }
+        public static bool localClientActive => active && NetworkClient.active;
+
+        // The server's connection to the local client, and the list of all (just that one).
+        public static readonly NetworkConnection localConnection = new NetworkConnection(0, true);
+        public static readonly List<NetworkConnection> connections = new List<NetworkConnection> { localConnection };
+
+        private static readonly Dictionary<uint, NetworkIdentity> objects = new Dictionary<uint, NetworkIdentity>();
+        private static readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
+        private static uint nextId = 1;
+
+        public static Dictionary<uint, NetworkIdentity>.ValueCollection Spawned => objects.Values;
+
+        // Host entry: server and local client active, Sync hooked to the frame loop.
+        public static void StartHost()
+        {
+            active = true;
+            NetworkClient.active = true;
+            Host.AfterFixed -= Sync;
+            Host.AfterFixed += Sync;
+        }
+
+        // Tests: forget spawned objects and queued bytes; handlers stay registered.
+        public static void Reset()
+        {
+            foreach (var i in new List<NetworkIdentity>(objects.Values)) if (i) i.OnUnspawn();
+            objects.Clear();
+            nextId = 1;
+            localConnection.Clear();
+            NetworkClient.localConnection.Clear();
+            active = false;
+            NetworkClient.active = false;
+        }
+
+        public static void RegisterHandler(short msgType, NetworkMessageDelegate handler) { handlers[msgType] = handler; }
+
+        public static bool Spawn(GameObject obj) => Spawn(obj, null, false);
+        public static bool Spawn(GameObject obj, NetworkHash128 assetId) => Spawn(obj, null, false);
+        public static bool SpawnWithClientAuthority(GameObject obj, NetworkConnection conn) => Spawn(obj, conn, false);
+        public static bool AddPlayerForConnection(NetworkConnection conn, GameObject player, short playerControllerId)
+            => Spawn(player, conn ?? localConnection, true);
+
+        private static bool Spawn(GameObject obj, NetworkConnection owner, bool player)
+        {
+            if (!active) { Debug.LogError("NetworkServer.Spawn: server is not active"); return false; }
+            var ident = obj ? obj.GetComponent<NetworkIdentity>() : null;
+            if (!ident) { Debug.LogError("NetworkServer.Spawn: " + (obj ? obj.name : "null") + " has no NetworkIdentity"); return false; }
+            if (!ident.netId.IsEmpty() && objects.ContainsKey(ident.netId.Value)) return true;
+            var nid = new NetworkInstanceId(nextId++);
+            ident.OnSpawn(nid, owner, player);
+            objects[nid.Value] = ident;
+            foreach (var b in ident.Behaviours) b.OnStartServer();
+            foreach (var b in ident.Behaviours)
+            {
+                b.OnStartClient();
+                if (ident.hasAuthority) b.OnStartAuthority();
+                if (player) b.OnStartLocalPlayer();
+            }
+            // The spawn payload: every behaviour's initial state, delivered to the client view.
+            var w = new NetworkWriter();
+            w.StartMessage(MsgType.ObjectSpawn);
+            w.Write(nid);
+            foreach (var b in ident.Behaviours) b.OnSerialize(w, true);
+            w.FinishMessage();
+            localConnection.SendBytes(w.ToArray(), Channels.DefaultReliable);
+            return true;
+        }
+
+        public static void Destroy(GameObject obj)
+        {
+            if (!obj) return;
+            var ident = obj.GetComponent<NetworkIdentity>();
+            if (ident)
+            {
+                foreach (var b in ident.Behaviours) if (b) b.OnNetworkDestroy();
+                Forget(ident);
+            }
+            Object.Destroy(obj);
+        }
+
+        internal static void Forget(NetworkIdentity ident)
+        {
+            if (ident.netId.IsEmpty()) return;
+            if (objects.TryGetValue(ident.netId.Value, out var cur) && ReferenceEquals(cur, ident))
+                objects.Remove(ident.netId.Value);
+        }
+
+        internal static NetworkIdentity FindIdentity(NetworkInstanceId nid)
+        {
+            if (nid.IsEmpty()) return null;
+            return objects.TryGetValue(nid.Value, out var i) && i ? i : null;
+        }
+
+        public static GameObject FindLocalObject(NetworkInstanceId netId)
+        {
+            var i = FindIdentity(netId);
+            return i ? i.gameObject : null;
+        }
+
+        public static bool SendToAll(short msgType, MessageBase msg) => SendByChannelToAll(msgType, msg, Channels.DefaultReliable);
+        public static bool SendByChannelToAll(short msgType, MessageBase msg, int channelId)
+        {
+            foreach (var c in connections) c.SendByChannel(msgType, msg, channelId);
+            return true;
+        }
+
+        // One network tick: dirty state goes out (all behaviours of an identity in order, as
+        // UpdateVars), then both inboxes are handled: the server's first (commands), then the
+        // client's (spawn payloads, state, RPCs).
+        public static void Sync()
+        {
+            if (!active) return;
+            foreach (var ident in new List<NetworkIdentity>(objects.Values))
+            {
+                if (!ident) continue;
+                bool any = false;
+                foreach (var b in ident.Behaviours) if (b && b.DirtyBits != 0) { any = true; break; }
+                if (!any) continue;
+                var w = new NetworkWriter();
+                w.StartMessage(MsgType.UpdateVars);
+                w.Write(ident.netId);
+                foreach (var b in ident.Behaviours) { b.OnSerialize(w, false); b.ClearAllDirtyBits(); }
+                w.FinishMessage();
+                localConnection.SendBytes(w.ToArray(), Channels.DefaultReliable);
+            }
+            Drain(NetworkClient.localConnection, true);
+            if (NetworkClient.active) Drain(localConnection, false);
+            else localConnection.Clear();
+        }
+
+        // Messages queued while handling go out in the same Sync, up to a bound.
+        private static void Drain(NetworkConnection from, bool toServer)
+        {
+            for (int n = 0; n < 10000 && from.TryTake(out var bytes, out int channel); n++)
+            {
+                var r = new NetworkReader(bytes);
+                int size = r.ReadUInt16();
+                short type = r.ReadInt16();
+                if (size != bytes.Length - 4) Debug.LogWarning("Network: message " + type + " size " + size + " != " + (bytes.Length - 4));
+                try { Handle(type, r, toServer ? from : localConnection, toServer, channel); }
+                catch (Exception e) { Debug.LogError("Network: message " + type + " failed: " + e); }
+            }
+        }
+
+        private static void Handle(short type, NetworkReader r, NetworkConnection conn, bool toServer, int channel)
+        {
+            if (toServer && type == MsgType.Command) { NetworkBehaviour.Invoke(r, true); return; }
+            if (!toServer && type == MsgType.Rpc) { NetworkBehaviour.Invoke(r, false); return; }
+            if (!toServer && (type == MsgType.ObjectSpawn || type == MsgType.UpdateVars))
+            {
+                var ident = FindIdentity(r.ReadNetworkId());
+                if (!ident) return;
+                bool initial = type == MsgType.ObjectSpawn;
+                foreach (var b in ident.Behaviours) if (b) b.OnDeserialize(r, initial);
+                if (r.Position != r.Length)
+                    Debug.LogWarning("Network: " + ident.name + " state read " + r.Position + " of " + r.Length + " bytes");
+                return;
+            }
+            var table = toServer ? handlers : NetworkClient.handlers;
+            if (table.TryGetValue(type, out var h))
+                h(new NetworkMessage { msgType = type, conn = conn, reader = r, channelId = channel });
+            else Debug.LogWarning("Network: no handler for message type " + type);
+        }
+    }
+
+    public class NetworkClient
+    {
+        public static bool active { get; set; }
+        // The local client's connection to the server.
+        public static readonly NetworkConnection localConnection = new NetworkConnection(0, true);
+        internal static readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
+
+        private static readonly NetworkClient local = new NetworkClient();
+        public static List<NetworkClient> allClients => active ? new List<NetworkClient> { local } : new List<NetworkClient>();
+
+        public NetworkConnection connection => localConnection;
+        public void RegisterHandler(short msgType, NetworkMessageDelegate handler) { handlers[msgType] = handler; }
+        public bool Send(short msgType, MessageBase msg) => localConnection.Send(msgType, msg);
+    }
+
+    public static class ClientScene
+    {
+        public static bool ready => NetworkClient.active;
+        public static NetworkConnection readyConnection => NetworkClient.active ? NetworkClient.localConnection : null;
+        public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkServer.FindLocalObject(netId);
+    }
+}
