@@ -1,21 +1,16 @@
 using System;
 using System.IO;
 
-// The host's part: reads commands, one a line, from a file or stdin.
+// The host's part: starts the game with the plug-in, then reads commands, one a line, from a file or stdin.
 static class Program
 {
     static int Main(string[] args)
     {
+        var game = new Example.Game(Console.Out);
+        game.Start();
         TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
         string line;
-        while ((line = input.ReadLine()) != null)
-        {
-            line = line.Trim();
-            if (line.Length == 0 || line.StartsWith("#")) continue;
-            Console.WriteLine("> " + line);
-            if (line == "quit") break;
-            Console.WriteLine("  (not yet joined: " + line.Split(' ')[0] + ")");
-        }
+        while ((line = input.ReadLine()) != null && game.Command(line.Trim())) { }
         return 0;
     }
 }

@@ -9,10 +9,7 @@ namespace KinematicCharacterController
     {
         public bool FoundAnyGround;
         public bool IsStableOnGround;
-        public bool SnappingPrevented;
         public Vector3 GroundNormal;
-        public Vector3 InnerGroundNormal;
-        public Vector3 OuterGroundNormal;
         public Collider GroundCollider;
         public Vector3 GroundPoint;
     }
@@ -34,12 +31,8 @@ namespace KinematicCharacterController
 
         [System.NonSerialized] public CharacterGroundingReport GroundingStatus;
         [System.NonSerialized] public CharacterGroundingReport LastGroundingStatus;
-        // The last steep (wall) contact of a move, and how long ago (fixed steps).
+        // The normal of the last steep (wall) contact.
         [System.NonSerialized] public Vector3 LastWallNormal;
-        [System.NonSerialized] public Collider LastWallCollider;
-        [System.NonSerialized] public int WallHitCount;
-
-        [System.NonSerialized] public Vector3 BaseVelocity;
         public Vector3 CharacterUp => transform.up.sqrMagnitude > 0f ? transform.up : Vector3.up;
         public Vector3 TransientPosition { get; private set; }
 
@@ -174,8 +167,6 @@ namespace KinematicCharacterController
                 else
                 {
                     LastWallNormal = normal;
-                    LastWallCollider = hit.collider;
-                    WallHitCount++;
                     if (CharacterController is RoR2.CharacterMotor cm) cm.OnMovementHit();
                     // A wall does not lift: slide along it horizontally only when standing.
                     if (wasStable || GroundingStatus.IsStableOnGround) { normal = Vector3.ProjectOnPlane(normal, up); if (normal.sqrMagnitude > 1e-6f) normal.Normalize(); else normal = hit.normal; }
@@ -203,7 +194,6 @@ namespace KinematicCharacterController
 
             transform.position = position;
             TransientPosition = position;
-            BaseVelocity = velocity;
             return velocity;
         }
     }

@@ -15,7 +15,6 @@ namespace R2API
         public class StatHookEventArgs
         {
             public float baseHealthAdd, healthMultAdd;
-            public float baseShieldAdd, shieldMultAdd;
             public float baseRegenAdd, regenMultAdd;
             public float baseMoveSpeedAdd, moveSpeedMultAdd, moveSpeedReductionMultAdd, sprintSpeedAdd;
             public int moveSpeedRootCount;

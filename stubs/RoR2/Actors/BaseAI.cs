@@ -25,7 +25,6 @@ namespace RoR2.CharacterAI
         public AimType aimType = AimType.AtCurrentEnemy;
         public ButtonPressType buttonPressType = ButtonPressType.Hold;
         public bool shouldSprint;
-        public bool noRepeat;
     }
 
     public class BaseAI : MonoBehaviour
@@ -97,9 +96,12 @@ namespace RoR2.CharacterAI
             bank.sprint.PushState(driver && driver.shouldSprint);
             bank.jump.PushState(false);
 
+            // Hold keeps the button down, except for a key-press skill, which is tapped like TapContinuous.
             SkillSlot slot = driver ? driver.skillSlot : SkillSlot.Primary;
-            bool press = driver == null || driver.buttonPressType == AISkillDriver.ButtonPressType.Hold
-                || (driver.buttonPressType == AISkillDriver.ButtonPressType.TapContinuous && (tap = !tap));
+            GenericSkill skill = self.skillLocator ? self.skillLocator.GetSkill(slot) : null;
+            AISkillDriver.ButtonPressType type = driver ? driver.buttonPressType : AISkillDriver.ButtonPressType.Hold;
+            if (type == AISkillDriver.ButtonPressType.Hold && skill && skill.mustKeyPress) type = AISkillDriver.ButtonPressType.TapContinuous;
+            bool press = type == AISkillDriver.ButtonPressType.Hold || (type == AISkillDriver.ButtonPressType.TapContinuous && (tap = !tap));
             bank.PushSkills(press && slot == SkillSlot.Primary, press && slot == SkillSlot.Secondary,
                 press && slot == SkillSlot.Utility, press && slot == SkillSlot.Special);
         }

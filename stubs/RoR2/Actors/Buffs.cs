@@ -17,7 +17,6 @@ namespace RoR2
         public Color buffColor = Color.white;
         public bool canStack;
         public bool isDebuff;
-        public bool isCooldown;
         public bool isHidden;
     }
 

@@ -40,29 +40,25 @@ namespace RoR2
         public BodyFlags bodyFlags;
         public HullClassification hullClassification;
         public BodyIndex bodyIndex = BodyIndex.None;
-        public GameObject preferredPodPrefab;
         public Transform coreTransform;
         public Transform aimOriginTransform;
         public bool isChampion;
-        public bool autoCalculateLevelStats;
 
         public float baseMaxHealth = 100f, levelMaxHealth = 30f;
-        public float baseMaxShield, levelMaxShield;
         public float baseRegen = 1f, levelRegen = 0.2f;
-        public float baseMoveSpeed = 7f, levelMoveSpeed;
+        public float baseMoveSpeed = 7f;
         public float baseAcceleration = 80f;
-        public float baseJumpPower = 15f, levelJumpPower;
+        public float baseJumpPower = 15f;
         public int baseJumpCount = 1;
         public float baseDamage = 12f, levelDamage = 2.4f;
-        public float baseAttackSpeed = 1f, levelAttackSpeed;
-        public float baseCrit = 1f, levelCrit;
-        public float baseArmor, levelArmor;
+        public float baseAttackSpeed = 1f;
+        public float baseCrit = 1f;
+        public float baseArmor;
         public float sprintingSpeedMultiplier = 1.45f;
 
         // Computed by RecalculateStats.
         [NonSerialized] public float level = 1f;
         public float maxHealth { get; private set; }
-        public float maxShield { get; private set; }
         public float regen { get; private set; }
         public float moveSpeed { get; private set; }
         public float acceleration { get; private set; }
@@ -72,12 +68,10 @@ namespace RoR2
         public float attackSpeed { get; private set; }
         public float crit { get; private set; }
         public float armor { get; private set; }
-        public float cursePenalty { get; private set; } = 1f;
         [NonSerialized] private bool statsDirty = true;
 
         // Links, set by the master or found on the object.
         [NonSerialized] public CharacterMaster master;
-        public GameObject masterObject => master ? master.gameObject : null;
         public Inventory inventory => master ? master.inventory : null;
         public float radius { get; private set; } = 1f;
         public bool isElite { get; set; }
@@ -275,20 +269,19 @@ namespace RoR2
 
             float oldMaxHealth = maxHealth;
             maxHealth = Mathf.Max(1f, (baseMaxHealth + levelMaxHealth * lv + a.baseHealthAdd) * (1f + a.healthMultAdd));
-            maxShield = Mathf.Max(0f, (baseMaxShield + levelMaxShield * lv + a.baseShieldAdd) * (1f + a.shieldMultAdd));
             regen = (baseRegen + levelRegen * lv + a.baseRegenAdd) * (1f + a.regenMultAdd);
-            float speed = (baseMoveSpeed + levelMoveSpeed * lv + a.baseMoveSpeedAdd) * (1f + a.moveSpeedMultAdd);
+            float speed = (baseMoveSpeed + a.baseMoveSpeedAdd) * (1f + a.moveSpeedMultAdd);
             speed /= 1f + Mathf.Max(0f, a.moveSpeedReductionMultAdd);
             if (a.moveSpeedRootCount > 0) speed = 0f;
             if (_isSprinting) speed *= sprintingSpeedMultiplier + a.sprintSpeedAdd;
             moveSpeed = Mathf.Max(0f, speed);
             acceleration = baseMoveSpeed > 0f ? baseAcceleration * moveSpeed / baseMoveSpeed : baseAcceleration;
-            jumpPower = (baseJumpPower + levelJumpPower * lv + a.baseJumpPowerAdd) * (1f + a.jumpPowerMultAdd);
+            jumpPower = (baseJumpPower + a.baseJumpPowerAdd) * (1f + a.jumpPowerMultAdd);
             maxJumpCount = Mathf.Max(0, baseJumpCount + a.jumpCountAdd);
             damage = (baseDamage + levelDamage * lv + a.baseDamageAdd) * (1f + a.damageMultAdd);
-            attackSpeed = (baseAttackSpeed + levelAttackSpeed * lv + a.baseAttackSpeedAdd) * (1f + a.attackSpeedMultAdd);
-            crit = baseCrit + levelCrit * lv + a.critAdd;
-            armor = baseArmor + levelArmor * lv + a.armorAdd;
+            attackSpeed = (baseAttackSpeed + a.baseAttackSpeedAdd) * (1f + a.attackSpeedMultAdd);
+            crit = baseCrit + a.critAdd;
+            armor = baseArmor + a.armorAdd;
 
             // A higher maximum keeps the same missing health.
             if (healthComponent && oldMaxHealth > 0f && maxHealth > oldMaxHealth && healthComponent.alive)

@@ -1,6 +1,6 @@
 // Stand-in for the game's RoR2.CharacterMaster, Inventory, PlayerCharacterMasterController,
-// CharacterDeathBehavior and SetStateOnHurt: the master spawns and links its body; death and
-// stun put the body's state machines into the right states.
+// CharacterDeathBehavior and SetStateOnHurt: the master spawns and links its body; death, stun and
+// freeze put the body's state machines into the right states (canBeHitStunned is kept as data).
 using System;
 using System.Collections.Generic;
 using EntityStates;
@@ -12,7 +12,6 @@ namespace RoR2
     public class CharacterMaster : MonoBehaviour
     {
         public GameObject bodyPrefab;
-        public bool spawnOnStart;
         public bool isBoss;
         [SerializeField] private TeamIndex _teamIndex = TeamIndex.Monster;
         [NonSerialized] public Loadout loadout = new Loadout();
@@ -32,9 +31,7 @@ namespace RoR2
 
         public Inventory inventory => GetComponent<Inventory>();
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
-        public bool hasBody => bodyInstanceObject;
 
-        public GameObject GetBodyObject() => bodyInstanceObject ? bodyInstanceObject : null;
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
 
         // Instantiates the body prefab and links it: master, team, loadout skills.
@@ -126,8 +123,6 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
-        public SerializableEntityStateType hurtState;
-        public float hitThreshold = 0.1f;
         public bool canBeHitStunned = true;
         public bool canBeStunned = true;
         public bool canBeFrozen = true;
@@ -153,15 +148,6 @@ namespace RoR2
         {
             if (!canBeFrozen || !targetStateMachine) return;
             if (targetStateMachine.SetInterruptState(new FrozenState { freezeDuration = duration }, InterruptPriority.Frozen)) IdleOthers();
-        }
-
-        // A hit worth more than hitThreshold of full health plays the hurt state, if there is one.
-        internal void OnTakeDamageServer(DamageReport report)
-        {
-            if (!canBeHitStunned || !targetStateMachine || report.victim == null) return;
-            if (report.damageDealt < report.victim.fullCombinedHealth * hitThreshold) return;
-            EntityState s = hurtState.Instantiate();
-            if (s != null) targetStateMachine.SetInterruptState(s, InterruptPriority.Pain);
         }
     }
 }

@@ -25,7 +25,6 @@ namespace RoR2
 
         public bool isGrounded => Motor && Motor.GroundingStatus.IsStableOnGround;
         public bool hasEffectiveAuthority => ActorUtil.HasEffectiveAuthority(gameObject);
-        public CapsuleCollider capsuleCollider => Motor ? Motor.Capsule : GetComponent<CapsuleCollider>();
         public float walkSpeed => body ? body.moveSpeed : 7f;
         public float acceleration => body ? body.acceleration : 80f;
 

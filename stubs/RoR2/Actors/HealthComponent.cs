@@ -1,5 +1,5 @@
 // Stand-in for the game's RoR2.HealthComponent and its damage types (DamageInfo, DamageType,
-// DamageTypeCombo, DamageReport, DamageDealtMessage, GlobalEventManager, ProcChainMask): health,
+// DamageTypeCombo, DamageReport, DamageDealtMessage, GlobalEventManager): health,
 // shield and barrier, damage with armour, death events, healing and regeneration.
 using System;
 using EntityStates;
@@ -82,16 +82,6 @@ namespace RoR2
         Count
     }
 
-    // Which proc effects already happened in a chain (kept as bits).
-    [Serializable]
-    public struct ProcChainMask
-    {
-        public uint mask;
-        public void AddProc(int procType) { mask |= 1u << procType; }
-        public void RemoveProc(int procType) { mask &= ~(1u << procType); }
-        public bool HasProc(int procType) => (mask & (1u << procType)) != 0;
-    }
-
     public class DamageInfo
     {
         public GameObject attacker;
@@ -104,9 +94,7 @@ namespace RoR2
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
         public HurtBox inflictedHurtbox;
-        public ProcChainMask procChainMask;
         public bool rejected;
-        public bool canRejectForce = true;
     }
 
     public class DamageReport
@@ -114,31 +102,23 @@ namespace RoR2
         public readonly DamageInfo damageInfo;
         public readonly HealthComponent victim;
         public readonly CharacterBody victimBody;
-        public readonly CharacterMaster victimMaster;
         public readonly TeamIndex victimTeamIndex;
-        public readonly bool victimIsBoss;
         public readonly GameObject attacker;
         public readonly CharacterBody attackerBody;
-        public readonly CharacterMaster attackerMaster;
         public readonly TeamIndex attackerTeamIndex;
         public readonly float damageDealt;
-        public readonly float combinedHealthBeforeDamage;
         public readonly DamageTypeCombo damageType;
 
-        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
+        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
         {
             this.damageInfo = damageInfo;
             this.victim = victim;
             this.damageDealt = damageDealt;
-            this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;
             damageType = damageInfo.damageType;
             victimBody = victim ? victim.body : null;
-            victimMaster = victimBody ? victimBody.master : null;
             victimTeamIndex = victimBody && victimBody.teamComponent ? victimBody.teamComponent.teamIndex : TeamIndex.None;
-            victimIsBoss = victimBody && victimBody.isBoss;
             attacker = damageInfo.attacker;
             attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
-            attackerMaster = attackerBody ? attackerBody.master : null;
             attackerTeamIndex = attackerBody && attackerBody.teamComponent ? attackerBody.teamComponent.teamIndex : TeamIndex.None;
         }
     }
@@ -153,7 +133,6 @@ namespace RoR2
         public Vector3 position;
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
-        public bool hitLowHealth;
     }
 
     public class GlobalEventManager : MonoBehaviour
@@ -217,26 +196,24 @@ namespace RoR2
         [NonSerialized] public float shield;
         [NonSerialized] public float barrier;
         public bool godMode;
-        public bool dontShowHealthbar;
 
         [NonSerialized] private CharacterBody _body;
         public CharacterBody body => _body ? _body : (_body = GetComponent<CharacterBody>());
         public float fullHealth => body ? body.maxHealth : 100f;
-        public float fullShield => body ? body.maxShield : 0f;
-        public float fullCombinedHealth => fullHealth + fullShield;
+        public float fullCombinedHealth => fullHealth;
         public float combinedHealth => health + shield + barrier;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
         public bool alive => health > 0f;
         [field: NonSerialized] public float timeSinceLastHit { get; private set; } = float.PositiveInfinity;
 
-        [NonSerialized] private float regenAccumulator;
         [NonSerialized] private bool deathSent;
 
         // Full health and shield (the body's Start calls this once its stats exist).
         public void ResetToFull()
         {
             health = fullHealth;
-            shield = fullShield;
+            shield = 0f;
+            barrier = 0f;
             deathSent = false;
         }
 
@@ -248,17 +225,9 @@ namespace RoR2
             float dt = Time.fixedDeltaTime;
             timeSinceLastHit += dt;
             if (!NetworkServer.active || !alive) return;
-            // Regeneration, in whole steps so tiny rates still add up.
+            // Regeneration (hp per second).
             float r = body ? body.regen : 0f;
-            if (r > 0f && health < fullHealth)
-            {
-                regenAccumulator += r * dt;
-                health = Mathf.Min(fullHealth, health + regenAccumulator);
-                regenAccumulator = 0f;
-            }
-            // Shield refills after 7 s without damage; barrier decays.
-            if (timeSinceLastHit >= 7f && shield < fullShield) shield = Mathf.Min(fullShield, shield + fullShield * 0.5f * dt);
-            if (barrier > 0f) barrier = Mathf.Max(0f, barrier - fullCombinedHealth / 30f * dt);
+            if (r > 0f && health < fullHealth) health = Mathf.Min(fullHealth, health + r * dt);
         }
 
         private bool Invincible()
@@ -277,7 +246,6 @@ namespace RoR2
             float amount = damageInfo.damage;
             CharacterBody attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
             if (damageInfo.crit) amount *= 2f;
-            if (damageInfo.inflictedHurtbox) amount *= damageInfo.inflictedHurtbox.damageModifier == HurtBox.DamageModifier.Weak ? 1.5f : 1f;
             if ((damageInfo.damageType.damageType & DamageType.BypassArmor) == 0 && body)
             {
                 float armor = body.armor;
@@ -297,14 +265,9 @@ namespace RoR2
 
             ApplyForce(damageInfo);
 
-            var report = new DamageReport(damageInfo, this, amount, before);
+            var report = new DamageReport(damageInfo, this, amount);
             GlobalEventManager.ServerDamageDealt(report);
-            if (alive)
-            {
-                SetStateOnHurt s = GetComponent<SetStateOnHurt>();
-                if (s) s.OnTakeDamageServer(report);
-            }
-            else Death(report);
+            if (!alive) Death(report);
         }
 
         private void ApplyForce(DamageInfo damageInfo)
@@ -338,13 +301,13 @@ namespace RoR2
             };
             float before = combinedHealth;
             health = 0f; shield = 0f; barrier = 0f;
-            var report = new DamageReport(di, this, before, before);
+            var report = new DamageReport(di, this, before);
             GlobalEventManager.ServerDamageDealt(report);
             Death(report);
         }
 
         // Server: adds health up to the maximum; returns what was added.
-        public float Heal(float amount, ProcChainMask procChainMask = default(ProcChainMask), bool nonRegen = true)
+        public float Heal(float amount, bool nonRegen = true)
         {
             if (!NetworkServer.active || !alive || amount <= 0f) return 0f;
             float before = health;

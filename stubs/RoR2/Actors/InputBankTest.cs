@@ -78,7 +78,6 @@ namespace RoR2
     {
         public Transform targetTransform;
         public float turnSpeed = 720f;
-        public Animator modelAnimator;
         [System.NonSerialized] public Vector3 moveVector;
         [System.NonSerialized] private float yaw;
         [System.NonSerialized] private bool started;
@@ -94,8 +93,6 @@ namespace RoR2
                 Apply();
             }
         }
-
-        public float yawValue => yaw;
 
         private void Start()
         {

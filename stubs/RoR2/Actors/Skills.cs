@@ -13,7 +13,6 @@ namespace RoR2.Skills
         public string skillName;
         public string skillNameToken;
         public string skillDescriptionToken;
-        public string[] keywordTokens = new string[0];
         public Sprite icon;
         public string activationStateMachineName = "Weapon";
         public SerializableEntityStateType activationState;
@@ -26,24 +25,14 @@ namespace RoR2.Skills
         public bool beginSkillCooldownOnSkillEnd;
         public bool canceledFromSprinting;
         public bool cancelSprintingOnActivation = true;
-        public bool forceSprintDuringState;
         public bool isCombatSkill = true;
         public bool mustKeyPress;
         public bool fullRestockOnAssign = true;
         public bool resetCooldownTimerOnUse;
-        public bool dontAllowPastMaxStocks;
         public bool hideStockCount;
         public bool hideCooldown;
 
-        // Per-slot data a skill may keep (returned by OnAssigned).
-        public class BaseSkillInstanceData { }
-
-        public virtual BaseSkillInstanceData OnAssigned(GenericSkill skillSlot) => null;
-        public virtual void OnUnassigned(GenericSkill skillSlot) { }
-
         public virtual Sprite GetCurrentIcon(GenericSkill skillSlot) => icon;
-        public virtual string GetCurrentNameToken(GenericSkill skillSlot) => skillNameToken;
-        public virtual string GetCurrentDescriptionToken(GenericSkill skillSlot) => skillDescriptionToken;
         public virtual int GetMaxStock(GenericSkill skillSlot) => baseMaxStock;
         public virtual int GetRechargeStock(GenericSkill skillSlot) => rechargeStock;
         public virtual float GetRechargeInterval(GenericSkill skillSlot) => baseRechargeInterval;
@@ -101,7 +90,6 @@ namespace RoR2.Skills
 
         public Variant[] variants = new Variant[0];
         public uint defaultVariantIndex;
-        [NonSerialized] public int catalogIndex = -1;
 
         public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
 
@@ -124,7 +112,6 @@ namespace RoR2
     {
         public string skillName;
         [SerializeField] private SkillFamily _skillFamily;
-        public bool hideInCharacterSelect;
 
         [NonSerialized] public int stock;
         [NonSerialized] public float rechargeStopwatch;
@@ -152,12 +139,11 @@ namespace RoR2
         // Assigns the current skill if it changed (family set late, loadout).
         private void Refresh() { _ = skillDef; }
 
-        [field: NonSerialized] public SkillDef.BaseSkillInstanceData skillInstanceData { get; set; }
         public CharacterBody characterBody => _body ? _body : (_body = GetComponent<CharacterBody>());
         public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
         public bool isCombatSkill => skillDef && skillDef.isCombatSkill;
-        public string skillNameToken => skillDef ? skillDef.GetCurrentNameToken(this) : null;
-        public string skillDescriptionToken => skillDef ? skillDef.GetCurrentDescriptionToken(this) : null;
+        public string skillNameToken => skillDef ? skillDef.skillNameToken : null;
+        public string skillDescriptionToken => skillDef ? skillDef.skillDescriptionToken : null;
         public Sprite icon => skillDef ? skillDef.GetCurrentIcon(this) : null;
 
         public EntityStateMachine stateMachine
@@ -192,11 +178,8 @@ namespace RoR2
         {
             SkillDef old = assigned;
             assigned = d;
-            if (old) old.OnUnassigned(this);
             _stateMachine = null;
-            skillInstanceData = d ? d.OnAssigned(this) : null;
             if (d && (d.fullRestockOnAssign || old == null)) stock = maxStock;
-            if (stock > maxStock && d && d.dontAllowPastMaxStocks) stock = maxStock;
             rechargeStopwatch = 0f;
         }
 
@@ -252,8 +235,6 @@ namespace RoR2
 
         public void OnExecute() { if (skillDef) skillDef.OnExecute(this); }
 
-        public void DeductStock(int count) { stock = Mathf.Max(0, stock - count); }
-        public void AddOneStock() { if (stock < maxStock) stock++; }
         public void Reset() { rechargeStopwatch = 0f; stock = maxStock; }
     }
 

@@ -30,13 +30,9 @@ namespace RoR2
     // Friendly fire is off: a direct hit lands only on another team (or a teamless target).
     public static class FriendlyFireManager
     {
-        public enum FriendlyFireMode { Off, FriendlyFire, FreeForAll }
-        public static FriendlyFireMode friendlyFireMode = FriendlyFireMode.Off;
-
         public static bool ShouldDirectHitProceed(HealthComponent victim, TeamIndex attackerTeamIndex)
         {
             if (!victim) return false;
-            if (friendlyFireMode != FriendlyFireMode.Off) return true;
             CharacterBody b = victim.body;
             TeamIndex vt = b && b.teamComponent ? b.teamComponent.teamIndex : TeamIndex.None;
             return vt == TeamIndex.None || attackerTeamIndex == TeamIndex.None || vt != attackerTeamIndex;
@@ -46,14 +42,9 @@ namespace RoR2
     // A collider that takes hits for a health component.
     public class HurtBox : MonoBehaviour
     {
-        public enum DamageModifier { Normal, SniperTarget, Weak, Barrier }
-
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
         public bool isBullseye;
-        public bool isSniperTarget;
-        public DamageModifier damageModifier;
-        public short indexInGroup = -1;
         [SerializeField] private TeamIndex _teamIndex = TeamIndex.None;
         private Collider _collider;
 
@@ -82,17 +73,11 @@ namespace RoR2
     {
         public HurtBox[] hurtBoxes = new HurtBox[0];
         public HurtBox mainHurtBox;
-        public int bullseyeCount;
 
         private void Awake()
         {
             if (hurtBoxes == null || hurtBoxes.Length == 0) hurtBoxes = GetComponentsInChildren<HurtBox>(true);
-            for (int i = 0; i < hurtBoxes.Length; i++)
-            {
-                if (!hurtBoxes[i]) continue;
-                hurtBoxes[i].hurtBoxGroup = this;
-                hurtBoxes[i].indexInGroup = (short)i;
-            }
+            foreach (HurtBox h in hurtBoxes) if (h) h.hurtBoxGroup = this;
             if (!mainHurtBox && hurtBoxes.Length > 0) mainHurtBox = hurtBoxes[0];
         }
     }
