@@ -63,7 +63,7 @@ namespace Example
             User.currentNetworkUser.SetBodyPreference(BodyCatalog.FindBodyIndex(survivor.bodyPrefab));
             var body = PlayerMaster.SpawnBody(new Vector3(0f, 0.1f, 0f), Quaternion.identity);
             Rig = CameraRigController.Create(User, body.gameObject);
-            Step(0.5f);
+            Step(1f);
         }
 
         static GameObject Box(string name, Vector3 centre, Vector3 size)
@@ -73,6 +73,23 @@ namespace Example
             go.transform.position = centre;
             go.AddComponent<BoxCollider>().size = size;
             return go;
+        }
+
+        /// <summary>
+        /// Clears the stage for a new round: removes every other master, body and added box, and
+        /// spawns the player's body afresh at the origin.
+        /// </summary>
+        public CharacterBody Restart()
+        {
+            foreach (var m in Object.FindObjectsOfType<CharacterMaster>())
+                if (m != PlayerMaster) { if (m.GetBody()) Object.Destroy(m.GetBody().gameObject); Object.Destroy(m.gameObject); }
+            foreach (var b in CharacterBody.readOnlyInstancesList.ToArray()) Object.Destroy(b.gameObject);
+            foreach (var go in Host.SceneObjects()) if (go && go.name == "Box") Object.Destroy(go);
+            Host.Step();
+            var body = PlayerMaster.SpawnBody(new Vector3(0f, 0.1f, 0f), Quaternion.identity);
+            Rig.target = body.gameObject;
+            Step(1f);
+            return body;
         }
 
         public void Step(float seconds)

@@ -34,8 +34,27 @@ namespace EntityStates
 
         public Type stateType
         {
-            get { return string.IsNullOrEmpty(_typeName) ? null : Type.GetType(_typeName); }
+            get { return Resolve(_typeName); }
             set { _typeName = value != null ? value.AssemblyQualifiedName : null; }
+        }
+
+        // By name, also in assemblies loaded from a path (a plug-in); looked up once per name.
+        private static readonly System.Collections.Generic.Dictionary<string, Type> types = new System.Collections.Generic.Dictionary<string, Type>();
+
+        private static Type Resolve(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            Type t;
+            if (types.TryGetValue(name, out t)) return t;
+            t = Type.GetType(name, false);
+            if (t == null)
+            {
+                string full = name.Split(',')[0].Trim();
+                foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+                    if ((t = asm.GetType(full, false)) != null) break;
+            }
+            if (t != null) types[name] = t;
+            return t;
         }
 
         // A new instance of the type, or null when none is set.

@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using EntityStates;
 using R2API;
 using UnityEngine;
 using UnityEngine.Networking;

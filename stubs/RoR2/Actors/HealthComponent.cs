@@ -204,11 +204,10 @@ namespace RoR2
         public float combinedHealth => health + shield + barrier;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
         public bool alive => health > 0f;
-        [field: NonSerialized] public float timeSinceLastHit { get; private set; } = float.PositiveInfinity;
 
         [NonSerialized] private bool deathSent;
 
-        // Full health and shield (the body's Start calls this once its stats exist).
+        // Full health, no shield or barrier (the body's Start calls this once its stats exist).
         public void ResetToFull()
         {
             health = fullHealth;
@@ -222,12 +221,10 @@ namespace RoR2
 
         private void FixedUpdate()
         {
-            float dt = Time.fixedDeltaTime;
-            timeSinceLastHit += dt;
             if (!NetworkServer.active || !alive) return;
             // Regeneration (hp per second).
             float r = body ? body.regen : 0f;
-            if (r > 0f && health < fullHealth) health = Mathf.Min(fullHealth, health + r * dt);
+            if (r > 0f && health < fullHealth) health = Mathf.Min(fullHealth, health + r * Time.fixedDeltaTime);
         }
 
         private bool Invincible()
@@ -244,7 +241,6 @@ namespace RoR2
             if (!alive || Invincible()) { damageInfo.rejected = true; return; }
 
             float amount = damageInfo.damage;
-            CharacterBody attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
             if (damageInfo.crit) amount *= 2f;
             if ((damageInfo.damageType.damageType & DamageType.BypassArmor) == 0 && body)
             {
@@ -255,13 +251,11 @@ namespace RoR2
             if ((damageInfo.damageType.damageType & DamageType.NonLethal) != 0)
                 amount = Mathf.Min(amount, Mathf.Max(0f, combinedHealth - 1f));
 
-            float before = combinedHealth;
             float left = amount;
             float fromBarrier = Mathf.Min(barrier, left); barrier -= fromBarrier; left -= fromBarrier;
             float fromShield = Mathf.Min(shield, left); shield -= fromShield; left -= fromShield;
             health -= left;
             if (health < 0f) health = 0f;
-            timeSinceLastHit = 0f;
 
             ApplyForce(damageInfo);
 

@@ -1,7 +1,6 @@
 // Stand-in for the game's RoR2.Skills.SkillDef and SkillFamily, and RoR2.GenericSkill, SkillLocator
 // and SkillSlot: skills with stocks and cooldowns that start their state on a named state machine.
 using System;
-using System.Collections.Generic;
 using EntityStates;
 using RoR2.Skills;
 using UnityEngine;

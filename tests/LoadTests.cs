@@ -1,0 +1,35 @@
+using System.IO;
+using System.Linq;
+using RoR2;
+using RoR2.Skills;
+using ShikamaruMod;
+using Xunit;
+
+[Collection("game")]
+public class LoadTests
+{
+    readonly GameFixture f;
+    public LoadTests(GameFixture f) { this.f = f; }
+
+    // Job 1: Plugin.Awake binds the config, loads media and sounds, registers all content, and logs with real counts.
+    [Fact]
+    public void PluginRegistersItsContentAndLogsRealCounts()
+    {
+        Assert.NotEqual(BodyIndex.None, BodyCatalog.FindBodyIndex(Plugin.Body));
+        Assert.NotEqual(SurvivorIndex.None, SurvivorCatalog.FindSurvivorIndex("Shikamaru"));
+        Assert.NotNull(MasterCatalog.FindMasterPrefab(Plugin.Master.name));
+        Assert.All(Plugin.Skills, s => Assert.True(SkillCatalog.FindSkillIndex(s) >= 0));
+        Assert.All(Plugin.Buffs, b => Assert.Equal(b, BuffCatalog.GetBuffDef(BuffCatalog.FindBuffIndex(b.name))));
+        Assert.Contains(f.Logs, l => l.StartsWith("SHIKAMARU_MEDIA models=S2,S1,Props"));
+        Assert.Contains(f.Logs, l => l.StartsWith("SHIKAMARU_BUILD " + Plugin.Version));
+        Assert.Contains(f.Logs, l => l.StartsWith("SHIKAMARU_PREWARM methods=") && !l.StartsWith("SHIKAMARU_PREWARM methods=0 "));
+        string ready = f.Logs.Single(l => l.StartsWith("SHIKAMARU_READY"));
+        Assert.Equal("SHIKAMARU_READY body=" + (int)BodyCatalog.FindBodyIndex(Plugin.Body) + " skills=" + Plugin.Skills.Count
+            + " survivor=" + (int)SurvivorCatalog.FindSurvivorIndex("Shikamaru") + " skins=2", ready);
+        Assert.Equal("Shikamaru Nara", Language.GetString("SHIKAMARU_NAME"));
+        Assert.True(File.Exists(Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Id + ".cfg")));
+        // The player's body is the registered survivor, running the mod's main state.
+        Assert.Equal(BodyCatalog.FindBodyIndex(Plugin.Body), f.Game.Player.bodyIndex);
+        Assert.IsType<ShikamaruMain>(EntityStateMachine.FindByCustomName(f.Game.Player.gameObject, "Body").state);
+    }
+}
