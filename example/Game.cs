@@ -117,7 +117,11 @@ namespace Example
 
         InputBankTest Bank => Player ? Player.inputBank : null;
 
-        static InputBankTest.ButtonState Button(InputBankTest b, int n) => n switch { 1 => b.skill1, 2 => b.skill2, 3 => b.skill3, 4 => b.skill4, _ => b.jump };
+        // By reference: ButtonState is a struct, so a copy would take the push and drop it.
+        static ref InputBankTest.ButtonState Button(InputBankTest b, int n)
+        {
+            switch (n) { case 1: return ref b.skill1; case 2: return ref b.skill2; case 3: return ref b.skill3; case 4: return ref b.skill4; default: return ref b.jump; }
+        }
 
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
@@ -145,9 +149,18 @@ namespace Example
                 case "loadout": User.SetLoadoutSkillVariant(Slot(a[1]), uint.Parse(a[2])); break;
                 case "lang": User.SetLoadoutSkillVariant(4, a[1] == "en" ? 1u : 0u); break;
                 case "skin": User.SetLoadoutSkin(uint.Parse(a[1])); break;
+                case "lobby": PreGameController.Begin(); break;
+                case "give": PlayerMaster.inventory.GiveItem(Item(a[1]), a.Length > 2 ? int.Parse(a[2]) : 1); break;
                 default: Out.WriteLine("  unknown command " + a[0]); break;
             }
             return true;
+        }
+
+        static ItemDef Item(string name)
+        {
+            for (int i = 0; i < ItemCatalog.itemCount; i++)
+                if (ItemCatalog.GetItemDef((ItemIndex)i).name == name) return ItemCatalog.GetItemDef((ItemIndex)i);
+            return null;
         }
 
         static int Slot(string s) => s switch { "primary" => 0, "secondary" => 1, "utility" => 2, "special" => 3, "voice" => 4, _ => int.Parse(s) };
@@ -177,7 +190,7 @@ namespace Example
         {
             var sb = new StringBuilder(new string(' ', depth * 2) + t.name + (t.gameObject.activeSelf ? "" : " (inactive)") + " at " + t.position.ToString("F2"));
             foreach (var c in t.GetComponents<Component>())
-                if (c is Renderer || c is Light || c is UnityEngine.UI.Graphic) sb.Append(" | " + c);
+                if (c is Renderer || c is Light || c is Camera || c is Animation || c is UnityEngine.UI.Graphic) sb.Append(" | " + c);
             Out.WriteLine(sb.ToString());
             for (int i = 0; i < t.childCount; i++) Print(t.GetChild(i), depth + 1);
         }

@@ -380,8 +380,9 @@ namespace ShikamaruMod {
 		public static void Began(CharacterBody owner) {
 			if (NetworkServer.active && owner) {
 				began[owner] = Time.time;
-				// last is backdated by one window so the first tick deals damage at once.
-				pending[owner] = new Pending { last = Time.time - DamageEvery };
+				// last is backdated by two windows so the first tick deals damage at once (one window
+				// could fall short of DamageEvery by float rounding, merging it into the second).
+				pending[owner] = new Pending { last = Time.time - 2f * DamageEvery };
 				// Once a table holds more than 16 bodies, entries for destroyed bodies are pruned.
 				if (pending.Count > 16) { List<CharacterBody> dead = new List<CharacterBody>(); foreach (CharacterBody b in pending.Keys) if (!b) dead.Add(b); foreach (CharacterBody b in dead) pending.Remove(b); }
 				if (began.Count > 16) { List<CharacterBody> dead = new List<CharacterBody>(); foreach (CharacterBody b in began.Keys) if (!b) dead.Add(b); foreach (CharacterBody b in dead) began.Remove(b); }

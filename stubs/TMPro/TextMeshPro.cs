@@ -43,6 +43,8 @@ namespace TMPro
         public Color32 outlineColor { get; set; } = new Color32(0, 0, 0, 255);
 
         public void SetText(string value) { text = value; }
+
+        public override string ToString() => base.ToString() + " text=\"" + text + "\"";
     }
 
     public class TextMeshProUGUI : TMP_Text { }

@@ -287,6 +287,8 @@ namespace RoR2
                 healthComponent.health += maxHealth - oldMaxHealth;
             if (healthComponent && healthComponent.health > maxHealth) healthComponent.health = maxHealth;
             if (skillLocator) skillLocator.OnStatsChanged(a.cooldownMultAdd);
+            // Each Backup Magazine held gives the secondary one more charge.
+            if (skillLocator && skillLocator.secondary) skillLocator.secondary.bonusStockFromBody = inventory ? inventory.GetItemCount(RoR2Content.Items.SecondarySkillMagazine) : 0;
         }
 
         public override string ToString() => name;

@@ -183,7 +183,7 @@ namespace RoR2
             GameObject model = Model("mdl" + name.Replace("Body", ""), modelBase.transform, height, radius, body, true);
             ModelLocator ml = go.AddComponent<ModelLocator>();
             ml.modelBaseTransform = modelBase.transform;
-            ml.modelParentTransform = go.transform;
+            ml.modelParentTransform = modelBase.transform;
             ml.modelTransform = model.transform;
             CharacterDirection dir = go.AddComponent<CharacterDirection>();
             dir.targetTransform = modelBase.transform;

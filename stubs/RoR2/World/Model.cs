@@ -9,8 +9,8 @@ namespace RoR2
 {
     /// <summary>
     /// On a body: where its model is. Here the model stays a child of the body: modelBaseTransform
-    /// (the "ModelBase" child) holds modelTransform, and modelParentTransform is what the model
-    /// base follows (the body's own transform).
+    /// (the "ModelBase" child, at the feet) holds modelTransform, and modelParentTransform is the
+    /// model's resting parent (that model base), so model minus parent is how far the model drifts.
     /// </summary>
     public class ModelLocator : MonoBehaviour
     {

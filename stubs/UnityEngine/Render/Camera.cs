@@ -37,6 +37,9 @@ namespace UnityEngine
         public float aspect { get => m_Aspect > 0f ? m_Aspect : (float)pixelWidth / pixelHeight; set => m_Aspect = value; }
         public void ResetAspect() { m_Aspect = -1f; }
 
+        public override string ToString() => "Camera fov=" + fieldOfView.ToString("0.#") + " near=" + nearClipPlane.ToString("0.##")
+            + " pitch=" + Mathf.DeltaAngle(0f, transform.eulerAngles.x).ToString("0.#") + " yaw=" + transform.eulerAngles.y.ToString("0.#");
+
         // Half extents of the view at distance 1.
         float HalfH => Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
         float HalfW => HalfH * aspect;

@@ -100,7 +100,8 @@ namespace UnityEngine.UI
         public float visibleAlpha => m_Color.a * CanvasGroup.EffectiveAlpha(transform);
 
         public override string ToString() => GetType().Name + " color=" + m_Color + " enabled=" + enabled
-            + (rectTransform ? " size=" + rectTransform.sizeDelta : "");
+            + (rectTransform ? " size=" + rectTransform.sizeDelta + " anchored=" + rectTransform.anchoredPosition : "")
+            + (visibleAlpha != m_Color.a ? " shown=" + visibleAlpha.ToString("0.###") : "");
     }
 
     public class Image : Graphic
