@@ -121,7 +121,7 @@ public class BodyTests
             Assert.Equal(Plugin.Master.name + "(Clone)", ai.master.name);
             Assert.NotNull(ai.master.GetComponent<BaseAI>());
             Assert.True(ai.GetComponent<WallRun>() && ai.GetComponent<Possession>() && ai.GetComponent<ShadowPassive>() && CharVisual.Find(ai));
-            f.Game.Command("wait 1");
+            f.Game.Command("wait 2");
             var sew = hits.Where(r => r.attackerBody == ai && r.victimBody == me).ToList();
             Assert.Equal(Tuning.SewHits.Value, sew.Count);
             Assert.All(sew, r => Assert.Equal(Tuning.SewDamage.Value * ai.damage * (r.damageInfo.crit ? 2f : 1f), r.damageDealt, 2));

@@ -32,4 +32,24 @@ public class LoadTests
         Assert.Equal(BodyCatalog.FindBodyIndex(Plugin.Body), f.Game.Player.bodyIndex);
         Assert.IsType<ShikamaruMain>(EntityStateMachine.FindByCustomName(f.Game.Player.gameObject, "Body").state);
     }
+
+    // Tuning reads values edited in the .cfg back, clamping the wall-run entries to their ranges.
+    [Fact]
+    public void EditedConfigIsReadBackAndClamped()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "shikamaru-" + System.Guid.NewGuid() + ".cfg");
+        File.WriteAllText(path, "[Wall Run]\nSpeed at base movement = 40\nMinimum travel angle = -20\n\n[Body]\nBase health = 150\n");
+        try
+        {
+            Tuning.Bind(new BepInEx.Configuration.ConfigFile(path, true));
+            Assert.Equal(25f, Tuning.WallSpeed.Value);
+            Assert.Equal(-20f, Tuning.WallMinimumAngle.Value);
+            Assert.Equal(150f, Tuning.BaseHealth.Value);
+        }
+        finally
+        {
+            Tuning.Bind(Plugin.Instance.Config);
+            File.Delete(path);
+        }
+    }
 }

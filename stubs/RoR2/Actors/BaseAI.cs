@@ -36,6 +36,8 @@ namespace RoR2.CharacterAI
 
         [System.NonSerialized] private CharacterMaster master;
         [System.NonSerialized] private bool tap;
+        [System.NonSerialized] private float pressUntil;
+        public const float KeyPressHold = 1f;
 
         private void Awake() { master = GetComponent<CharacterMaster>(); }
 
@@ -76,7 +78,8 @@ namespace RoR2.CharacterAI
 
             Vector3 to = currentEnemy.corePosition - self.corePosition;
             float dist = to.magnitude;
-            AISkillDriver driver = Choose(self, dist);
+            // A key-press skill being held keeps its driver until it is let go.
+            AISkillDriver driver = Time.fixedTime < pressUntil && selectedSkilldriverName ? selectedSkilldriverName : Choose(self, dist);
             selectedSkilldriverName = driver;
 
             Vector3 flat = new Vector3(to.x, 0f, to.z);
@@ -96,12 +99,18 @@ namespace RoR2.CharacterAI
             bank.sprint.PushState(driver && driver.shouldSprint);
             bank.jump.PushState(false);
 
-            // Hold keeps the button down, except for a key-press skill, which is tapped like TapContinuous.
+            // Hold keeps the button down, except for a key-press skill, which is held for
+            // KeyPressHold seconds and then let go for a step, so it can fire again.
             SkillSlot slot = driver ? driver.skillSlot : SkillSlot.Primary;
             GenericSkill skill = self.skillLocator ? self.skillLocator.GetSkill(slot) : null;
             AISkillDriver.ButtonPressType type = driver ? driver.buttonPressType : AISkillDriver.ButtonPressType.Hold;
-            if (type == AISkillDriver.ButtonPressType.Hold && skill && skill.mustKeyPress) type = AISkillDriver.ButtonPressType.TapContinuous;
-            bool press = type == AISkillDriver.ButtonPressType.Hold || (type == AISkillDriver.ButtonPressType.TapContinuous && (tap = !tap));
+            bool press;
+            if (type == AISkillDriver.ButtonPressType.Hold && skill && skill.mustKeyPress)
+            {
+                if (Time.fixedTime >= pressUntil) pressUntil = Time.fixedTime + KeyPressHold;
+                press = Time.fixedTime + Time.fixedDeltaTime < pressUntil;
+            }
+            else press = type == AISkillDriver.ButtonPressType.Hold || (type == AISkillDriver.ButtonPressType.TapContinuous && (tap = !tap));
             bank.PushSkills(press && slot == SkillSlot.Primary, press && slot == SkillSlot.Secondary,
                 press && slot == SkillSlot.Utility, press && slot == SkillSlot.Special);
         }
