@@ -36,6 +36,7 @@ namespace Example
             Chainloader.LoadPlugins(PluginPath);
             ContentManager.LoadContent();
             RoR2Application.FireOnLoad();
+            UnityEngine.SceneManagement.SceneManager.LoadScene("stage");
             Run.Begin();
             Stage.Begin("stage");
 

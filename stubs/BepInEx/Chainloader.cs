@@ -53,7 +53,10 @@ namespace BepInEx.Bootstrap
         {
             var started = new List<PluginInfo>();
             if (!ManagerObject)
+            {
                 ManagerObject = new GameObject("BepInEx_Manager");
+                UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
+            }
             var types = asm.GetTypes().Where(t => t.IsClass && !t.IsAbstract
                 && typeof(BaseUnityPlugin).IsAssignableFrom(t) && MetadataOf(t) != null);
             foreach (var t in types)
