@@ -182,7 +182,8 @@ namespace Example
 
         public void Tree(string name)
         {
-            var go = Host.SceneObjects().FirstOrDefault(g => g && g.name == name);
+            // A live object comes before an inactive template of the same name.
+            var go = Host.SceneObjects().Where(g => g && g.name == name).OrderBy(g => g.activeInHierarchy ? 0 : 1).FirstOrDefault();
             if (!go) { Out.WriteLine("  no object named " + name); return; }
             Print(go.transform, 1);
         }
