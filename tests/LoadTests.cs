@@ -20,6 +20,9 @@ public class LoadTests
         Assert.NotNull(MasterCatalog.FindMasterPrefab(Plugin.Master.name));
         Assert.All(Plugin.Skills, s => Assert.True(SkillCatalog.FindSkillIndex(s) >= 0));
         Assert.All(Plugin.Buffs, b => Assert.Equal(b, BuffCatalog.GetBuffDef(BuffCatalog.FindBuffIndex(b.name))));
+        Assert.All(Plugin.StateTypes, t => Assert.True(EntityStateCatalog.GetStateIndex(t) >= 0));
+        Assert.NotEmpty(Fx.Effects);
+        Assert.All(Fx.Effects, e => Assert.NotEqual(EffectIndex.Invalid, EffectCatalog.FindEffectIndexFromPrefab(e.prefab)));
         Assert.Contains(f.Logs, l => l.StartsWith("SHIKAMARU_MEDIA models=S2,S1,Props"));
         Assert.Contains(f.Logs, l => l.StartsWith("SHIKAMARU_BUILD " + Plugin.Version));
         Assert.Contains(f.Logs, l => l.StartsWith("SHIKAMARU_PREWARM methods=") && !l.StartsWith("SHIKAMARU_PREWARM methods=0 "));

@@ -1,6 +1,6 @@
 // Stand-in for Unity's Addressables (UnityEngine.AddressableAssets, UnityEngine.ResourceManagement.AsyncOperations):
 // LoadAssetAsync finds the asset through the game's resource builder (RoR2.LegacyResourcesAPI.LoadAddressable)
-// and completes on the next frame, or at once when a caller waits for it.
+// and completes on the next frame.
 using System;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
@@ -35,7 +35,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         internal AsyncOperationHandle(AsyncOperation<T> op) { this.op = op; }
 
-        public bool IsDone => op != null && op.done;
         public AsyncOperationStatus Status => op == null ? AsyncOperationStatus.None : op.status;
         public T Result => op == null ? default : op.result;
         public bool IsValid() => op != null;
@@ -50,12 +49,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
                 else op.completed += value;
             }
             remove { if (op != null) op.completed -= value; }
-        }
-
-        public T WaitForCompletion()
-        {
-            op?.Finish();
-            return Result;
         }
     }
 }

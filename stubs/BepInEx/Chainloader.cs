@@ -14,7 +14,6 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static List<BaseUnityPlugin> Plugins => PluginInfos.Values.Select(p => p.Instance).Where(p => p).ToList();
         public static GameObject ManagerObject { get; private set; }
 
         private static readonly ManualLogSource log = Logger.CreateLogSource("BepInEx");

@@ -60,8 +60,6 @@ namespace BepInEx
     // Folders the loader uses; the host may set them before loading plug-ins.
     public static class Paths
     {
-        public static string GameRootPath { get; set; } = AppContext.BaseDirectory;
-        public static string BepInExRootPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx");
         public static string ConfigPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
         public static string PluginPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
         public static string ExecutablePath { get; set; } = Environment.ProcessPath;

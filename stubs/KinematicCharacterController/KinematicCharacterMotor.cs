@@ -48,12 +48,6 @@ namespace KinematicCharacterController
             TransientPosition = transform.position;
         }
 
-        public void SetPosition(Vector3 position, bool bypassInterpolation = true)
-        {
-            transform.position = position;
-            TransientPosition = position;
-        }
-
         // Stops ground snapping for a while (jumps, launches).
         public void ForceUnground(float time = 0.1f)
         {

@@ -28,7 +28,5 @@ namespace R2API
         {
             if (g && !networkPrefabs.Contains(g)) networkPrefabs.Add(g);
         }
-
-        public static bool IsPrefabHashed(GameObject g) => networkPrefabs.Contains(g);
     }
 }

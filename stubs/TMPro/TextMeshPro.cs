@@ -36,13 +36,6 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode { get; set; }
         public bool enableWordWrapping { get; set; } = true;
-        public bool richText { get; set; } = true;
-        public float characterSpacing { get; set; }
-        public float lineSpacing { get; set; }
-        public float outlineWidth { get; set; }
-        public Color32 outlineColor { get; set; } = new Color32(0, 0, 0, 255);
-
-        public void SetText(string value) { text = value; }
 
         public override string ToString() => base.ToString() + " text=\"" + text + "\"";
     }

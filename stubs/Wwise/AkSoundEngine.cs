@@ -20,10 +20,7 @@ public enum AkCallbackType
     AK_EndOfEvent = 0x1, AK_Marker = 0x4, AK_Duration = 0x8, AK_EnableGetSourcePlayPosition = 0x100000
 }
 
-public class AkCallbackInfo
-{
-    public ulong gameObjID;
-}
+public class AkCallbackInfo { }
 
 public class AkEventCallbackInfo : AkCallbackInfo
 {
@@ -62,7 +59,6 @@ public static class AkSoundEngine
     public static Action<string> Print = s => Console.Out.WriteLine(s);
 
     public static int PostCount { get; private set; }
-    public static int EventCount => eventBank.Count;
 
     // Live plays (destroyed targets pruned first), for the host and tests.
     public static IReadOnlyList<Play> Playing { get { Prune(); return playing; } }

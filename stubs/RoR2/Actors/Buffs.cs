@@ -25,9 +25,6 @@ namespace RoR2
         private static BuffDef[] buffDefs = new BuffDef[0];
         private static readonly Dictionary<string, BuffIndex> byName = new Dictionary<string, BuffIndex>();
 
-        public static int buffCount => buffDefs.Length;
-        public static IReadOnlyList<BuffDef> allBuffDefs => buffDefs;
-
         // Numbers the definitions in array order.
         public static void SetBuffDefs(BuffDef[] newBuffDefs)
         {

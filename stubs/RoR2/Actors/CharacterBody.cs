@@ -236,12 +236,6 @@ namespace RoR2
 
         public void AddTimedBuff(BuffIndex buffIndex, float duration) => AddTimedBuff(BuffCatalog.GetBuffDef(buffIndex), duration);
 
-        public void ClearTimedBuffs(BuffDef buffDef)
-        {
-            for (int i = timedBuffs.Count - 1; i >= 0; i--)
-                if (timedBuffs[i].def == buffDef) { timedBuffs.RemoveAt(i); RemoveBuff(buffDef); }
-        }
-
         public int GetBuffCount(BuffDef buffDef)
         {
             int n;

@@ -98,17 +98,21 @@ namespace RoR2
             newState.OnEnter();
         }
 
-        // The state's sync bytes go through a writer and back into a copy, which is dropped.
+        // The state goes out as its registered index and its sync bytes, and comes back through
+        // a reader into a copy, which is dropped. A state type that no content pack registered
+        // cannot be sent.
         private static void Sync(EntityState s)
         {
             try
             {
+                int stateIndex = EntityStateCatalog.GetStateIndex(s.GetType());
+                if (stateIndex < 0) { Debug.LogError("EntityStateMachine: state " + s.GetType().FullName + " is not registered"); return; }
                 var w = new NetworkWriter();
+                w.Write((short)stateIndex);
                 s.OnSerialize(w);
                 byte[] bytes = w.ToArray();
-                if (bytes.Length == 0) return;
-                var copy = (EntityState)Activator.CreateInstance(s.GetType());
                 var r = new NetworkReader(bytes);
+                var copy = (EntityState)Activator.CreateInstance(EntityStateCatalog.GetStateType(r.ReadInt16()));
                 copy.OnDeserialize(r);
                 if (r.Position != bytes.Length) Debug.LogWarning("EntityStateMachine: " + s.GetType().Name + " read " + r.Position + " of " + bytes.Length + " sync bytes");
                 syncedStates++;

@@ -13,7 +13,6 @@ namespace RoR2
             public bool wasDown;
             internal int frame;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
 
             public void PushState(bool newState)
             {

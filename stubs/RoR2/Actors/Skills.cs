@@ -83,7 +83,6 @@ namespace RoR2.Skills
         public struct Variant
         {
             public SkillDef skillDef;
-            public string unlockableName;
             public ViewablesCatalog.Node viewableNode;
         }
 
@@ -246,7 +245,6 @@ namespace RoR2
             public bool enabled;
             public string skillNameToken;
             public string skillDescriptionToken;
-            public string keywordToken;
             public Sprite icon;
         }
 
@@ -278,12 +276,6 @@ namespace RoR2
             if (skill == utility) return SkillSlot.Utility;
             if (skill == special) return SkillSlot.Special;
             return SkillSlot.None;
-        }
-
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (GenericSkill s in allSkills) if (s.skillName == skillName) return s;
-            return null;
         }
 
         // The body's cooldown modifier from the stat hook reaches every slot.

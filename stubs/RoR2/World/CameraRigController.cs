@@ -30,7 +30,6 @@ namespace RoR2
         [NonSerialized] public Vector3 crosshairWorldPosition;
         [NonSerialized] public LocalUser localUserViewer;
         [NonSerialized] public UI.HUD hud;
-        [NonSerialized] public bool isCutscene;
 
         [NonSerialized] GameObject _target;
         [NonSerialized] CameraModeBase _cameraMode;

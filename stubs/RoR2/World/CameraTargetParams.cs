@@ -86,8 +86,6 @@ namespace RoR2
 
     public class CameraTargetParams : MonoBehaviour
     {
-        public enum AimType { Standard, FirstPerson, Aura, Sprinting, OverTheShoulder }
-
         public struct CameraParamsOverrideRequest
         {
             public CharacterCameraParamsData cameraParamsData;
@@ -97,7 +95,6 @@ namespace RoR2
         public struct CameraParamsOverrideHandle
         {
             internal Override target;
-            public bool isValid => target != null;
         }
 
         internal sealed class Override
@@ -110,9 +107,7 @@ namespace RoR2
 
         public CharacterCameraParams cameraParams;
         public Transform cameraPivotTransform;
-        public AimType aimMode;
         public float fovOverride = -1f;
-        public bool dontRaycastToPivot;
 
         [NonSerialized] public CharacterCameraParamsData currentCameraParamsData = CharacterCameraParamsData.basic;
         [NonSerialized] public Vector2 recoil;
@@ -142,11 +137,6 @@ namespace RoR2
             if (transitionDuration <= 0f) overrides.Remove(o);
             else o.rate = -1f / transitionDuration;
             return default;
-        }
-
-        public void AddRecoil(float verticalMin, float verticalMax, float horizontalMin, float horizontalMax)
-        {
-            targetRecoil += new Vector2(UnityEngine.Random.Range(horizontalMin, horizontalMax), UnityEngine.Random.Range(verticalMin, verticalMax));
         }
 
         void Awake()

@@ -1,5 +1,5 @@
 // Stand-in for the game's catalogs (BodyCatalog, SurvivorCatalog, MasterCatalog, SkillCatalog,
-// EffectCatalog, EntityStateCatalog, ItemCatalog, ViewablesCatalog, ColorCatalog): each is filled
+// EffectCatalog, ItemCatalog, ViewablesCatalog, ColorCatalog): each is filled
 // by ContentManager from the loaded content packs and indexes its entries in pack order.
 using System;
 using System.Collections.Generic;
@@ -16,27 +16,21 @@ namespace RoR2
     public static class BodyCatalog
     {
         static GameObject[] prefabs = new GameObject[0];
-        static CharacterBody[] bodies = new CharacterBody[0];
         static readonly Dictionary<string, BodyIndex> byName = new Dictionary<string, BodyIndex>();
-
-        public static int bodyCount => prefabs.Length;
-        public static IEnumerable<GameObject> allBodyPrefabs => prefabs;
 
         internal static void SetBodyPrefabs(GameObject[] list)
         {
             prefabs = list;
-            bodies = new CharacterBody[list.Length];
             byName.Clear();
             for (int i = 0; i < list.Length; i++)
             {
-                bodies[i] = list[i].GetComponent<CharacterBody>();
-                if (bodies[i]) bodies[i].bodyIndex = (BodyIndex)i;
+                CharacterBody b = list[i].GetComponent<CharacterBody>();
+                if (b) b.bodyIndex = (BodyIndex)i;
                 byName[list[i].name] = (BodyIndex)i;
             }
         }
 
         public static GameObject GetBodyPrefab(BodyIndex i) => (int)i >= 0 && (int)i < prefabs.Length ? prefabs[(int)i] : null;
-        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex i) => (int)i >= 0 && (int)i < bodies.Length ? bodies[(int)i] : null;
 
         /// <summary>The skill slots of a body: its prefab's GenericSkills in component order.</summary>
         public static GenericSkill[] GetBodyPrefabSkillSlots(BodyIndex i)
@@ -62,8 +56,6 @@ namespace RoR2
             if (b && b.bodyIndex != BodyIndex.None) return b.bodyIndex;
             return FindBodyIndex(bodyObject.name);
         }
-
-        public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
     }
 
     public class SurvivorDef : ScriptableObject
@@ -84,8 +76,6 @@ namespace RoR2
     public static class SurvivorCatalog
     {
         static SurvivorDef[] defs = new SurvivorDef[0];
-
-        public static int survivorCount => defs.Length;
 
         internal static void SetSurvivorDefs(SurvivorDef[] list)
         {
@@ -125,23 +115,16 @@ namespace RoR2
     public static class SkillCatalog
     {
         static SkillDef[] defs = new SkillDef[0];
-        static SkillFamily[] families = new SkillFamily[0];
 
-        public static int skillCount => defs.Length;
+        internal static void SetSkillDefs(SkillDef[] d) { defs = d; }
 
-        internal static void SetSkillDefs(SkillDef[] d, SkillFamily[] f) { defs = d; families = f; }
-
-        public static SkillDef GetSkillDef(int skillIndex) => skillIndex >= 0 && skillIndex < defs.Length ? defs[skillIndex] : null;
         public static int FindSkillIndex(SkillDef d) => Array.IndexOf(defs, d);
-        public static int familyCount => families.Length;
     }
 
     public static class EntityStateCatalog
     {
         static Type[] types = new Type[0];
         static readonly Dictionary<Type, int> index = new Dictionary<Type, int>();
-
-        public static int stateCount => types.Length;
 
         internal static void SetStateTypes(Type[] list)
         {
@@ -152,6 +135,7 @@ namespace RoR2
 
         /// <summary>The registered index of a state type, or -1 when no content pack registered it.</summary>
         public static int GetStateIndex(Type t) => t != null && index.TryGetValue(t, out int i) ? i : -1;
+        public static Type GetStateType(int i) => i >= 0 && i < types.Length ? types[i] : null;
     }
 
     public static class ViewablesCatalog

@@ -94,7 +94,6 @@ namespace RoR2.ContentManagement
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
 
         static readonly List<ContentPack> packs = new List<ContentPack>();
-        public static IReadOnlyList<ContentPack> allLoadedContentPacks => packs;
 
         /// <summary>
         /// Host entry: collects the providers (the game's own first), runs each provider's
@@ -140,11 +139,11 @@ namespace RoR2.ContentManagement
 
         static void FillCatalogs()
         {
-            EntityStateCatalog.SetStateTypes(All(p => p.entityStateTypes));
             BuffCatalog.SetBuffDefs(All(p => p.buffDefs));
             ItemCatalog.SetItemDefs(All(p => p.itemDefs));
-            SkillCatalog.SetSkillDefs(All(p => p.skillDefs), All(p => p.skillFamilies));
+            SkillCatalog.SetSkillDefs(All(p => p.skillDefs));
             EffectCatalog.SetEntries(All(p => p.effectDefs));
+            EntityStateCatalog.SetStateTypes(All(p => p.entityStateTypes));
             BodyCatalog.SetBodyPrefabs(All(p => p.bodyPrefabs));
             MasterCatalog.SetEntries(All(p => p.masterPrefabs));
             SurvivorCatalog.SetSurvivorDefs(All(p => p.survivorDefs));

@@ -12,20 +12,15 @@ namespace RoR2
     {
         public GameObject prefab;
         public EffectIndex index = EffectIndex.Invalid;
-        public string spawnSoundEventName;
 
         public EffectDef() { }
         public EffectDef(GameObject prefab) { this.prefab = prefab; }
-
-        public string prefabName => prefab ? prefab.name : null;
         public EffectComponent prefabEffectComponent => prefab ? prefab.GetComponent<EffectComponent>() : null;
     }
 
     public static class EffectCatalog
     {
         static EffectDef[] defs = new EffectDef[0];
-
-        public static int effectCount => defs.Length;
 
         internal static void SetEntries(EffectDef[] list)
         {
@@ -56,16 +51,10 @@ namespace RoR2
         public GameObject rootObject;
         public int modelChildIndex = -1;
         public float genericFloat;
-        public uint genericUInt;
-        public bool genericBool;
         public Vector3 start;
-        GameObject networkedObject;
 
         public EffectData() { }
         public EffectData(Vector3 origin) { this.origin = origin; }
-
-        public void SetNetworkedObjectReference(GameObject o) { networkedObject = o; }
-        public GameObject ResolveNetworkedObjectReference() => networkedObject;
 
         public EffectData Clone() => (EffectData)MemberwiseClone();
     }
@@ -160,6 +149,11 @@ namespace RoR2
         public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
         {
             if (!effectPrefab || effectData == null) return;
+            if (EffectCatalog.FindEffectIndexFromPrefab(effectPrefab) == EffectIndex.Invalid)
+            {
+                Debug.LogError("EffectManager.SpawnEffect: unable to find the effect index of " + effectPrefab.name);
+                return;
+            }
             GameObject go = UnityEngine.Object.Instantiate(effectPrefab, effectData.origin, effectData.rotation);
             EffectComponent ec = go.GetComponent<EffectComponent>();
             if (ec) ec.effectData = effectData.Clone();
@@ -167,21 +161,6 @@ namespace RoR2
             spawned.Add(go);
             if (spawned.Count > 256) spawned.RemoveAt(0);
             onEffectSpawned?.Invoke(go, effectData);
-        }
-
-        public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit)
-        {
-            SpawnEffect(effectPrefab, new EffectData { origin = position, rotation = rotation }, transmit);
-        }
-
-        public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)
-        {
-            if (!obj) return;
-            var ml = obj.GetComponent<ModelLocator>();
-            var loc = ml && ml.modelTransform ? ml.modelTransform.GetComponent<ChildLocator>() : null;
-            int idx = loc ? loc.FindChildIndex(muzzleName) : -1;
-            Transform t = idx >= 0 ? loc.FindChild(idx) : obj.transform;
-            SpawnEffect(effectPrefab, new EffectData { origin = t.position, rotation = t.rotation, rootObject = obj, modelChildIndex = idx }, transmit);
         }
     }
 }

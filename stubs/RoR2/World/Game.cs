@@ -10,7 +10,6 @@ namespace RoR2
         public static Action onLoad;
         public static bool loadFinished { get; private set; }
         public static bool isInSinglePlayer = true;
-        public static bool isInMultiPlayer => !isInSinglePlayer;
 
         internal static void ResetLoad() { loadFinished = false; }
 

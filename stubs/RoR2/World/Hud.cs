@@ -38,15 +38,6 @@ namespace RoR2.UI
         public Canvas canvas => GetComponent<Canvas>();
         public LocalUser localUserViewer => cameraRigController ? cameraRigController.localUserViewer : null;
         public GameObject targetBodyObject => cameraRigController ? cameraRigController.target : null;
-        public CharacterMaster targetMaster
-        {
-            get
-            {
-                GameObject t = targetBodyObject;
-                CharacterBody b = t ? t.GetComponent<CharacterBody>() : null;
-                return b ? b.master : null;
-            }
-        }
 
         void OnEnable() { instances.Add(this); }
         void OnDisable() { instances.Remove(this); }

@@ -13,10 +13,8 @@ namespace RoR2
     public class ItemDef : ScriptableObject
     {
         public string nameToken;
-        public string pickupToken;
         public ItemTier tier;
         public Sprite pickupIconSprite;
-        public GameObject pickupModelPrefab;
         public ItemIndex itemIndex { get; internal set; } = ItemIndex.None;
     }
 
@@ -86,6 +84,8 @@ namespace RoR2
             foreach (string m in LegacyResourcesAPI.MasterNames) masters.Add(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/" + m));
             pack.masterPrefabs.Add(masters.ToArray());
             pack.effectDefs.Add(new[] { new EffectDef(LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/OmniEffect/OmniExplosionVFXQuick")) });
+            pack.entityStateTypes.Add(new[] { typeof(EntityStates.Idle), typeof(EntityStates.SpawnTeleporterState), typeof(EntityStates.GenericCharacterMain),
+                typeof(EntityStates.GenericCharacterDeath), typeof(EntityStates.FrozenState), typeof(EntityStates.StunState) });
             args.ReportProgress(1f);
             yield break;
         }

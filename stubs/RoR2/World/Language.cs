@@ -1,6 +1,5 @@
-// Stand-in for the game's RoR2.Language: token -> text tables per language, with the current
-// language chosen by the host; text added without a language serves every language.
-using System;
+// Stand-in for the game's RoR2.Language: token -> text tables per language, read in the current
+// language (English); text added without a language serves every language.
 using System.Collections.Generic;
 
 namespace RoR2
@@ -13,9 +12,7 @@ namespace RoR2
         public readonly string name;
         Language(string name) { this.name = name; }
 
-        public static Language currentLanguage { get; private set; } = new Language("en");
-        public static string currentLanguageName => currentLanguage.name;
-        public static event Action onCurrentLanguageChanged;
+        public static Language currentLanguage { get; } = new Language("en");
 
         /// <summary>Adds or replaces a token; language null adds it for every language.</summary>
         public static void AddToken(string language, string token, string text)
@@ -24,14 +21,6 @@ namespace RoR2
             string key = language ?? Generic;
             if (!tables.TryGetValue(key, out var t)) tables[key] = t = new Dictionary<string, string>();
             t[token] = text;
-        }
-
-        /// <summary>Host entry: switches the current language (e.g. "en", "ja").</summary>
-        public static void SetCurrentLanguage(string language)
-        {
-            if (language == currentLanguage.name) return;
-            currentLanguage = new Language(language);
-            onCurrentLanguageChanged?.Invoke();
         }
 
         public static string GetString(string token) => GetString(token, currentLanguage.name);

@@ -10,9 +10,7 @@ namespace RoR2
         LayerIndex(int v) { intVal = v; }
 
         public LayerMask mask => (LayerMask)(intVal >= 0 ? 1 << intVal : 0);
-        public LayerMask collisionMask => mask;
 
-        public static readonly LayerIndex defaultLayer = new LayerIndex(0);
         public static readonly LayerIndex world = new LayerIndex(11);
         public static readonly LayerIndex debris = new LayerIndex(13);
         public static readonly LayerIndex entityPrecise = new LayerIndex(22);
@@ -43,9 +41,6 @@ namespace RoR2
 
 namespace RoR2.Networking
 {
-    /// <summary>The game's network session: here one process hosts and plays at once.</summary>
-    public static class NetworkManagerSystem
-    {
-        public static bool isHost => UnityEngine.Networking.NetworkServer.active && UnityEngine.Networking.NetworkClient.active;
-    }
+    /// <summary>The game's network session; here it only gives the namespace that the code imports.</summary>
+    public static class NetworkManagerSystem { }
 }

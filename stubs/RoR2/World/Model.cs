@@ -17,12 +17,6 @@ namespace RoR2
         [SerializeField] Transform _modelTransform;
         public Transform modelBaseTransform;
         public Transform modelParentTransform;
-        public bool autoUpdateModelTransform = true;
-        public bool dontDetatchFromParent;
-        public bool noCorpse;
-        public bool dontReleaseModelOnDeath;
-        public bool preserveModel;
-        public bool normalizeToFloor;
 
         public event Action<Transform> onModelChanged;
 
@@ -52,7 +46,6 @@ namespace RoR2
             public Material defaultMaterial;
             public ShadowCastingMode defaultShadowCastingMode;
             public bool ignoreOverlays;
-            public bool hideOnDeath;
         }
 
         [Serializable]
@@ -71,7 +64,6 @@ namespace RoR2
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
         public LightInfo[] baseLightInfos = new LightInfo[0];
         [NonSerialized] public int invisibilityCount;
-        [NonSerialized] public bool isGhost;
 
         public VisibilityLevel visibility => invisibilityCount > 0 ? VisibilityLevel.Invisible : VisibilityLevel.Visible;
 
@@ -125,10 +117,8 @@ namespace RoR2
     public struct ItemDisplayRule
     {
         public ItemDisplayRuleType ruleType;
-        public GameObject followerPrefab;
         public string childName;
         public Vector3 localPos;
-        public Vector3 localAngles;
         public Vector3 localScale;
     }
 

@@ -23,18 +23,10 @@ namespace RoR2
         }
 
         [Serializable]
-        public struct ProjectileGhostReplacement
-        {
-            public GameObject projectilePrefab;
-            public GameObject projectileGhostReplacementPrefab;
-        }
+        public struct ProjectileGhostReplacement { }
 
         [Serializable]
-        public struct MinionSkinReplacement
-        {
-            public GameObject minionBodyPrefab;
-            public SkinDef minionSkin;
-        }
+        public struct MinionSkinReplacement { }
 
         public SkinDef[] baseSkins = new SkinDef[0];
         public Sprite icon;

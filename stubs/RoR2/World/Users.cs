@@ -13,8 +13,6 @@ namespace RoR2
     {
         public readonly BodyLoadoutManager bodyLoadoutManager = new BodyLoadoutManager();
 
-        public void Copy(Loadout dest) { bodyLoadoutManager.Copy(dest.bodyLoadoutManager); }
-
         /// <summary>
         /// Sets each of the body's skill slots (its GenericSkills in component order) to the
         /// family variant this loadout picks, and applies the picked skin to its model.
@@ -71,33 +69,15 @@ namespace RoR2
         public uint GetSkinIndex(BodyIndex bodyIndex) => bodies.TryGetValue(bodyIndex, out BodyLoadout l) ? l.skin : 0u;
 
         public void SetSkinIndex(BodyIndex bodyIndex, uint skinIndex) { For(bodyIndex).skin = skinIndex; }
-
-        public void Copy(BodyLoadoutManager dest)
-        {
-            dest.bodies.Clear();
-            foreach (var kv in bodies)
-            {
-                var l = dest.For(kv.Key);
-                l.skin = kv.Value.skin;
-                foreach (var v in kv.Value.variants) l.variants[v.Key] = v.Value;
-            }
-        }
     }
 
     public class UserProfile
     {
         public string name;
         public readonly Loadout loadout = new Loadout();
-        public SurvivorDef survivorPreference;
         public event Action onLoadoutChanged;
 
         public UserProfile(string name) { this.name = name; }
-
-        public void SetLoadout(Loadout newLoadout)
-        {
-            newLoadout.Copy(loadout);
-            onLoadoutChanged?.Invoke();
-        }
 
         internal void LoadoutChanged() { onLoadoutChanged?.Invoke(); }
     }
@@ -111,7 +91,6 @@ namespace RoR2
 
         public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
         public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
-        public GameObject cachedBodyObject { get { var b = cachedBody; return b ? b.gameObject : null; } }
 
         BodyIndex CurrentBodyIndex()
         {
@@ -189,8 +168,6 @@ namespace RoR2
 
         void OnEnable() { instances.Add(this); }
         void OnDisable() { instances.Remove(this); }
-
-        public CharacterBody GetCurrentBody() => master ? master.GetBody() : null;
 
         /// <summary>Sets the survivor this user picks (by body index).</summary>
         public void SetBodyPreference(BodyIndex bodyIndex) { bodyIndexPreference = bodyIndex; }

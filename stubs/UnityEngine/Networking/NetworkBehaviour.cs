@@ -44,7 +44,6 @@ namespace UnityEngine.Networking
         public virtual void OnStartClient() { }
         public virtual void OnStartLocalPlayer() { }
         public virtual void OnStartAuthority() { }
-        public virtual void OnStopAuthority() { }
         public virtual void OnNetworkDestroy() { }
 
         // ---- hand-registered commands and RPCs, keyed by hash ----

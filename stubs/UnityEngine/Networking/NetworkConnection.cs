@@ -8,8 +8,6 @@ namespace UnityEngine.Networking
     public class NetworkConnection
     {
         public int connectionId;
-        public bool isReady = true;
-        public bool isConnected = true;
         public readonly bool isLocal;
 
         private readonly Queue<(byte[] bytes, int channel)> outbox = new Queue<(byte[], int)>();
@@ -26,7 +24,6 @@ namespace UnityEngine.Networking
             w.FinishMessage();
             return SendBytes(w.ToArray(), channelId);
         }
-        public virtual bool SendWriter(NetworkWriter writer, int channelId) => SendBytes(writer.ToArray(), channelId);
         public virtual bool SendBytes(byte[] bytes, int channelId)
         {
             outbox.Enqueue((bytes, channelId));

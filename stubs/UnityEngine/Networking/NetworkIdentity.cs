@@ -51,7 +51,6 @@ namespace UnityEngine.Networking
         private NetworkInstanceId id;
         private NetworkHash128 hash;
 
-        public bool serverOnly;
         public bool localPlayerAuthority;
 
         public NetworkInstanceId netId => id;

@@ -9,7 +9,6 @@ namespace UnityEngine.Networking
     public static class NetworkServer
     {
         public static bool active { get; set; }
-        public static bool localClientActive => active && NetworkClient.active;
 
         // The server's connection to the local client, and the list of all (just that one).
         public static readonly NetworkConnection localConnection = new NetworkConnection(0, true);
@@ -18,8 +17,6 @@ namespace UnityEngine.Networking
         private static readonly Dictionary<uint, NetworkIdentity> objects = new Dictionary<uint, NetworkIdentity>();
         private static readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
         private static uint nextId = 1;
-
-        public static Dictionary<uint, NetworkIdentity>.ValueCollection Spawned => objects.Values;
 
         // Host entry: server and local client active, Sync hooked to the frame loop.
         public static void StartHost()
@@ -46,7 +43,6 @@ namespace UnityEngine.Networking
 
         public static bool Spawn(GameObject obj) => Spawn(obj, null, false);
         public static bool Spawn(GameObject obj, NetworkHash128 assetId) => Spawn(obj, null, false);
-        public static bool SpawnWithClientAuthority(GameObject obj, NetworkConnection conn) => Spawn(obj, conn, false);
         public static bool AddPlayerForConnection(NetworkConnection conn, GameObject player, short playerControllerId)
             => Spawn(player, conn ?? localConnection, true);
 
@@ -107,7 +103,6 @@ namespace UnityEngine.Networking
             return i ? i.gameObject : null;
         }
 
-        public static bool SendToAll(short msgType, MessageBase msg) => SendByChannelToAll(msgType, msg, Channels.DefaultReliable);
         public static bool SendByChannelToAll(short msgType, MessageBase msg, int channelId)
         {
             foreach (var c in connections) c.SendByChannel(msgType, msg, channelId);
@@ -166,8 +161,7 @@ namespace UnityEngine.Networking
                     Debug.LogWarning("Network: " + ident.name + " state read " + r.Position + " of " + r.Length + " bytes");
                 return;
             }
-            var table = toServer ? handlers : NetworkClient.handlers;
-            if (table.TryGetValue(type, out var h))
+            if (toServer && handlers.TryGetValue(type, out var h))
                 h(new NetworkMessage { msgType = type, conn = conn, reader = r, channelId = channel });
             else Debug.LogWarning("Network: no handler for message type " + type);
         }
@@ -178,20 +172,11 @@ namespace UnityEngine.Networking
         public static bool active { get; set; }
         // The local client's connection to the server.
         public static readonly NetworkConnection localConnection = new NetworkConnection(0, true);
-        internal static readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
-
-        private static readonly NetworkClient local = new NetworkClient();
-        public static List<NetworkClient> allClients => active ? new List<NetworkClient> { local } : new List<NetworkClient>();
-
-        public NetworkConnection connection => localConnection;
-        public void RegisterHandler(short msgType, NetworkMessageDelegate handler) { handlers[msgType] = handler; }
-        public bool Send(short msgType, MessageBase msg) => localConnection.Send(msgType, msg);
     }
 
     public static class ClientScene
     {
         public static bool ready => NetworkClient.active;
-        public static NetworkConnection readyConnection => NetworkClient.active ? NetworkClient.localConnection : null;
         public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkServer.FindLocalObject(netId);
     }
 }

@@ -17,7 +17,6 @@ namespace UnityEngine.Networking
 
         public void SeekZero() { pos = 0; }
         public byte[] ToArray() { var a = new byte[pos]; Array.Copy(buf, a, pos); return a; }
-        public byte[] AsArray() => buf;
 
         // A message starts with a ushort size slot and the type; FinishMessage fills the size.
         public void StartMessage(short msgType) { SeekZero(); Write((short)0); Write(msgType); }
@@ -65,11 +64,6 @@ namespace UnityEngine.Networking
             Grow(count);
             Array.Copy(buffer, 0, buf, pos, count);
             pos += count;
-        }
-        public void WriteBytesFull(byte[] buffer)
-        {
-            if (buffer == null) { Write((ushort)0); return; }
-            Write((ushort)buffer.Length); Write(buffer, buffer.Length);
         }
 
         // 7 bits per byte, high bit set while more bytes follow.
@@ -140,10 +134,7 @@ namespace UnityEngine.Networking
         public ushort ReadUInt16() => (ushort)Le(2);
         public int ReadInt32() => (int)Le(4);
         public uint ReadUInt32() => (uint)Le(4);
-        public long ReadInt64() => (long)Le(8);
-        public ulong ReadUInt64() => Le(8);
         public float ReadSingle() => BitConverter.UInt32BitsToSingle(ReadUInt32());
-        public double ReadDouble() => BitConverter.UInt64BitsToDouble(ReadUInt64());
 
         public string ReadString()
         {
@@ -163,11 +154,6 @@ namespace UnityEngine.Networking
             pos += count;
             return a;
         }
-        public byte[] ReadBytesAndSize()
-        {
-            int n = ReadUInt16();
-            return n == 0 ? new byte[0] : ReadBytes(n);
-        }
 
         public ulong ReadPackedUInt64()
         {
@@ -182,15 +168,9 @@ namespace UnityEngine.Networking
         }
         public uint ReadPackedUInt32() => (uint)ReadPackedUInt64();
 
-        public Vector2 ReadVector2() => new Vector2(ReadSingle(), ReadSingle());
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-        public Vector4 ReadVector4() => new Vector4(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color32 ReadColor32() => new Color32(ReadByte(), ReadByte(), ReadByte(), ReadByte());
 
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
-        public NetworkHash128 ReadNetworkHash128() => new NetworkHash128 { lo = ReadUInt64(), hi = ReadUInt64() };
 
         // Objects come back through the one process's table of spawned identities.
         public NetworkIdentity ReadNetworkIdentity() => NetworkServer.FindIdentity(ReadNetworkId());

@@ -38,7 +38,6 @@ namespace UnityEngine
 
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers = true;
-        public static bool autoSyncTransforms;
         /// <summary>When true, Simulate(Time.fixedDeltaTime) runs on Host.AfterFixed in each frame that advances time.</summary>
         public static bool autoSimulation = true;
 
@@ -191,14 +190,8 @@ namespace UnityEngine
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = D, QTI queryTriggerInteraction = G)
         { return First(Sweep(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo); }
 
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Inf, int layerMask = D, QTI queryTriggerInteraction = G)
-        { return Sweep(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray(); }
-
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = D, QTI queryTriggerInteraction = G)
         { return Fill(Sweep(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results); }
-
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = D, QTI queryTriggerInteraction = G)
-        { return First(Sweep(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo); }
 
         public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = D, QTI queryTriggerInteraction = G)
         { return Fill(Sweep(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results); }
@@ -220,32 +213,17 @@ namespace UnityEngine
             return n;
         }
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = A, QTI queryTriggerInteraction = G)
-        { return Overlaps(Shape.Round(position, position, radius), layerMask, queryTriggerInteraction).ToArray(); }
-
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = A, QTI queryTriggerInteraction = G)
         { return Fill(Overlaps(Shape.Round(position, position, radius), layerMask, queryTriggerInteraction), results); }
 
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = A, QTI queryTriggerInteraction = G)
-        { return Overlaps(Shape.Round(point0, point1, radius), layerMask, queryTriggerInteraction).ToArray(); }
-
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = A, QTI queryTriggerInteraction = G)
         { return Fill(Overlaps(Shape.Round(point0, point1, radius), layerMask, queryTriggerInteraction), results); }
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = A, QTI queryTriggerInteraction = G)
-        { return Overlaps(Shape.Box(center, orientation, halfExtents), layerMask, queryTriggerInteraction).ToArray(); }
 
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int layerMask = A, QTI queryTriggerInteraction = G)
         { return Fill(Overlaps(Shape.Box(center, orientation, halfExtents), layerMask, queryTriggerInteraction), results); }
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = D, QTI queryTriggerInteraction = G)
         { return Overlaps(Shape.Round(position, position, radius), layerMask, queryTriggerInteraction).Count > 0; }
-
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = D, QTI queryTriggerInteraction = G)
-        { return Overlaps(Shape.Round(start, end, radius), layerMask, queryTriggerInteraction).Count > 0; }
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = D, QTI queryTriggerInteraction = G)
-        { return Overlaps(Shape.Box(center, orientation, halfExtents), layerMask, queryTriggerInteraction).Count > 0; }
 
         /// <summary>
         /// With each collider's transform placed at the given pose: the direction and distance that

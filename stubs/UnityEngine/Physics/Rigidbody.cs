@@ -20,8 +20,6 @@ namespace UnityEngine
 
     public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
 
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
-
     public class Rigidbody : Component
     {
         public Rigidbody() { Physics.Register(this); }
@@ -35,13 +33,11 @@ namespace UnityEngine
         public bool detectCollisions = true;
         public RigidbodyConstraints constraints;
         public RigidbodyInterpolation interpolation;
-        public CollisionDetectionMode collisionDetectionMode;
 
         Vector3 v, w;
-        internal bool asleep;
 
-        public Vector3 velocity { get => v; set { v = value; asleep = false; } }
-        public Vector3 angularVelocity { get => w; set { w = value; asleep = false; } }
+        public Vector3 velocity { get => v; set => v = value; }
+        public Vector3 angularVelocity { get => w; set => w = value; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
@@ -64,11 +60,6 @@ namespace UnityEngine
                 default: return f;
             }
         }
-
-        public void MovePosition(Vector3 position) { transform.position = position; }
-        public void Sleep() { asleep = true; v = w = Vector3.zero; }
-        public void WakeUp() { asleep = false; }
-        public bool IsSleeping() { return asleep; }
 
         // ---- simulation state for one step ----
         internal Vector3 pos, prev;
@@ -115,7 +106,7 @@ namespace UnityEngine
     [Serializable]
     public struct SoftJointLimit
     {
-        public float limit, bounciness, contactDistance;
+        public float limit;
     }
 
     /// <summary>Keeps its anchor on the connected body's anchor (limits are kept as data).</summary>
@@ -128,16 +119,12 @@ namespace UnityEngine
         public Vector3 connectedAnchor;
         public bool autoConfigureConnectedAnchor = true;
         public Vector3 axis = Vector3.right;
-        public float breakForce = float.PositiveInfinity, breakTorque = float.PositiveInfinity;
-        public bool enableCollision;
-        public bool enablePreprocessing = true;
         internal bool configured;
     }
 
     public class CharacterJoint : Joint
     {
-        public Vector3 swingAxis = Vector3.up;
-        public SoftJointLimit lowTwistLimit, highTwistLimit, swing1Limit, swing2Limit;
+        public SoftJointLimit lowTwistLimit, highTwistLimit, swing1Limit;
         public bool enableProjection;
     }
 
@@ -175,7 +162,7 @@ namespace UnityEngine
             var live = new List<Rigidbody>();
             foreach (var b in bodies)
             {
-                b.sim = !b.isKinematic && !b.asleep && b.gameObject.activeInHierarchy;
+                b.sim = !b.isKinematic && b.gameObject.activeInHierarchy;
                 if (b.sim) live.Add(b);
             }
             if (live.Count == 0) return;

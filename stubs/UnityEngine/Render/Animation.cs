@@ -337,7 +337,7 @@ namespace UnityEngine
         public AnimatorControllerParameterType type;
     }
 
-    /// <summary>An animator's layout: layers with their state names, and parameters. The host builds it.</summary>
+    /// <summary>An animator's layout: layers with their state names, and parameters.</summary>
     public class RuntimeAnimatorController : Object
     {
         [Serializable]
@@ -349,20 +349,6 @@ namespace UnityEngine
 
         public List<Layer> layers = new List<Layer>();
         public List<AnimatorControllerParameter> parameterList = new List<AnimatorControllerParameter>();
-
-        public RuntimeAnimatorController AddLayer(string layerName, params string[] stateNames)
-        {
-            var l = new Layer { name = layerName };
-            l.states.AddRange(stateNames);
-            layers.Add(l);
-            return this;
-        }
-
-        public RuntimeAnimatorController AddParameter(string paramName, AnimatorControllerParameterType type)
-        {
-            parameterList.Add(new AnimatorControllerParameter { name = paramName, type = type });
-            return this;
-        }
     }
 
     public class Animator : Behaviour
@@ -398,7 +384,6 @@ namespace UnityEngine
         public void SetFloat(string n, float v) => floats[Hash(n)] = v;
         public float GetFloat(string n) => floats.TryGetValue(Hash(n), out float v) ? v : 0f;
         public void SetBool(string n, bool v) => bools[Hash(n)] = v;
-        public bool GetBool(string n) => bools.TryGetValue(Hash(n), out bool v) && v;
         public int GetLayerIndex(string layerName) => m_Controller ? m_Controller.layers.FindIndex(l => l.name == layerName) : -1;
         public string GetLayerName(int layer) => m_Controller && layer >= 0 && layer < m_Controller.layers.Count ? m_Controller.layers[layer].name : null;
         string StateName(int layer, int hash)

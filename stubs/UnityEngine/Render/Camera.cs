@@ -11,7 +11,6 @@ namespace UnityEngine
 
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
         public int cullingMask = -1;
         /// <summary>Normalised viewport on the screen.</summary>
         public Rect rect = new Rect(0f, 0f, 1f, 1f);
@@ -29,13 +28,10 @@ namespace UnityEngine
                 return null;
             }
         }
-        public static Camera[] allCameras => live.FindAll(c => c && c.isActiveAndEnabled).ToArray();
 
-        public Rect pixelRect => new Rect(rect.x * Screen.width, rect.y * Screen.height, rect.width * Screen.width, rect.height * Screen.height);
         public int pixelWidth => Mathf.Max(1, Mathf.RoundToInt(rect.width * Screen.width));
         public int pixelHeight => Mathf.Max(1, Mathf.RoundToInt(rect.height * Screen.height));
         public float aspect { get => m_Aspect > 0f ? m_Aspect : (float)pixelWidth / pixelHeight; set => m_Aspect = value; }
-        public void ResetAspect() { m_Aspect = -1f; }
 
         public override string ToString() => "Camera fov=" + fieldOfView.ToString("0.#") + " near=" + nearClipPlane.ToString("0.##")
             + " pitch=" + Mathf.DeltaAngle(0f, transform.eulerAngles.x).ToString("0.#") + " yaw=" + transform.eulerAngles.y.ToString("0.#");
@@ -52,38 +48,6 @@ namespace UnityEngine
             if (Mathf.Abs(d) < 1e-6f) { d = 1e-6f; }
             return new Vector3(0.5f + 0.5f * q.x / (d * HalfW), 0.5f + 0.5f * q.y / (d * HalfH), q.z);
         }
-
-        public Vector3 WorldToScreenPoint(Vector3 p)
-        {
-            Vector3 v = WorldToViewportPoint(p);
-            Rect r = pixelRect;
-            return new Vector3(r.x + v.x * r.width, r.y + v.y * r.height, v.z);
-        }
-
-        public Vector3 ScreenToViewportPoint(Vector3 s)
-        {
-            Rect r = pixelRect;
-            return new Vector3((s.x - r.x) / r.width, (s.y - r.y) / r.height, s.z);
-        }
-
-        /// <summary>The world point at viewport (x, y) and distance z in front of the camera.</summary>
-        public Vector3 ViewportToWorldPoint(Vector3 v)
-        {
-            float d = v.z;
-            Vector3 local = new Vector3((v.x * 2f - 1f) * HalfW * d, (v.y * 2f - 1f) * HalfH * d, v.z);
-            return transform.position + transform.rotation * local;
-        }
-
-        /// <summary>Ray from the near plane through a viewport point.</summary>
-        public Ray ViewportPointToRay(Vector3 v)
-        {
-            float x = (v.x * 2f - 1f) * HalfW, y = (v.y * 2f - 1f) * HalfH;
-            Quaternion rot = transform.rotation;
-            Vector3 dir = new Vector3(x, y, 1f);
-            return new Ray(transform.position + rot * (dir * nearClipPlane), rot * dir);
-        }
-
-        public Ray ScreenPointToRay(Vector3 s) => ViewportPointToRay(ScreenToViewportPoint(s));
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
@@ -97,7 +61,6 @@ namespace UnityEngine
         public float range = 10f;
         public float spotAngle = 30f;
         public LightShadows shadows = LightShadows.None;
-        public float shadowStrength = 1f;
         public int cullingMask = -1;
 
         public override string ToString() => "Light " + type + " color=" + color + " intensity=" + intensity.ToString("0.###")

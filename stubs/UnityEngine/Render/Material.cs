@@ -93,13 +93,11 @@ namespace UnityEngine
         public void SetFloat(string n, float f) { values.floats[n] = f; }
         public float GetFloat(string n) => values.GetFloat(n);
         public void SetInt(string n, int i) => SetFloat(n, i);
-        public int GetInt(string n) => (int)GetFloat(n);
         public void SetTexture(string n, Texture t) { values.textures[n] = t; }
         public Texture GetTexture(string n) => values.GetTexture(n);
 
         public void EnableKeyword(string k) { if (!m_Keywords.Contains(k)) { m_Keywords.Add(k); } }
         public void DisableKeyword(string k) { m_Keywords.Remove(k); }
-        public bool IsKeywordEnabled(string k) => m_Keywords.Contains(k);
 
         public override string ToString() => name + " (" + (m_Shader ? m_Shader.name : "no shader") + ", queue " + renderQueue + ")";
     }

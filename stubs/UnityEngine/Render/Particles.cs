@@ -1,7 +1,7 @@
 // Stand-in for Unity's UnityEngine.ParticleSystem and ParticleSystemRenderer. The modules are
 // data (structs writing through to their system, as in Unity). Emitted particles are kept in a
 // list and simulated up to Time.time whenever the system is read or emits (position += velocity *
-// dt, gravity, drag and speed limit, lifetime, size and colour over life). Nothing is drawn.
+// dt, gravity, drag and speed limit, lifetime, size over life). Nothing is drawn.
 using System;
 using System.Collections.Generic;
 
@@ -69,9 +69,6 @@ namespace UnityEngine
             public Vector3 position, velocity;
             public float startSize, startLifetime, remainingLifetime, rotation, angularVelocity;
             public Color32 startColor;
-            /// <summary>Size and colour now (after the over-lifetime modules).</summary>
-            public float GetCurrentSize(ParticleSystem system) => system.SizeNow(this);
-            public Color32 GetCurrentColor(ParticleSystem system) => system.ColorNow(this);
         }
 
         public struct EmitParams
@@ -158,7 +155,6 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule { s = this };
 
         public bool isPlaying { get { Advance(); return playing; } }
-        public bool isStopped { get { Advance(); return !playing && particles.Count == 0; } }
         public int particleCount { get { Advance(); return particles.Count; } }
 
         public void Play(bool withChildren = true) { Advance(); playing = started = true; }
@@ -212,13 +208,6 @@ namespace UnityEngine
         {
             float age = p.startLifetime > 0f ? 1f - p.remainingLifetime / p.startLifetime : 1f;
             return m_SizeOn ? p.startSize * m_SizeCurve.Evaluate(age, 0.5f) : p.startSize;
-        }
-        Color32 ColorNow(Particle p)
-        {
-            float age = p.startLifetime > 0f ? 1f - p.remainingLifetime / p.startLifetime : 1f;
-            if (!m_ColorOn) { return p.startColor; }
-            Color s = p.startColor, g = m_ColorGradient.Evaluate(age, 0.5f);
-            return new Color(s.r * g.r, s.g * g.g, s.b * g.b, s.a * g.a);
         }
 
         // Brings the simulation up to Time.time (lazily, so no per-frame hook is needed).

@@ -82,8 +82,6 @@ namespace UnityEngine
             if (blocks.TryGetValue(materialIndex, out PropertySheet s)) { block.values.CopyFrom(s); }
             else { block.Clear(); }
         }
-        /// <summary>The block values last set for a slot (-1: all slots), or null.</summary>
-        public PropertySheet PropertyBlockValues(int materialIndex = -1) => blocks.TryGetValue(materialIndex, out PropertySheet s) ? s : null;
 
         /// <summary>Box in the space of a transform (null: world) that the world bounds are made from.</summary>
         protected virtual bool LocalBox(out Bounds b, out Transform space) { b = default(Bounds); space = transform; return false; }
@@ -241,10 +239,7 @@ namespace UnityEngine
         public float minVertexDistance { get => m_MinVertexDistance; set => m_MinVertexDistance = value; }
         public float startWidth { get => m_StartWidth; set => m_StartWidth = value; }
         public float endWidth { get => m_EndWidth; set => m_EndWidth = value; }
-        public bool emitting { get => m_Emitting; set => m_Emitting = value; }
         public LineTextureMode textureMode { get => m_TextureMode; set => m_TextureMode = value; }
-        public int positionCount => points.Count;
-        public Vector3 GetPosition(int index) => points[index];
         public void Clear() { points.Clear(); born.Clear(); }
 
         void LateUpdate()

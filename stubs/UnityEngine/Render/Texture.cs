@@ -30,7 +30,6 @@ namespace UnityEngine
         [SerializeField] TextureFormat m_Format;
         [SerializeField] bool m_MipChain;
         [SerializeField] Color[] m_Pixels;                 // level 0, null until used
-        [SerializeField] int m_Applied;                    // how many times Apply ran
         [NonSerialized] Dictionary<int, Color[]> mips = new Dictionary<int, Color[]>();
         /// <summary>The encoded file bytes kept by ImageConversion.LoadImage.</summary>
         [NonSerialized] public byte[] encoded;
@@ -45,7 +44,6 @@ namespace UnityEngine
             : this(width, height, textureFormat, mipChain) { }
 
         public TextureFormat format => m_Format;
-        public int applyCount => m_Applied;
         public bool isReadable => true;
         public override int mipmapCount
         {
@@ -70,16 +68,6 @@ namespace UnityEngine
 
         int LevelSize(int mip) => Math.Max(1, m_Width >> mip) * Math.Max(1, m_Height >> mip);
 
-        public void SetPixel(int x, int y, Color c) { Level(0)[Index(x, y)] = c; }
-        public Color GetPixel(int x, int y) => Level(0)[Index(x, y)];
-
-        int Index(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Repeat) { x = ((x % m_Width) + m_Width) % m_Width; y = ((y % m_Height) + m_Height) % m_Height; }
-            else { x = Mathf.Clamp(x, 0, m_Width - 1); y = Mathf.Clamp(y, 0, m_Height - 1); }
-            return y * m_Width + x;
-        }
-
         public void SetPixels(Color[] colors) => SetPixels(colors, 0);
         public void SetPixels(Color[] colors, int miplevel)
         {
@@ -92,7 +80,6 @@ namespace UnityEngine
             Color[] px = Level(miplevel);
             for (int i = 0; i < colors.Length; i++) { px[i] = colors[i]; }
         }
-        public Color[] GetPixels(int miplevel = 0) => (Color[])Level(miplevel).Clone();
         public Color32[] GetPixels32(int miplevel = 0)
         {
             Color[] px = Level(miplevel);
@@ -101,8 +88,8 @@ namespace UnityEngine
             return o;
         }
 
-        /// <summary>Nothing to upload; counts the call.</summary>
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { m_Applied++; }
+        /// <summary>Nothing to upload.</summary>
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         public bool Reinitialize(int width, int height)
         {

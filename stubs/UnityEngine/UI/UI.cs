@@ -5,10 +5,7 @@ using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
 {
-    public abstract class UIBehaviour : MonoBehaviour
-    {
-        public virtual bool IsActive() => isActiveAndEnabled;
-    }
+    public abstract class UIBehaviour : MonoBehaviour { }
 }
 
 namespace UnityEngine
@@ -19,9 +16,7 @@ namespace UnityEngine
     {
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder;
-        public bool overrideSorting, pixelPerfect;
-        public Camera worldCamera;
-        public float planeDistance = 100f;
+        public bool overrideSorting;
         [SerializeField] float m_ScaleFactor = 1f;
 
         /// <summary>From a CanvasScaler on the same object when there is one, else as set.</summary>
@@ -140,7 +135,6 @@ namespace UnityEngine.UI
         public ScreenMatchMode screenMatchMode;
         public float matchWidthOrHeight;
         public float scaleFactor = 1f;
-        public float referencePixelsPerUnit = 100f;
 
         /// <summary>The canvas scale for the current Screen size under this scaler's mode.</summary>
         public float ComputeScale()
