@@ -41,7 +41,7 @@ namespace Example
             Stage.Begin("stage");
 
             Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(120f, 1f, 120f));
-            Box("Wall", new Vector3(0f, 5f, 30f), new Vector3(20f, 10f, 1f));
+            Box("Wall", new Vector3(0f, 5f, 30f), new Vector3(40f, 10f, 1f));
             Box("Crate", new Vector3(-8f, 1.5f, 8f), new Vector3(3f, 3f, 3f));
             var sun = new GameObject("Sun").AddComponent<Light>();
             sun.type = LightType.Directional;
