@@ -48,6 +48,25 @@ public class SpecialTests
         Assert.InRange(me.skillLocator.special.cooldownRemaining, Tuning.SewCooldown.Value - 1f, Tuning.SewCooldown.Value);
     }
 
+    // Every recharge, not only the first, takes SewCooldown: tapped every 0.25 s, the special casts
+    // at 0, SewCooldown and twice SewCooldown.
+    [Fact]
+    public void ShadowSewingTappedRechargesEverySewCooldown()
+    {
+        var s = f.Game.Restart().skillLocator.special;
+        var casts = new System.Collections.Generic.List<float>();
+        float start = Time.fixedTime;
+        while (Time.fixedTime - start < 2.5f * Tuning.SewCooldown.Value)
+        {
+            int stock = s.stock;
+            f.Game.Command("press 4");
+            if (s.stock < stock) casts.Add(Time.fixedTime - start);
+            f.Game.Step(0.25f);
+        }
+        Assert.Equal(3, casts.Count);
+        Assert.InRange(casts[2] - casts[1], Tuning.SewCooldown.Value - 0.01f, Tuning.SewCooldown.Value + 0.3f);
+    }
+
     // Job 8: held with an enemy possessed, the special squeezes it (view and camera run), and the
     // full squeeze executes a non-boss at or under ChokeExecute health; the cooldown is ChokeCooldown.
     [Fact]

@@ -209,8 +209,8 @@ namespace RoR2
             float interval = finalRechargeInterval;
             if (rechargeStopwatch >= interval)
             {
-                RestockSteplike();
                 rechargeStopwatch = interval > 0f ? rechargeStopwatch - interval : 0f;
+                RestockSteplike();
             }
         }
 
