@@ -36,6 +36,7 @@ namespace ShikamaruMod
                 ThrowClip c = Clip(v);
                 chain[characterBody] = new KeyValuePair<int, float>(step, Time.time + duration + Mathf.Max(0f, c.end - c.hit) / 30f);
                 tagged = BombGuess.Throwing(characterBody, victim);
+                Lines.Grunt(characterBody, "Atk" + (step % 3 + 1));
             }
             else if (NetworkServer.active)
             {

@@ -54,6 +54,28 @@ public class KunaiTests
         }
     }
 
+    // Held for 10 s, some throws (not all) add the beat's attack grunt; each line waits 4 s.
+    [Fact]
+    public void HeldThrowsSometimesGruntTheirBeatsAttackLine()
+    {
+        var me = f.Game.Restart();
+        f.Game.Command("aim 0 1 20");
+        f.Game.Command("hold 1");
+        var grunts = new Dictionary<uint, AkSoundEngine.Play>();
+        int throws = 0;
+        EntityState last = null;
+        for (int i = 0; i < 600; i++)
+        {
+            f.Game.Step(0.01f);
+            if (Weapon(me) is KunaiThrow k && k != last) { last = k; throws++; }
+            foreach (var p in AkSoundEngine.Playing.Where(p => p.eventName.StartsWith("Play_Shikamaru_V_Atk"))) grunts[p.id] = p;
+        }
+        f.Game.Command("release 1");
+        Assert.InRange(grunts.Count, 1, throws - 1);
+        foreach (var line in grunts.Values.GroupBy(p => p.eventName))
+            Assert.All(line.Zip(line.Skip(1)), p => Assert.True(p.Second.startTime - p.First.startTime >= 4f));
+    }
+
     // A miss into a wall stops there; a closed M1 gate holds the throw; a pause restarts the round.
     [Fact]
     public void KunaiMissStopsAtTheWallAndTheGateHoldsTheThrow()
