@@ -133,6 +133,7 @@ namespace Example
             if (a.Length == 0 || a[0].StartsWith("#")) return true;
             Out.WriteLine("> " + line);
             var bank = Bank;
+            if (bank == null && new[] { "aim", "move", "jump", "press", "hold", "release" }.Contains(a[0])) { Out.WriteLine("  no body"); return true; }
             switch (a[0])
             {
                 case "quit": return false;
@@ -147,7 +148,11 @@ namespace Example
                 case "wait": Step(F(a[1])); break;
                 case "status": Status(); break;
                 case "tree": Tree(a.Length > 1 ? string.Join(" ", a.Skip(1)) : "HUD"); break;
-                case "loadout": User.SetLoadoutSkillVariant(Slot(a[1]), uint.Parse(a[2])); break;
+                case "loadout":
+                    try { User.SetLoadoutSkillVariant(Slot(a[1]), uint.Parse(a[2])); }
+                    catch (ArgumentOutOfRangeException) { Out.WriteLine("  no variant " + a[2] + " in " + a[1]); }
+                    break;
+                case "lang" when a[1] != "jp" && a[1] != "en": Out.WriteLine("  lang takes jp or en"); break;
                 case "lang": User.SetLoadoutSkillVariant(4, a[1] == "en" ? 1u : 0u); break;
                 case "skin": User.SetLoadoutSkin(uint.Parse(a[1])); break;
                 case "lobby": PreGameController.Begin(); break;

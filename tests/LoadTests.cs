@@ -55,4 +55,20 @@ public class LoadTests
             File.Delete(path);
         }
     }
+
+    // The host answers a harmless mistake in one line and goes on: an unknown language keeps the
+    // chosen one, a missing variant changes nothing, and input commands without a body are refused.
+    [Fact]
+    public void HostRefusesHarmlessMistakesAndGoesOn()
+    {
+        var me = f.Game.Restart();
+        f.Game.Command("lang en");
+        Assert.True(f.Game.Command("lang fr") && f.Game.Command("loadout voice 2"));
+        Assert.Equal(VoiceLoadout.Lang.English, VoiceLoadout.Get(me));
+        f.Game.Command("lang jp");
+        UnityEngine.Object.Destroy(me.gameObject);
+        f.Game.Step(0.05f);
+        Assert.All(new[] { "press 1", "hold 2", "release 2", "aim 0 0 5", "move 1 0", "jump" }, c => Assert.True(f.Game.Command(c)));
+        f.Game.Restart();
+    }
 }
