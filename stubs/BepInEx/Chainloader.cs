@@ -1,6 +1,6 @@
 // Stand-in for BepInEx 5's BepInEx.Bootstrap.Chainloader: loads a plug-in assembly by path, finds
 // its [BepInPlugin] classes and adds each as a component of one manager GameObject, which runs
-// Awake with Info already set. Dependencies are listed, not enforced (the libraries are stand-ins).
+// Awake with Info already set.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,74 +13,38 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static GameObject ManagerObject { get; private set; }
+        private static GameObject manager;
 
         private static readonly ManualLogSource log = Logger.CreateLogSource("BepInEx");
         private static readonly Dictionary<Type, PluginInfo> pending = new Dictionary<Type, PluginInfo>();
 
-        internal static BepInPlugin MetadataOf(Type t) => t.GetCustomAttribute<BepInPlugin>();
-
-        internal static PluginInfo InfoFor(Type t, string location) => new PluginInfo
-        {
-            Metadata = MetadataOf(t),
-            Dependencies = t.GetCustomAttributes<BepInDependency>().ToList(),
-            Processes = t.GetCustomAttributes<BepInProcess>().ToList(),
-            Location = location,
-            TypeName = t.FullName,
-        };
-
-        internal static PluginInfo TakePending(Type t)
-        {
-            if (!pending.TryGetValue(t, out var i)) return null;
-            pending.Remove(t);
-            return i;
-        }
+        internal static PluginInfo TakePending(Type t) { pending.Remove(t, out var i); return i; }
 
         // Host entry: load the dll at `path` (reusing it if an assembly of that name is already
         // loaded) and start its plug-ins.
-        public static List<PluginInfo> LoadPlugins(string path)
+        public static void LoadPlugins(string path)
         {
             path = Path.GetFullPath(path);
             string name = AssemblyName.GetAssemblyName(path).Name;
             var asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name)
                 ?? Assembly.LoadFrom(path);
-            return LoadPlugins(asm, path);
-        }
-
-        public static List<PluginInfo> LoadPlugins(Assembly asm, string location)
-        {
-            var started = new List<PluginInfo>();
-            if (!ManagerObject)
+            if (!manager)
             {
-                ManagerObject = new GameObject("BepInEx_Manager");
-                UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
+                manager = new GameObject("BepInEx_Manager");
+                UnityEngine.Object.DontDestroyOnLoad(manager);
             }
-            var types = asm.GetTypes().Where(t => t.IsClass && !t.IsAbstract
-                && typeof(BaseUnityPlugin).IsAssignableFrom(t) && MetadataOf(t) != null);
-            foreach (var t in types)
+            foreach (var t in asm.GetTypes().Where(t => t.IsClass && !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t)))
             {
-                var info = InfoFor(t, location);
-                if (PluginInfos.ContainsKey(info.Metadata.GUID))
-                {
-                    log.LogWarning("Skipping [" + info + "] because a plugin with GUID " + info.Metadata.GUID + " is already loaded");
-                    continue;
-                }
-                log.LogInfo("Loading [" + info + "]");
-                PluginInfos[info.Metadata.GUID] = info;
+                var meta = t.GetCustomAttribute<BepInPlugin>();
+                if (meta == null) continue;
+                var info = new PluginInfo { Metadata = meta, Location = path };
+                log.LogInfo("Starting " + info);
                 pending[t] = info;
-                try { ManagerObject.AddComponent(t); }
-                catch (Exception e)
-                {
-                    PluginInfos.Remove(info.Metadata.GUID);
-                    log.LogError("Error loading [" + info + "] : " + e);
-                    continue;
-                }
+                try { manager.AddComponent(t); }
+                catch (Exception e) { log.LogError(info + " did not start: " + e); }
                 finally { pending.Remove(t); }
-                started.Add(info);
             }
-            log.LogMessage("Chainloader startup complete");
-            return started;
+            log.LogMessage("All plug-ins started");
         }
     }
 }
