@@ -339,12 +339,9 @@ namespace ShikamaruMod
 
         private void Start()
         {
-            var ec = GetComponent<EffectComponent>();
-            // Placed by hand (no EffectComponent data): the object's own position, scale 1.
-            data = ec && ec.effectData != null ? ec.effectData
-                : new EffectData { origin = transform.position, scale = 1f, rotation = transform.rotation };
-            try { Begin(); }
-            finally { Destroy(gameObject, life); }
+            data = GetComponent<EffectComponent>().effectData;
+            Begin();
+            Destroy(gameObject, life);
         }
     }
 }

@@ -182,7 +182,7 @@ namespace ShikamaruMod
                 float angle = Mathf.Atan2(a, Mathf.Abs(s)) * Mathf.Rad2Deg;
                 if (angle < LetGo) { Detach("away"); return; }
                 // Never steeper down than the tuned angle: the slope is held, the side kept.
-                float least = Mathf.Clamp(Tuning.WallMinimumAngle.Value, -30f, 0f);
+                float least = Tuning.WallMinimumAngle.Value;
                 if (angle < least)
                 {
                     float r = least * Mathf.Deg2Rad;
@@ -214,7 +214,7 @@ namespace ShikamaruMod
         private float Speed()
         {
             float k = body.baseMoveSpeed > 0f ? body.moveSpeed / body.baseMoveSpeed : 1f;
-            return Mathf.Clamp(Tuning.WallSpeed.Value, 2f, 25f) * Mathf.Max(0f, k);
+            return Tuning.WallSpeed.Value * Mathf.Max(0f, k);
         }
 
         private void Push(Vector3 n)

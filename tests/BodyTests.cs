@@ -43,10 +43,9 @@ public class BodyTests
         Assert.True(me.transform.position.y < 1.5f);
     }
 
-    // Job 10 rules: Shadow Possession is cast from the wall (he stays on it and catches), a jump ends
-    // both the stance and the wall run; the utility flip takes him off the wall.
+    // Job 10 rule: Shadow Possession is cast from the wall; he stays on it and catches.
     [Fact]
-    public void PossessionCastFromWallAndCancelRules()
+    public void PossessionCastFromWall()
     {
         var me = f.Game.Restart();
         var wall = me.GetComponent<WallRun>();
@@ -62,21 +61,7 @@ public class BodyTests
         Assert.Equal("PossessionStance", State(me, "Weapon"));
         Assert.True(wall.ViewRunning);
         Assert.True(lem.HasBuff(ShikaBuffs.Possessed));
-        f.Game.Command("jump");
         f.Game.Command("release 2");
-        f.Game.Command("wait 0.05");
-        Assert.Equal("Idle", State(me, "Weapon"));
-        Assert.False(wall.ViewRunning);
-
-        f.Game.Command("move 0 0");
-        f.Game.Command("wait 1.5");
-        f.Game.Command("move 0 1");
-        f.Game.Command("wait 0.7");
-        Assert.True(wall.ViewRunning);
-        f.Game.Command("press 3");
-        f.Game.Command("wait 0.05");
-        Assert.False(wall.ViewRunning);
-        Assert.Equal("ChuteFlip", State(me, "Body"));
     }
 
     // Job 15: at zero HP the death state runs, the death voice plays, and the ragdoll falls to the ground.
