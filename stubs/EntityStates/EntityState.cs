@@ -215,39 +215,6 @@ namespace EntityStates
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
     }
 
-    // Frozen solid: no movement for the duration.
-    public class FrozenState : BaseState
-    {
-        public float freezeDuration = 0.35f;
-
-        public override void OnEnter()
-        {
-            base.OnEnter();
-            if (characterMotor) characterMotor.velocity = Vector3.zero;
-        }
-
-        public override void FixedUpdate()
-        {
-            base.FixedUpdate();
-            if (characterMotor) characterMotor.moveDirection = Vector3.zero;
-            if (fixedAge >= freezeDuration && isAuthority) outer.SetNextStateToMain();
-        }
-
-        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Frozen;
-    }
-
-    // Stunned: the body stands still for the duration.
-    public class StunState : BaseState
-    {
-        public float stunDuration = 0.35f;
-
-        public override void FixedUpdate()
-        {
-            base.FixedUpdate();
-            if (characterMotor) characterMotor.moveDirection = Vector3.zero;
-            if (fixedAge >= stunDuration && isAuthority) outer.SetNextStateToMain();
-        }
-
-        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Frozen;
-    }
+    // Frozen solid (the mod only tests for it; nothing here freezes a body).
+    public class FrozenState : BaseState { }
 }

@@ -1,8 +1,7 @@
 // Stand-in for R2API's PrefabAPI: a renamed copy of a prefab that stays a prefab (inactive in the
-// hierarchy, its components not running), with a fresh network asset id when it is networked.
+// hierarchy, its components not running).
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace R2API
 {
@@ -18,8 +17,6 @@ namespace R2API
             // Cloned straight under the prefab holder, so no Awake runs on the copy.
             GameObject clone = Object.Instantiate(g, RoR2.LegacyResourcesAPI.PrefabHolder);
             clone.name = nameToSet;
-            NetworkIdentity id = clone.GetComponent<NetworkIdentity>();
-            if (id) id.SetAssetId(NetworkHash128.FromName(nameToSet));
             if (registerNetwork) RegisterNetworkPrefab(clone);
             return clone;
         }

@@ -1,6 +1,6 @@
 // Stand-in for the game's RoR2.CharacterMaster, Inventory, PlayerCharacterMasterController,
-// CharacterDeathBehavior and SetStateOnHurt: the master spawns and links its body; death, stun and
-// freeze put the body's state machines into the right states (canBeHitStunned is kept as data).
+// CharacterDeathBehavior and SetStateOnHurt: the master spawns and links its body; death puts the
+// body's state machines into the right states.
 using System;
 using System.Collections.Generic;
 using EntityStates;
@@ -123,31 +123,10 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
-        public bool canBeHitStunned = true;
-        public bool canBeStunned = true;
-        public bool canBeFrozen = true;
 
         private void Awake()
         {
             if (!targetStateMachine) targetStateMachine = EntityStateMachine.FindByCustomName(gameObject, "Body");
-        }
-
-        private void IdleOthers()
-        {
-            if (idleStateMachine == null) return;
-            foreach (EntityStateMachine m in idleStateMachine) if (m) m.SetNextState(new Idle());
-        }
-
-        public void SetStun(float duration)
-        {
-            if (!canBeStunned || !targetStateMachine) return;
-            if (targetStateMachine.SetInterruptState(new StunState { stunDuration = duration }, InterruptPriority.Stun)) IdleOthers();
-        }
-
-        public void SetFrozen(float duration)
-        {
-            if (!canBeFrozen || !targetStateMachine) return;
-            if (targetStateMachine.SetInterruptState(new FrozenState { freezeDuration = duration }, InterruptPriority.Frozen)) IdleOthers();
         }
     }
 }

@@ -1,8 +1,7 @@
 // Stand-in for the game's RoR2.HealthComponent and its damage types (DamageInfo, DamageType,
 // DamageTypeCombo, DamageReport, DamageDealtMessage, GlobalEventManager): health,
-// shield and barrier, damage with armour, death events, healing and regeneration.
+// damage with armour, death events and regeneration.
 using System;
-using EntityStates;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -12,17 +11,8 @@ namespace RoR2
     public enum DamageType : uint
     {
         Generic = 0,
-        NonLethal = 1,
         BypassArmor = 2,
-        ResetCooldownsOnKill = 4,
-        SlowOnHit = 8,
-        Stun1s = 16,
-        Freeze2s = 32,
-        BypassOneShotProtection = 64,
-        Silent = 128,
-        BypassBlock = 256,
-        FallDamage = 512,
-        AOE = 1024
+        BypassOneShotProtection = 64
     }
 
     [Flags]
@@ -38,48 +28,27 @@ namespace RoR2
         Primary = 1,
         Secondary = 2,
         Utility = 4,
-        Special = 8,
-        Equipment = 16,
-        Hazard = 32
+        Special = 8
     }
 
     [Serializable]
     public struct DamageTypeCombo
     {
         public DamageType damageType;
-        public DamageTypeExtended damageTypeExtended;
         public DamageSource damageSource;
 
         public DamageTypeCombo(DamageType type, DamageTypeExtended extended, DamageSource source)
         {
             damageType = type;
-            damageTypeExtended = extended;
             damageSource = source;
         }
 
-        public static DamageTypeCombo Generic => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
-
-        public static implicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo(type, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
-        public static DamageTypeCombo operator |(DamageTypeCombo a, DamageType b) { a.damageType |= b; return a; }
-        public static DamageType operator &(DamageTypeCombo a, DamageType b) => a.damageType & b;
-
-        public bool Has(DamageType t) => (damageType & t) != 0;
         public override string ToString() => damageType + "/" + damageSource;
     }
 
     public enum DamageColorIndex : byte
     {
-        Default,
-        Poison,
-        CritHeal,
-        Item,
-        Fragile,
-        WeakPoint,
-        Heal,
-        Bleed,
-        DeathMark,
-        SuperBleed,
-        Count
+        Default
     }
 
     public class DamageInfo
@@ -102,37 +71,26 @@ namespace RoR2
         public readonly DamageInfo damageInfo;
         public readonly HealthComponent victim;
         public readonly CharacterBody victimBody;
-        public readonly TeamIndex victimTeamIndex;
         public readonly GameObject attacker;
         public readonly CharacterBody attackerBody;
-        public readonly TeamIndex attackerTeamIndex;
         public readonly float damageDealt;
-        public readonly DamageTypeCombo damageType;
 
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
         {
             this.damageInfo = damageInfo;
             this.victim = victim;
             this.damageDealt = damageDealt;
-            damageType = damageInfo.damageType;
             victimBody = victim ? victim.body : null;
-            victimTeamIndex = victimBody && victimBody.teamComponent ? victimBody.teamComponent.teamIndex : TeamIndex.None;
             attacker = damageInfo.attacker;
             attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
-            attackerTeamIndex = attackerBody && attackerBody.teamComponent ? attackerBody.teamComponent.teamIndex : TeamIndex.None;
         }
     }
 
-    // What clients are told about each dealt damage (numbers, kill credit).
+    // What clients are told about each dealt damage (who hit whom).
     public class DamageDealtMessage
     {
         public GameObject victim;
         public GameObject attacker;
-        public float damage;
-        public bool crit;
-        public Vector3 position;
-        public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
     }
 
     public class GlobalEventManager : MonoBehaviour
@@ -155,14 +113,8 @@ namespace RoR2
 
         private void Awake() { if (!_instance) _instance = this; }
 
-        // On-hit effects of a landed hit (no items exist here): the stun and freeze damage types.
-        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim)
-        {
-            if (damageInfo.procCoefficient <= 0f || !victim) return;
-            SetStateOnHurt s = victim.GetComponent<SetStateOnHurt>();
-            if (s && (damageInfo.damageType.damageType & DamageType.Stun1s) != 0) s.SetStun(1f);
-            if (s && (damageInfo.damageType.damageType & DamageType.Freeze2s) != 0) s.SetFrozen(2f * damageInfo.procCoefficient);
-        }
+        // On-hit effects of a landed hit on an enemy: none without items.
+        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) { }
 
         // Effects of any landed hit, enemy or not: none without items.
         public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { }
@@ -174,12 +126,7 @@ namespace RoR2
             var m = new DamageDealtMessage
             {
                 victim = report.victim ? report.victim.gameObject : null,
-                attacker = di.attacker,
-                damage = report.damageDealt,
-                crit = di.crit,
-                position = di.position,
-                damageType = di.damageType,
-                damageColorIndex = di.damageColorIndex
+                attacker = di.attacker
             };
             onClientDamageNotified?.Invoke(m);
         }
@@ -193,26 +140,21 @@ namespace RoR2
     public class HealthComponent : MonoBehaviour
     {
         [NonSerialized] public float health = -1f;
-        [NonSerialized] public float shield;
-        [NonSerialized] public float barrier;
-        public bool godMode;
 
         [NonSerialized] private CharacterBody _body;
         public CharacterBody body => _body ? _body : (_body = GetComponent<CharacterBody>());
         public float fullHealth => body ? body.maxHealth : 100f;
         public float fullCombinedHealth => fullHealth;
-        public float combinedHealth => health + shield + barrier;
+        public float combinedHealth => health;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
         public bool alive => health > 0f;
 
         [NonSerialized] private bool deathSent;
 
-        // Full health, no shield or barrier (the body's Start calls this once its stats exist).
+        // Full health (the body's Start calls this once its stats exist).
         public void ResetToFull()
         {
             health = fullHealth;
-            shield = 0f;
-            barrier = 0f;
             deathSent = false;
         }
 
@@ -229,12 +171,12 @@ namespace RoR2
 
         private bool Invincible()
         {
-            if (godMode || !body) return godMode;
+            if (!body) return false;
             BuffDef hidden = RoR2Content.Buffs.HiddenInvincibility;
             return hidden && body.HasBuff(hidden);
         }
 
-        // Server: armour, crit, barrier then shield then health, force, reports and death.
+        // Server: armour, crit, health, force, reports and death.
         public void TakeDamage(DamageInfo damageInfo)
         {
             if (!NetworkServer.active || damageInfo == null) return;
@@ -248,13 +190,8 @@ namespace RoR2
                 amount *= armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
             }
             amount = Mathf.Max(0f, amount);
-            if ((damageInfo.damageType.damageType & DamageType.NonLethal) != 0)
-                amount = Mathf.Min(amount, Mathf.Max(0f, combinedHealth - 1f));
 
-            float left = amount;
-            float fromBarrier = Mathf.Min(barrier, left); barrier -= fromBarrier; left -= fromBarrier;
-            float fromShield = Mathf.Min(shield, left); shield -= fromShield; left -= fromShield;
-            health -= left;
+            health -= amount;
             if (health < 0f) health = 0f;
 
             ApplyForce(damageInfo);
@@ -287,26 +224,14 @@ namespace RoR2
             var di = new DamageInfo
             {
                 attacker = killerOverride,
-                inflictor = inflictorOverride,
                 damage = combinedHealth,
-                position = body ? body.corePosition : transform.position,
-                damageType = damageType,
-                procCoefficient = 0f
+                damageType = damageType
             };
             float before = combinedHealth;
-            health = 0f; shield = 0f; barrier = 0f;
+            health = 0f;
             var report = new DamageReport(di, this, before);
             GlobalEventManager.ServerDamageDealt(report);
             Death(report);
-        }
-
-        // Server: adds health up to the maximum; returns what was added.
-        public float Heal(float amount, bool nonRegen = true)
-        {
-            if (!NetworkServer.active || !alive || amount <= 0f) return 0f;
-            float before = health;
-            health = Mathf.Min(fullHealth, health + amount);
-            return health - before;
         }
     }
 }

@@ -2,38 +2,22 @@
 // EffectData, EffectComponent, EffectManager (spawns an effect prefab with its data),
 // VFXAttributes and DestroyOnTimer.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace RoR2
 {
     public class EffectDef
     {
         public GameObject prefab;
-        public EffectIndex index = EffectIndex.Invalid;
 
-        public EffectDef() { }
         public EffectDef(GameObject prefab) { this.prefab = prefab; }
-        public EffectComponent prefabEffectComponent => prefab ? prefab.GetComponent<EffectComponent>() : null;
     }
 
     public static class EffectCatalog
     {
         static EffectDef[] defs = new EffectDef[0];
 
-        internal static void SetEntries(EffectDef[] list)
-        {
-            defs = list;
-            for (int i = 0; i < list.Length; i++)
-            {
-                list[i].index = (EffectIndex)i;
-                EffectComponent c = list[i].prefabEffectComponent;
-                if (c) c.effectIndex = (EffectIndex)i;
-            }
-        }
-
-        public static EffectDef GetEffectDef(EffectIndex i) => (int)i >= 0 && (int)i < defs.Length ? defs[(int)i] : null;
+        internal static void SetEntries(EffectDef[] list) { defs = list; }
 
         public static EffectIndex FindEffectIndexFromPrefab(GameObject prefab)
         {
@@ -47,14 +31,8 @@ namespace RoR2
         public Vector3 origin;
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f;
-        public Color32 color = new Color32(255, 255, 255, 255);
         public GameObject rootObject;
-        public int modelChildIndex = -1;
         public float genericFloat;
-        public Vector3 start;
-
-        public EffectData() { }
-        public EffectData(Vector3 origin) { this.origin = origin; }
 
         public EffectData Clone() => (EffectData)MemberwiseClone();
     }
@@ -63,28 +41,14 @@ namespace RoR2
     public class EffectComponent : MonoBehaviour
     {
         [NonSerialized] public EffectData effectData;
-        [NonSerialized] public EffectIndex effectIndex = EffectIndex.Invalid;
         public bool positionAtReferencedTransform;
         public bool parentToReferencedTransform;
         public bool applyScale;
-        public bool disregardZScale;
-        public string soundName;
 
         void Start()
         {
             if (effectData == null) return;
-            Transform refT = null;
-            if (effectData.rootObject)
-            {
-                refT = effectData.rootObject.transform;
-                if (effectData.modelChildIndex >= 0)
-                {
-                    var ml = effectData.rootObject.GetComponent<ModelLocator>();
-                    var loc = ml && ml.modelTransform ? ml.modelTransform.GetComponent<ChildLocator>() : null;
-                    Transform c = loc ? loc.FindChild(effectData.modelChildIndex) : null;
-                    if (c) refT = c;
-                }
-            }
+            Transform refT = effectData.rootObject ? effectData.rootObject.transform : null;
             if (refT)
             {
                 if (positionAtReferencedTransform)
@@ -97,27 +61,24 @@ namespace RoR2
             if (applyScale)
             {
                 float s = effectData.scale;
-                transform.localScale = new Vector3(s, s, disregardZScale ? transform.localScale.z : s);
+                transform.localScale = new Vector3(s, s, s);
             }
-            if (!string.IsNullOrEmpty(soundName)) AkSoundEngine.PostEvent(soundName, gameObject);
         }
     }
 
     public class VFXAttributes : MonoBehaviour
     {
-        public enum VFXPriority { Low, Medium, Always }
-        public enum VFXIntensity { Low, Medium, High }
+        public enum VFXPriority { Medium, Always }
+        public enum VFXIntensity { Low }
 
         public VFXPriority vfxPriority;
         public VFXIntensity vfxIntensity;
-        public Light[] optionalLights;
     }
 
     /// <summary>Destroys its GameObject once it has lived duration seconds.</summary>
     public class DestroyOnTimer : MonoBehaviour
     {
         public float duration;
-        public bool resetAgeOnDisable;
         [NonSerialized] float age;
 
         void FixedUpdate()
@@ -125,21 +86,11 @@ namespace RoR2
             age += Time.fixedDeltaTime;
             if (age >= duration) Destroy(gameObject);
         }
-
-        void OnDisable() { if (resetAgeOnDisable) age = 0f; }
     }
 
     public static class EffectManager
     {
-        /// <summary>Every effect spawned, newest last (the host may read or clear it).</summary>
-        public static readonly List<GameObject> spawned = new List<GameObject>();
         public static event Action<GameObject, EffectData> onEffectSpawned;
-
-        public static void SpawnEffect(EffectIndex effectIndex, EffectData effectData, bool transmit)
-        {
-            EffectDef def = EffectCatalog.GetEffectDef(effectIndex);
-            if (def != null && def.prefab) SpawnEffect(def.prefab, effectData, transmit);
-        }
 
         /// <summary>
         /// Instantiates the prefab at the data's origin and rotation, hands it a copy of the data
@@ -158,8 +109,6 @@ namespace RoR2
             EffectComponent ec = go.GetComponent<EffectComponent>();
             if (ec) ec.effectData = effectData.Clone();
             else if (effectData.scale != 1f) go.transform.localScale = Vector3.one * effectData.scale;
-            spawned.Add(go);
-            if (spawned.Count > 256) spawned.RemoveAt(0);
             onEffectSpawned?.Invoke(go, effectData);
         }
     }

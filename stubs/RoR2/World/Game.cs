@@ -94,7 +94,6 @@ namespace RoR2
             {
                 RoR2Application.ResetLoad();
                 LocalUserManager.RemoveAll();
-                EffectManager.spawned.Clear();
                 PauseManager.isPaused = false;
                 FadeToBlackManager.alpha = 0f;
             };

@@ -85,7 +85,7 @@ namespace RoR2
             pack.masterPrefabs.Add(masters.ToArray());
             pack.effectDefs.Add(new[] { new EffectDef(LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/OmniEffect/OmniExplosionVFXQuick")) });
             pack.entityStateTypes.Add(new[] { typeof(EntityStates.Idle), typeof(EntityStates.SpawnTeleporterState), typeof(EntityStates.GenericCharacterMain),
-                typeof(EntityStates.GenericCharacterDeath), typeof(EntityStates.FrozenState), typeof(EntityStates.StunState) });
+                typeof(EntityStates.GenericCharacterDeath), typeof(EntityStates.FrozenState) });
             args.ReportProgress(1f);
             yield break;
         }

@@ -159,7 +159,7 @@ namespace RoR2
         static GameObject Body(string name, string token, float health, float speed, float radius, float height, bool champion)
         {
             GameObject go = Node(name, PrefabHolder, Vector3.zero);
-            go.AddComponent<NetworkIdentity>().localPlayerAuthority = true;
+            go.AddComponent<NetworkIdentity>();
             CapsuleCollider cap = go.AddComponent<CapsuleCollider>();
             cap.radius = radius;
             cap.height = height;
@@ -211,7 +211,6 @@ namespace RoR2
             SetStateOnHurt hurtState = go.AddComponent<SetStateOnHurt>();
             hurtState.targetStateMachine = bodyMachine;
             hurtState.idleStateMachine = new[] { weapon };
-            hurtState.canBeHitStunned = !champion;
 
             CameraTargetParams ctp = go.AddComponent<CameraTargetParams>();
             var ccp = ScriptableObject.CreateInstance<CharacterCameraParams>();
@@ -274,15 +273,11 @@ namespace RoR2
             GameObject go = Node(name, PrefabHolder, Vector3.zero);
             EffectComponent ec = go.AddComponent<EffectComponent>();
             ec.applyScale = true;
-            VFXAttributes vfx = go.AddComponent<VFXAttributes>();
-            vfx.vfxPriority = VFXAttributes.VFXPriority.Always;
-            vfx.vfxIntensity = VFXAttributes.VFXIntensity.Medium;
             go.AddComponent<DestroyOnTimer>().duration = 1.5f;
             Light l = Node("Point Light", go.transform, Vector3.zero).AddComponent<Light>();
             l.range = 8f;
             l.intensity = 6f;
             l.color = new Color(1f, 0.65f, 0.3f);
-            vfx.optionalLights = new[] { l };
             return go;
         }
 

@@ -23,14 +23,8 @@ namespace UnityEngine.Networking
             }
         }
 
-        public bool isServer => netIdentity && netIdentity.isServer;
-        public bool isClient => netIdentity && netIdentity.isClient;
         public bool isLocalPlayer => netIdentity && netIdentity.isLocalPlayer;
         public bool hasAuthority => netIdentity && netIdentity.hasAuthority;
-        public bool localPlayerAuthority => netIdentity && netIdentity.localPlayerAuthority;
-        public NetworkInstanceId netId => netIdentity ? netIdentity.netId : NetworkInstanceId.Zero;
-        public NetworkConnection connectionToServer => netIdentity ? netIdentity.connectionToServer : null;
-        public NetworkConnection connectionToClient => netIdentity ? netIdentity.connectionToClient : null;
 
         protected uint syncVarDirtyBits => dirty;
         public void SetDirtyBit(uint bits) { dirty |= bits; }
@@ -65,7 +59,7 @@ namespace UnityEngine.Networking
         {
             if (!NetworkServer.active) { Debug.LogWarning("RPC " + rpcName + " called on client."); return; }
             writer.FinishMessage();
-            NetworkServer.localConnection.SendBytes(writer.ToArray(), channelId);
+            NetworkServer.localConnection.SendBytes(writer.ToArray());
         }
         protected void SendCommandInternal(NetworkWriter writer, int channelId, string cmdName)
         {
@@ -73,7 +67,7 @@ namespace UnityEngine.Networking
             var conn = NetworkClient.localConnection;
             if (conn == null) { Debug.LogWarning("Command " + cmdName + " sent with no client."); return; }
             writer.FinishMessage();
-            conn.SendBytes(writer.ToArray(), channelId);
+            conn.SendBytes(writer.ToArray());
         }
 
         // Handles an RPC or command body (after size and type): finds the object and its

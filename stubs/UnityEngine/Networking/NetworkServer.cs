@@ -10,12 +10,10 @@ namespace UnityEngine.Networking
     {
         public static bool active { get; set; }
 
-        // The server's connection to the local client, and the list of all (just that one).
-        public static readonly NetworkConnection localConnection = new NetworkConnection(0, true);
-        public static readonly List<NetworkConnection> connections = new List<NetworkConnection> { localConnection };
+        // The server's connection to the local client.
+        public static readonly NetworkConnection localConnection = new NetworkConnection();
 
         private static readonly Dictionary<uint, NetworkIdentity> objects = new Dictionary<uint, NetworkIdentity>();
-        private static readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
         private static uint nextId = 1;
 
         // Host entry: server and local client active, Sync hooked to the frame loop.
@@ -27,33 +25,18 @@ namespace UnityEngine.Networking
             Host.AfterFixed += Sync;
         }
 
-        // Tests: forget spawned objects and queued bytes; handlers stay registered.
-        public static void Reset()
-        {
-            foreach (var i in new List<NetworkIdentity>(objects.Values)) if (i) i.OnUnspawn();
-            objects.Clear();
-            nextId = 1;
-            localConnection.Clear();
-            NetworkClient.localConnection.Clear();
-            active = false;
-            NetworkClient.active = false;
-        }
-
-        public static void RegisterHandler(short msgType, NetworkMessageDelegate handler) { handlers[msgType] = handler; }
-
-        public static bool Spawn(GameObject obj) => Spawn(obj, null, false);
-        public static bool Spawn(GameObject obj, NetworkHash128 assetId) => Spawn(obj, null, false);
+        public static bool Spawn(GameObject obj) => Spawn(obj, false);
         public static bool AddPlayerForConnection(NetworkConnection conn, GameObject player, short playerControllerId)
-            => Spawn(player, conn ?? localConnection, true);
+            => Spawn(player, true);
 
-        private static bool Spawn(GameObject obj, NetworkConnection owner, bool player)
+        private static bool Spawn(GameObject obj, bool player)
         {
             if (!active) { Debug.LogError("NetworkServer.Spawn: server is not active"); return false; }
             var ident = obj ? obj.GetComponent<NetworkIdentity>() : null;
             if (!ident) { Debug.LogError("NetworkServer.Spawn: " + (obj ? obj.name : "null") + " has no NetworkIdentity"); return false; }
             if (!ident.netId.IsEmpty() && objects.ContainsKey(ident.netId.Value)) return true;
             var nid = new NetworkInstanceId(nextId++);
-            ident.OnSpawn(nid, owner, player);
+            ident.OnSpawn(nid, player);
             objects[nid.Value] = ident;
             foreach (var b in ident.Behaviours) b.OnStartServer();
             foreach (var b in ident.Behaviours)
@@ -68,7 +51,7 @@ namespace UnityEngine.Networking
             w.Write(nid);
             foreach (var b in ident.Behaviours) b.OnSerialize(w, true);
             w.FinishMessage();
-            localConnection.SendBytes(w.ToArray(), Channels.DefaultReliable);
+            localConnection.SendBytes(w.ToArray());
             return true;
         }
 
@@ -103,12 +86,6 @@ namespace UnityEngine.Networking
             return i ? i.gameObject : null;
         }
 
-        public static bool SendByChannelToAll(short msgType, MessageBase msg, int channelId)
-        {
-            foreach (var c in connections) c.SendByChannel(msgType, msg, channelId);
-            return true;
-        }
-
         // One network tick: dirty state goes out (all behaviours of an identity in order, as
         // UpdateVars), then both inboxes are handled: the server's first (commands), then the
         // client's (spawn payloads, state, RPCs).
@@ -126,7 +103,7 @@ namespace UnityEngine.Networking
                 w.Write(ident.netId);
                 foreach (var b in ident.Behaviours) { b.OnSerialize(w, false); b.ClearAllDirtyBits(); }
                 w.FinishMessage();
-                localConnection.SendBytes(w.ToArray(), Channels.DefaultReliable);
+                localConnection.SendBytes(w.ToArray());
             }
             Drain(NetworkClient.localConnection, true);
             if (NetworkClient.active) Drain(localConnection, false);
@@ -136,18 +113,18 @@ namespace UnityEngine.Networking
         // Messages queued while handling go out in the same Sync, up to a bound.
         private static void Drain(NetworkConnection from, bool toServer)
         {
-            for (int n = 0; n < 10000 && from.TryTake(out var bytes, out int channel); n++)
+            for (int n = 0; n < 10000 && from.TryTake(out var bytes); n++)
             {
                 var r = new NetworkReader(bytes);
                 int size = r.ReadUInt16();
                 short type = r.ReadInt16();
                 if (size != bytes.Length - 4) Debug.LogWarning("Network: message " + type + " size " + size + " != " + (bytes.Length - 4));
-                try { Handle(type, r, toServer ? from : localConnection, toServer, channel); }
+                try { Handle(type, r, toServer); }
                 catch (Exception e) { Debug.LogError("Network: message " + type + " failed: " + e); }
             }
         }
 
-        private static void Handle(short type, NetworkReader r, NetworkConnection conn, bool toServer, int channel)
+        private static void Handle(short type, NetworkReader r, bool toServer)
         {
             if (toServer && type == MsgType.Command) { NetworkBehaviour.Invoke(r, true); return; }
             if (!toServer && type == MsgType.Rpc) { NetworkBehaviour.Invoke(r, false); return; }
@@ -161,9 +138,7 @@ namespace UnityEngine.Networking
                     Debug.LogWarning("Network: " + ident.name + " state read " + r.Position + " of " + r.Length + " bytes");
                 return;
             }
-            if (toServer && handlers.TryGetValue(type, out var h))
-                h(new NetworkMessage { msgType = type, conn = conn, reader = r, channelId = channel });
-            else Debug.LogWarning("Network: no handler for message type " + type);
+            Debug.LogWarning("Network: no handler for message type " + type);
         }
     }
 
@@ -171,12 +146,11 @@ namespace UnityEngine.Networking
     {
         public static bool active { get; set; }
         // The local client's connection to the server.
-        public static readonly NetworkConnection localConnection = new NetworkConnection(0, true);
+        public static readonly NetworkConnection localConnection = new NetworkConnection();
     }
 
     public static class ClientScene
     {
-        public static bool ready => NetworkClient.active;
         public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkServer.FindLocalObject(netId);
     }
 }

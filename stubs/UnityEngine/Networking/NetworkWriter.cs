@@ -1,8 +1,7 @@
 // Stand-in for Unity's UNET UnityEngine.Networking.NetworkWriter / NetworkReader: a real growing
-// byte buffer, little-endian fixed-size values, 7-bit packed unsigned ints, strings as ushort
-// length + UTF-8, objects by the netId of their NetworkIdentity.
+// byte buffer, little-endian fixed-size values, 7-bit packed unsigned ints, objects by the netId
+// of their NetworkIdentity.
 using System;
-using System.Text;
 
 namespace UnityEngine.Networking
 {
@@ -12,8 +11,6 @@ namespace UnityEngine.Networking
         private int pos;
 
         public NetworkWriter() { }
-
-        public short Position => (short)pos;
 
         public void SeekZero() { pos = 0; }
         public byte[] ToArray() { var a = new byte[pos]; Array.Copy(buf, a, pos); return a; }
@@ -45,26 +42,7 @@ namespace UnityEngine.Networking
         public void Write(ushort v) => Le(v, 2);
         public void Write(int v) => Le((uint)v, 4);
         public void Write(uint v) => Le(v, 4);
-        public void Write(long v) => Le((ulong)v, 8);
-        public void Write(ulong v) => Le(v, 8);
         public void Write(float v) => Write(BitConverter.SingleToUInt32Bits(v));
-        public void Write(double v) => Write(BitConverter.DoubleToUInt64Bits(v));
-
-        public void Write(string v)
-        {
-            if (v == null) { Write((ushort)0); return; }
-            var b = Encoding.UTF8.GetBytes(v);
-            if (b.Length >= 32768) throw new IndexOutOfRangeException("NetworkWriter: string too long");
-            Write((ushort)b.Length);
-            Write(b, b.Length);
-        }
-
-        public void Write(byte[] buffer, int count)
-        {
-            Grow(count);
-            Array.Copy(buffer, 0, buf, pos, count);
-            pos += count;
-        }
 
         // 7 bits per byte, high bit set while more bytes follow.
         public void WritePackedUInt64(ulong v)
@@ -78,15 +56,9 @@ namespace UnityEngine.Networking
         }
         public void WritePackedUInt32(uint v) => WritePackedUInt64(v);
 
-        public void Write(Vector2 v) { Write(v.x); Write(v.y); }
         public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }
-        public void Write(Vector4 v) { Write(v.x); Write(v.y); Write(v.z); Write(v.w); }
-        public void Write(Quaternion v) { Write(v.x); Write(v.y); Write(v.z); Write(v.w); }
-        public void Write(Color v) { Write(v.r); Write(v.g); Write(v.b); Write(v.a); }
-        public void Write(Color32 v) { Write(v.r); Write(v.g); Write(v.b); Write(v.a); }
 
         public void Write(NetworkInstanceId v) => WritePackedUInt32(v.Value);
-        public void Write(NetworkHash128 v) { Write(v.lo); Write(v.hi); }
 
         // An object goes out as its netId; null, destroyed or unidentified objects as 0.
         public void Write(NetworkIdentity v) => WritePackedUInt32(v ? v.netId.Value : 0u);
@@ -95,8 +67,6 @@ namespace UnityEngine.Networking
             var id = v ? v.GetComponent<NetworkIdentity>() : null;
             Write(id);
         }
-
-        public void Write(MessageBase msg) => msg.Serialize(this);
     }
 
     public class NetworkReader
@@ -107,11 +77,9 @@ namespace UnityEngine.Networking
 
         public NetworkReader() : this(new byte[0]) { }
         public NetworkReader(byte[] buffer) { buf = buffer; len = buffer.Length; }
-        public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
 
         public uint Position => (uint)pos;
         public int Length => len;
-        public void SeekZero() { pos = 0; }
 
         private void Need(int n)
         {
@@ -136,25 +104,6 @@ namespace UnityEngine.Networking
         public uint ReadUInt32() => (uint)Le(4);
         public float ReadSingle() => BitConverter.UInt32BitsToSingle(ReadUInt32());
 
-        public string ReadString()
-        {
-            int n = ReadUInt16();
-            if (n == 0) return "";
-            Need(n);
-            var s = Encoding.UTF8.GetString(buf, pos, n);
-            pos += n;
-            return s;
-        }
-
-        public byte[] ReadBytes(int count)
-        {
-            Need(count);
-            var a = new byte[count];
-            Array.Copy(buf, pos, a, 0, count);
-            pos += count;
-            return a;
-        }
-
         public ulong ReadPackedUInt64()
         {
             ulong v = 0;
@@ -178,13 +127,6 @@ namespace UnityEngine.Networking
         {
             var id = ReadNetworkIdentity();
             return id ? id.gameObject : null;
-        }
-
-        public T ReadMessage<T>() where T : MessageBase, new()
-        {
-            var m = new T();
-            m.Deserialize(this);
-            return m;
         }
     }
 }
