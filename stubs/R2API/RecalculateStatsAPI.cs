@@ -14,17 +14,8 @@ namespace R2API
         // Each field adds to the body's stat computation (see CharacterBody.RecalculateStats).
         public class StatHookEventArgs
         {
-            public float baseHealthAdd, healthMultAdd;
-            public float baseRegenAdd, regenMultAdd;
-            public float baseMoveSpeedAdd, moveSpeedMultAdd, moveSpeedReductionMultAdd, sprintSpeedAdd;
-            public int moveSpeedRootCount;
-            public float baseJumpPowerAdd, jumpPowerMultAdd;
-            public int jumpCountAdd;
-            public float baseDamageAdd, damageMultAdd;
-            public float baseAttackSpeedAdd, attackSpeedMultAdd;
-            public float critAdd;
-            public float armorAdd;
-            public float cooldownMultAdd;
+            public float baseRegenAdd;
+            public float moveSpeedReductionMultAdd;
         }
 
         // Every handler runs; one that throws does not stop the others.

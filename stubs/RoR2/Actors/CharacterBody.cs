@@ -14,17 +14,8 @@ namespace RoR2
         [Flags]
         public enum BodyFlags
         {
-            None = 0,
-            IgnoreFallDamage = 1,
-            Mechanical = 2,
             Masterless = 4,
-            ImmuneToGoo = 8,
-            IsSprintingExempt = 16,
-            ResistantToAOE = 32,
-            SprintAnyDirection = 64,
-            Void = 1024,
-            ImmuneToExecutes = 2048,
-            ImmuneToVoidDeath = 4096
+            ImmuneToExecutes = 2048
         }
 
         private static readonly List<CharacterBody> instancesList = new List<CharacterBody>();
@@ -37,7 +28,6 @@ namespace RoR2
         public Texture portraitIcon;
         public Color bodyColor = Color.clear;
         public BodyFlags bodyFlags;
-        public HullClassification hullClassification;
         public BodyIndex bodyIndex = BodyIndex.None;
         public Transform coreTransform;
         public Transform aimOriginTransform;
@@ -73,9 +63,8 @@ namespace RoR2
         [NonSerialized] public CharacterMaster master;
         public Inventory inventory => master ? master.inventory : null;
         public float radius { get; private set; } = 1f;
-        public bool isElite { get; set; }
-        private bool _isBoss;
-        public bool isBoss { get => _isBoss || (master && master.isBoss); set => _isBoss = value; }
+        public bool isElite { get; }
+        public bool isBoss { get; }
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public bool hasEffectiveAuthority => ActorUtil.HasEffectiveAuthority(gameObject);
         public bool isFlying => !characterMotor || characterMotor.isFlying;
@@ -206,8 +195,6 @@ namespace RoR2
             statsDirty = true;
         }
 
-        public void AddBuff(BuffIndex buffIndex) => AddBuff(BuffCatalog.GetBuffDef(buffIndex));
-
         public void RemoveBuff(BuffDef buffDef)
         {
             if (!buffDef) return;
@@ -217,8 +204,6 @@ namespace RoR2
             else buffs[buffDef] = n - 1;
             statsDirty = true;
         }
-
-        public void RemoveBuff(BuffIndex buffIndex) => RemoveBuff(BuffCatalog.GetBuffDef(buffIndex));
 
         // A stackable buff gets a new stack with its own timer; a single one has its timer raised.
         public void AddTimedBuff(BuffDef buffDef, float duration)
@@ -234,17 +219,13 @@ namespace RoR2
             AddBuff(buffDef);
         }
 
-        public void AddTimedBuff(BuffIndex buffIndex, float duration) => AddTimedBuff(BuffCatalog.GetBuffDef(buffIndex), duration);
-
         public int GetBuffCount(BuffDef buffDef)
         {
             int n;
             return buffDef && buffs.TryGetValue(buffDef, out n) ? n : 0;
         }
 
-        public int GetBuffCount(BuffIndex buffIndex) => GetBuffCount(BuffCatalog.GetBuffDef(buffIndex));
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
-        public bool HasBuff(BuffIndex buffIndex) => GetBuffCount(buffIndex) > 0;
 
         // The buffs present, with their counts (for status printing).
         public IEnumerable<KeyValuePair<BuffDef, int>> activeBuffs => buffs;
@@ -261,39 +242,29 @@ namespace RoR2
             RecalculateStatsAPI.Invoke(this, a);
 
             float oldMaxHealth = maxHealth;
-            maxHealth = Mathf.Max(1f, (baseMaxHealth + levelMaxHealth * lv + a.baseHealthAdd) * (1f + a.healthMultAdd));
-            regen = (baseRegen + levelRegen * lv + a.baseRegenAdd) * (1f + a.regenMultAdd);
-            float speed = (baseMoveSpeed + a.baseMoveSpeedAdd) * (1f + a.moveSpeedMultAdd);
+            maxHealth = Mathf.Max(1f, baseMaxHealth + levelMaxHealth * lv);
+            regen = baseRegen + levelRegen * lv + a.baseRegenAdd;
+            float speed = baseMoveSpeed;
             speed /= 1f + Mathf.Max(0f, a.moveSpeedReductionMultAdd);
-            if (a.moveSpeedRootCount > 0) speed = 0f;
-            if (_isSprinting) speed *= sprintingSpeedMultiplier + a.sprintSpeedAdd;
+            if (_isSprinting) speed *= sprintingSpeedMultiplier;
             moveSpeed = Mathf.Max(0f, speed);
             acceleration = baseMoveSpeed > 0f ? baseAcceleration * moveSpeed / baseMoveSpeed : baseAcceleration;
-            jumpPower = (baseJumpPower + a.baseJumpPowerAdd) * (1f + a.jumpPowerMultAdd);
-            maxJumpCount = Mathf.Max(0, baseJumpCount + a.jumpCountAdd);
-            damage = (baseDamage + levelDamage * lv + a.baseDamageAdd) * (1f + a.damageMultAdd);
-            attackSpeed = (baseAttackSpeed + a.baseAttackSpeedAdd) * (1f + a.attackSpeedMultAdd);
-            crit = baseCrit + a.critAdd;
-            armor = baseArmor + a.armorAdd;
+            jumpPower = baseJumpPower;
+            maxJumpCount = Mathf.Max(0, baseJumpCount);
+            damage = baseDamage + levelDamage * lv;
+            attackSpeed = baseAttackSpeed;
+            crit = baseCrit;
+            armor = baseArmor;
 
             // A higher maximum keeps the same missing health.
             if (healthComponent && oldMaxHealth > 0f && maxHealth > oldMaxHealth && healthComponent.alive)
                 healthComponent.health += maxHealth - oldMaxHealth;
             if (healthComponent && healthComponent.health > maxHealth) healthComponent.health = maxHealth;
-            if (skillLocator) skillLocator.OnStatsChanged(a.cooldownMultAdd);
             // Each Backup Magazine held gives the secondary one more charge.
             if (skillLocator && skillLocator.secondary) skillLocator.secondary.bonusStockFromBody = inventory ? inventory.GetItemCount(RoR2Content.Items.SecondarySkillMagazine) : 0;
         }
 
         public override string ToString() => name;
-    }
-
-    public enum HullClassification
-    {
-        Human,
-        Golem,
-        BeetleQueen,
-        Count
     }
 
     // Stand-in for the game's RoR2.RigidbodyMotor: moves a rigidbody body by its moveVector.

@@ -12,7 +12,6 @@ namespace RoR2
     public class CharacterMaster : MonoBehaviour
     {
         public GameObject bodyPrefab;
-        public bool isBoss;
         [SerializeField] private TeamIndex _teamIndex = TeamIndex.Monster;
         [NonSerialized] public Loadout loadout = new Loadout();
 

@@ -87,9 +87,8 @@ namespace RoR2.Skills
         }
 
         public Variant[] variants = new Variant[0];
-        public uint defaultVariantIndex;
 
-        public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
+        public SkillDef defaultSkillDef => variants != null && variants.Length > 0 ? variants[0].skillDef : null;
 
     }
 }
@@ -139,10 +138,6 @@ namespace RoR2
 
         public CharacterBody characterBody => _body ? _body : (_body = GetComponent<CharacterBody>());
         public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
-        public bool isCombatSkill => skillDef && skillDef.isCombatSkill;
-        public string skillNameToken => skillDef ? skillDef.skillNameToken : null;
-        public string skillDescriptionToken => skillDef ? skillDef.skillDescriptionToken : null;
-        public Sprite icon => skillDef ? skillDef.GetCurrentIcon(this) : null;
 
         public EntityStateMachine stateMachine
         {
@@ -232,8 +227,6 @@ namespace RoR2
         }
 
         public void OnExecute() { if (skillDef) skillDef.OnExecute(this); }
-
-        public void Reset() { rechargeStopwatch = 0f; stock = maxStock; }
     }
 
     // The body's skill slots.
@@ -276,12 +269,6 @@ namespace RoR2
             if (skill == utility) return SkillSlot.Utility;
             if (skill == special) return SkillSlot.Special;
             return SkillSlot.None;
-        }
-
-        // The body's cooldown modifier from the stat hook reaches every slot.
-        internal void OnStatsChanged(float cooldownMultAdd)
-        {
-            foreach (GenericSkill s in allSkills) s.cooldownScale = Mathf.Max(0f, 1f + cooldownMultAdd);
         }
     }
 }

@@ -65,10 +65,10 @@ namespace RoR2
             {
                 switch (name)
                 {
-                    case "CommandoBody": return Body(name, "COMMANDO_BODY_NAME", 110f, 7f, 0.5f, 1.82f, false);
-                    case "MercBody": return Body(name, "MERC_BODY_NAME", 110f, 7f, 0.5f, 1.82f, false);
-                    case "LemurianBody": return Body(name, "LEMURIAN_BODY_NAME", 80f, 6f, 0.6f, 1.9f, false);
-                    case "TitanBody": return Body(name, "TITAN_BODY_NAME", 2100f, 5f, 1.6f, 7f, true);
+                    case "CommandoBody": return Body(name, 110f, 7f, 0.5f, 1.82f, false);
+                    case "MercBody": return Body(name, 110f, 7f, 0.5f, 1.82f, false);
+                    case "LemurianBody": return Body(name, 80f, 6f, 0.6f, 1.9f, false);
+                    case "TitanBody": return Body(name, 2100f, 5f, 1.6f, 7f, true);
                 }
             }
             else if (path.StartsWith("Prefabs/CharacterMasters/"))
@@ -156,7 +156,7 @@ namespace RoR2
             return r;
         }
 
-        static GameObject Body(string name, string token, float health, float speed, float radius, float height, bool champion)
+        static GameObject Body(string name, float health, float speed, float radius, float height, bool champion)
         {
             GameObject go = Node(name, PrefabHolder, Vector3.zero);
             go.AddComponent<NetworkIdentity>();
@@ -164,14 +164,12 @@ namespace RoR2
             cap.radius = radius;
             cap.height = height;
             CharacterBody body = go.AddComponent<CharacterBody>();
-            body.baseNameToken = token;
             body.baseMaxHealth = health;
             body.levelMaxHealth = health * 0.3f;
             body.baseMoveSpeed = speed;
             body.baseDamage = champion ? 40f : 12f;
             body.levelDamage = body.baseDamage * 0.2f;
             body.isChampion = champion;
-            body.hullClassification = champion ? HullClassification.BeetleQueen : HullClassification.Human;
             body.coreTransform = go.transform;
             body.aimOriginTransform = Node("AimOrigin", go.transform, new Vector3(0f, height * 0.3f, 0f)).transform;
             go.AddComponent<CharacterMotor>();
@@ -189,10 +187,10 @@ namespace RoR2
             dir.targetTransform = modelBase.transform;
 
             SkillLocator skills = go.AddComponent<SkillLocator>();
-            skills.primary = Slot(go, "Primary");
-            skills.secondary = Slot(go, "Secondary");
-            skills.utility = Slot(go, "Utility");
-            skills.special = Slot(go, "Special");
+            skills.primary = go.AddComponent<GenericSkill>();
+            skills.secondary = go.AddComponent<GenericSkill>();
+            skills.utility = go.AddComponent<GenericSkill>();
+            skills.special = go.AddComponent<GenericSkill>();
 
             EntityStateMachine bodyMachine = go.AddComponent<EntityStateMachine>();
             bodyMachine.customName = "Body";
@@ -220,13 +218,6 @@ namespace RoR2
             ctp.cameraParams = ccp;
             ctp.cameraPivotTransform = Node("CameraPivot", go.transform, Vector3.zero).transform;
             return go;
-        }
-
-        static GenericSkill Slot(GameObject go, string slot)
-        {
-            GenericSkill s = go.AddComponent<GenericSkill>();
-            s.skillName = slot;
-            return s;
         }
 
         static GameObject Display(string name)

@@ -103,7 +103,7 @@ namespace UnityEngine
     [Flags]
     public enum MeshColliderCookingOptions
     {
-        None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16
+        CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16
     }
 
     /// <summary>
@@ -113,7 +113,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         [SerializeField] Mesh m_Mesh;
-        public bool convex;
         public MeshColliderCookingOptions cookingOptions = MeshColliderCookingOptions.CookForFasterSimulation
             | MeshColliderCookingOptions.EnableMeshCleaning | MeshColliderCookingOptions.WeldColocatedVertices
             | MeshColliderCookingOptions.UseFastMidphase;

@@ -17,14 +17,12 @@ namespace UnityEngine
         internal int m_Tri;             // triangle index + 1, so the default reads -1
         internal Collider m_Collider;
 
-        public Vector3 point { get => m_Point; set => m_Point = value; }
+        public Vector3 point => m_Point;
         public Vector3 normal { get => m_Normal; set => m_Normal = value; }
-        public float distance { get => m_Distance; set => m_Distance = value; }
-        public Vector3 barycentricCoordinate { get => m_Bary; set => m_Bary = value; }
+        public float distance => m_Distance;
+        public Vector3 barycentricCoordinate => m_Bary;
         public int triangleIndex => m_Tri - 1;
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider ? m_Collider.attachedRigidbody : null;
     }
 
     public static partial class Physics
@@ -126,9 +124,6 @@ namespace UnityEngine
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = D, QTI queryTriggerInteraction = G)
         { return First(Rays(origin, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo); }
-
-        public static bool Raycast(Ray ray, float maxDistance = Inf, int layerMask = D, QTI queryTriggerInteraction = G)
-        { return Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction); }
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = D, QTI queryTriggerInteraction = G)
         { return Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction); }

@@ -1,5 +1,5 @@
-// Stand-in for Unity's UnityEngine.Rigidbody, Joint/CharacterJoint, SoftJointLimit, ForceMode and
-// the rigidbody enums, plus the simple simulation Physics.Simulate runs after each fixed step:
+// Stand-in for Unity's UnityEngine.Rigidbody, Joint/CharacterJoint and SoftJointLimit, plus the
+// simple simulation Physics.Simulate runs after each fixed step:
 // gravity and drag integration, position projection of joints onto their connected bodies,
 // push-out from static colliders (a ragdoll falls and rests on the ground), and the trigger
 // messages OnTriggerEnter/Stay/Exit for trigger colliders overlapping others.
@@ -9,17 +9,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16,
-        FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
-    }
-
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-
     public class Rigidbody : Component
     {
         public Rigidbody() { Physics.Register(this); }
@@ -30,36 +19,10 @@ namespace UnityEngine
         public float maxAngularVelocity = 7f;
         public bool isKinematic;
         public bool useGravity = true;
-        public bool detectCollisions = true;
-        public RigidbodyConstraints constraints;
-        public RigidbodyInterpolation interpolation;
 
         Vector3 v, w;
 
         public Vector3 velocity { get => v; set => v = value; }
-        public Vector3 angularVelocity { get => w; set => w = value; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            velocity = v + Change(force, mode);
-        }
-
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) { AddForce(new Vector3(x, y, z), mode); }
-
-        Vector3 Change(Vector3 f, ForceMode mode)
-        {
-            float m = Mathf.Max(mass, 1e-4f), dt = Time.fixedDeltaTime;
-            switch (mode)
-            {
-                case ForceMode.Force: return f * (dt / m);
-                case ForceMode.Acceleration: return f * dt;
-                case ForceMode.Impulse: return f / m;
-                default: return f;
-            }
-        }
 
         // ---- simulation state for one step ----
         internal Vector3 pos, prev;
@@ -76,13 +39,6 @@ namespace UnityEngine
             v *= 1f / (1f + drag * dt);
             w *= 1f / (1f + angularDrag * dt);
             if (w.magnitude > maxAngularVelocity) w = w.normalized * maxAngularVelocity;
-            var c = constraints;
-            if ((c & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
-            if ((c & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
-            if ((c & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
-            if ((c & RigidbodyConstraints.FreezeRotationX) != 0) w.x = 0f;
-            if ((c & RigidbodyConstraints.FreezeRotationY) != 0) w.y = 0f;
-            if ((c & RigidbodyConstraints.FreezeRotationZ) != 0) w.z = 0f;
             pos += v * dt;
             float a = w.magnitude;
             if (a > 1e-6f) rot = Quaternion.AngleAxis(a * dt * Mathf.Rad2Deg, w / a) * rot;
@@ -109,16 +65,13 @@ namespace UnityEngine
         public float limit;
     }
 
-    /// <summary>Keeps its anchor on the connected body's anchor (limits are kept as data).</summary>
+    /// <summary>Keeps its body's origin on the connected body's anchor (limits are kept as data).</summary>
     public class Joint : Component
     {
         public Joint() { Physics.Register(this); }
 
         public Rigidbody connectedBody;
-        public Vector3 anchor;
         public Vector3 connectedAnchor;
-        public bool autoConfigureConnectedAnchor = true;
-        public Vector3 axis = Vector3.right;
         internal bool configured;
     }
 
@@ -144,7 +97,6 @@ namespace UnityEngine
             if (hooked) return;
             hooked = true;
             Host.AfterFixed += () => { if (autoSimulation && Time.deltaTime > 0f) Simulate(Time.fixedDeltaTime); };
-            Host.OnReset += () => { ignored.Clear(); touching.Clear(); };
         }
 
         /// <summary>One physics step: rigidbodies, then trigger messages.</summary>
@@ -184,17 +136,16 @@ namespace UnityEngine
                 b.pos = b.prev = t.position; b.rot = t.rotation; b.contact = false;
                 b.parts.Clear();
                 Quaternion inv = Quaternion.Inverse(b.rot);
-                if (b.detectCollisions)
-                    foreach (var c in b.GetComponentsInChildren<Collider>())
-                        if (Live(c) && !c.isTrigger && c.attachedRigidbody == b)
-                            b.parts.Add((c, inv * (c.transform.position - b.pos), inv * c.transform.rotation));
+                foreach (var c in b.GetComponentsInChildren<Collider>())
+                    if (Live(c) && !c.isTrigger && c.attachedRigidbody == b)
+                        b.parts.Add((c, inv * (c.transform.position - b.pos), inv * c.transform.rotation));
             }
             foreach (var j in joints)
             {
                 var a = j.GetComponent<Rigidbody>();
-                if (!a || !j.connectedBody || j.configured || !j.autoConfigureConnectedAnchor) continue;
+                if (!a || !j.connectedBody || j.configured) continue;
                 Transform cb = j.connectedBody.transform;
-                Vector3 wa = a.transform.position + a.transform.rotation * Vector3.Scale(a.transform.lossyScale, j.anchor);
+                Vector3 wa = a.transform.position;
                 j.connectedAnchor = Div(Quaternion.Inverse(cb.rotation) * (wa - cb.position), cb.lossyScale);
                 j.configured = true;
             }
@@ -235,13 +186,13 @@ namespace UnityEngine
             return new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
         }
 
-        // moves the joint's body and its connected body (by inverse mass) so the anchors meet
+        // moves the joint's body and its connected body (by inverse mass) so the body's origin meets the anchor
         static void Project(Joint j)
         {
             var a = j.GetComponent<Rigidbody>();
             if (!a || !a.gameObject.activeInHierarchy) return;
             var b = j.connectedBody;
-            Vector3 wa = a.pos + a.rot * Vector3.Scale(a.transform.lossyScale, j.anchor);
+            Vector3 wa = a.pos;
             Vector3 wb = b ? b.pos + b.rot * Vector3.Scale(b.transform.lossyScale, j.connectedAnchor) : j.connectedAnchor;
             float ia = a.InvMass, ib = b ? b.InvMass : 0f;
             if (ia + ib <= 0f) return;
