@@ -14,10 +14,6 @@ namespace EntityStates
         Any,
         Skill,
         PrioritySkill,
-        Pain,
-        Stun,
-        Frozen,
-        Vehicle,
         Death
     }
 
@@ -28,15 +24,8 @@ namespace EntityStates
         [SerializeField] private string _typeName;
 
         public SerializableEntityStateType(Type stateType) { _typeName = stateType != null ? stateType.AssemblyQualifiedName : null; }
-        public SerializableEntityStateType(string typeName) { _typeName = typeName; }
 
-        public string typeName => _typeName;
-
-        public Type stateType
-        {
-            get { return Resolve(_typeName); }
-            set { _typeName = value != null ? value.AssemblyQualifiedName : null; }
-        }
+        public Type stateType => Resolve(_typeName);
 
         // By name, also in assemblies loaded from a path (a plug-in); looked up once per name.
         private static readonly System.Collections.Generic.Dictionary<string, Type> types = new System.Collections.Generic.Dictionary<string, Type>();
@@ -85,7 +74,6 @@ namespace EntityStates
         protected InputBankTest inputBank => outer ? outer.commonComponents.inputBank : null;
         protected SkillLocator skillLocator => outer ? outer.commonComponents.skillLocator : null;
         protected ModelLocator modelLocator => outer ? outer.commonComponents.modelLocator : null;
-        protected TeamComponent teamComponent => outer ? outer.commonComponents.teamComponent : null;
         protected Rigidbody rigidbody => outer ? outer.commonComponents.rigidbody : null;
         protected RigidbodyMotor rigidbodyMotor => outer ? outer.commonComponents.rigidbodyMotor : null;
 
@@ -101,7 +89,6 @@ namespace EntityStates
         public virtual void OnDeserialize(NetworkReader reader) { }
 
         protected T GetComponent<T>() where T : Component => outer ? outer.GetComponent<T>() : null;
-        protected Component GetComponent(Type type) => outer ? outer.GetComponent(type) : null;
 
         protected Transform GetModelTransform() => modelLocator ? modelLocator.modelTransform : null;
 
@@ -120,27 +107,16 @@ namespace EntityStates
         public override string ToString() => GetType().Name;
     }
 
-    // A state on a character: the body's stats read at entry, aim helpers.
+    // A state on a character: the body's attack speed read at entry, aim helpers.
     public class BaseState : EntityState
     {
-        protected float damageStat;
         protected float attackSpeedStat = 1f;
-        protected float moveSpeedStat;
-        protected float critStat;
-
-        protected bool isGrounded => characterMotor && characterMotor.isGrounded;
 
         public override void OnEnter()
         {
             base.OnEnter();
             CharacterBody b = characterBody;
-            if (b)
-            {
-                damageStat = b.damage;
-                attackSpeedStat = b.attackSpeed;
-                moveSpeedStat = b.moveSpeed;
-                critStat = b.crit;
-            }
+            if (b) attackSpeedStat = b.attackSpeed;
         }
 
         protected Ray GetAimRay()
@@ -169,8 +145,6 @@ namespace EntityStates
             }
             if (characterBody) characterBody.SetAimTimer(duration);
         }
-
-        protected bool RollCrit() => characterBody && characterBody.RollCrit();
     }
 
     // A state started by a skill: knows its slot and whether that slot's key is held.

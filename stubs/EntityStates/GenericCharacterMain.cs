@@ -1,5 +1,5 @@
 // Stand-in for the game's EntityStates.GenericCharacterMain and GenericCharacterDeath: the main
-// body state (input bank -> motor and direction, sprint, jumps, skill buttons) and the death state.
+// body state (input bank -> motor and direction, jumps, skill buttons) and the death state.
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -11,7 +11,6 @@ namespace EntityStates
         protected Vector3 moveVector;
         protected Vector3 aimDirection;
         protected bool jumpInputReceived;
-        protected bool sprintInputReceived;
         protected bool hasCharacterMotor;
         protected bool hasCharacterDirection;
         protected bool hasCharacterBody;
@@ -45,7 +44,6 @@ namespace EntityStates
             moveVector = inputBank.moveVector;
             aimDirection = inputBank.aimDirection;
             jumpInputReceived |= inputBank.jump.justPressed;
-            sprintInputReceived = inputBank.sprint.down;
         }
 
         protected virtual void HandleMovements()
@@ -61,12 +59,6 @@ namespace EntityStates
                     characterDirection.moveVector = flat.sqrMagnitude > 0f ? flat.normalized : moveVector;
                 }
                 else characterDirection.moveVector = moveVector;
-            }
-            if (hasCharacterBody)
-            {
-                // Sprinting needs the sprint button and a walk input.
-                bool sprint = sprintInputReceived && moveVector.sqrMagnitude > 0.01f;
-                if (characterBody.isSprinting != sprint) characterBody.isSprinting = sprint;
             }
             ProcessJump();
         }

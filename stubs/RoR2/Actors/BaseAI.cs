@@ -1,30 +1,19 @@
 // Stand-in for the game's RoR2.CharacterAI.BaseAI and AISkillDriver: a plain monster brain on a
 // master. Each fixed step it aims its body's input bank at the nearest living enemy body, walks
-// toward it, and presses the skill of the first driver whose conditions hold (else primary).
+// toward it, and presses the skill of the first driver whose range and readiness hold (else primary).
 using UnityEngine;
 
 namespace RoR2.CharacterAI
 {
     public class AISkillDriver : MonoBehaviour
     {
-        public enum MovementType { Stop, ChaseMoveTarget, StrafeMovetarget, FleeMoveTarget }
-        public enum ButtonPressType { Hold, Abstain, TapContinuous }
-        public enum TargetType { CurrentEnemy, NearestFriendlyInSkillRange, CurrentLeader, Custom }
-        public enum AimType { None, AtMoveTarget, AtCurrentEnemy, AtCurrentLeader, MoveDirection }
+        public enum MovementType { ChaseMoveTarget, StrafeMovetarget, FleeMoveTarget }
 
-        public string customName;
         public SkillSlot skillSlot = SkillSlot.None;
         public bool requireSkillReady;
         public float minDistance;
         public float maxDistance = float.PositiveInfinity;
-        public float minUserHealthFraction = float.NegativeInfinity;
-        public float maxUserHealthFraction = float.PositiveInfinity;
-        public bool selectionRequiresTargetLoS;
         public MovementType movementType = MovementType.ChaseMoveTarget;
-        public TargetType moveTargetType = TargetType.CurrentEnemy;
-        public AimType aimType = AimType.AtCurrentEnemy;
-        public ButtonPressType buttonPressType = ButtonPressType.Hold;
-        public bool shouldSprint;
     }
 
     public class BaseAI : MonoBehaviour
@@ -35,7 +24,6 @@ namespace RoR2.CharacterAI
         [System.NonSerialized] public AISkillDriver selectedSkilldriverName;
 
         [System.NonSerialized] private CharacterMaster master;
-        [System.NonSerialized] private bool tap;
         [System.NonSerialized] private float pressUntil;
         public const float KeyPressHold = 1f;
 
@@ -71,7 +59,6 @@ namespace RoR2.CharacterAI
             {
                 bank.moveVector = Vector3.zero;
                 bank.PushSkills(false, false, false, false);
-                bank.sprint.PushState(false);
                 bank.jump.PushState(false);
                 return;
             }
@@ -87,51 +74,41 @@ namespace RoR2.CharacterAI
             AISkillDriver.MovementType move = driver ? driver.movementType : AISkillDriver.MovementType.ChaseMoveTarget;
             switch (move)
             {
-                case AISkillDriver.MovementType.Stop: bank.moveVector = Vector3.zero; break;
                 case AISkillDriver.MovementType.FleeMoveTarget: bank.moveVector = -dir; break;
                 case AISkillDriver.MovementType.StrafeMovetarget: bank.moveVector = Vector3.Cross(Vector3.up, dir); break;
                 default: bank.moveVector = dist > stopDistance ? dir : Vector3.zero; break;
             }
-            // Aim at the enemy, or along the walk.
-            AISkillDriver.AimType aim = driver ? driver.aimType : AISkillDriver.AimType.AtCurrentEnemy;
-            if (aim == AISkillDriver.AimType.MoveDirection && bank.moveVector.sqrMagnitude > 0f) bank.aimDirection = bank.moveVector;
-            else if (aim != AISkillDriver.AimType.None) bank.aimDirection = currentEnemy.corePosition - bank.aimOrigin;
-            bank.sprint.PushState(driver && driver.shouldSprint);
+            // Aim at the enemy.
+            bank.aimDirection = currentEnemy.corePosition - bank.aimOrigin;
             bank.jump.PushState(false);
 
-            // Hold keeps the button down, except for a key-press skill, which is held for
+            // The button is held down, except for a key-press skill, which is held for
             // KeyPressHold seconds and then let go for a step, so it can fire again.
             SkillSlot slot = driver ? driver.skillSlot : SkillSlot.Primary;
             GenericSkill skill = self.skillLocator ? self.skillLocator.GetSkill(slot) : null;
-            AISkillDriver.ButtonPressType type = driver ? driver.buttonPressType : AISkillDriver.ButtonPressType.Hold;
-            bool press;
-            if (type == AISkillDriver.ButtonPressType.Hold && skill && skill.mustKeyPress)
+            bool press = true;
+            if (skill && skill.mustKeyPress)
             {
                 if (Time.fixedTime >= pressUntil) pressUntil = Time.fixedTime + KeyPressHold;
                 press = Time.fixedTime + Time.fixedDeltaTime < pressUntil;
             }
-            else press = type == AISkillDriver.ButtonPressType.Hold || (type == AISkillDriver.ButtonPressType.TapContinuous && (tap = !tap));
             bank.PushSkills(press && slot == SkillSlot.Primary, press && slot == SkillSlot.Secondary,
                 press && slot == SkillSlot.Utility, press && slot == SkillSlot.Special);
         }
 
-        // The first driver (in component order) whose distance, health and readiness fit.
+        // The first driver (in component order) whose distance and readiness fit.
         private AISkillDriver Choose(CharacterBody self, float dist)
         {
             AISkillDriver[] drivers = GetComponents<AISkillDriver>();
-            float hp = self.healthComponent.combinedHealthFraction;
             foreach (AISkillDriver d in drivers)
             {
                 if (!d.enabled) continue;
                 if (dist < d.minDistance || dist > d.maxDistance) continue;
-                if (hp < d.minUserHealthFraction || hp > d.maxUserHealthFraction) continue;
                 if (d.requireSkillReady)
                 {
                     GenericSkill s = self.skillLocator ? self.skillLocator.GetSkill(d.skillSlot) : null;
                     if (!s || !s.IsReady()) continue;
                 }
-                if (d.selectionRequiresTargetLoS && currentEnemy
-                    && Physics.Linecast(self.corePosition, currentEnemy.corePosition, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;
                 return d;
             }
             return null;

@@ -19,7 +19,6 @@ namespace RoR2
             public InputBankTest inputBank;
             public SkillLocator skillLocator;
             public ModelLocator modelLocator;
-            public TeamComponent teamComponent;
             public Rigidbody rigidbody;
             public RigidbodyMotor rigidbodyMotor;
 
@@ -32,7 +31,6 @@ namespace RoR2
                 inputBank = go.GetComponent<InputBankTest>();
                 skillLocator = go.GetComponent<SkillLocator>();
                 modelLocator = go.GetComponent<ModelLocator>();
-                teamComponent = go.GetComponent<TeamComponent>();
                 rigidbody = go.GetComponent<Rigidbody>();
                 rigidbodyMotor = go.GetComponent<RigidbodyMotor>();
             }

@@ -26,7 +26,7 @@ namespace RoR2
         }
 
         public ButtonState skill1, skill2, skill3, skill4;
-        public ButtonState jump, sprint;
+        public ButtonState jump;
         [System.NonSerialized] public Vector3 moveVector;
 
         private Vector3 _aimDirection = Vector3.forward;
@@ -54,7 +54,7 @@ namespace RoR2
             if (d.sqrMagnitude > 1e-6f) aimDirection = d;
         }
 
-        // Sets every skill button for this step (slots 1-4) and jump/sprint; used by drivers.
+        // Sets every skill button for this step (slots 1-4); used by drivers.
         public void PushSkills(bool s1, bool s2, bool s3, bool s4)
         {
             skill1.PushState(s1);
@@ -68,7 +68,7 @@ namespace RoR2
         private void LateUpdate()
         {
             skill1.Settle(); skill2.Settle(); skill3.Settle(); skill4.Settle();
-            jump.Settle(); sprint.Settle();
+            jump.Settle();
         }
     }
 

@@ -238,25 +238,22 @@ namespace RoR2
             go.AddComponent<Inventory>();
             go.AddComponent<BaseAI>();
             // Tried in order: the first whose skill is ready and whose range holds is used.
-            Driver(go, "Special", SkillSlot.Special, 0f, 15f, AISkillDriver.MovementType.ChaseMoveTarget);
-            Driver(go, "Utility", SkillSlot.Utility, 0f, 8f, AISkillDriver.MovementType.FleeMoveTarget);
-            Driver(go, "Secondary", SkillSlot.Secondary, 0f, 20f, AISkillDriver.MovementType.ChaseMoveTarget);
-            Driver(go, "Shoot", SkillSlot.Primary, 0f, 30f, AISkillDriver.MovementType.StrafeMovetarget);
-            Driver(go, "Chase", SkillSlot.None, 0f, float.PositiveInfinity, AISkillDriver.MovementType.ChaseMoveTarget);
+            Driver(go, SkillSlot.Special, 0f, 15f, AISkillDriver.MovementType.ChaseMoveTarget);
+            Driver(go, SkillSlot.Utility, 0f, 8f, AISkillDriver.MovementType.FleeMoveTarget);
+            Driver(go, SkillSlot.Secondary, 0f, 20f, AISkillDriver.MovementType.ChaseMoveTarget);
+            Driver(go, SkillSlot.Primary, 0f, 30f, AISkillDriver.MovementType.StrafeMovetarget);
+            Driver(go, SkillSlot.None, 0f, float.PositiveInfinity, AISkillDriver.MovementType.ChaseMoveTarget);
             return go;
         }
 
-        static void Driver(GameObject go, string name, SkillSlot slot, float min, float max, AISkillDriver.MovementType move)
+        static void Driver(GameObject go, SkillSlot slot, float min, float max, AISkillDriver.MovementType move)
         {
             AISkillDriver d = go.AddComponent<AISkillDriver>();
-            d.customName = name;
             d.skillSlot = slot;
             d.requireSkillReady = slot != SkillSlot.None;
             d.minDistance = min;
             d.maxDistance = max;
             d.movementType = move;
-            d.moveTargetType = AISkillDriver.TargetType.CurrentEnemy;
-            d.aimType = AISkillDriver.AimType.AtCurrentEnemy;
         }
 
         static GameObject Explosion(string name)
