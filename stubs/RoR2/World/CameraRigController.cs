@@ -36,7 +36,6 @@ namespace RoR2
 
         public CharacterBody targetBody { get; private set; }
         public CameraTargetParams targetParams { get; private set; }
-        public NetworkUser viewer => localUserViewer != null ? localUserViewer.currentNetworkUser : null;
 
         public GameObject target
         {
@@ -139,7 +138,6 @@ namespace RoR2
             CameraRigController rig = go.AddComponent<CameraRigController>();
             rig.sceneCam = cam;
             rig.localUserViewer = viewer;
-            if (viewer != null) viewer.cameraRigController = rig;
             rig.hud = UI.HUD.Create(rig);
             rig.target = targetBody;
             return rig;

@@ -102,7 +102,6 @@ namespace RoR2.ContentManagement
         /// </summary>
         public static IReadOnlyList<ContentPack> LoadContent()
         {
-            WorldReset.Hook();
             LayerIndex.ApplyCollisionMatrix();
             var providers = new List<IContentPackProvider> { new RoR2Content() };
             collectContentPackProviders?.Invoke(p => { if (p != null) providers.Add(p); });

@@ -9,14 +9,10 @@ namespace RoR2
     {
         public static Action onLoad;
         public static bool loadFinished { get; private set; }
-        public static bool isInSinglePlayer = true;
-
-        internal static void ResetLoad() { loadFinished = false; }
 
         /// <summary>Host entry: marks the game loaded and invokes onLoad once.</summary>
         public static void FireOnLoad()
         {
-            WorldReset.Hook();
             if (loadFinished) return;
             loadFinished = true;
             onLoad?.Invoke();
@@ -53,14 +49,12 @@ namespace RoR2
     {
         public static Stage instance { get; private set; }
         public SceneDef sceneDef;
-        public float entryTime;
         public static event Action<Stage> onStageStartGlobal;
 
         void OnEnable() { instance = this; }
 
         void Start()
         {
-            entryTime = Time.time;
             onStageStartGlobal?.Invoke(this);
         }
 
@@ -78,25 +72,6 @@ namespace RoR2
             var s = go.AddComponent<Stage>();
             s.sceneDef = def;
             return s;
-        }
-    }
-
-    /// <summary>On a host reset (Host.Reset, used by tests) the session state goes back to a fresh start.</summary>
-    internal static class WorldReset
-    {
-        static bool hooked;
-
-        internal static void Hook()
-        {
-            if (hooked) return;
-            hooked = true;
-            Host.OnReset += () =>
-            {
-                RoR2Application.ResetLoad();
-                LocalUserManager.RemoveAll();
-                PauseManager.isPaused = false;
-                FadeToBlackManager.alpha = 0f;
-            };
         }
     }
 

@@ -16,7 +16,6 @@ namespace RoR2
         [NonSerialized] Action tick;
 
         public Camera camera => GetComponent<Camera>();
-        public CameraRigController cameraRigController => GetComponentInParent<CameraRigController>();
 
         void OnEnable()
         {

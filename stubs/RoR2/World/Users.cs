@@ -75,19 +75,14 @@ namespace RoR2
     {
         public string name;
         public readonly Loadout loadout = new Loadout();
-        public event Action onLoadoutChanged;
 
         public UserProfile(string name) { this.name = name; }
-
-        internal void LoadoutChanged() { onLoadoutChanged?.Invoke(); }
     }
 
     public class LocalUser
     {
-        public int id;
         public UserProfile userProfile;
         public NetworkUser currentNetworkUser;
-        public CameraRigController cameraRigController;
 
         public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
         public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
@@ -106,7 +101,6 @@ namespace RoR2
         public void SetLoadoutSkillVariant(int skillSlot, uint variant)
         {
             userProfile.loadout.bodyLoadoutManager.SetSkillVariant(CurrentBodyIndex(), skillSlot, variant);
-            userProfile.LoadoutChanged();
             userProfile.loadout.ApplyToBody(cachedBody);
         }
 
@@ -114,7 +108,6 @@ namespace RoR2
         public void SetLoadoutSkin(uint skinIndex)
         {
             userProfile.loadout.bodyLoadoutManager.SetSkinIndex(CurrentBodyIndex(), skinIndex);
-            userProfile.LoadoutChanged();
             userProfile.loadout.ApplyToBody(cachedBody);
         }
     }
@@ -123,7 +116,6 @@ namespace RoR2
     {
         static readonly List<LocalUser> users = new List<LocalUser>();
         public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = users.AsReadOnly();
-        public static event Action<LocalUser> onUserSignIn;
 
         public static LocalUser GetFirstLocalUser() => users.Count > 0 ? users[0] : null;
 
@@ -133,24 +125,15 @@ namespace RoR2
         /// </summary>
         public static LocalUser AddLocalUser(string profileName)
         {
-            WorldReset.Hook();
-            var lu = new LocalUser { id = users.Count + 1, userProfile = new UserProfile(profileName) };
+            var lu = new LocalUser { userProfile = new UserProfile(profileName) };
             users.Add(lu);
             var go = new GameObject("NetworkUser");
             go.AddComponent<NetworkIdentity>();
             NetworkUser nu = go.AddComponent<NetworkUser>();
             nu.localUser = lu;
-            nu.userName = profileName;
             lu.currentNetworkUser = nu;
             if (NetworkServer.active) NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, go, (short)(users.Count - 1));
-            onUserSignIn?.Invoke(lu);
             return lu;
-        }
-
-        public static void RemoveAll()
-        {
-            foreach (var u in users) if (u.currentNetworkUser) UnityEngine.Object.Destroy(u.currentNetworkUser.gameObject);
-            users.Clear();
         }
     }
 
@@ -161,10 +144,7 @@ namespace RoR2
 
         [NonSerialized] public LocalUser localUser;
         [NonSerialized] public CharacterMaster master;
-        [NonSerialized] public string userName;
         [NonSerialized] public BodyIndex bodyIndexPreference = BodyIndex.None;
-
-        public Loadout loadout => localUser != null ? localUser.userProfile.loadout : null;
 
         void OnEnable() { instances.Add(this); }
         void OnDisable() { instances.Remove(this); }
