@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Sphere = 0 }
 
     public sealed class GameObject : Object
     {
@@ -215,8 +215,8 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            if (Host.BuildPrimitive != null) Host.BuildPrimitive(go, type);
-            else { RenderPrimitives.Build(go, type); PhysicsPrimitives.Build(go, type); }
+            RenderPrimitives.Build(go, type);
+            PhysicsPrimitives.Build(go, type);
             return go;
         }
     }

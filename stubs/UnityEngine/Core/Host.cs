@@ -17,14 +17,6 @@ namespace UnityEngine
         public static event Action AfterFixed;
         /// <summary>After LateUpdate, before the deferred destroys.</summary>
         public static event Action EndOfFrame;
-        /// <summary>After Host.Reset has cleared everything.</summary>
-        public static event Action OnReset;
-        /// <summary>Rethrow message exceptions instead of logging them (Unity logs and goes on).</summary>
-        public static bool ThrowExceptions;
-        public static int ExceptionCount { get; private set; }
-        public static Exception LastException { get; private set; }
-        /// <summary>When set, replaces CreatePrimitive's fill (RenderPrimitives.Build, then PhysicsPrimitives.Build).</summary>
-        public static Action<GameObject, PrimitiveType> BuildPrimitive;
 
         static readonly ConditionalWeakTable<Object, object> s_All = new ConditionalWeakTable<Object, object>();
         static readonly List<GameObject> s_Scene = new List<GameObject>();
@@ -55,29 +47,6 @@ namespace UnityEngine
             Tick(2);
             EndOfFrame?.Invoke();
             ProcessDestroyQueue();
-        }
-
-        /// <summary>Steps whole frames until the given simulated time has passed.</summary>
-        public static void Advance(float seconds)
-        {
-            int n = Mathf.Max(0, Mathf.CeilToInt(seconds / Time.fixedDeltaTime - 1e-4f));
-            for (int i = 0; i < n; i++) Step();
-        }
-
-        /// <summary>Destroys every GameObject (OnDisable, OnDestroy), drops timers and resets Time.</summary>
-        public static void Reset()
-        {
-            foreach (var go in s_Scene.ToArray()) if (!go.m_Destroyed && go.transform.parent == null) DestroyNow(go);
-            s_Scene.Clear();
-            s_Ticking.Clear();
-            s_TickArray = Array.Empty<Component>();
-            s_PendingStart.Clear();
-            s_DestroyQueue.Clear();
-            ExceptionCount = 0;
-            LastException = null;
-            Time.Reset();
-            SceneManagement.SceneManager.ResetScenes();
-            OnReset?.Invoke();
         }
 
         // ---- registries ----
@@ -158,13 +127,7 @@ namespace UnityEngine
             catch (TargetInvocationException ex) { Report(ex.InnerException ?? ex, target); }
         }
 
-        internal static void Report(Exception ex, Object context)
-        {
-            ExceptionCount++;
-            LastException = ex;
-            if (ThrowExceptions) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex).Throw();
-            Debug.LogException(ex, context);
-        }
+        internal static void Report(Exception ex, Object context) { Debug.LogException(ex, context); }
 
         /// <summary>Awake on first activation, then OnEnable if enabled.</summary>
         internal static void Activate(Component c)
@@ -240,7 +203,6 @@ namespace UnityEngine
                 if (c.m_Destroyed || !c.m_Started || !c.m_GameObject.m_ActiveInHierarchy || !c.IsEnabledForMessages) continue;
                 var a = phase == 0 ? c.m_FixedUpdate : phase == 1 ? c.m_Update : c.m_LateUpdate;
                 if (a == null) continue;
-                if (ThrowExceptions) { a(); continue; }
                 try { a(); }
                 catch (Exception ex) { Report(ex, c); }
             }

@@ -43,7 +43,5 @@ namespace UnityEngine.SceneManagement
             s_Active = new Scene { m_Handle = ++s_NextHandle, m_Name = sceneName, m_BuildIndex = old.m_BuildIndex + 1 };
             activeSceneChanged?.Invoke(old, s_Active);
         }
-
-        internal static void ResetScenes() { s_Active = default; }
     }
 }

@@ -12,12 +12,5 @@ namespace UnityEngine
         /// <summary>Simulated too, so runs are repeatable.</summary>
         public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; internal set; }
-
-        internal static void Reset()
-        {
-            time = deltaTime = fixedTime = unscaledTime = unscaledDeltaTime = 0f;
-            frameCount = 0;
-            fixedDeltaTime = 1f / 60f;
-        }
     }
 }
