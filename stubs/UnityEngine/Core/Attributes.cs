@@ -1,15 +1,12 @@
 // Stand-in for Unity's script attributes: DefaultExecutionOrder orders the frame loop,
 // RequireComponent/DisallowMultipleComponent are honoured by AddComponent, SerializeField makes a
-// private field copied by Instantiate, HideInInspector only marks.
+// private field copied by Instantiate.
 using System;
 
 namespace UnityEngine
 {
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HideInInspector : Attribute { }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute

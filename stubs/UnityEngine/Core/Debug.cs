@@ -1,17 +1,13 @@
 // Stand-in for Unity's UnityEngine.Debug and Screen: logs go to stdout as "[Level:Unity] message";
-// the screen is a fixed size that the host may change.
+// the screen is a fixed size.
 using System;
 
 namespace UnityEngine
 {
     public static class Debug
     {
-        public static void Log(object message) => Write("Info", message);
-        public static void Log(object message, Object context) => Write("Info", message);
         public static void LogWarning(object message) => Write("Warning", message);
-        public static void LogWarning(object message, Object context) => Write("Warning", message);
         public static void LogError(object message) => Write("Error", message);
-        public static void LogError(object message, Object context) => Write("Error", message);
         public static void LogException(Exception exception) => Write("Error", exception);
         public static void LogException(Exception exception, Object context) => Write("Error", exception);
 
@@ -20,7 +16,7 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 }

@@ -38,7 +38,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy => m_ActiveInHierarchy && !m_Destroyed;
         public SceneManagement.Scene scene
@@ -50,7 +49,6 @@ namespace UnityEngine
             }
         }
         public string tag { get => m_Tag; set => m_Tag = value ?? "Untagged"; }
-        public bool CompareTag(string t) => m_Tag == t;
 
         public void SetActive(bool value)
         {
@@ -163,8 +161,6 @@ namespace UnityEngine
             return l.ToArray();
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             if (includeInactive || m_ActiveInHierarchy)
@@ -180,8 +176,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var l = new List<T>();
@@ -195,8 +189,6 @@ namespace UnityEngine
                 foreach (var c in m_Components) if (c is T t && !c.m_Destroyed) results.Add(t);
             foreach (var ch in m_Transform.m_Children) ch.gameObject.CollectChildren(includeInactive, results);
         }
-
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
         public T GetComponentInParent<T>(bool includeInactive)
         {

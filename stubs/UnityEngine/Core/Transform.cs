@@ -20,13 +20,11 @@ namespace UnityEngine
 
         // ---- hierarchy ----
 
-        public Transform parent { get => m_ParentRaw; set => SetParent(value, true); }
+        public Transform parent => m_ParentRaw;
         public Transform root { get { var t = this; while (t.m_ParentRaw != null) t = t.m_ParentRaw; return t; } }
         public int childCount => m_Children.Count;
         public Transform GetChild(int index) => m_Children[index];
         public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -116,7 +114,7 @@ namespace UnityEngine
             set => localRotation = m_ParentRaw == null ? value : Quaternion.Inverse(m_ParentRaw.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 lossyScale
         {
@@ -128,9 +126,9 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 up => rotation * Vector3.up;
+        public Vector3 right => rotation * Vector3.right;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion q) { position = p; rotation = q; }
 
@@ -175,12 +173,6 @@ namespace UnityEngine
         }
 
         public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
 
     }
 
