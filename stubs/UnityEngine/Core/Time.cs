@@ -6,7 +6,7 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float fixedTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 1f / 60f;
+        public static float fixedDeltaTime { get; } = 1f / 60f;
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         /// <summary>Simulated too, so runs are repeatable.</summary>
