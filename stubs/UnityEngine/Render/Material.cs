@@ -11,10 +11,6 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Shader> byName = new Dictionary<string, Shader>();
 
-        /// <summary>Properties this shader declares; a host may fill it (Material.HasProperty reads it).</summary>
-        public readonly HashSet<string> properties = new HashSet<string>();
-        public int renderQueue = 2000;
-
         public static Shader Find(string name)
         {
             if (name == null) { return null; }
@@ -32,7 +28,6 @@ namespace UnityEngine
         public Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
 
         public bool Has(string n) => colors.ContainsKey(n) || floats.ContainsKey(n) || textures.ContainsKey(n);
-        public void Clear() { colors.Clear(); floats.Clear(); textures.Clear(); }
 
         public void CopyFrom(PropertySheet o)
         {
@@ -42,7 +37,6 @@ namespace UnityEngine
         }
 
         public Color GetColor(string n) => colors.TryGetValue(n, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
-        public float GetFloat(string n) => floats.TryGetValue(n, out float f) ? f : 0f;
         public Texture GetTexture(string n) => textures.TryGetValue(n, out Texture t) ? t : null;
 
         public override string ToString()
@@ -74,24 +68,23 @@ namespace UnityEngine
             name = source.name;
         }
 
-        public Shader shader { get => m_Shader; set => m_Shader = value; }
-        /// <summary>-1 means "the shader's queue", as in Unity.</summary>
+        public Shader shader => m_Shader;
+        /// <summary>-1 means "the shader's queue" (2000 for every shader here), as in Unity.</summary>
         public int renderQueue
         {
-            get => m_RenderQueue >= 0 ? m_RenderQueue : (m_Shader ? m_Shader.renderQueue : 2000);
+            get => m_RenderQueue >= 0 ? m_RenderQueue : 2000;
             set => m_RenderQueue = value;
         }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
-        /// <summary>True when the shader declares the property or the material holds a value for it.</summary>
-        public bool HasProperty(string n) => values.Has(n) || (m_Shader && m_Shader.properties.Contains(n));
+        /// <summary>True when the material holds a value for the property.</summary>
+        public bool HasProperty(string n) => values.Has(n);
 
         public void SetColor(string n, Color c) { values.colors[n] = c; }
         public Color GetColor(string n) => values.GetColor(n);
         public void SetFloat(string n, float f) { values.floats[n] = f; }
-        public float GetFloat(string n) => values.GetFloat(n);
         public void SetInt(string n, int i) => SetFloat(n, i);
         public void SetTexture(string n, Texture t) { values.textures[n] = t; }
         public Texture GetTexture(string n) => values.GetTexture(n);
@@ -107,13 +100,8 @@ namespace UnityEngine
     {
         internal PropertySheet values = new PropertySheet();
 
-        public void Clear() { values.Clear(); }
         public void SetColor(string n, Color c) { values.colors[n] = c; }
-        public Color GetColor(string n) => values.GetColor(n);
         public void SetFloat(string n, float f) { values.floats[n] = f; }
-        public float GetFloat(string n) => values.GetFloat(n);
-        public void SetTexture(string n, Texture t) { values.textures[n] = t; }
-        public Texture GetTexture(string n) => values.GetTexture(n);
         public override string ToString() => values.ToString();
     }
 }

@@ -7,11 +7,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
     public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2 }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
+    public enum ParticleSystemRenderMode { Billboard = 0, Mesh = 4 }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
@@ -25,7 +24,6 @@ namespace UnityEngine
 
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; this.constant = constantMax = constant; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
-            public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
 
             /// <summary>Value at normalised time t; lerp picks between the two constants/curves.</summary>
@@ -49,9 +47,7 @@ namespace UnityEngine
 
             public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; this.color = colorMax = color; }
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; }
-            public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
 
             public Color Evaluate(float t, float lerp = 0.5f)
             {
@@ -111,9 +107,6 @@ namespace UnityEngine
             public bool playOnAwake { get => s.m_PlayOnAwake; set => s.m_PlayOnAwake = value; }
             public int maxParticles { get => s.m_MaxParticles; set => s.m_MaxParticles = value; }
             public MinMaxCurve gravityModifier { get => s.m_Gravity; set => s.m_Gravity = value; }
-            public MinMaxCurve startLifetime { get => s.m_StartLifetime; set => s.m_StartLifetime = value; }
-            public MinMaxCurve startSize { get => s.m_StartSize; set => s.m_StartSize = value; }
-            public MinMaxGradient startColor { get => s.m_StartColor; set => s.m_StartColor = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => s.m_Space; set => s.m_Space = value; }
         }
         public struct EmissionModule
@@ -158,12 +151,6 @@ namespace UnityEngine
         public int particleCount { get { Advance(); return particles.Count; } }
 
         public void Play(bool withChildren = true) { Advance(); playing = started = true; }
-        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
-        {
-            Advance(); playing = false;
-            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { particles.Clear(); }
-        }
-        public void Clear(bool withChildren = true) { Advance(); particles.Clear(); }
 
         /// <summary>Emits count particles; fields not set in the params take the main module's start values (still, upright).</summary>
         public void Emit(EmitParams e, int count)
@@ -185,23 +172,6 @@ namespace UnityEngine
                 p.remainingLifetime = p.startLifetime;
                 particles.Add(p);
             }
-        }
-
-        public int GetParticles(Particle[] into) => GetParticles(into, into.Length);
-        public int GetParticles(Particle[] into, int size)
-        {
-            Advance();
-            int n = Math.Min(Math.Min(into.Length, size), particles.Count);
-            particles.CopyTo(0, into, 0, n);
-            return n;
-        }
-
-        public void SetParticles(Particle[] src) => SetParticles(src, src.Length);
-        public void SetParticles(Particle[] src, int size)
-        {
-            Advance();
-            particles.Clear();
-            for (int i = 0; i < size && i < src.Length; i++) { if (src[i].remainingLifetime > 0f) { particles.Add(src[i]); } }
         }
 
         float SizeNow(Particle p)
@@ -255,19 +225,5 @@ namespace UnityEngine
     public sealed class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode = ParticleSystemRenderMode.Billboard;
-
-        protected override bool LocalBox(out Bounds b, out Transform space)
-        {
-            space = null; b = default(Bounds);
-            ParticleSystem ps = GetComponent<ParticleSystem>();
-            if (!ps) { return false; }
-            var all = new ParticleSystem.Particle[ps.particleCount];
-            int n = ps.GetParticles(all);
-            if (n == 0) { return false; }
-            b = new Bounds(all[0].position, Vector3.zero);
-            for (int i = 1; i < n; i++) { b.Encapsulate(all[i].position); }
-            if (ps.main.simulationSpace != ParticleSystemSimulationSpace.World) { space = transform; }
-            return true;
-        }
     }
 }

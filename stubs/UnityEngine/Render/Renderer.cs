@@ -1,7 +1,7 @@
 // Stand-in for Unity's renderers (Renderer, MeshRenderer, MeshFilter, SkinnedMeshRenderer,
 // SpriteRenderer, TrailRenderer): data holders for materials, flags and property
-// blocks. Bounds come from the mesh and transform; SkinnedMeshRenderer.BakeMesh really skins
-// the vertices with the bone weights and bind poses. Nothing is drawn.
+// blocks. SkinnedMeshRenderer.BakeMesh really skins the vertices with the bone weights and bind
+// poses. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -14,14 +14,11 @@ namespace UnityEngine
         [SerializeField] Material[] m_Materials = new Material[0];
         [SerializeField] ShadowCastingMode m_CastShadows = ShadowCastingMode.On;
         [SerializeField] bool m_ReceiveShadows = true;
-        [SerializeField] int m_SortingOrder;
-        [NonSerialized] bool[] instanced = new bool[0];    // which slots hold this renderer's own copy
         [NonSerialized] readonly Dictionary<int, PropertySheet> blocks = new Dictionary<int, PropertySheet>();
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public ShadowCastingMode shadowCastingMode { get => m_CastShadows; set => m_CastShadows = value; }
         public bool receiveShadows { get => m_ReceiveShadows; set => m_ReceiveShadows = value; }
-        public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
 
         public Material sharedMaterial
         {
@@ -30,41 +27,13 @@ namespace UnityEngine
             {
                 if (m_Materials.Length == 0) { m_Materials = new Material[1]; }
                 m_Materials[0] = value;
-                Mark(0, false);
             }
         }
 
         public Material[] sharedMaterials
         {
             get => (Material[])m_Materials.Clone();
-            set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); instanced = new bool[m_Materials.Length]; }
-        }
-
-        /// <summary>First access replaces the shared material with this renderer's own copy, as in Unity.</summary>
-        public Material material
-        {
-            get => Instance(0);
-            set => sharedMaterial = value;
-        }
-
-        void Mark(int i, bool own)
-        {
-            if (instanced.Length != m_Materials.Length) { Array.Resize(ref instanced, m_Materials.Length); }
-            instanced[i] = own;
-        }
-
-        Material Instance(int i)
-        {
-            if (i >= m_Materials.Length || !m_Materials[i]) { return null; }
-            if (instanced.Length != m_Materials.Length) { Array.Resize(ref instanced, m_Materials.Length); }
-            if (!instanced[i])
-            {
-                Material m = new Material(m_Materials[i]);
-                m.name = m_Materials[i].name + " (Instance)";
-                m_Materials[i] = m;
-                instanced[i] = true;
-            }
-            return m_Materials[i];
+            set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); }
         }
 
         /// <summary>Copies the block's values in for every material (-1) or one slot.</summary>
@@ -75,37 +44,6 @@ namespace UnityEngine
             var s = new PropertySheet();
             s.CopyFrom(block.values);
             blocks[materialIndex] = s;
-        }
-        public void GetPropertyBlock(MaterialPropertyBlock block) => GetPropertyBlock(block, -1);
-        public void GetPropertyBlock(MaterialPropertyBlock block, int materialIndex)
-        {
-            if (blocks.TryGetValue(materialIndex, out PropertySheet s)) { block.values.CopyFrom(s); }
-            else { block.Clear(); }
-        }
-
-        /// <summary>Box in the space of a transform (null: world) that the world bounds are made from.</summary>
-        protected virtual bool LocalBox(out Bounds b, out Transform space) { b = default(Bounds); space = transform; return false; }
-
-        /// <summary>World axis-aligned bounds of the local box; an empty box at the position without one.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                if (!LocalBox(out Bounds lb, out Transform t)) { return new Bounds(transform.position, Vector3.zero); }
-                return t ? WorldBox(lb, t) : lb;
-            }
-        }
-
-        internal static Bounds WorldBox(Bounds lb, Transform t)
-        {
-            Vector3 c = lb.center, e = lb.extents;
-            var box = new Bounds();
-            for (int k = 0; k < 8; k++)
-            {
-                Vector3 p = t.TransformPoint(c + new Vector3((k & 1) != 0 ? e.x : -e.x, (k & 2) != 0 ? e.y : -e.y, (k & 4) != 0 ? e.z : -e.z));
-                if (k == 0) { box = new Bounds(p, Vector3.zero); } else { box.Encapsulate(p); }
-            }
-            return box;
         }
 
         public override string ToString()
@@ -125,16 +63,7 @@ namespace UnityEngine
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
     }
 
-    public class MeshRenderer : Renderer
-    {
-        protected override bool LocalBox(out Bounds b, out Transform space)
-        {
-            space = transform;
-            MeshFilter f = GetComponent<MeshFilter>();
-            b = f && f.sharedMesh ? f.sharedMesh.bounds : default(Bounds);
-            return f && f.sharedMesh;
-        }
-    }
+    public class MeshRenderer : Renderer { }
 
     public class SkinnedMeshRenderer : Renderer
     {
@@ -154,13 +83,6 @@ namespace UnityEngine
         {
             get => m_HasLocalBounds ? m_LocalBounds : (m_Mesh ? m_Mesh.bounds : default(Bounds));
             set { m_LocalBounds = value; m_HasLocalBounds = true; }
-        }
-
-        protected override bool LocalBox(out Bounds b, out Transform space)
-        {
-            space = m_RootBone ? m_RootBone : transform;
-            b = localBounds;
-            return m_Mesh || m_HasLocalBounds;
         }
 
         /// <summary>
@@ -224,43 +146,18 @@ namespace UnityEngine
             : defaultMaterial = new Material(Shader.Find("Sprites/Default")) { name = "Sprites-Default" };
     }
 
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
+    public enum LineTextureMode { Stretch = 0 }
 
-    /// <summary>Drops a point each frame the object has moved minVertexDistance, forgets points older than time.</summary>
+    /// <summary>The trail's settings (no points are kept).</summary>
     public sealed class TrailRenderer : Renderer
     {
         [SerializeField] float m_Time = 5f, m_MinVertexDistance = 0.1f, m_StartWidth = 1f, m_EndWidth = 1f;
-        [SerializeField] bool m_Emitting = true;
         [SerializeField] LineTextureMode m_TextureMode;
-        [NonSerialized] readonly List<Vector3> points = new List<Vector3>();
-        [NonSerialized] readonly List<float> born = new List<float>();
 
         public float time { get => m_Time; set => m_Time = value; }
         public float minVertexDistance { get => m_MinVertexDistance; set => m_MinVertexDistance = value; }
         public float startWidth { get => m_StartWidth; set => m_StartWidth = value; }
         public float endWidth { get => m_EndWidth; set => m_EndWidth = value; }
         public LineTextureMode textureMode { get => m_TextureMode; set => m_TextureMode = value; }
-        public void Clear() { points.Clear(); born.Clear(); }
-
-        void LateUpdate()
-        {
-            if (!enabled) { return; }
-            float now = Time.time;
-            while (born.Count > 0 && now - born[0] > m_Time) { born.RemoveAt(0); points.RemoveAt(0); }
-            Vector3 p = transform.position;
-            if (m_Emitting && (points.Count == 0 || (p - points[points.Count - 1]).magnitude >= m_MinVertexDistance))
-            {
-                points.Add(p); born.Add(now);
-            }
-        }
-
-        protected override bool LocalBox(out Bounds b, out Transform space)
-        {
-            space = null; b = default(Bounds);
-            if (points.Count == 0) { return false; }
-            b = new Bounds(points[0], Vector3.zero);
-            foreach (Vector3 p in points) { b.Encapsulate(p); }
-            return true;
-        }
     }
 }
