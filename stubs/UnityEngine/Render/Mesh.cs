@@ -24,7 +24,6 @@ namespace UnityEngine
         [SerializeField] List<SubMesh> m_SubMeshes = new List<SubMesh> { new SubMesh() };
         [SerializeField] Bounds m_Bounds;
         [SerializeField] IndexFormat m_IndexFormat = IndexFormat.UInt16;
-        [SerializeField] bool m_Dynamic;
 
         [Serializable]
         sealed class SubMesh
@@ -43,7 +42,6 @@ namespace UnityEngine
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = Copy(value); }
         public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = Copy(value); }
         public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set => m_UV = Copy(value); }
-        public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = Copy(value); }
         public Color32[] colors32
         {
             get { var o = new Color32[m_Colors.Length]; for (int i = 0; i < o.Length; i++) { o[i] = m_Colors[i]; } return o; }
@@ -98,7 +96,7 @@ namespace UnityEngine
             return m_SubMeshes[submesh];
         }
 
-        public void MarkDynamic() { m_Dynamic = true; }
+        public void MarkDynamic() { }
 
         /// <summary>Drops vertex data and indices (one empty submesh remains).</summary>
         public void Clear(bool keepVertexLayout = true)
@@ -112,7 +110,6 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> v) { m_Vertices = v.ToArray(); }
         public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(m_Vertices); }
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) { m_UV = uvs.ToArray(); } }
-        public void SetColors(List<Color> c) { m_Colors = c.ToArray(); }
         public void SetColors(List<Color32> c) { colors32 = c.ToArray(); }
 
         public void SetTriangles(List<int> tris, int submesh, bool calculateBounds = true) => SetTriangles(tris.ToArray(), submesh, calculateBounds);
@@ -124,7 +121,6 @@ namespace UnityEngine
             if (calculateBounds) { RecalculateBounds(); }
         }
 
-        public int[] GetTriangles(int submesh) => (int[])Sub(submesh).indices.Clone();
         public void GetTriangles(List<int> into, int submesh) { into.Clear(); into.AddRange(Sub(submesh).indices); }
 
         /// <summary>Axis-aligned box around all vertices (empty box at the origin when there are none).</summary>
@@ -177,7 +173,7 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum BlendMode { One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CullMode { Off = 0, Back = 2 }
 }

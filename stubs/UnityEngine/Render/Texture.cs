@@ -1,14 +1,14 @@
 // Stand-in for Unity's UnityEngine.Texture, Texture2D, Sprite and ImageConversion: data holders.
 // A Texture2D keeps its size, format, sampler settings and pixels (allocated on first use);
-// LoadImage reads a PNG's size from its header and keeps the encoded bytes (no decoding).
+// LoadImage reads a PNG's size from its header (no decoding).
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBAHalf = 17, RGBAFloat = 20, BC7 = 25 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum FilterMode { Bilinear = 1, Trilinear = 2 }
 
     public class Texture : Object
     {
@@ -22,7 +22,6 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get => m_Wrap; set => m_Wrap = value; }
         public FilterMode filterMode { get => m_Filter; set => m_Filter = value; }
         public int anisoLevel { get => m_Aniso; set => m_Aniso = value; }
-        public virtual int mipmapCount => 1;
     }
 
     public class Texture2D : Texture
@@ -31,8 +30,6 @@ namespace UnityEngine
         [SerializeField] bool m_MipChain;
         [SerializeField] Color[] m_Pixels;                 // level 0, null until used
         [NonSerialized] Dictionary<int, Color[]> mips = new Dictionary<int, Color[]>();
-        /// <summary>The encoded file bytes kept by ImageConversion.LoadImage.</summary>
-        [NonSerialized] public byte[] encoded;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
@@ -40,12 +37,9 @@ namespace UnityEngine
             m_Width = Math.Max(1, width); m_Height = Math.Max(1, height);
             m_Format = textureFormat; m_MipChain = mipChain;
         }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
-            : this(width, height, textureFormat, mipChain) { }
 
         public TextureFormat format => m_Format;
-        public bool isReadable => true;
-        public override int mipmapCount
+        public int mipmapCount
         {
             get
             {
@@ -114,7 +108,7 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        /// <summary>Reads the size from a PNG header and keeps the bytes; false for anything else.</summary>
+        /// <summary>Reads the size from a PNG header; false for anything else.</summary>
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false)
         {
             // PNG: 8-byte signature, then the IHDR chunk whose data starts with big-endian width, height.
@@ -127,7 +121,6 @@ namespace UnityEngine
             int h = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
             if (w <= 0 || h <= 0) { return false; }
             tex.Reinitialize(w, h);
-            tex.encoded = data;
             return true;
         }
     }
@@ -136,19 +129,13 @@ namespace UnityEngine
     {
         [SerializeField] Texture2D m_Texture;
         [SerializeField] Rect m_Rect;
-        [SerializeField] Vector2 m_Pivot;                  // normalised, as given to Create
-        [SerializeField] float m_PixelsPerUnit = 100f;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
-            return new Sprite { m_Texture = texture, m_Rect = rect, m_Pivot = pivot, m_PixelsPerUnit = pixelsPerUnit,
-                name = texture ? texture.name : "" };
+            return new Sprite { m_Texture = texture, m_Rect = rect, name = texture ? texture.name : "" };
         }
 
         public Texture2D texture => m_Texture;
         public Rect rect => m_Rect;
-        /// <summary>Pivot in pixels from the rect's corner, as Unity reports it.</summary>
-        public Vector2 pivot => new Vector2(m_Pivot.x * m_Rect.width, m_Pivot.y * m_Rect.height);
-        public float pixelsPerUnit => m_PixelsPerUnit;
     }
 }
