@@ -10,7 +10,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimationCullingType { AlwaysAnimate = 0, BasedOnRenderers = 1 }
+    public enum AnimationCullingType { AlwaysAnimate = 0 }
 
     public sealed class AnimationClip : Object
     {
@@ -26,8 +26,6 @@ namespace UnityEngine
         public bool legacy;
         public float frameRate = 60f;
         public WrapMode wrapMode;
-
-        internal List<Track> tracks => m_Tracks;
 
         /// <summary>The last key time over all curves.</summary>
         public float length
@@ -185,7 +183,6 @@ namespace UnityEngine
         public float speed = 1f;
         public float weight;
         public bool enabled;
-        public int layer;
         public WrapMode wrapMode;
         internal float fadeTarget, fadeRate;          // weight moves toward fadeTarget at fadeRate per second
 
@@ -214,10 +211,7 @@ namespace UnityEngine
     {
         [SerializeField] List<AnimationClip> m_Clips = new List<AnimationClip>();
         [SerializeField] List<string> m_Names = new List<string>();
-        [SerializeField] AnimationClip m_Clip;
-        public bool playAutomatically = true;
         public AnimationCullingType cullingType;
-        public WrapMode wrapMode;
         [NonSerialized] List<AnimationState> states;
 
         List<AnimationState> States
@@ -235,9 +229,7 @@ namespace UnityEngine
         }
 
         AnimationState NewState(AnimationClip c, string n)
-            => new AnimationState { clip = c, name = n, wrapMode = c.wrapMode != WrapMode.Default ? c.wrapMode : wrapMode };
-
-        public AnimationClip clip { get => m_Clip; set => m_Clip = value; }
+            => new AnimationState { clip = c, name = n, wrapMode = c.wrapMode };
 
         public void AddClip(AnimationClip c, string newName)
         {
@@ -252,20 +244,19 @@ namespace UnityEngine
 
         public bool isPlaying => States.Exists(s => s.enabled);
         public bool IsPlaying(string n) { AnimationState s = this[n]; return s != null && s.enabled; }
-        public bool Play() => m_Clip && Play(m_Names[m_Clips.IndexOf(m_Clip)]);
         public bool Play(string n)
         {
             AnimationState t = this[n];
             if (t == null) { return false; }
             foreach (AnimationState s in States)
             {
-                if (s != t && s.layer == t.layer) { Halt(s); }
+                if (s != t) { Halt(s); }
             }
             t.enabled = true; t.weight = 1f; t.fadeTarget = 1f; t.fadeRate = 0f;
             return true;
         }
 
-        /// <summary>Fades the named state in and the others on its layer out over fadeLength seconds.</summary>
+        /// <summary>Fades the named state in and the others out over fadeLength seconds.</summary>
         public void CrossFade(string n, float fadeLength = 0.3f)
         {
             AnimationState t = this[n];
@@ -273,7 +264,7 @@ namespace UnityEngine
             float rate = fadeLength > 0f ? 1f / fadeLength : float.PositiveInfinity;
             foreach (AnimationState s in States)
             {
-                if (s == t || s.layer != t.layer || !s.enabled) { continue; }
+                if (s == t || !s.enabled) { continue; }
                 s.fadeTarget = 0f; s.fadeRate = rate;
             }
             if (!t.enabled) { t.enabled = true; t.weight = 0f; }
@@ -281,7 +272,6 @@ namespace UnityEngine
         }
 
         public void Stop() { foreach (AnimationState s in States) { Halt(s); } }
-        public void Stop(string n) { AnimationState s = this[n]; if (s != null) { Halt(s); } }
         static void Halt(AnimationState s) { s.enabled = false; s.weight = 0f; s.time = 0f; s.fadeRate = 0f; }
 
         /// <summary>Poses the bones from the enabled states now, without advancing time.</summary>
@@ -296,11 +286,6 @@ namespace UnityEngine
                 any = true;
             }
             if (any) { pose.Apply(); }
-        }
-
-        void Start()
-        {
-            if (playAutomatically && m_Clip && !isPlaying) { Play(); }
         }
 
         /// <summary>Advances time and fades, stops finished Once clips, then poses the bones.</summary>
@@ -329,7 +314,7 @@ namespace UnityEngine
         }
     }
 
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Float = 1, Bool = 4 }
 
     public class AnimatorControllerParameter
     {
@@ -359,8 +344,6 @@ namespace UnityEngine
         [NonSerialized] readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
         [NonSerialized] readonly Dictionary<int, string> names = new Dictionary<int, string>();
         [NonSerialized] readonly Dictionary<int, string> playing = new Dictionary<int, string>();   // layer -> state
-        /// <summary>The last 64 Play/CrossFade calls as "layer:state", oldest first (for the host to print).</summary>
-        [NonSerialized] public readonly List<string> history = new List<string>();
 
         public RuntimeAnimatorController runtimeAnimatorController { get => m_Controller; set => m_Controller = value; }
         public int layerCount => m_Controller ? m_Controller.layers.Count : 0;
@@ -382,7 +365,6 @@ namespace UnityEngine
         public AnimatorControllerParameter[] parameters => m_Controller ? m_Controller.parameterList.ToArray() : new AnimatorControllerParameter[0];
 
         public void SetFloat(string n, float v) => floats[Hash(n)] = v;
-        public float GetFloat(string n) => floats.TryGetValue(Hash(n), out float v) ? v : 0f;
         public void SetBool(string n, bool v) => bools[Hash(n)] = v;
         public int GetLayerIndex(string layerName) => m_Controller ? m_Controller.layers.FindIndex(l => l.name == layerName) : -1;
         public string GetLayerName(int layer) => m_Controller && layer >= 0 && layer < m_Controller.layers.Count ? m_Controller.layers[layer].name : null;
@@ -398,7 +380,6 @@ namespace UnityEngine
 
         public bool HasState(int layer, int stateID) => StateName(layer, stateID) != null;
 
-        public void Play(string stateName, int layer = -1, float normalizedTime = 0f) => CrossFadeAt(Hash(stateName), layer, 0f, normalizedTime);
         public void CrossFadeInFixedTime(string stateName, float duration, int layer = -1, float fixedTime = 0f) => CrossFadeAt(Hash(stateName), layer, duration, fixedTime);
         public void CrossFadeInFixedTime(int stateHash, float duration, int layer = -1, float fixedTime = 0f) => CrossFadeAt(stateHash, layer, duration, fixedTime);
 
@@ -412,8 +393,6 @@ namespace UnityEngine
             }
             string n = StateName(layer, hash) ?? (names.TryGetValue(hash, out string k) ? k : "#" + hash);
             playing[layer] = n;
-            history.Add(layer + ":" + n);
-            if (history.Count > 64) { history.RemoveAt(0); }
         }
 
         /// <summary>Name of the state last played on a layer (the controller's first state by default), or null.</summary>
