@@ -10,20 +10,17 @@ namespace UnityEngine.EventSystems
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0, WorldSpace = 2 }
 
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder;
-        public bool overrideSorting;
-        [SerializeField] float m_ScaleFactor = 1f;
 
-        /// <summary>From a CanvasScaler on the same object when there is one, else as set.</summary>
+        /// <summary>From a CanvasScaler on the same object when there is one, else 1.</summary>
         public float scaleFactor
         {
-            get { CanvasScaler s = GetComponent<CanvasScaler>(); return s && s.enabled ? s.ComputeScale() : m_ScaleFactor; }
-            set => m_ScaleFactor = value;
+            get { CanvasScaler s = GetComponent<CanvasScaler>(); return s && s.enabled ? s.ComputeScale() : 1f; }
         }
 
         public Canvas rootCanvas
@@ -83,14 +80,11 @@ namespace UnityEngine.UI
     public abstract class Graphic : EventSystems.UIBehaviour
     {
         [SerializeField] protected Color m_Color = new Color(1f, 1f, 1f, 1f);
-        [SerializeField] protected Material m_Material;
         [SerializeField] bool m_RaycastTarget = true;
 
         public virtual Color color { get => m_Color; set => m_Color = value; }
-        public virtual Material material { get => m_Material; set => m_Material = value; }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         public RectTransform rectTransform => transform as RectTransform ?? GetComponent<RectTransform>();
-        public Canvas canvas => GetComponentInParent<Canvas>();
         /// <summary>Colour alpha times the enclosing CanvasGroups' alpha (what would show).</summary>
         public float visibleAlpha => m_Color.a * CanvasGroup.EffectiveAlpha(transform);
 
@@ -101,9 +95,9 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
-        public enum Origin360 { Bottom = 0, Right = 1, Top = 2, Left = 3 }
+        public enum Type { Simple = 0, Filled = 3 }
+        public enum FillMethod { Radial360 = 4 }
+        public enum Origin360 { Top = 2 }
 
         [SerializeField] Sprite m_Sprite;
         [SerializeField] Type m_Type;
@@ -128,11 +122,9 @@ namespace UnityEngine.UI
     public class CanvasScaler : EventSystems.UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1 }
-        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
 
         public ScaleMode uiScaleMode;
         public Vector2 referenceResolution = new Vector2(800f, 600f);
-        public ScreenMatchMode screenMatchMode;
         public float matchWidthOrHeight;
         public float scaleFactor = 1f;
 
@@ -141,15 +133,9 @@ namespace UnityEngine.UI
         {
             if (uiScaleMode == ScaleMode.ConstantPixelSize) { return scaleFactor; }
             float w = Screen.width / Mathf.Max(1f, referenceResolution.x), h = Screen.height / Mathf.Max(1f, referenceResolution.y);
-            switch (screenMatchMode)
-            {
-                case ScreenMatchMode.Expand: return Mathf.Min(w, h);
-                case ScreenMatchMode.Shrink: return Mathf.Max(w, h);
-                default:
-                    // Log-space blend of the two ratios, as Unity does.
-                    float lw = (float)System.Math.Log(w, 2), lh = (float)System.Math.Log(h, 2);
-                    return (float)System.Math.Pow(2, Mathf.Lerp(lw, lh, matchWidthOrHeight));
-            }
+            // Log-space blend of the two ratios (matching width or height), as Unity does.
+            float lw = (float)System.Math.Log(w, 2), lh = (float)System.Math.Log(h, 2);
+            return (float)System.Math.Pow(2, Mathf.Lerp(lw, lh, matchWidthOrHeight));
         }
     }
 }
