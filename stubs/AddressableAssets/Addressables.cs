@@ -37,7 +37,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public AsyncOperationStatus Status => op == null ? AsyncOperationStatus.None : op.status;
         public T Result => op == null ? default : op.result;
-        public bool IsValid() => op != null;
 
         // Subscribing to a finished operation calls back at once, as Unity does.
         public event Action<AsyncOperationHandle<T>> Completed

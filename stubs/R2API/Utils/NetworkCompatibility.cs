@@ -1,23 +1,16 @@
-// Stand-in for R2API.Utils' NetworkCompatibility attribute: declares whether every player needs the mod.
+// Stand-in for R2API.Utils' NetworkCompatibility attribute: declares whether every player needs the
+// mod (nothing here reads it).
 using System;
 
 namespace R2API.Utils
 {
-    public enum CompatibilityLevel { NoNeedForSync, EveryoneMustHaveMod }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
 
-    public enum VersionStrictness { DifferentModVersionsAreOk, EveryoneNeedSameModVersion }
+    public enum VersionStrictness { EveryoneNeedSameModVersion }
 
     [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class)]
     public sealed class NetworkCompatibility : Attribute
     {
-        public CompatibilityLevel CompatibilityLevel { get; }
-        public VersionStrictness VersionStrictness { get; }
-
-        public NetworkCompatibility(CompatibilityLevel compatibility = CompatibilityLevel.EveryoneMustHaveMod,
-            VersionStrictness versionStrictness = VersionStrictness.EveryoneNeedSameModVersion)
-        {
-            CompatibilityLevel = compatibility;
-            VersionStrictness = versionStrictness;
-        }
+        public NetworkCompatibility(CompatibilityLevel compatibility, VersionStrictness versionStrictness) { }
     }
 }

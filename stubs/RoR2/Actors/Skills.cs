@@ -247,8 +247,6 @@ namespace RoR2
         public GenericSkill special;
         public PassiveSkill passiveSkill;
 
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
-
         public GenericSkill GetSkill(SkillSlot slot)
         {
             switch (slot)

@@ -10,10 +10,7 @@ namespace RoR2
         None = -1,
         Neutral = 0,
         Player = 1,
-        Monster = 2,
-        Lunar = 3,
-        Void = 4,
-        Count = 5
+        Monster = 2
     }
 
     public class TeamComponent : MonoBehaviour
@@ -45,7 +42,6 @@ namespace RoR2
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
         public bool isBullseye;
-        [SerializeField] private TeamIndex _teamIndex = TeamIndex.None;
         private Collider _collider;
 
         private void Awake()
@@ -56,15 +52,14 @@ namespace RoR2
 
         public Collider collider => _collider ? _collider : (_collider = GetComponent<Collider>());
 
-        // The team of the body it belongs to, else its own setting.
+        // The team of the body it belongs to, else none.
         public TeamIndex teamIndex
         {
             get
             {
                 CharacterBody b = healthComponent ? healthComponent.body : null;
-                return b && b.teamComponent ? b.teamComponent.teamIndex : _teamIndex;
+                return b && b.teamComponent ? b.teamComponent.teamIndex : TeamIndex.None;
             }
-            set => _teamIndex = value;
         }
     }
 

@@ -69,19 +69,13 @@ namespace RoR2
         public string mainEndingEscapeFailureFlavorToken;
         public Color primaryColor;
         public float desiredSortPosition;
-        public bool hidden;
-        public SurvivorIndex survivorIndex { get; internal set; } = SurvivorIndex.None;
     }
 
     public static class SurvivorCatalog
     {
         static SurvivorDef[] defs = new SurvivorDef[0];
 
-        internal static void SetSurvivorDefs(SurvivorDef[] list)
-        {
-            defs = list;
-            for (int i = 0; i < list.Length; i++) list[i].survivorIndex = (SurvivorIndex)i;
-        }
+        internal static void SetSurvivorDefs(SurvivorDef[] list) { defs = list; }
 
         public static SurvivorDef GetSurvivorDef(SurvivorIndex i) => (int)i >= 0 && (int)i < defs.Length ? defs[(int)i] : null;
 
@@ -140,22 +134,16 @@ namespace RoR2
 
     public static class ViewablesCatalog
     {
+        // A node of the unlockables tree (kept as an object only).
         public class Node
         {
-            public readonly string name;
-            public readonly bool isFolder;
-
-            public Node(string name, bool isFolder)
-            {
-                this.name = name;
-                this.isFolder = isFolder;
-            }
+            public Node(string name, bool isFolder) { }
         }
     }
 
     public static class ColorCatalog
     {
-        public enum ColorIndex { None, Tier1Item, Tier2Item, Tier3Item }
+        public enum ColorIndex { Tier1Item, Tier2Item, Tier3Item }
 
         public static Color32 GetColor(ColorIndex i)
         {

@@ -17,23 +17,21 @@ namespace RoR2.ContentManagement
         IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
     }
 
+    // The args' progress reports are not kept.
     public class LoadStaticContentAsyncArgs
     {
-        public float progress;
-        public void ReportProgress(float fraction) { progress = Mathf.Clamp01(fraction); }
+        public void ReportProgress(float fraction) { }
     }
 
     public class GetContentPackAsyncArgs
     {
         public readonly ContentPack output = new ContentPack();
-        public float progress;
-        public void ReportProgress(float fraction) { progress = Mathf.Clamp01(fraction); }
+        public void ReportProgress(float fraction) { }
     }
 
     public class FinalizeAsyncArgs
     {
-        public float progress;
-        public void ReportProgress(float fraction) { progress = Mathf.Clamp01(fraction); }
+        public void ReportProgress(float fraction) { }
     }
 
     /// <summary>An ordered set of named assets.</summary>
@@ -41,18 +39,13 @@ namespace RoR2.ContentManagement
     {
         readonly List<T> items = new List<T>();
 
-        public int Length => items.Count;
-        public T this[int i] => items[i];
-
         public void Add(T[] assets)
         {
             if (assets == null) return;
             foreach (T a in assets) if (a != null && !items.Contains(a)) items.Add(a);
         }
 
-        public void Clear() { items.Clear(); }
         public void CopyFrom(NamedAssetCollection<T> src) { items.Clear(); items.AddRange(src.items); }
-        public T[] ToArray() => items.ToArray();
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }

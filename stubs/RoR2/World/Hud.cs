@@ -11,10 +11,8 @@ namespace RoR2.ConVar
 {
     public class BoolConVar
     {
-        public readonly string name;
         public bool value;
-        public BoolConVar(string name, bool defaultValue) { this.name = name; value = defaultValue; }
-        public void SetBool(bool v) { value = v; }
+        public BoolConVar(string name, bool defaultValue) { value = defaultValue; }
     }
 }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's items: ItemDef, ItemIndex, ItemTier, ItemCatalog (filled from the
+// Stand-in for the game's items: ItemDef, ItemIndex, ItemCatalog (filled from the
 // content packs) and the game's own content pack RoR2Content with its items and base prefabs.
 using System.Collections;
 using System.Collections.Generic;
@@ -8,12 +8,10 @@ using UnityEngine;
 namespace RoR2
 {
     public enum ItemIndex { None = -1 }
-    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier }
 
     public class ItemDef : ScriptableObject
     {
         public string nameToken;
-        public ItemTier tier;
         public Sprite pickupIconSprite;
         public ItemIndex itemIndex { get; internal set; } = ItemIndex.None;
     }
@@ -54,11 +52,10 @@ namespace RoR2
         readonly ContentPack pack = new ContentPack();
         public string identifier => "RoR2.BaseContent";
 
-        static ItemDef Item(string name, ItemTier tier)
+        static ItemDef Item(string name)
         {
             ItemDef d = ScriptableObject.CreateInstance<ItemDef>();
             d.name = name;
-            d.tier = tier;
             d.nameToken = "ITEM_" + name.ToUpperInvariant() + "_NAME";
             // The icon is left to the asset loader (Addressables), as the game does.
             return d;
@@ -67,7 +64,7 @@ namespace RoR2
         public IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args)
         {
             pack.identifier = identifier;
-            if (!Items.SecondarySkillMagazine) Items.SecondarySkillMagazine = Item("SecondarySkillMagazine", ItemTier.Tier1);
+            if (!Items.SecondarySkillMagazine) Items.SecondarySkillMagazine = Item("SecondarySkillMagazine");
             Language.AddToken(null, Items.SecondarySkillMagazine.nameToken, "Backup Magazine");
             pack.itemDefs.Add(new[] { Items.SecondarySkillMagazine });
             if (!Buffs.HiddenInvincibility)

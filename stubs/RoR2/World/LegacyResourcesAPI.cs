@@ -140,18 +140,17 @@ namespace RoR2
 
             CharacterModel cm = model.AddComponent<CharacterModel>();
             cm.body = body;
-            cm.baseRendererInfos = new[] { new CharacterModel.RendererInfo { renderer = smr, defaultMaterial = smr.sharedMaterial, defaultShadowCastingMode = ShadowCastingMode.On } };
             cm.itemDisplayRuleSet = Rules(name);
             model.AddComponent<ChildLocator>().transformPairs = bones.ToArray();
             return model;
         }
 
-        // One rule group per base item: the magazine sits on the chest.
+        // One rule group per base item (the magazine).
         static ItemDisplayRuleSet Rules(string model)
         {
             var r = ScriptableObject.CreateInstance<ItemDisplayRuleSet>();
             r.name = "idrs" + model;
-            r.runtimeItemRuleGroups = new[] { new DisplayRuleGroup { rules = new[] { new ItemDisplayRule { ruleType = ItemDisplayRuleType.ParentedPrefab, childName = "Chest", localScale = Vector3.one } } } };
+            r.runtimeItemRuleGroups = new[] { new DisplayRuleGroup() };
             r.runtimeEquipmentRuleGroups = new DisplayRuleGroup[0];
             return r;
         }

@@ -31,11 +31,6 @@ namespace RoR2
         {
             return forward.sqrMagnitude > 1e-8f ? Quaternion.LookRotation(forward) : Quaternion.identity;
         }
-
-        public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards)
-        {
-            return forward.sqrMagnitude > 1e-8f ? Quaternion.LookRotation(forward, upwards) : Quaternion.identity;
-        }
     }
 }
 

@@ -48,34 +48,9 @@ namespace RoR2
             public bool ignoreOverlays;
         }
 
-        [Serializable]
-        public struct LightInfo
-        {
-            public Light light;
-            public Color defaultColor;
-            public LightInfo(Light light) { this.light = light; defaultColor = light ? light.color : Color.white; }
-        }
-
-        public enum VisibilityLevel { Invisible, Cloaked, Revealed, Visible }
-
         public CharacterBody body;
         public ItemDisplayRuleSet itemDisplayRuleSet;
-        public bool autoPopulateLightInfos = true;
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
-        public LightInfo[] baseLightInfos = new LightInfo[0];
-        [NonSerialized] public int invisibilityCount;
-
-        public VisibilityLevel visibility => invisibilityCount > 0 ? VisibilityLevel.Invisible : VisibilityLevel.Visible;
-
-        void Awake()
-        {
-            if (autoPopulateLightInfos && (baseLightInfos == null || baseLightInfos.Length == 0))
-            {
-                var lights = GetComponentsInChildren<Light>(true);
-                baseLightInfos = new LightInfo[lights.Length];
-                for (int i = 0; i < lights.Length; i++) baseLightInfos[i] = new LightInfo(lights[i]);
-            }
-        }
     }
 
     public class ChildLocator : MonoBehaviour
@@ -88,17 +63,6 @@ namespace RoR2
         }
 
         public NameTransformPair[] transformPairs = new NameTransformPair[0];
-
-        public int Count => transformPairs.Length;
-
-        public int FindChildIndex(string childName)
-        {
-            for (int i = 0; i < transformPairs.Length; i++) if (transformPairs[i].name == childName) return i;
-            return -1;
-        }
-
-        public Transform FindChild(string childName) => FindChild(FindChildIndex(childName));
-        public Transform FindChild(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].transform : null;
     }
 
     /// <summary>Framing of a model in the character select panel.</summary>
@@ -111,16 +75,8 @@ namespace RoR2
         public float maxDistance = 10f;
     }
 
-    public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
-
     [Serializable]
-    public struct ItemDisplayRule
-    {
-        public ItemDisplayRuleType ruleType;
-        public string childName;
-        public Vector3 localPos;
-        public Vector3 localScale;
-    }
+    public struct ItemDisplayRule { }
 
     [Serializable]
     public struct DisplayRuleGroup

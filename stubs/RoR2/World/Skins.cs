@@ -47,19 +47,13 @@ namespace RoR2
             if (!modelObject) return;
             if (baseSkins != null) foreach (SkinDef b in baseSkins) if (b) b.Apply(modelObject);
 
-            var infos = new List<CharacterModel.RendererInfo>();
             foreach (var info in rendererInfos ?? new CharacterModel.RendererInfo[0])
             {
                 Renderer r = Resolve(info.renderer, modelObject);
                 if (!r) continue;
                 r.sharedMaterial = info.defaultMaterial;
                 r.shadowCastingMode = info.defaultShadowCastingMode;
-                var copy = info;
-                copy.renderer = r;
-                infos.Add(copy);
             }
-            CharacterModel cm = modelObject.GetComponent<CharacterModel>();
-            if (cm && infos.Count > 0) cm.baseRendererInfos = infos.ToArray();
 
             foreach (var a in gameObjectActivations ?? new GameObjectActivation[0])
             {

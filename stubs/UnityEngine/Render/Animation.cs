@@ -242,19 +242,7 @@ namespace UnityEngine
         public AnimationClip GetClip(string n) { int i = m_Names.IndexOf(n); return i >= 0 ? m_Clips[i] : null; }
         public AnimationState this[string n] { get { int i = m_Names.IndexOf(n); return i >= 0 ? States[i] : null; } }
 
-        public bool isPlaying => States.Exists(s => s.enabled);
         public bool IsPlaying(string n) { AnimationState s = this[n]; return s != null && s.enabled; }
-        public bool Play(string n)
-        {
-            AnimationState t = this[n];
-            if (t == null) { return false; }
-            foreach (AnimationState s in States)
-            {
-                if (s != t) { Halt(s); }
-            }
-            t.enabled = true; t.weight = 1f; t.fadeTarget = 1f; t.fadeRate = 0f;
-            return true;
-        }
 
         /// <summary>Fades the named state in and the others out over fadeLength seconds.</summary>
         public void CrossFade(string n, float fadeLength = 0.3f)
