@@ -7,11 +7,8 @@ namespace KinematicCharacterController
 {
     public struct CharacterGroundingReport
     {
-        public bool FoundAnyGround;
         public bool IsStableOnGround;
         public Vector3 GroundNormal;
-        public Collider GroundCollider;
-        public Vector3 GroundPoint;
     }
 
     // A controller that a motor moves (the game's CharacterMotor is one).
@@ -31,8 +28,6 @@ namespace KinematicCharacterController
 
         [System.NonSerialized] public CharacterGroundingReport GroundingStatus;
         [System.NonSerialized] public CharacterGroundingReport LastGroundingStatus;
-        // The normal of the last steep (wall) contact.
-        [System.NonSerialized] public Vector3 LastWallNormal;
         public Vector3 CharacterUp => transform.up.sqrMagnitude > 0f ? transform.up : Vector3.up;
         public Vector3 TransientPosition { get; private set; }
 
@@ -112,7 +107,7 @@ namespace KinematicCharacterController
                     {
                         position += d * (dist + 1e-3f);
                         moved = true;
-                        if (IsStableOnNormal(d)) { GroundingStatus.FoundAnyGround = true; GroundingStatus.IsStableOnGround = true; GroundingStatus.GroundNormal = d; GroundingStatus.GroundCollider = c; }
+                        if (IsStableOnNormal(d)) { GroundingStatus.IsStableOnGround = true; GroundingStatus.GroundNormal = d; }
                     }
                 }
                 if (!moved) break;
@@ -152,15 +147,11 @@ namespace KinematicCharacterController
                 Vector3 normal = hit.normal;
                 if (IsStableOnNormal(normal))
                 {
-                    GroundingStatus.FoundAnyGround = true;
                     GroundingStatus.IsStableOnGround = mustUngroundTimer <= 0f;
                     GroundingStatus.GroundNormal = normal;
-                    GroundingStatus.GroundPoint = hit.point;
-                    GroundingStatus.GroundCollider = hit.collider;
                 }
                 else
                 {
-                    LastWallNormal = normal;
                     if (CharacterController is RoR2.CharacterMotor cm) cm.OnMovementHit();
                     // A wall does not lift: slide along it horizontally only when standing.
                     if (wasStable || GroundingStatus.IsStableOnGround) { normal = Vector3.ProjectOnPlane(normal, up); if (normal.sqrMagnitude > 1e-6f) normal.Normalize(); else normal = hit.normal; }
@@ -177,11 +168,8 @@ namespace KinematicCharacterController
                 if (Cast(position, -up, probe + Skin, out RaycastHit g) && IsStableOnNormal(g.normal))
                 {
                     position += -up * Mathf.Max(0f, g.distance - Skin);
-                    GroundingStatus.FoundAnyGround = true;
                     GroundingStatus.IsStableOnGround = true;
                     GroundingStatus.GroundNormal = g.normal;
-                    GroundingStatus.GroundPoint = g.point;
-                    GroundingStatus.GroundCollider = g.collider;
                 }
             }
             if (GroundingStatus.IsStableOnGround && Vector3.Dot(velocity, up) < 0f) velocity -= Vector3.Dot(velocity, up) * up;

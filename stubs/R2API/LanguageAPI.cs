@@ -5,7 +5,5 @@ namespace R2API
     {
         // Without a language the text is the generic one, used for every language lacking its own.
         public static void Add(string key, string value) { RoR2.Language.AddToken(null, key, value); }
-
-        public static void Add(string key, string value, string language) { RoR2.Language.AddToken(language, key, value); }
     }
 }

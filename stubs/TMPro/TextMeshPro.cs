@@ -6,23 +6,13 @@ using UnityEngine;
 namespace TMPro
 {
     [Flags]
-    public enum FontStyles
-    {
-        Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16,
-        SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512
-    }
+    public enum FontStyles { Normal = 0, Bold = 1 }
 
-    public enum TextAlignmentOptions
-    {
-        TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, Midline
-    }
+    public enum TextAlignmentOptions { TopLeft }
 
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    public enum TextOverflowModes { Overflow }
 
-    public class TMP_FontAsset : ScriptableObject
-    {
-        public Material material;
-    }
+    public class TMP_FontAsset : ScriptableObject { }
 
     public abstract class TMP_Text : UnityEngine.UI.Graphic
     {

@@ -90,11 +90,7 @@ namespace RoR2
     }
 
     // Marks a master as the local player's: the host writes its body's input bank.
-    public class PlayerCharacterMasterController : MonoBehaviour
-    {
-        public CharacterMaster master => GetComponent<CharacterMaster>();
-        public CharacterBody body => master ? master.GetBody() : null;
-    }
+    public class PlayerCharacterMasterController : MonoBehaviour { }
 
     // On death: the death state on its machine, the other listed machines to Idle.
     public class CharacterDeathBehavior : MonoBehaviour

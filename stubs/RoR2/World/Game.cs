@@ -92,10 +92,9 @@ namespace RoR2
         void OnDisable() { if (instance == this) instance = null; }
     }
 
-    /// <summary>The screen fade: alpha 0 is clear, 1 is black; the host may set it.</summary>
+    /// <summary>The screen fade: 0 is clear, 1 is black; the screen never fades here.</summary>
     public static class FadeToBlackManager
     {
-        public static float alpha;
-        public static float GetFadeAmount() => alpha;
+        public static float GetFadeAmount() => 0f;
     }
 }

@@ -10,9 +10,8 @@ namespace RoR2
     {
         public float amplitude;
         public float frequency;
-        public float cycleOffset;
 
-        public float Evaluate(float t) => amplitude * Mathf.Sin((t * frequency + cycleOffset) * 2f * Mathf.PI);
+        public float Evaluate(float t) => amplitude * Mathf.Sin(t * frequency * 2f * Mathf.PI);
     }
 
     public class ShakeEmitter : MonoBehaviour
@@ -20,24 +19,16 @@ namespace RoR2
         static readonly List<ShakeEmitter> instances = new List<ShakeEmitter>();
 
         public bool shakeOnStart = true;
-        public bool shakeOnEnable;
         public Wave wave;
         public float duration;
         public float radius;
-        public bool scaleShakeRadiusWithLocalScale;
         public bool amplitudeTimeDecay = true;
 
         [System.NonSerialized] float stopwatch = float.PositiveInfinity;
         [System.NonSerialized] Vector3 axis;
         [System.NonSerialized] float halfPeriodTimer;
 
-        public static IReadOnlyList<ShakeEmitter> readOnlyInstancesList => instances;
-
-        void OnEnable()
-        {
-            instances.Add(this);
-            if (shakeOnEnable) StartShake();
-        }
+        void OnEnable() { instances.Add(this); }
 
         void Start() { if (shakeOnStart) StartShake(); }
         void OnDisable() { instances.Remove(this); }
@@ -73,7 +64,7 @@ namespace RoR2
         public Vector3 CurrentShakeAt(Vector3 point)
         {
             if (!isShaking) return Vector3.zero;
-            float r = radius * (scaleShakeRadiusWithLocalScale ? transform.lossyScale.x : 1f);
+            float r = radius;
             float d = Vector3.Distance(point, transform.position);
             if (d > r) return Vector3.zero;
             float falloff = r > 0f ? 1f - d / r : 1f;

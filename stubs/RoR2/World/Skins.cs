@@ -1,5 +1,5 @@
-// Stand-in for the game's skins: SkinDef (renderer materials, mesh swaps and object
-// activations recorded against rootObject, applied to any copy of it) and ModelSkinController.
+// Stand-in for the game's skins: SkinDef (renderer materials and object activations recorded
+// against rootObject, applied to any copy of it) and ModelSkinController.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -16,11 +16,7 @@ namespace RoR2
         }
 
         [Serializable]
-        public struct MeshReplacement
-        {
-            public Renderer renderer;
-            public Mesh mesh;
-        }
+        public struct MeshReplacement { }
 
         [Serializable]
         public struct ProjectileGhostReplacement { }
@@ -59,17 +55,6 @@ namespace RoR2
             {
                 Transform t = a.gameObject ? ResolveTransform(a.gameObject.transform, modelObject) : null;
                 if (t && t.gameObject.activeSelf != a.shouldActivate) t.gameObject.SetActive(a.shouldActivate);
-            }
-
-            foreach (var m in meshReplacements ?? new MeshReplacement[0])
-            {
-                Renderer r = Resolve(m.renderer, modelObject);
-                if (r is SkinnedMeshRenderer smr) smr.sharedMesh = m.mesh;
-                else if (r)
-                {
-                    MeshFilter mf = r.GetComponent<MeshFilter>();
-                    if (mf) mf.sharedMesh = m.mesh;
-                }
             }
         }
 

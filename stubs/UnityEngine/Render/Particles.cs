@@ -10,7 +10,7 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
     public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Mesh = 4 }
+    public enum ParticleSystemRenderMode { Billboard = 0 }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
