@@ -12,7 +12,6 @@ namespace RoR2
     {
         public float mass = 100f;
         public float airControl = 0.25f;
-        public bool useGravity = true;
         public bool isFlying;
         public bool disableAirControlUntilCollision;
 
@@ -79,7 +78,7 @@ namespace RoR2
             Vector3 flatTarget = new Vector3(target.x, 0f, target.z);
             flat = Vector3.MoveTowards(flat, flatTarget, accel * deltaTime);
             float y = velocity.y;
-            if (useGravity && !grounded) y += Physics.gravity.y * deltaTime;
+            if (!grounded) y += Physics.gravity.y * deltaTime;
             velocity = new Vector3(flat.x, y, flat.z);
         }
 

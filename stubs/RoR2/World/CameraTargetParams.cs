@@ -107,7 +107,6 @@ namespace RoR2
 
         public CharacterCameraParams cameraParams;
         public Transform cameraPivotTransform;
-        public float fovOverride = -1f;
 
         [NonSerialized] public CharacterCameraParamsData currentCameraParamsData = CharacterCameraParamsData.basic;
         [NonSerialized] public Vector2 recoil;
@@ -170,7 +169,6 @@ namespace RoR2
                 }
                 CharacterCameraParamsData.Blend(o.request.cameraParamsData, ref data, Mathf.SmoothStep(0f, 1f, o.weight));
             }
-            if (fovOverride >= 0f) data.fov = new BlendableFloat(fovOverride, 1f);
             currentCameraParamsData = data;
         }
 

@@ -35,9 +35,6 @@ namespace UnityEngine
         const QTI G = QTI.UseGlobal;
 
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers = true;
-        /// <summary>When true, Simulate(Time.fixedDeltaTime) runs on Host.AfterFixed in each frame that advances time.</summary>
-        public static bool autoSimulation = true;
 
         static readonly List<Collider> colliders = new List<Collider>();
         static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
@@ -68,7 +65,7 @@ namespace UnityEngine
         static bool Use(Collider c, int mask, QTI q)
         {
             if (!Live(c) || (mask & (1 << c.gameObject.layer)) == 0) return false;
-            return !c.isTrigger || q == QTI.Collide || (q == QTI.UseGlobal && queriesHitTriggers);
+            return !c.isTrigger || q == QTI.Collide || q == QTI.UseGlobal;
         }
 
         /// <summary>True when the two colliders may touch (ignore pairs and layer matrix).</summary>

@@ -18,7 +18,6 @@ namespace UnityEngine
         public float angularDrag = 0.05f;
         public float maxAngularVelocity = 7f;
         public bool isKinematic;
-        public bool useGravity = true;
 
         Vector3 v, w;
 
@@ -35,7 +34,7 @@ namespace UnityEngine
 
         internal void Integrate(float dt)
         {
-            if (useGravity) v += Physics.gravity * dt;
+            v += Physics.gravity * dt;
             v *= 1f / (1f + drag * dt);
             w *= 1f / (1f + angularDrag * dt);
             if (w.magnitude > maxAngularVelocity) w = w.normalized * maxAngularVelocity;
@@ -96,7 +95,7 @@ namespace UnityEngine
         {
             if (hooked) return;
             hooked = true;
-            Host.AfterFixed += () => { if (autoSimulation && Time.deltaTime > 0f) Simulate(Time.fixedDeltaTime); };
+            Host.AfterFixed += () => { if (Time.deltaTime > 0f) Simulate(Time.fixedDeltaTime); };
         }
 
         /// <summary>One physics step: rigidbodies, then trigger messages.</summary>
