@@ -3,8 +3,7 @@
 // "path" + Transform property (localPosition/localRotation/localScale .x/.y/.z/.w), SampleAnimation
 // evaluates them onto the hierarchy, and Animation advances its playing states each Update
 // (wrap modes, cross-fade weights) and blends them onto the bones. The Animator is a data holder:
-// layers, states and parameters from its controller (built by the host), parameter values, and
-// the state each layer was told to play.
+// it has no controller layers, and keeps the state each layer was told to play.
 using System;
 using System.Collections.Generic;
 
@@ -310,31 +309,17 @@ namespace UnityEngine
         public AnimatorControllerParameterType type;
     }
 
-    /// <summary>An animator's layout: layers with their state names, and parameters.</summary>
-    public class RuntimeAnimatorController : Object
-    {
-        [Serializable]
-        public class Layer
-        {
-            public string name;
-            public List<string> states = new List<string>();
-        }
-
-        public List<Layer> layers = new List<Layer>();
-        public List<AnimatorControllerParameter> parameterList = new List<AnimatorControllerParameter>();
-    }
+    /// <summary>An animator's layout (none is ever built here, so an Animator has no layers).</summary>
+    public class RuntimeAnimatorController : Object { }
 
     public class Animator : Behaviour
     {
         [SerializeField] RuntimeAnimatorController m_Controller;
         public float speed = 1f;
-        [NonSerialized] readonly Dictionary<int, float> floats = new Dictionary<int, float>();
-        [NonSerialized] readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
         [NonSerialized] readonly Dictionary<int, string> names = new Dictionary<int, string>();
         [NonSerialized] readonly Dictionary<int, string> playing = new Dictionary<int, string>();   // layer -> state
 
         public RuntimeAnimatorController runtimeAnimatorController { get => m_Controller; set => m_Controller = value; }
-        public int layerCount => m_Controller ? m_Controller.layers.Count : 0;
 
         /// <summary>Unity's name hash (CRC-32 of the UTF-8 bytes).</summary>
         public static int StringToHash(string s)
@@ -350,52 +335,25 @@ namespace UnityEngine
 
         int Hash(string n) { int h = StringToHash(n); names[h] = n; return h; }
 
-        public AnimatorControllerParameter[] parameters => m_Controller ? m_Controller.parameterList.ToArray() : new AnimatorControllerParameter[0];
+        public AnimatorControllerParameter[] parameters => new AnimatorControllerParameter[0];
 
-        public void SetFloat(string n, float v) => floats[Hash(n)] = v;
-        public void SetBool(string n, bool v) => bools[Hash(n)] = v;
-        public int GetLayerIndex(string layerName) => m_Controller ? m_Controller.layers.FindIndex(l => l.name == layerName) : -1;
-        public string GetLayerName(int layer) => m_Controller && layer >= 0 && layer < m_Controller.layers.Count ? m_Controller.layers[layer].name : null;
-        string StateName(int layer, int hash)
+        // Parameter values are not kept; their names are, for naming states played by hash.
+        public void SetFloat(string n, float v) => Hash(n);
+        public void SetBool(string n, bool v) => Hash(n);
+        public int GetLayerIndex(string layerName) => -1;
+        public bool HasState(int layer, int stateID) => false;
+
+        public void CrossFadeInFixedTime(string stateName, float duration, int layer = -1, float fixedTime = 0f) => CrossFadeAt(Hash(stateName), layer);
+        public void CrossFadeInFixedTime(int stateHash, float duration, int layer = -1, float fixedTime = 0f) => CrossFadeAt(stateHash, layer);
+
+        /// <summary>Records the state on its layer (-1: layer 0); nothing plays.</summary>
+        void CrossFadeAt(int hash, int layer)
         {
-            if (!m_Controller || layer < 0 || layer >= m_Controller.layers.Count) { return null; }
-            foreach (string s in m_Controller.layers[layer].states)
-            {
-                if (StringToHash(s) == hash || StringToHash(m_Controller.layers[layer].name + "." + s) == hash) { return s; }
-            }
-            return null;
+            if (layer < 0) layer = 0;
+            playing[layer] = names.TryGetValue(hash, out string k) ? k : "#" + hash;
         }
 
-        public bool HasState(int layer, int stateID) => StateName(layer, stateID) != null;
-
-        public void CrossFadeInFixedTime(string stateName, float duration, int layer = -1, float fixedTime = 0f) => CrossFadeAt(Hash(stateName), layer, duration, fixedTime);
-        public void CrossFadeInFixedTime(int stateHash, float duration, int layer = -1, float fixedTime = 0f) => CrossFadeAt(stateHash, layer, duration, fixedTime);
-
-        /// <summary>Records the state on its layer (-1: the first layer that has it, else layer 0); nothing plays.</summary>
-        void CrossFadeAt(int hash, int layer, float fade, float time)
-        {
-            if (layer < 0)
-            {
-                layer = 0;
-                for (int i = 0; i < layerCount; i++) { if (HasState(i, hash)) { layer = i; break; } }
-            }
-            string n = StateName(layer, hash) ?? (names.TryGetValue(hash, out string k) ? k : "#" + hash);
-            playing[layer] = n;
-        }
-
-        /// <summary>Name of the state last played on a layer (the controller's first state by default), or null.</summary>
-        public string CurrentStateName(int layer)
-        {
-            if (playing.TryGetValue(layer, out string p)) { return p; }
-            return m_Controller && layer < m_Controller.layers.Count && m_Controller.layers[layer].states.Count > 0 ? m_Controller.layers[layer].states[0] : null;
-        }
-
-        public override string ToString()
-        {
-            var l = new List<string>();
-            for (int i = 0; i < Math.Max(1, layerCount); i++) { l.Add((GetLayerName(i) ?? i.ToString()) + "=" + CurrentStateName(i)); }
-            return "Animator speed=" + speed + " " + string.Join(" ", l);
-        }
+        public override string ToString() => "Animator speed=" + speed + " 0=" + (playing.TryGetValue(0, out string p) ? p : null);
     }
 
 }
