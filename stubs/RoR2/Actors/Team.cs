@@ -1,6 +1,5 @@
 // Stand-in for the game's RoR2.TeamIndex, TeamComponent, FriendlyFireManager, HurtBox and
 // HurtBoxGroup: which side a body is on, and the colliders that take its hits.
-using System;
 using UnityEngine;
 
 namespace RoR2

@@ -2,13 +2,11 @@
 // it BUILDS the plain base prefabs that callers clone (survivor bodies, a display, monster
 // masters, an explosion effect, an item icon), once each, cached. Prefabs live under an inactive
 // holder, so as in Unity their components do not run until they are instantiated.
-using System;
 using System.Collections.Generic;
 using EntityStates;
 using RoR2.CharacterAI;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.Rendering;
 
 namespace RoR2
 {

@@ -1,7 +1,6 @@
 // Stand-in for the game's model components: ModelLocator, CharacterModel, ChildLocator,
 // ModelPanelParameters and the item display rule set a CharacterModel carries.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -1,7 +1,6 @@
 // Stand-in for Unity's UnityEngine.Component, Behaviour and MonoBehaviour: parts attached to a
 // GameObject; Behaviour.enabled toggles OnEnable/OnDisable; the frame loop sends the messages.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
