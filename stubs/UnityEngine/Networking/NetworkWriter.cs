@@ -75,7 +75,6 @@ namespace UnityEngine.Networking
         private readonly int len;
         private int pos;
 
-        public NetworkReader() : this(new byte[0]) { }
         public NetworkReader(byte[] buffer) { buf = buffer; len = buffer.Length; }
 
         public uint Position => (uint)pos;
