@@ -102,7 +102,7 @@ namespace RoR2
             if (!effectPrefab || effectData == null) return;
             if (EffectCatalog.FindEffectIndexFromPrefab(effectPrefab) == EffectIndex.Invalid)
             {
-                Debug.LogError("EffectManager.SpawnEffect: unable to find the effect index of " + effectPrefab.name);
+                Debug.LogError("EffectManager: " + effectPrefab.name + " is not a registered effect");
                 return;
             }
             GameObject go = UnityEngine.Object.Instantiate(effectPrefab, effectData.origin, effectData.rotation);

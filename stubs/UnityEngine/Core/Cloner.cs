@@ -16,7 +16,7 @@ namespace UnityEngine
 
         public static Object Instantiate(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
         {
-            if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (!original) throw new ArgumentException("Instantiate: no original given");
             if (original is GameObject go) return CloneTree(go, parent, worldStays, pos, rot);
             if (original is Component c)
             {

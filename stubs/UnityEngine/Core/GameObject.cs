@@ -115,7 +115,7 @@ namespace UnityEngine
             if (t.Namespace == "UnityEngine.UI" && !(m_Transform is RectTransform)) UpgradeTransform();
             if (t.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(t) != null)
             {
-                Debug.LogWarning("Can't add component '" + t.Name + "' to " + name + " because it already has one.");
+                Debug.LogWarning("AddComponent: " + name + " holds a " + t.Name + " already, and it is one of a kind");
                 return null;
             }
             var c = AddComponentRaw(t);

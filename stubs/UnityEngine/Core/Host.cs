@@ -256,7 +256,7 @@ namespace UnityEngine
                     s_TickDirty = true;
                     break;
                 case Transform _:
-                    Debug.LogError("Destroying the transform component is not allowed; destroy the GameObject instead.");
+                    Debug.LogError("Destroy: a Transform goes only with its GameObject");
                     return;
                 case Component c:
                     Deactivate(c);

@@ -57,15 +57,15 @@ namespace UnityEngine.Networking
         // netId, payload.
         protected void SendRPCInternal(NetworkWriter writer, int channelId, string rpcName)
         {
-            if (!NetworkServer.active) { Debug.LogWarning("RPC " + rpcName + " called on client."); return; }
+            if (!NetworkServer.active) { Debug.LogWarning("Network: rpc " + rpcName + " refused: not the server"); return; }
             writer.FinishMessage();
             NetworkServer.localConnection.SendBytes(writer.ToArray());
         }
         protected void SendCommandInternal(NetworkWriter writer, int channelId, string cmdName)
         {
-            if (!hasAuthority && !isLocalPlayer) { Debug.LogWarning("Command " + cmdName + " sent without authority."); return; }
+            if (!hasAuthority && !isLocalPlayer) { Debug.LogWarning("Network: command " + cmdName + " refused: no authority"); return; }
             var conn = NetworkClient.localConnection;
-            if (conn == null) { Debug.LogWarning("Command " + cmdName + " sent with no client."); return; }
+            if (conn == null) { Debug.LogWarning("Network: command " + cmdName + " refused: no connection"); return; }
             writer.FinishMessage();
             conn.SendBytes(writer.ToArray());
         }
