@@ -113,7 +113,7 @@ namespace RoR2
         }
     }
 
-    // Puts the body's machine into stun or freeze on request (or from damage types).
+    // The body's hurt-state machine and the machines it idles; nothing here stuns or freezes.
     public class SetStateOnHurt : MonoBehaviour
     {
         public EntityStateMachine targetStateMachine;
