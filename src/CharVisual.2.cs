@@ -192,9 +192,10 @@ namespace ShikamaruMod
                 HullOutline.Add(go, "_kao_0", HullOutline.FaceWidth);
                 HullOutline.Add(go, "_kao_1", HullOutline.FaceWidth);
             }
-            // Family 0 is shown first; its rig must exist at this point.
-            v.SelectFamily(0);
-            v.RigRoots[0].Find("Skin0")?.gameObject.SetActive(true);
+            // The first present skin's family is shown first; its rig exists at this point.
+            int first = SkinOrder[0];
+            v.SelectFamily(SkinFamily[first]);
+            v.RigRoots[SkinFamily[first]].Find("Skin" + first)?.gameObject.SetActive(true);
 
             // Display copies get a small point light in front of each rig's head for the lobby panel.
             if (display)

@@ -148,7 +148,7 @@ namespace ShikamaruMod {
         }
         void OnDestroy() {
             foreach (var w in victims) Unlift(w);
-            if (owner) map.Remove(owner);
+            if (owner is not null) map.Remove(owner);
             if (mesh) Destroy(mesh); if (mat) Destroy(mat);
         }
         public void Begin(CharVisual v, Gesture g) {
@@ -1178,9 +1178,8 @@ namespace ShikamaruMod {
             float now = Time.time;
             w.burst = now; w.shards.Clear(); w.whip = null;
             if (!whip) return;
-            int n = 0;
             float s2 = Mathf.Clamp(Mathf.Sqrt(w.rBody / 0.5f), 0.9f, 2.4f);
-            for (int count = Mathf.Min(90, Mathf.RoundToInt((w.boss ? 46 : 30) * power * Mathf.Clamp(s2, 1f, 1.8f) * Mathf.Lerp(1f, 0.4f, Mathf.InverseLerp(12f, 36f, victims.Count)))), i = 0; i < count * n; i++) {
+            for (int count = Mathf.Min(90, Mathf.RoundToInt((w.boss ? 46 : 30) * power * Mathf.Clamp(s2, 1f, 1.8f) * Mathf.Lerp(1f, 0.4f, Mathf.InverseLerp(12f, 36f, victims.Count)))), i = 0; i < count; i++) {
                 float az = w.camAz + UnityEngine.Random.Range(-2.2f, 2.2f);
                 float amt = w.height * UnityEngine.Random.Range(0.25f, 1f);
                 Vector3 p = MapOn(w, az, amt), d = new Vector3(Mathf.Cos(az), 0f, Mathf.Sin(az));

@@ -15,6 +15,7 @@ public sealed class FlashBomb : ShadowTool {
   Transform core;
   MaterialPropertyBlock mpb;
   Renderer cr;
+  Material mat;
   float nextSpark;
   protected override void Begin() {
     var target = from + dir * TossDistance;
@@ -30,7 +31,7 @@ public sealed class FlashBomb : ShadowTool {
     Object.Destroy(ball.GetComponent<Collider>());
     ball.SetParent(transform, false);
     ball.localScale = Vector3.one * 0.22f;
-    var mat = new Material(Rigs.Mat(""));
+    mat = new Material(Rigs.Mat(""));
     mat.color = new Color(0.2f, 0.2f, 0.22f);
     ball.GetComponent<Renderer>().sharedMaterial = mat;
     transform.position = from;
@@ -113,6 +114,7 @@ public sealed class FlashBomb : ShadowTool {
   }
   protected override void End() {
     ShadowEnvironment.RemoveLowLight(light); light = null;
+    if (mat) Object.Destroy(mat);
   }
 }
 }

@@ -460,7 +460,7 @@ namespace ShikamaruMod
 
         public static void Hit(CharacterBody o, CharacterBody v)
         {
-            if (!o || !v || !o.hasEffectiveAuthority) return;
+            if (!o || !v || !o.hasEffectiveAuthority && !NetworkServer.active) return;
             N n = Get(o, v);
             // Each landing retires the oldest throw still in the air.
             if (n.air.Count > 0) n.air.RemoveAt(0);

@@ -165,6 +165,7 @@ public sealed class ZoneLook : MonoBehaviour {
     mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
     mr.receiveShadows = false;
   }
+  void OnDestroy() { if (mesh) Object.Destroy(mesh); }
   public void Drape(Vector3 c, float r) {
     // Static landings would otherwise be rebuilt with an identical mesh on
     // every frame.

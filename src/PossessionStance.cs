@@ -566,7 +566,7 @@ public sealed class PossessionStance : EntityStates.BaseSkillState
             TacticalCamera.Set(characterBody, false);
             // A stance that released before the trace had reached anything cost nothing: give the charge back.
             if (activatorSkillSlot && activatorSkillSlot.stock < 1 && locked == 0 && fixedAge < 0.3f)
-                activatorSkillSlot.stock = Mathf.Max(1, activatorSkillSlot.maxStock);
+                activatorSkillSlot.stock += 1;
         }
         base.OnExit();
     }

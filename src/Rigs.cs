@@ -195,7 +195,7 @@ namespace ShikamaruMod {
             // Flat arrays: three floats per vertex for positions and normals, two for UVs, four
             // for bone indices and weights.
             int count = d.v.Length / 3;
-            Mesh mesh = new Mesh { name = "Shikamaru_" + d.name };
+            Mesh mesh = new Mesh { name = "Shikamaru_" + d.name, indexFormat = IndexFormat.UInt32 };
             Vector3[] v = new Vector3[count], n = new Vector3[count];
             Vector2[] uv = new Vector2[count];
             for (int k = 0; k < count; k++) {

@@ -1073,7 +1073,8 @@ namespace ShikamaruMod
                 checkMin = 99f;
                 // once everything has finished the mesh is emptied, the renderer switched off and
                 // the bodies and splashes dropped
-                if (mr.enabled) { mesh.Clear(); mr.enabled = false; bodies.Clear(); splashes.Clear(); }
+                if (mr.enabled) { mesh.Clear(); mr.enabled = false; }
+                bodies.Clear(); splashes.Clear();
                 return;
             }
             long tp = ShadowPerf.Begin();

@@ -68,6 +68,7 @@ namespace ShikamaruMod
         WallRun wall;
         float webNext;
         Vector3 feet, rootG, wallN;
+        Vector3? first;
         bool onWall, rootSet, fromWall;
         float stepY, join, lastFeetY, behind, feetK;
         CharVisual vis, footVis;
@@ -1168,12 +1169,13 @@ namespace ShikamaruMod
 
         public Vector3 DrawnFeet => feet;
         /// <summary>Where the drawn trail begins.</summary>
-        public Vector3 FirstDrawn => rc.Count > 0 ? rc[0] : rootG;
+        public Vector3 FirstDrawn => first ?? rootG;
         public float JoinArc => join;
 
         void Add(Vector3 p, Vector3 side, ref float acc, float phase)
         {
             if (rc.Count > 0) acc += (p - rc[rc.Count - 1]).magnitude;
+            else first = p;
             rc.Add(p); rs.Add(side); rd.Add(acc); rp.Add(phase);
         }
 
@@ -1199,7 +1201,7 @@ namespace ShikamaruMod
         // The trunk: a curve from the caster's feet to where it joins the trail, then the trail to its shown length.
         void Ribbon(float t, bool fingers, float fade, float reveal)
         {
-            rc.Clear(); rs.Clear(); rd.Clear(); rp.Clear();
+            rc.Clear(); rs.Clear(); rd.Clear(); rp.Clear(); first = null;
             float total = Total, acc = 0f, bestArc = join, bestD = 2.89f;
             // Picks where the trunk joins the trail. It scans the first 3 m past the current join
             // in 0.25 m steps, only up to 0.6 m short of the tip, for the point nearest the root.

@@ -87,7 +87,7 @@ namespace ShikamaruMod
         {
             var t = b ? b.GetComponent<TacticalCamera>() : null;
             g = Vector3.zero;
-            // A grace window past the release, so a throw that lands within it can reapply before the camera pulls back in.
+            // The point taken at apply stands while the camera blends in and HoldAfter past it; later, or once released, the cursor leads.
             if (!t || !t.on || t.broke || Time.time - t.t0 > BlendIn + HoldAfter) return false;
             g = t.g0;
             return true;

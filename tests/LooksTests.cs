@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using RoR2;
 using ShikamaruMod;
 using UnityEngine;
@@ -105,5 +106,18 @@ public class LooksTests
             Assert.Contains(f.Logs, l => l == "SHIKAMARU_SKIN show index=1 skin=ShikamaruSkinGenin rig=S1 display=False");
         }
         finally { f.Game.Command("skin 0"); }
+
+        // A pack without family 0's model still builds, showing family 1.
+        var models = (Dictionary<string, ModelData>)typeof(Media).GetField("models", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        var s2 = models["S2"];
+        var lone = new GameObject("lone");
+        models.Remove("S2");
+        try
+        {
+            var built = CharVisual.Build(lone, true);
+            Assert.Equal(1, built.Family);
+            Assert.Same(built.RigRoots[1], built.Rig);
+        }
+        finally { models["S2"] = s2; Object.DestroyImmediate(lone); }
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using EntityStates;
 using RoR2;
 using ShikamaruMod;
@@ -24,6 +25,8 @@ public class SpecialTests
     static CharacterBody NoCrit(CharacterBody me) { me.baseCrit = 0f; me.RecalculateStats(); return me; }
     static float Hp(CharacterBody b) => b.healthComponent.combinedHealth;
     static EntityState Weapon(CharacterBody b) => EntityStateMachine.FindByCustomName(b.gameObject, "Weapon").state;
+    static GameObject SewingObject() => Host.SceneObjects().First(g => g && g.name == "ShikamaruSewingFx");
+    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
     // Job 7: a tap of the special stabs the enemy ahead SewHits x SewDamage, sets off its bomb,
     // draws the cords, spares the enemy behind, and starts the SewCooldown.
@@ -38,7 +41,7 @@ public class SpecialTests
         f.Game.Command("press 4");
         f.Game.Step(0.15f);
         Assert.IsType<ShadowSewing>(Weapon(me));
-        var cords = Host.SceneObjects().First(g => g && g.name == "ShikamaruSewingFx").GetComponent<MeshFilter>().sharedMesh;
+        var cords = SewingObject().GetComponent<MeshFilter>().sharedMesh;
         Assert.True(cords.vertexCount > 0);
         f.Game.Step(0.5f);
         float dealt = (Tuning.SewHits.Value * Tuning.SewDamage.Value + Tuning.BombDamage.Value) * me.damage;
@@ -46,6 +49,9 @@ public class SpecialTests
         Assert.False(PaperBombTag.Has(me, ahead));
         Assert.Equal(behind.maxHealth, Hp(behind), 0);
         Assert.InRange(me.skillLocator.special.cooldownRemaining, Tuning.SewCooldown.Value - 1f, Tuning.SewCooldown.Value);
+        // Once the cords and pools are gone, the stabbed bodies are dropped too.
+        f.Game.Step(5f);
+        Assert.Empty(Field<System.Collections.IList>(SewingObject().GetComponent<SewingFx>(), "bodies"));
     }
 
     // Every recharge, not only the first, takes SewCooldown: tapped every 0.25 s, the special casts
@@ -92,6 +98,9 @@ public class SpecialTests
         f.Game.Step(1.6f);
         f.Game.Command("release 4");
         Assert.False(v.healthComponent.alive);
+        // The snap bursts ink shards off the victim.
+        var victim = Field<System.Collections.IList>(ChokeView.For(p), "victims")[0];
+        Assert.NotEmpty(Field<System.Collections.IList>(victim, "shards"));
         Assert.Equal(0, p.Count);
         Assert.InRange(me.skillLocator.special.cooldownRemaining, Tuning.ChokeCooldown.Value - 1f, Tuning.ChokeCooldown.Value);
     }
