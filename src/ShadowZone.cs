@@ -12,7 +12,7 @@ namespace ShikamaruMod {
 		/// <summary>Horizontal gap from a point to the shadow, the smaller of the foot circle and the strip. Negative once it overlaps.</summary>
 		public float Distance(Vector3 p) {
 			// The foot circle's gap is measured on the ground plane.
-			Vector3 off = p - foot; off.y = 0; float foo = off.magnitude - footRadius;
+			Vector3 off = p - foot; off.y = 0; float footGap = off.magnitude - footRadius;
 			Vector3 c = p - center; c.y = 0;
 			if (length > 0) {
 				// The point is projected onto the strip's segment, clamped to between the center
@@ -21,7 +21,7 @@ namespace ShikamaruMod {
 				c -= dir * along; c.y = 0;
 			}
 			// pad widens only the strip, not the foot circle.
-			return Mathf.Min(foo, c.magnitude - radius - pad);
+			return Mathf.Min(footGap, c.magnitude - radius - pad);
 		}
 		/// <summary>
 		/// The height tolerance grows with length. A 10-long strip allows a 7.5 vertical gap.
