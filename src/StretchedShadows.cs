@@ -23,14 +23,14 @@ public sealed class StretchedShadows : MonoBehaviour {
   FlashBomb bomb;
   Mesh mesh;
   readonly InkMesh im = new InkMesh();
-  sealed class S {
+  sealed class Strip {
     public CharacterBody b;
     public readonly Vector3[] p = new Vector3[N];
     public Vector3 dir;
     public float next, born, half, len;
     public bool seen, ok;
   }
-  readonly Dictionary<CharacterBody, S> map = new Dictionary<CharacterBody, S>();
+  readonly Dictionary<CharacterBody, Strip> map = new Dictionary<CharacterBody, Strip>();
   readonly List<CharacterBody> dead = new List<CharacterBody>();
   float nextScan, endAt = -1f;
   void OnDestroy() {
@@ -58,7 +58,7 @@ public sealed class StretchedShadows : MonoBehaviour {
         n++;
         // born is set only on first sight, so the grow-in plays once per body.
         if (!map.TryGetValue(b, out var s))
-          map[b] = s = new S { b = b, born = t };
+          map[b] = s = new Strip { b = b, born = t };
         s.seen = true;
       }
       dead.Clear();
@@ -69,7 +69,7 @@ public sealed class StretchedShadows : MonoBehaviour {
       foreach (var b in dead) map.Remove(b);
     }
     im.Clear();
-    float muse = 0.9f + 0.1f * Mathf.PerlinNoise(t * 21f, 1f);
+    float flicker = 0.9f + 0.1f * Mathf.PerlinNoise(t * 21f, 1f);
     foreach (var s in map.Values) {
       if (!s.b) continue;
       if (live) {
@@ -98,7 +98,7 @@ public sealed class StretchedShadows : MonoBehaviour {
         float rr = s.half * Mathf.Lerp(0.5f, 1.02f, Mathf.Min(1f, f * 1.6f))
                    * (i == N-1 ? 0.55f : 1f);
         // Alpha falls quadratically to 3% at the tip.
-        float a = FlashBomb.StripAlpha * end * muse * (1f - 0.97f*f*f);
+        float a = FlashBomb.StripAlpha * end * flicker * (1f - 0.97f*f*f);
         int v = im.Section(s.p[i] + Vector3.up*0.05f, cross, rr, rr, 0.22f, 0f, a);
         if (prev >= 0) im.Link(prev, v);
         prev = v;
