@@ -26,8 +26,8 @@ public sealed class ShadowSteer {
 	public static float BackAngle = 100f, BackGain = 0.55f, BackNear = 1f;
 	public static int LoopCount;
 	public static bool SimTrace;
-	readonly float[] wT = new float[15], wG = new float[15];
-	readonly Vector3[] wP = new Vector3[15];
+	readonly float[] wT = new float[Win], wG = new float[Win];
+	readonly Vector3[] wP = new Vector3[Win];
 	Vector3 progGoal; float progBest = 1e9f;
 	Vector3 loopFrom, loopGoal;
 	const int Win = 15;
@@ -136,7 +136,7 @@ public sealed class ShadowSteer {
 		dir.y = 0; st.heading = dir.normalized;
 		// The path starts as a single ground point at the foot, with zero normal.
 		st.path.lastDir = st.heading; st.path.Commit(foot, Vector3.zero); st.path.head = st.path.pts[0]; st.walk.Reset(foot);
-		var longest = (goal - foot).magnitude; var step = 0.02f; float maxT = 0, t = 0; int stall = 0;
+		var startDist = (goal - foot).magnitude; var step = 0.02f; float maxT = 0, t = 0; int stall = 0;
 		// The queues hold the last 50 steps, one simulated second at 0.02 s.
 		var window = new Queue<float>(); var winP = new Queue<Vector3>(); var winW = new Queue<float>(); float total = 0, prevTotal = 0, sideWin = 0, bestSide = 0;
 		while (t < seconds && stall < 25) { float w = st.Step(goal, goalN, step, 60f, out _); if (SimTrace) Combat.Trace?.Invoke("SIM t=" + t.ToString("0.00") + " p=" + st.Head.ToString("F2") + " n=" + st.walk.n.ToString("F2") + " h=" + st.heading.ToString("F2") + " w=" + w.ToString("0.00") + " back=" + st.back + " since=" + st.since.ToString("0.0") + " set=" + st.settled); var t1 = st.turnedTotal - prevTotal; prevTotal = st.turnedTotal; window.Enqueue(t1); total += t1; if (window.Count > 50) total -= window.Dequeue(); if (total > maxT) maxT = total;
@@ -147,6 +147,6 @@ public sealed class ShadowSteer {
 		}
 		// Results: time, peak 50-step turning, travelled, start distance, final distance, settled
 		// flag, path length, peak circling turn.
-		return new float[] { t, maxT, st.travelled, longest, (goal - st.Head).magnitude, st.settled ? 1 : 0, st.Total, bestSide };
+		return new float[] { t, maxT, st.travelled, startDist, (goal - st.Head).magnitude, st.settled ? 1 : 0, st.Total, bestSide };
 	}
 }
