@@ -151,7 +151,7 @@ namespace ShikamaruMod
             // lastDir is set before the first Commit, because the first point's side is taken from
             // it.
             lastDir = fwd.normalized;
-            Commit(G(foot));
+            Commit(GroundBelow(foot));
             headPt = pts[0];
             Walk.Reset(headPt.p);
             forks.Clear();
@@ -511,7 +511,7 @@ namespace ShikamaruMod
             fp.Clear(); fs.Clear(); fd.Clear();
             InkPath q = f.path;
             float acc = 0f;
-            void A(Vector3 s, Vector3 side)
+            void Append(Vector3 s, Vector3 side)
             {
                 if (fp.Count > 0)
                 {
@@ -529,8 +529,8 @@ namespace ShikamaruMod
             // blob, keeping at least two. It is then bridged to the blob centre in ground-snapped
             // steps of about 0.6 m. Steep bridges are not snapped.
             if (anch) while (stop > 2 && (q.pts[stop - 1].p - aim).sqrMagnitude < 1.4f) stop--;
-            for (int i = 0; i < stop; i++) A(q.pts[i].p + q.pts[i].off, q.pts[i].side);
-            if (!anch) A(q.head.p + q.head.off, q.head.side);
+            for (int i = 0; i < stop; i++) Append(q.pts[i].p + q.pts[i].off, q.pts[i].side);
+            if (!anch) Append(q.head.p + q.head.off, q.head.side);
             if (anch && fp.Count > 0)
             {
                 Vector3 s = fp[fp.Count - 1], e = aim, dv = e - s; float dd = dv.magnitude;
@@ -543,7 +543,7 @@ namespace ShikamaruMod
                         Vector3 m = Vector3.Lerp(s, e, (float)n / k);
                         if (Mathf.Abs(dv.y) < dd * 0.6f && Physics.Raycast(m + Vector3.up * 1.6f, Vector3.down, out RaycastHit jh, 4f, W, QueryTriggerInteraction.Ignore))
                             m = jh.point + jh.normal * Lift;
-                        A(m, sd);
+                        Append(m, sd);
                     }
                 }
             }
@@ -662,7 +662,7 @@ namespace ShikamaruMod
 
         // ---------- ground walking ----------
 
-        Vector3 G(Vector3 p)
+        Vector3 GroundBelow(Vector3 p)
         {
             EnsureWall();
             Vector3 off = wall && wall.ViewRunning ? wall.ViewNormal * 0.45f + Vector3.up * 0.3f : Vector3.up;
@@ -965,34 +965,33 @@ namespace ShikamaruMod
                 { footVis = vis; lfoot = rfoot = null; }
             onWall = wall && wall.ViewRunning;
             feet = vis && vis.Presentation ? vis.Presentation.position : ob.footPosition + ShadowEnvironment.DrawnOffset(ob);
-            Vector3 rs0;
+            Vector3 castFrom;
             if (onWall)
             {
                 wallN = wall.ViewNormal;
                 Vector3 h = new Vector3(wallN.x, 0, wallN.z); h = h.sqrMagnitude > 0.01f ? h.normalized : wallN;
-                rs0 = feet + h * 0.4f;
+                castFrom = feet + h * 0.4f;
             }
-            else rs0 = feet + Vector3.up * 0.7f;
+            else castFrom = feet + Vector3.up * 0.7f;
 
             Vector3 r;
-            if (Physics.Raycast(rs0, Vector3.down, out RaycastHit rf, 90, W, QueryTriggerInteraction.Ignore)) r = rf.point;
+            if (Physics.Raycast(castFrom, Vector3.down, out RaycastHit rf, 90, W, QueryTriggerInteraction.Ignore)) r = rf.point;
             else
             {
                 r = feet;
                 if (rootSet && !onWall) r.y = rootG.y;
             }
-            // Sudden floor steps under the feet are eased out instead of snapping the root.
             if (rootSet)
             {
                 // Eases sudden floor steps under the feet instead of snapping the root to them.
                 // The root height is compared with where it was (rootG.y - stepY). If it jumped by
                 // more than the feet moved this frame plus 0.35 m, the jump is absorbed into
                 // stepY. Example: the feet stand still and the ground raycast rises 0.5 m onto a
-                // ledge, so adS = 0.5 > 0.35, stepY becomes -0.5 and the root stays put. Jumps of
+                // ledge, so rootJump = 0.5 > 0.35, stepY becomes -0.5 and the root stays put. Jumps of
                 // 60 m or more still snap.
-                float adS = r.y - (rootG.y - stepY);
-                float sceDls = Mathf.Abs(feet.y - lastFeetY) + 0.35f;
-                if (Mathf.Abs(adS) > sceDls && Mathf.Abs(adS) < 60) stepY -= adS;
+                float rootJump = r.y - (rootG.y - stepY);
+                float allowed = Mathf.Abs(feet.y - lastFeetY) + 0.35f;
+                if (Mathf.Abs(rootJump) > allowed && Mathf.Abs(rootJump) < 60) stepY -= rootJump;
                 // stepY decays with a rate of 14 per second, a half-life of about 0.05 s, so an
                 // absorbed step glides in over a few frames. Values under 1 cm are zeroed so the
                 // root settles exactly.
@@ -1009,12 +1008,12 @@ namespace ShikamaruMod
             stem.Clear(); stemN.Clear();
             if (!onWall) return;
             Vector3 woff = new Vector3(wallN.x, 0, wallN.z); woff = woff.sqrMagnitude > 0.01f ? woff.normalized : wallN;
-            float y = feet.y; int rise = 0; Vector3 cn = feet;
+            float y = feet.y; int steps = 0; Vector3 cn = feet;
             stem.Add(feet); stemN.Add(wallN);
             // Walks down the wall in 0.5 m steps, probing from 0.7 m out, at most 90 steps (45 m),
             // until within 0.15 m of the ground root. A step with no wall hit is pulled 0.6 m in
             // and uses the outward direction as its normal.
-            while (y - 0.5f > rootG.y + 0.15f && rise++ < 90)
+            while (y - 0.5f > rootG.y + 0.15f && steps++ < 90)
             {
                 y -= 0.5f;
                 Vector3 s = new Vector3(cn.x, y, cn.z) + woff * 0.7f;
@@ -1050,7 +1049,6 @@ namespace ShikamaruMod
                 }
                 return;
             }
-            // Grounded: a thin strand from the root up to the lower foot.
             float fy = feet.y - rootG.y;
             // Grounded strand from the root to the lower foot bone. It starts at 0.3 m of feet
             // height and is at full width by 0.7 m.
