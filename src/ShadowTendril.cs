@@ -41,8 +41,6 @@ namespace ShikamaruMod
         public static float DropMax = 9f;
         public static float StepUp = 2.3f;
         public static float LedgeDrop = 0.7f;
-        public ShadowTendril() {
-        }
 
         Possession owner;
         public float Max, Remaining;
