@@ -1593,7 +1593,7 @@ namespace ShikamaruMod
 
         readonly Dictionary<CharacterBody, View> views = new Dictionary<CharacterBody, View>();
         readonly List<View> viewList = new List<View>();
-        float lodStep = 0.7f;
+        float lodStep = WebStep;
         static readonly List<CharacterBody> stale = new List<CharacterBody>();
         static readonly List<View> todo = new List<View>(), done = new List<View>();
         /// <summary>
