@@ -96,7 +96,7 @@ public sealed class SurfaceWalker {
 			// on this wall.
 			bool goalUp = goal.y > from.y + .6f && toGoal.magnitude < .8f;
 			// step up onto a tread when there is room above
-			if (Physics.Raycast(reach + Vector3.up * StepUp, Vector3.down, out var top, StepUp - .3f, W, Q) && top.normal.y > .5f
+			if (Physics.Raycast(reach + Vector3.up * StepUp, Vector3.down, out var top, StepUp - .3f, W, Q) && top.normal.y > CrawlBelow
 				&& (!goalUp || goal.y >= top.point.y - .2f)
 				&& !Physics.Raycast(from + Vector3.up * StepUp, dir, hit.distance + .5f, W, Q)) {
 				var foot = new Vector3(hit.point.x, from.y, hit.point.z) - dir * .03f;
