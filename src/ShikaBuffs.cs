@@ -12,7 +12,7 @@ namespace ShikamaruMod {
 
         private static BuffDef Make(string name, string icon, Color c, bool debuff, bool stack, bool hidden = false) {
             BuffDef b = ScriptableObject.CreateInstance<BuffDef>();
-            b.name = name; b.name = name;
+            b.name = name;
             b.iconSprite = Media.Icon(icon);
             b.buffColor = c;
             b.isDebuff = debuff;
