@@ -65,7 +65,7 @@ namespace ShikamaruMod
             // sprinting on.
             foreach (var d in new[] { Chute, Flash }) { d.mustKeyPress = true; d.isCombatSkill = false; d.interruptPriority = InterruptPriority.PrioritySkill; d.cancelSprintingOnActivation = false; }
             Arts = Make<ArtsSkillDef>("r", "Shadow Sewing", "<style=cIsUtility>Tap</style>: shadow cords pierce enemies ahead and every possessed enemy, <style=cIsDamage>" + Tuning.SewHits.Value + "x" + Pct(Tuning.SewDamage.Value) + "</style>. <style=cIsUtility>Hold</style> with enemies possessed: <style=cIsUtility>Neck Binding</style>, up to <style=cIsDamage>" + Pct(Tuning.ChokeSnapDamage.Value) + "</style>; a full squeeze <style=cIsDamage>kills</style> non-bosses at " + Pct(Tuning.ChokeExecute.Value) + " health or less. Recharges in " + Tuning.SewCooldown.Value.ToString("0") + " to " + Tuning.ChokeCooldown.Value.ToString("0") + " s. Both set off Paper Bombs.", typeof(ShadowArts), "Weapon", Tuning.SewCooldown.Value, "r_sewing");
-            ((ArtsSkillDef)(object)Arts).held = Media.Icon("r_neck");
+            ((ArtsSkillDef)Arts).held = Media.Icon("r_neck");
             Arts.mustKeyPress = true;
             Arts.interruptPriority = InterruptPriority.PrioritySkill;
             Arts.cancelSprintingOnActivation = false;
