@@ -8,14 +8,14 @@ using UnityEngine.Networking;
 namespace ShikamaruMod {
     public static class ChokePerf {
         public static long Begin() { return Combat.Trace != null ? Stopwatch.GetTimestamp() : 0; }
-        public static void End(long t0, int n, int v) {
+        public static void End(long t0, int victimCount, int vertCount) {
             if (t0 == 0 || Combat.Trace == null) return;
             double ms = (Stopwatch.GetTimestamp() - t0) * 1000.0 / Stopwatch.Frequency;
             sum += ms;
             if (ms > worst) worst = ms;
             frames++;
-            if (n > victims) victims = n;
-            if (v > verts) verts = v;
+            if (victimCount > victims) victims = victimCount;
+            if (vertCount > verts) verts = vertCount;
             if (Time.unscaledTime >= next) {
                 if (frames > 0 && next > 0 && victims > 0) Combat.Trace("CHOKE_PERF frames=" + frames + " view=" + (sum / frames).ToString("0.000") + "ms worstFrame=" + worst.ToString("0.00") + "ms victims=" + victims + " verts=" + verts);
                 sum = worst = 0; victims = frames = verts = 0; next = Time.unscaledTime + 1f;
