@@ -96,7 +96,7 @@ namespace ShikamaruMod {
 	/// </summary>
 	public sealed class SewingServer : MonoBehaviour {
 		/// <summary>A target, the stabs it has taken and when the next one lands.</summary>
-		sealed class T { public HurtBox hb; public int hits; public float next; }
+		sealed class StabTarget { public HurtBox hb; public int hits; public float next; }
 		CharacterBody owner;
 		bool crit;
 		public static void Run(CharacterBody owner, Ray aim) {
@@ -117,29 +117,29 @@ namespace ShikamaruMod {
 			// This loops over a copy of the links while Extend is called on the possession.
 			if (p) foreach (Possession.Link link in p.Links.ToArray()) if (link.victim) {
 				held++;
-				dh(link.victim.mainHurtBox, true);
+				Enqueue(link.victim.mainHurtBox, true);
 				p.Extend(link.victim, 1.2f);
 			}
 			// Everyone in the front cone within range.
-			foreach (HurtBox hb in Combat.Front(owner, owner.footPosition, fwd, range, Tuning.SewCone.Value, -8, 9)) dh(hb, false);
+			foreach (HurtBox hb in Combat.Front(owner, owner.footPosition, fwd, range, Tuning.SewCone.Value, -8, 9)) Enqueue(hb, false);
 			// The effects for every target, held or not.
 			if (p) p.ServerSewFx(fx, owner.footPosition, fwd);
 
-			void dh(HurtBox hb, bool held) {
+			void Enqueue(HurtBox hb, bool held) {
 				if (!hb || !hb.healthComponent || !seen.Add(hb.healthComponent)) return;
 				// Stabs are staggered by 8 ms per target in order, capped at the ninth. The ninth
 				// and later targets all start 64 ms after the first.
-				s.list.Add(new T { hb = hb, next = Time.fixedTime + SewingFx.FirstStab + 0.008f * Mathf.Min(i++, 8) });
+				s.list.Add(new StabTarget { hb = hb, next = Time.fixedTime + SewingFx.FirstStab + 0.008f * Mathf.Min(i++, 8) });
 				CharacterBody b = hb.healthComponent.body;
 				fx.Add(new SewTarget { go = hb.healthComponent.gameObject, p = hb.transform.position, r = b ? Mathf.Clamp(b.radius, 0.5f, 5f) : 0.8f, held = held });
 			}
 		}
-		readonly List<T> list = new List<T>();
+		readonly List<StabTarget> list = new List<StabTarget>();
 		void FixedUpdate() {
 			bool any = false;
 			// The sewing ends with its owner; pending stabs are dropped.
 			if (!owner) { Destroy(gameObject); return; }
-			foreach (T t in list) {
+			foreach (StabTarget t in list) {
 				// Targets that are finished, gone or dead do not count. When none remain, the
 				// object destroys itself.
 				if (t.hits >= Tuning.SewHits.Value || !t.hb || !t.hb.healthComponent || !t.hb.healthComponent.alive) continue;
