@@ -268,7 +268,7 @@ namespace ShikamaruMod
             inst.mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             inst.mr.receiveShadows = false;
             // W must be set here, before MakePool and Source cast against it
-            W = (int)RoR2.LayerIndex.world.mask;
+            W = RoR2.LayerIndex.world.mask;
             LateDraw.Add(inst, inst.Draw);
             return inst;
         }
@@ -293,7 +293,7 @@ namespace ShikamaruMod
         static Vector3 Gnd(Vector3 p, float up, float down, out Vector3 n)
         {
             // with no ground found it returns p itself with an upward normal
-            if (Physics.Raycast(p + Vector3.up * up, Vector3.down, out RaycastHit g, up + down, (int)RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) { n = g.normal; return g.point; }
+            if (Physics.Raycast(p + Vector3.up * up, Vector3.down, out RaycastHit g, up + down, RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) { n = g.normal; return g.point; }
             n = Vector3.up;
             return p;
         }
@@ -322,15 +322,14 @@ namespace ShikamaruMod
             int k = 0;
             foreach (SewTarget s in list)
             {
-                var st = s;
                 // victims past PerFrame keep their own seed (seed + k·7919), so a deferred victim
                 // draws the same threads whichever frame it is joined on
-                if (++k > PerFrame) { f.late.Enqueue(new Late { s = st, src = src, many = many, t = t, seed = seed + k * 7919 }); continue; }
-                var B = f.Take(st);
+                if (++k > PerFrame) { f.late.Enqueue(new Late { s = s, src = src, many = many, t = t, seed = seed + k * 7919 }); continue; }
+                var B = f.Take(s);
                 if (B == null) continue;
-                f.Around(B, st, src, many, t);
-                if (!st.held) f.Lane(src, B, t);
-                Combat.Trace?.Invoke("SEW_FX on " + (B.b ? B.b.name : "(object)") + " held=" + st.held + " at=" + B.c.ToString("F1") + " r=" + B.r.ToString("0.0"));
+                f.Around(B, s, src, many, t);
+                if (!s.held) f.Lane(src, B, t);
+                Combat.Trace?.Invoke("SEW_FX on " + (B.b ? B.b.name : "(object)") + " held=" + s.held + " at=" + B.c.ToString("F1") + " r=" + B.r.ToString("0.0"));
                 // at most four sounds a cast and only on the first push; each sound object is
                 // removed after 2 s
                 if (snd++ < 4 && first)
@@ -482,7 +481,7 @@ namespace ShikamaruMod
                 // when per is a multiple of 3 the golden-angle step replaces the spread; the
                 // jitter above is still drawn, so the random sequence does not change with per
                 if (per % 3 == 0) a = spin + k*137.5f;
-                float a1 = a * 0.017453292f;
+                float a1 = a * Mathf.Deg2Rad;
                 // first-wave roots sit at 0.62–0.7 of the shorter neighbouring reach, later ones
                 // at 0.7–0.82; both stay under EdgeLow, so One stops holding them back once the
                 // pool has opened
@@ -561,7 +560,7 @@ namespace ShikamaruMod
                     Vector3 inward = Quaternion.AngleAxis(Rr(-25f, 25f), Vector3.up) * -dir;
                     // the way in turns up to 25° off straight at the victim and dips by dive
                     // degrees; off the ground it is bent 60% toward the body's centre
-                    cd.dirIn = (inward * Mathf.Cos(dive * 0.017453292f) + Vector3.down * Mathf.Sin(dive * 0.017453292f)).normalized;
+                    cd.dirIn = (inward * Mathf.Cos(dive * Mathf.Deg2Rad) + Vector3.down * Mathf.Sin(dive * Mathf.Deg2Rad)).normalized;
                     if (reach) cd.dirIn = Vector3.Slerp(cd.dirIn, (B.c - root).normalized, 0.6f).normalized;
                     // the first wave never loops; a later thread loops with a 42% chance
                     cd.loopR = rg == 0 ? 0 : Rr(0.34f, 0.55f) * sc * (R01() < 0.42f ? 1 : 0);
@@ -960,7 +959,7 @@ namespace ShikamaruMod
             float along = (len + c.embed) * u;
             // the taut path runs straight to the entry and then embed further along the pin's
             // inward direction, with a slight upward arch; a 5 m thread rises 6 cm at its middle
-            return (along <= len ? c.root + d * along : C + (c.pinned ? c.pinI : d) * (along - len)) + Vector3.up * (0.012f * len * Mathf.Sin(u * 3.1415927f));
+            return (along <= len ? c.root + d * along : C + (c.pinned ? c.pinI : d) * (along - len)) + Vector3.up * (0.012f * len * Mathf.Sin(u * Mathf.PI));
         }
 
         Vector3 Point(Cord c, Vector3 C, float u, float k, float amp, float t)
@@ -1033,7 +1032,7 @@ namespace ShikamaruMod
             if (amp > 0)
             {
                 // the wiggle is zero at the root and about a third at the tip
-                float fade = Mathf.Sin(Mathf.Clamp01(u) * 3.1415927f * 0.9f);
+                float fade = Mathf.Sin(Mathf.Clamp01(u) * Mathf.PI * 0.9f);
                 float ph = u * 11 - t * 19 + c.phase;
                 p += (c.side * Mathf.Sin(ph) + Vector3.up * 0.7f * Mathf.Cos(ph * 0.83f)) * (amp * fade);
             }
@@ -1272,7 +1271,7 @@ namespace ShikamaruMod
                 for (int j = 1; j < n; j++)
                 {
                     float s = (float)j / n;
-                    line[j] += (c.side + Vector3.up * 0.4f) * (c.loose * Mathf.Sin(s * 3.1415927f) * (1 + 0.6f * Mathf.Sin(s * 9.4f + t * 60)));
+                    line[j] += (c.side + Vector3.up * 0.4f) * (c.loose * Mathf.Sin(s * Mathf.PI) * (1 + 0.6f * Mathf.Sin(s * 9.4f + t * 60)));
                 }
             int last = -1;
             Vector3 prevSide = Vector3.zero;
