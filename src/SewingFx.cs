@@ -127,7 +127,7 @@ namespace ShikamaruMod
                 Vector3 a = k == 0 ? c : g[i * rings + k - 1], b = g[i * rings + k];
                 return Vector3.Lerp(a, b, f - k);
             }
-            public float K(float t)
+            public float Opening(float t)
             {
                 float o = Mathf.Clamp01((t - t0) / open);
                 // cubic ease-out: half the opening time already gives 1 − 0.5³ = 0.875 of the size
@@ -189,9 +189,9 @@ namespace ShikamaruMod
                 Vector3 d = p - c;
                 d.y = 0;
                 float r = d.magnitude;
-                // positive while the point is inside the current edge, scaled by the opening K(t)
+                // positive while the point is inside the current edge, scaled by Opening(t)
                 // and by EdgeLow
-                return Lim(Mathf.Atan2(d.z, d.x)) * K(t) * EdgeLow - r;
+                return Lim(Mathf.Atan2(d.z, d.x)) * Opening(t) * EdgeLow - r;
             }
         }
 
@@ -514,7 +514,7 @@ namespace ShikamaruMod
                     a0 = a1,
                     exit = Pierce * Mathf.Lerp(1, sc, 0.8f) + B.r * 0.55f
                 };
-                float Fp = 0, Fa = 0, Fb = 0;
+                float endY = 0, endX = 0, endZ = 0;
                 if (!boss)
                 {
                     pick = B.spots.Count > 0 ? B.spots[0] : pick;
@@ -524,17 +524,17 @@ namespace ShikamaruMod
                     if (reach) row = B.c.y - B.h*0.5f;
                     // k·0.618 mod 1 spreads the threads' heights evenly between 0.24 and 0.8 of
                     // the body's height above its feet, measured from the chosen hurtbox
-                    Fp = row + rt * Mathf.Lerp(0.24f, 0.8f, k*0.618f % 1) - pp.y;
+                    endY = row + rt * Mathf.Lerp(0.24f, 0.8f, k*0.618f % 1) - pp.y;
                     // the horizontal offset pulls the aim 80% of the way from the hurtbox toward
                     // the body's centre
-                    Fa = (B.c.x - pp.x) * 0.8f;
-                    Fb = (B.c.z - pp.z) * 0.8f;
+                    endX = (B.c.x - pp.x) * 0.8f;
+                    endZ = (B.c.z - pp.z) * 0.8f;
                 }
                 cd.anchor = pick.Key;
                 cd.local = pick.Value;
                 // a boss with more than four hurtboxes is hit right at a hurtbox; a smaller boss
                 // gets a random point within its radius and most of its height
-                cd.end = boss ? (B.spots.Count > 4 ? Vector3.zero : new Vector3(Rr(-0.5f, 0.5f) * B.r, Rr(-0.22f, 0.34f) * B.h, Rr(-0.5f, 0.5f) * B.r)) : new Vector3(Fa, Fp, Fb);
+                cd.end = boss ? (B.spots.Count > 4 ? Vector3.zero : new Vector3(Rr(-0.5f, 0.5f) * B.r, Rr(-0.22f, 0.34f) * B.h, Rr(-0.5f, 0.5f) * B.r)) : new Vector3(endX, endY, endZ);
                 cd.side = Quaternion.Euler(0, 90, 0) * dir * (R01() < 0.5f ? -1 : 1);
                 // only the last thread of the last wave winds, and only round an ordinary victim
                 // on the ground
@@ -634,27 +634,27 @@ namespace ShikamaruMod
                 {
                     // seeded from the thread's phase, so the same bones are tried every time this
                     // thread is pinned
-                    System.Random R2 = new System.Random((int)(c.phase * 10000));
+                    System.Random boneRng = new System.Random((int)(c.phase * 10000));
                     Transform[] bn = B.skins[0].bones;
-                    float bD = -1f;
-                    Vector3 aE = e0;
+                    float bestGap = -1f;
+                    Vector3 bestAt = e0;
                     float bf = B.b ? B.b.footPosition.y + 0.22f*B.h : B.c.y - B.h;
                     for (int cnd = 0; cnd < 12 && bn.Length > 4; cnd++)
                     {
-                        Transform bo = bn[R2.Next(bn.Length)];
+                        Transform bo = bn[boneRng.Next(bn.Length)];
                         // bones below 0.22 of the height above the feet, or further than h + r
                         // from the centre, are not used
                         if (!bo || bo.position.y < bf) continue;
                         Vector3 cp = bo.position - B.c;
                         float cs = cp.sqrMagnitude;
                         if (cs > (B.h + B.r) * (B.h + B.r)) continue;
-                        float bL = 9f;
+                        float gap = 9f;
                         // squared distance to the nearest mesh pin on this body, capped at 9 (3
                         // m); the bone with the largest wins
-                        foreach (Cord q in cords) if (q.body == B && q != c && q.pinned && q.mesh) { Vector3 s = q.pinE - bo.position; bL = Mathf.Min(bL, s.sqrMagnitude); }
-                        if (bL > bD) { bD = bL; aE = bo.position; }
+                        foreach (Cord q in cords) if (q.body == B && q != c && q.pinned && q.mesh) { Vector3 s = q.pinE - bo.position; gap = Mathf.Min(gap, s.sqrMagnitude); }
+                        if (gap > bestGap) { bestGap = gap; bestAt = bo.position; }
                     }
-                    e0 = aE;
+                    e0 = bestAt;
                 }
             }
             for (int k = 0; !got && k < ((probes > 0) ? 6 : 4); k++)
@@ -662,14 +662,14 @@ namespace ShikamaruMod
                 // aims tried in order: the aim point, 55% toward the core, the body's axis at the
                 // aim's height, the centre; with a mesh also BodyProbe.Near of the aim and of the
                 // root
-                Vector3 amm = k == 5 ? BodyProbe.Near(c.root) : k == 4 ? BodyProbe.Near(e0) : k == 3 ? B.c : k == 2 ? new Vector3(B.c.x, e0.y, B.c.z) : k == 1 ? Vector3.Lerp(e0, B.b ? B.b.corePosition : B.c, 0.55f) : e0;
-                d = amm - c.root;
+                Vector3 aimAt = k == 5 ? BodyProbe.Near(c.root) : k == 4 ? BodyProbe.Near(e0) : k == 3 ? B.c : k == 2 ? new Vector3(B.c.x, e0.y, B.c.z) : k == 1 ? Vector3.Lerp(e0, B.b ? B.b.corePosition : B.c, 0.55f) : e0;
+                d = aimAt - c.root;
                 float len = d.magnitude;
                 if (len < 0.05f) continue;
                 d /= len;
                 // the ray starts before the target and runs 1.2 r past it, so a target just inside
                 // the surface is still hit
-                Vector3 o = amm - d * Mathf.Min(len, reach);
+                Vector3 o = aimAt - d * Mathf.Min(len, reach);
                 got = Cast(B, probes, o, d, Mathf.Min(len, reach) + B.r*1.2f, out h, out on, out msh);
             }
             if (!got) return;
@@ -695,10 +695,10 @@ namespace ShikamaruMod
                 BodyProbe.Frame(c.v0, c.v1, c.v2, msh, out T, out Bt, out N);
                 c.triI = new Vector3(Vector3.Dot(c.pinI, T), Vector3.Dot(c.pinI, Bt), Vector3.Dot(c.pinI, N));
             }
-            float bo2 = Mathf.Clamp(B.r, 0.3f, 2f);
+            float depth = Mathf.Clamp(B.r, 0.3f, 2f);
             //a ray back from inside finds how thick the body is there; the thread sinks in only a share of that
-            if (Cast(B, probes, h.point + c.pinI * bo2, -c.pinI, bo2 - 0.01f, out RaycastHit h2, out Transform _))
-                c.embed = Mathf.Min(c.embed, Mathf.Max(0.015f, (bo2 - h2.distance) * EmbedShare));
+            if (Cast(B, probes, h.point + c.pinI * depth, -c.pinI, depth - 0.01f, out RaycastHit h2, out Transform _))
+                c.embed = Mathf.Min(c.embed, Mathf.Max(0.015f, (depth - h2.distance) * EmbedShare));
             // a stab meeting the surface at a shallow angle is turned 75% toward the ray, or
             // toward the surface normal if the ray too is shallow
             if (c.kind == Kind.Stab && Vector3.Dot(c.dirIn, -h.normal) < 0.4f) c.dirIn = Vector3.Slerp(c.dirIn, Vector3.Dot(d, -h.normal) > 0.2f ? d : -h.normal, 0.75f).normalized;
@@ -784,10 +784,10 @@ namespace ShikamaruMod
                         BodyProbe.Frame(c.v0, c.v1, c.v2, null, out Vector3 tg, out Vector3 bt, out Vector3 nn);
                         // a zero tangent leaves the last pin as it was
                         if (tg == Vector3.zero) continue;
-                        Vector3 i = tg * c.triI.x + bt * c.triI.y + nn * c.triI.z;
+                        Vector3 inward = tg * c.triI.x + bt * c.triI.y + nn * c.triI.z;
                         c.pinL = c.pin.InverseTransformPoint(pt);
                         c.pinNL = c.pin.InverseTransformDirection(nn);
-                        c.pinIL = c.pin.InverseTransformDirection(i);
+                        c.pinIL = c.pin.InverseTransformDirection(inward);
                     }
                 }
                 n++;
@@ -801,7 +801,7 @@ namespace ShikamaruMod
             if (B.skins == null || !B.b) return;
             if (BodyProbe.Bake(B.skins) == 0) return;
             int k = 0, inside = 0, onMesh = 0;
-            float e = 0, worst = 0, S = 0;
+            float errorSum = 0, worst = 0, embedSum = 0;
             foreach (Cord c in cords)
             {
                 if (c.body != B || !c.pinned || t - c.t0 < c.travel) continue;
@@ -812,13 +812,13 @@ namespace ShikamaruMod
                 // a ray from 0.5 m behind the entry: any distance other than 0.5 is how far the
                 // surface has moved from the stored entry; a miss counts as 1
                 float de = BodyProbe.Ray(new Ray(p - nb * 0.5f, nb), 1.2f, out RaycastHit eh, out SkinnedMeshRenderer sm) ? Mathf.Abs(0.5f - eh.distance) : 1;
-                e += de;
+                errorSum += de;
                 if (de > worst) worst = de;
-                S += c.embed;
+                embedSum += c.embed;
                 // the tip counts as inside when rays from both sides reach the mesh
                 if (BodyProbe.Ray(new Ray(tip + nb*8, -nb), 8, out RaycastHit th, out sm) && BodyProbe.Ray(new Ray(tip - nb*8, nb), 8, out th, out sm)) inside++;
             }
-            if (k > 0) Combat.Trace?.Invoke("SEW_TIPS " + B.b.name + " cords=" + k + " onMesh=" + onMesh + " meanEntryError=" + (e / k).ToString("0.000") + " worst=" + worst.ToString("0.000") + " tipInside=" + inside + " " + BodyProbe.Info(B.c) + " meanEmbed=" + (S / k).ToString("0.00"));
+            if (k > 0) Combat.Trace?.Invoke("SEW_TIPS " + B.b.name + " cords=" + k + " onMesh=" + onMesh + " meanEntryError=" + (errorSum / k).ToString("0.000") + " worst=" + worst.ToString("0.000") + " tipInside=" + inside + " " + BodyProbe.Info(B.c) + " meanEmbed=" + (embedSum / k).ToString("0.00"));
             BodyProbe.Off();
         }
 
@@ -892,12 +892,12 @@ namespace ShikamaruMod
                 streams.Add(main); list.Add(main);
                 // the branch leaves 20–50% along the stream, never at either end
                 int si = Mathf.Clamp((int)(p.Length * Rr(0.2f, 0.5f)), 1, p.Length - 2);
-                float d1 = reach * Rr(0.22f, 0.34f);
+                float branchLen = reach * Rr(0.22f, 0.34f);
                 // the branch turns 16–26° off its stream, the first half of the fan one way and
                 // the rest the other
-                Vector3 d1d = Quaternion.Euler(0, fanDeg + Rr(16f, 26f) * (k < nstreams/2 ? 1 : -1), 0) * f;
+                Vector3 branchDir = Quaternion.Euler(0, fanDeg + Rr(16f, 26f) * (k < nstreams/2 ? 1 : -1), 0) * f;
                 // the branch starts when its stream's head reaches the fork
-                streams.Add(new Stream { p = Trail(main.p[si], d1d, d1, Rr(0.2f, 0.5f), Rr(0.7f, 1.2f), R01() * 6.28f, 0), t0 = main.t0 + si * main.step / main.speed, until = t + 0.55f, w = w * 0.6f, wEnd = 0.03f, speed = StreamSpeed, step = d1 / Mathf.Max(2, Mathf.CeilToInt(d1 / 0.35f)) });
+                streams.Add(new Stream { p = Trail(main.p[si], branchDir, branchLen, Rr(0.2f, 0.5f), Rr(0.7f, 1.2f), R01() * 6.28f, 0), t0 = main.t0 + si * main.step / main.speed, until = t + 0.55f, w = w * 0.6f, wEnd = 0.03f, speed = StreamSpeed, step = branchLen / Mathf.Max(2, Mathf.CeilToInt(branchLen / 0.35f)) });
             }
             for (int k = 0; k < ncords; k++)
             {
@@ -906,10 +906,10 @@ namespace ShikamaruMod
                 Vector3[] p = main.p;
                 // k / nstreams is the row; with 20 threads on 7 streams there are 2.857 rows, so
                 // the third row sits at about (2 + 0.5) / 2.857 ≈ 0.875 of the way
-                float eased = (k / nstreams + Rr(0.15f, 0.85f)) / ((float)ncords / nstreams);             //rows further out along the stream, a step apart
+                float along = (k / nstreams + Rr(0.15f, 0.85f)) / ((float)ncords / nstreams);             //rows further out along the stream, a step apart
                 // off a wall the first third of the stream, near the wall, gets no threads; the
                 // index stays off both ends so the direction below has neighbours
-                int i = Mathf.Clamp(Mathf.RoundToInt((wallCast ? 0.34f + 0.66f * eased : 0.06f + 0.94f * eased) * (p.Length - 1)), 1, p.Length - 2);
+                int i = Mathf.Clamp(Mathf.RoundToInt((wallCast ? 0.34f + 0.66f * along : 0.06f + 0.94f * along) * (p.Length - 1)), 1, p.Length - 2);
                 Vector3 at = p[i];
                 Vector3 dir = p[Mathf.Min(i + 2, p.Length - 1)] - p[i - 1];
                 dir.y = 0;
@@ -967,7 +967,7 @@ namespace ShikamaruMod
             Vector3 a = c.root;
             if (c.kind == Kind.Wrap)
             {
-                Vector3 ice = C;
+                Vector3 entry = C;
                 C = Aim(c);
                 // for the first 18% of u the wrap has not started to wind
                 float gt = Mathf.Clamp01((u - 0.18f) / 0.82f);
@@ -979,8 +979,8 @@ namespace ShikamaruMod
                 float lead = Mathf.SmoothStep(0, 1, u / 0.24f);
                 // for the first 22% of u it slides from the root to the start of the coil at yLo
                 q = Vector3.Lerp(Vector3.Lerp(a, C + new Vector3(Mathf.Sin(c.a0) * c.wrapR, c.yLo, Mathf.Cos(c.a0) * c.wrapR), Mathf.Clamp01(u / 0.22f)), q, lead);
-                if (gt > 0.72f) q = Vector3.Lerp(q, ice + (c.pinned ? c.pinI : (ice - q).normalized) * c.embed, Mathf.SmoothStep(0, 1, (gt - 0.72f) / 0.28f));   //straightens into a stab at the end
-                return Vector3.Lerp(q, Straight(c, ice, u), k);
+                if (gt > 0.72f) q = Vector3.Lerp(q, entry + (c.pinned ? c.pinI : (entry - q).normalized) * c.embed, Mathf.SmoothStep(0, 1, (gt - 0.72f) / 0.28f));   //straightens into a stab at the end
+                return Vector3.Lerp(q, Straight(c, entry, u), k);
             }
             Vector3 e = c.kind == Kind.Stab ? C + (c.pinned ? c.pinI : c.dirIn) * c.embed : c.end;
             Vector3 d1, d2, dir;
@@ -1098,7 +1098,7 @@ namespace ShikamaruMod
                 if (t < pl.t0) continue;
                 // lists run backwards so RemoveAt does not skip an entry
                 if (t > pl.until + PoolClose) { pools.RemoveAt(j); continue; }
-                Disk(pl, pl.K(t), t);
+                Disk(pl, pl.Opening(t), t);
             }
             for (int j = streams.Count - 1; j >= 0; j--)                  //each runs out from its start, then reels back
             {
@@ -1111,7 +1111,7 @@ namespace ShikamaruMod
                 // once nothing is left
                 if (t > s.until) head = Mathf.Min(head, (len + 1.2f) * (1 - Mathf.SmoothStep(0, 1, (t - s.until) / 0.26f)));
                 if (head <= 0.01f) { streams.RemoveAt(j); continue; }
-                int cull = -1;
+                int last = -1;
                 // a wall stream seen from behind its wall is drawn at 0.3 width
                 float face = s.n != Vector3.zero && Vector3.Dot(view - s.p[0], s.n) < 0 ? 0.3f : 1;   //seen from behind its wall
                 for (int k = 0; k < s.p.Length; k++)
@@ -1128,7 +1128,7 @@ namespace ShikamaruMod
                     // the head
                     float w = (Mathf.Lerp(s.w, s.wEnd, Mathf.Sqrt(along / Mathf.Max(0.1f, len))) + s.w * 0.5f * Mathf.Exp(-along / 1.2f))
                               * Mathf.Clamp01(((s.p[k] - view).magnitude - 0.8f) / 7f) * Mathf.Clamp01((head - along) / 1.6f + 0.04f) * face;
-                    cull = Ink(s.p[k], sd, w * (1 + dip), w * (1 - dip), cull);
+                    last = Ink(s.p[k], sd, w * (1 + dip), w * (1 - dip), last);
                 }
             }
             for (int j = cords.Count - 1; j >= 0; j--)
