@@ -4,13 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Json;
-using App = ShikamaruMod.ShikamaruPack;
 using UnityEngine;
-using ClipData = ShikamaruMod.ClipData;
 using Object = UnityEngine.Object;
-using ModelData = ShikamaruMod.ModelData;
-using PoseData = ShikamaruMod.PoseData;
-using FrameData = ShikamaruMod.FrameData;
 
 namespace ShikamaruMod;
 
@@ -33,7 +28,7 @@ public static class Media
     public static void Load()
     {
         Stopwatch sw = Stopwatch.StartNew();
-        models = App.Load(Path.Combine(Assets, "ShikamaruModels.bin"));
+        models = ShikamaruPack.Load(Path.Combine(Assets, "ShikamaruModels.bin"));
         try { AddNeckClip(); }
         catch (Exception e) { Plugin.Log.LogError("SHIKAMARU_MEDIA neck clip " + e); }
         Plugin.Log.LogInfo("SHIKAMARU_MEDIA models=" + string.Join(",", models.Keys.ToArray()) + " ms=" + sw.ElapsedMilliseconds);
@@ -45,8 +40,8 @@ public static class Media
     {
         // Both models must be present; otherwise S1 simply gets no extra clip.
         if (!HasModel("S1") || !HasModel("S2")) return;
-        ModelData sp1 = models["S2"], s1 = models["S1"];
-        ClipData act = sp1.clips.FirstOrDefault(c => c.name == "spl1_cut"), rel = s1.clips.FirstOrDefault(c => c.name == "spl1_cut");
+        ModelData s2 = models["S2"], s1 = models["S1"];
+        ClipData act = s2.clips.FirstOrDefault(c => c.name == "spl1_cut"), rel = s1.clips.FirstOrDefault(c => c.name == "spl1_cut");
         // Bones whose names end in sik00t0 are matched as one shared root, so the two models'
         // differently named roots still pair up.
         string Key(string n)
@@ -57,7 +52,7 @@ public static class Media
         if (act == null || rel == null) return;
         Dictionary<string, int> aIdx = new();
         // If two bones map to the same key, the later index wins.
-        for (int i = 0; i < sp1.bones.Length; i++) aIdx[Key(sp1.bones[i].name)] = i;
+        for (int i = 0; i < s2.bones.Length; i++) aIdx[Key(s2.bones[i].name)] = i;
         int n1 = s1.bones.Length;
         int[] map = new int[n1];
         for (int b = 0; b < n1; b++) map[b] = aIdx.TryGetValue(Key(s1.bones[b].name), out int ai) ? ai : -1;
@@ -79,7 +74,7 @@ public static class Media
                 PoseData a = act.frames[fi].bones[ai];
                 // Only position is rescaled; rotation and scale are copied from S2. Example: S2
                 // rest x 1.0, frame x 1.2, S1 rest x 0.5 gives 0.5 + 0.2 × 0.87 = 0.674.
-                float[] reA = sp1.bones[ai].rest.p, reR = s1.bones[b].rest.p;
+                float[] reA = s2.bones[ai].rest.p, reR = s1.bones[b].rest.p;
                 const float k = 0.87f;
                 outP[b] = new PoseData
                 {
