@@ -76,12 +76,11 @@ namespace ShikamaruMod
             if (isAuthority && characterMotor)
             {
                 var v = characterMotor.velocity;
-                // The local back is a speed, while this.back is the direction field.
-                float back = Tuning.FlipBack.Value * Mathf.Exp(-BackDecay * fixedAge);
+                float backSpeed = Tuning.FlipBack.Value * Mathf.Exp(-BackDecay * fixedAge);
                 // horizontal speed along the flip decays; the vertical speed is kept
-                var hv = this.back * Mathf.Max(back * 0.9f, 2f);
+                var hv = back * Mathf.Max(backSpeed * 0.9f, 2f);
                 characterMotor.velocity = new Vector3(hv.x, v.y, hv.z);
-                if (characterDirection) characterDirection.moveVector = -this.back;   // keep facing the aim
+                if (characterDirection) characterDirection.moveVector = -back;   // keep facing the aim
                 // The ground check waits 0.42 s, so the takeoff contact cannot end the flip.
                 if (fixedAge >= Duration || (fixedAge > 0.42f && characterMotor.isGrounded))
                     outer.SetNextStateToMain();
