@@ -740,7 +740,7 @@ namespace ShikamaruMod
             if (!pel || !mid || !hd || !tl || !tr) return;
             // The thighs are saved in world space and restored below, so moving the pelvis does
             // not change the stride.
-            var fL = tl.rotation; var fRR = tr.rotation;
+            var fL = tl.rotation; var fR = tr.rotation;
             // pelvis, with its vertical bob reduced in the presentation frame of reference
             var presP = Presentation.InverseTransformPoint(pel.position);
             var pr = Presentation.rotation;
@@ -752,7 +752,7 @@ namespace ShikamaruMod
             pel.rotation = pr * Quaternion.Slerp(qPel, Quaternion.Slerp(cSeedQ, qPel, WagKeep), w);
             var q = Quaternion.Inverse(pr) * mid.rotation;
             mid.rotation = pr * Quaternion.Slerp(q, Quaternion.Slerp(cSeedQ1, q, WagKeep), w);
-            tl.rotation = fL; tr.rotation = fRR;
+            tl.rotation = fL; tr.rotation = fR;
             var q2 = Quaternion.Inverse(pr) * hd.rotation;
             // The head keeps only HeadKeep (12 %) of its offset from its mean rotation.
             hd.rotation = pr * Quaternion.Slerp(q2, Quaternion.Slerp(cSeedHead, q2, HeadKeep), w);
@@ -768,8 +768,8 @@ namespace ShikamaruMod
         {
             if (k <= 0.001f || !Presentation) return;
             var b0 = Bone("spine"); var b1 = Bone("spine1"); var h = Bone("head");
-            var ll = Bone("l thigh"); var lr = Bone("r thigh"); var pel = Bone("pelvis");
-            if (!b0 || !b1 || !h || !ll || !lr || !pel) return;
+            var thL = Bone("l thigh"); var thR = Bone("r thigh"); var pel = Bone("pelvis");
+            if (!b0 || !b1 || !h || !thL || !thR || !pel) return;
             var F = Presentation.forward; var U = Presentation.up; var R = Vector3.Cross(U, F);
             void Lv(Transform b, Transform tip)
             {
@@ -781,7 +781,7 @@ namespace ShikamaruMod
                 // of 16°, and 16 × 0.65 ≈ 10.4° is removed at k 1, leaving about 29.6°.
                 if (dr.sqrMagnitude > 1e-6f) { float ang = Vector3.SignedAngle(U, dr, R); float over = Mathf.Max(0f, ang - SteadyPitchMax); if (over > 0f && ang < 150f) b.rotation = Quaternion.AngleAxis(-over * (1f - SteadyPitchKeep) * k, R) * b.rotation; }
             }
-            var posA = ll.position; var posR = lr.position; var rotA = ll.rotation; var rotR = lr.rotation;
+            var posL = thL.position; var posR = thR.position; var rotL = thL.rotation; var rotR = thR.rotation;
             var qH = h.rotation;
             Lv(b0, b1);
             Lv(b1, h);
@@ -792,8 +792,8 @@ namespace ShikamaruMod
             var shift = -R * (Vector3.Dot(h.position - Presentation.position, R) * SteadyShift * k);
             b0.position += shift;
             // Thighs follow the shift only as far as the gesture owns the legs.
-            ll.SetPositionAndRotation(Vector3.Lerp(posA, posA + shift, legWeight), rotA);
-            lr.SetPositionAndRotation(Vector3.Lerp(posR, posR + shift, legWeight), rotR);
+            thL.SetPositionAndRotation(Vector3.Lerp(posL, posL + shift, legWeight), rotL);
+            thR.SetPositionAndRotation(Vector3.Lerp(posR, posR + shift, legWeight), rotR);
         }
         void UprightAir(float w)
         {
