@@ -77,7 +77,7 @@ namespace ShikamaruMod
         }
 
         // Palm end of the Te, or null if the rig is gone.
-        private Transform Hand2(CharVisual v) { return v ? Hand(v) : null; }
+        private Transform VisualHand(CharVisual v) { return v ? Hand(v) : null; }
 
         private void Throw()
         {
@@ -95,7 +95,7 @@ namespace ShikamaruMod
             // The shown blade goes away before the real one launches, so the two never appear
             // together.
             if (held) held.Drop();
-            KunaiFlight.Launch(characterBody, from, aimPoint, Hand2(v), tagged);
+            KunaiFlight.Launch(characterBody, from, aimPoint, VisualHand(v), tagged);
             Snd.Sfx(KThrow.Next(), gameObject);
             Combat.Trace?.Invoke("M1_RELEASE rt=" + Time.realtimeSinceStartup.ToString("0.000"));
         }
@@ -401,9 +401,9 @@ namespace ShikamaruMod
     // is, but only where the mark is not coming in the same burst.
     public static class BombGuess
     {
-        private static readonly Dictionary<Key, N> map = new Dictionary<Key, N>();
+        private static readonly Dictionary<Key, Tally> map = new Dictionary<Key, Tally>();
         private struct Key { public CharacterBody o, v; }
-        private sealed class N
+        private sealed class Tally
         {
             public int hits;
             public float last;
@@ -412,10 +412,10 @@ namespace ShikamaruMod
         }
         private const float Flight = 0.75f;         // past this there is nothing hanging
 
-        private static N Get(CharacterBody o, CharacterBody v)
+        private static Tally Get(CharacterBody o, CharacterBody v)
         {
             Key k; k.o = o; k.v = v;
-            N n;
+            Tally n;
             if (!map.TryGetValue(k, out n))
             {
                 // Past 200 entries, pairs with a destroyed owner or victim are purged. Live pairs
@@ -426,7 +426,7 @@ namespace ShikamaruMod
                     foreach (Key x in map.Keys) if (!x.o || !x.v) dead.Add(x);
                     foreach (Key x in dead) map.Remove(x);
                 }
-                map[k] = n = new N();
+                map[k] = n = new Tally();
             }
             return n;
         }
@@ -442,7 +442,7 @@ namespace ShikamaruMod
         public static bool Throwing(CharacterBody o, CharacterBody v)
         {
             if (!o || !v || !v.healthComponent || !v.healthComponent.alive) return false;
-            N n = Get(o, v);
+            Tally n = Get(o, v);
             // Throws older than 0.75 s are forgotten, then this one is added, so air always
             // includes the current throw.
             n.air.RemoveAll(t => Time.time - t > Flight);
@@ -461,7 +461,7 @@ namespace ShikamaruMod
         public static void Hit(CharacterBody o, CharacterBody v)
         {
             if (!o || !v || !o.hasEffectiveAuthority && !NetworkServer.active) return;
-            N n = Get(o, v);
+            Tally n = Get(o, v);
             // Each landing retires the oldest throw still in the air.
             if (n.air.Count > 0) n.air.RemoveAt(0);
             if (Bombed(o, v)) { n.hits = 0; return; }
