@@ -128,8 +128,7 @@ namespace ShikamaruMod
                 // pull.
                 float wave = Wave * k * s * (fly > .3f ? 1f : .12f + .9f * pull * (stuckAt >= 0 ? 1f : 0f));
                 float ph = s * 7f - now * freq;
-                Vector3 lat = dir;
-                Vector3 want = pt[i - 1] + (lat + flat * (Mathf.Cos(ph) * wave * 7f) * .22f + side * (Mathf.Sin(ph * .7f) * wave * .5f)).normalized * link * presence;
+                Vector3 want = pt[i - 1] + (dir + flat * (Mathf.Cos(ph) * wave * 7f) * .22f + side * (Mathf.Sin(ph * .7f) * wave * .5f)).normalized * link * presence;
                 pt[i] = fly > .4f ? want : Vector3.Lerp(pt[i], want, tn);   // fly instantly
                 Vector3 seg = pt[i] - pt[i - 1]; float l = seg.magnitude;
                 // Re-projecting here keeps every link exactly link * presence, whatever the lerp
