@@ -47,9 +47,9 @@ public sealed class KunaiParachute : ShadowTool {
     kunai.localScale = Vector3.one * 3f;
     canopy = ChuteMesh.Build(transform);
     canopy.gameObject.SetActive(false);
-    ShadowTool_Place();
+    Place();
   }
-  void ShadowTool_Place() { transform.position = Position(Age); }
+  void Place() { transform.position = Position(Age); }
   Renderer ground;
   Transform groundT;
   MaterialPropertyBlock mpb;
@@ -58,7 +58,7 @@ public sealed class KunaiParachute : ShadowTool {
     var p = Position(a);
     transform.position = p;
     transform.rotation = Quaternion.identity;
-    bool atC = a >= RiseTime;
+    bool pastApex = a >= RiseTime;
     // The kunai keeps HeldKunai.Scale until 45% of RiseTime, then smoothsteps to 3 by the apex.
     kunai.localScale = Vector3.one
       * Mathf.Lerp(HeldKunai.Scale, 3f,
@@ -66,19 +66,19 @@ public sealed class KunaiParachute : ShadowTool {
             Mathf.Clamp01((a / RiseTime - 0.45f) / 0.55f)));
     // While rising, it points along the launch path and spins 900° a second. After the apex, it
     // hangs point-down with a wobble of up to 7°.
-    kunai.rotation = atC
+    kunai.rotation = pastApex
       ? Quaternion.LookRotation(Vector3.down)
           * Quaternion.Euler(Mathf.Sin(a*2.2f)*7f, 0f, Mathf.Cos(a*1.8f)*7f)
       : Quaternion.LookRotation((apex - from).normalized)
           * Quaternion.Euler(0f, 0f, a * 900f);
     // openAt < 0 marks the canopy as unopened, so it opens and plays its sound only once.
-    if (atC && openAt < 0f) {
+    if (pastApex && openAt < 0f) {
       openAt = Time.time;
       canopy.gameObject.SetActive(true);
       Snd.Sfx("ChuteOpen", gameObject);
       Combat.Trace?.Invoke("CHUTE_OPEN y=" + p.y.ToString("0.0"));
     }
-    if (atC) {
+    if (pastApex) {
       float inflate = Mathf.Clamp01((Time.time - openAt) / 0.22f);  // silk snaps taut
       // The canopy shrinks to nothing over the last 0.5 s of Life.
       float vanish = Mathf.Clamp01((Life - a) / 0.5f);
@@ -89,7 +89,7 @@ public sealed class KunaiParachute : ShadowTool {
       canopy.localScale = new Vector3(width,
         Mathf.Lerp(0.35f, 1f, inflate) * vanish, width);
       // This matches ChuteMesh.Cord.
-      canopy.localPosition = Vector3.up * 1.75f;
+      canopy.localPosition = Vector3.up * ChuteMesh.Cord;
       ChuteMesh.Flutter(canopy, a);
       canopy.rotation = Quaternion.Euler(
         Mathf.Sin(a * 1.3f) * 5f, a * 14f, Mathf.Cos(a * 1.05f) * 5f);
@@ -175,11 +175,11 @@ public sealed class ZoneLook : MonoBehaviour {
     next = Time.time + 0.06f; lastC = c; lastR = r;
     // Vertices are written in world space, so the transform stays at the origin.
     transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
-    v[0] = G(c);
+    v[0] = OnGround(c);
     for (int i = 0; i < Rings; i++)
       for (int j = 0; j < Segs; j++) {
         float a = j * Mathf.PI * 2f / Segs, rr = (i + 1f) / Rings * r;
-        var p = G(c + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * rr);
+        var p = OnGround(c + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * rr);
         var inner = i > 0 ? v[1 + (i-1)*Segs + j] : v[0];
         // A step over 1.2 from the inner neighbour on the same spoke takes the inner height, so
         // the disc does not climb walls or hang off ledges.
@@ -192,7 +192,7 @@ public sealed class ZoneLook : MonoBehaviour {
   /// <summary>
   /// This searches from 3 above to 5 below the point and lifts the result 0.06 off the surface.
   /// </summary>
-  static Vector3 G(Vector3 p) =>
+  static Vector3 OnGround(Vector3 p) =>
     Physics.Raycast(p + Vector3.up*3f, Vector3.down, out var h, 8f,
                     LayerIndex.world.mask, QueryTriggerInteraction.UseGlobal)
       ? h.point + h.normal * 0.06f
@@ -258,9 +258,9 @@ public static class ChuteMesh {
     var cords = new Mesh { name = "ShikamaruCords" };
     cords.MarkDynamic();
     cordObj.gameObject.AddComponent<MeshFilter>().sharedMesh = cords;
-    var lr = cordObj.gameObject.AddComponent<MeshRenderer>();
-    lr.sharedMaterial = cordMat;
-    lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+    var cordRenderer = cordObj.gameObject.AddComponent<MeshRenderer>();
+    cordRenderer.sharedMaterial = cordMat;
+    cordRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
     var d = root.gameObject.AddComponent<ClothState>();
     d.mesh = me;
     d.cords = cords;
