@@ -545,9 +545,9 @@ public static class PaperBombFx
         /// bakes the skin so the first real use does not stall the game
         public static void WarmProbe(CharacterBody b)
         {
-            Vector3 p = b.corePosition; Vector3 n = Vector3.forward; Transform T = b.transform;
+            Vector3 p = b.corePosition; Vector3 n = Vector3.forward; Transform anchor = b.transform;
             // The result is discarded; only the bake and the scan matter here.
-            OnMesh(b, p, Vector3.forward, ref p, ref n, ref T);
+            OnMesh(b, p, Vector3.forward, ref p, ref n, ref anchor);
         }
 
         // the card rides the skin: bake the rendered mesh and test its triangles
@@ -556,13 +556,13 @@ public static class PaperBombFx
             long t0 = Stopwatch.GetTimestamp();
             try
             {
-                var T = b.modelLocator ? b.modelLocator.modelTransform : null;
-                if (!T) return false;
+                var model = b.modelLocator ? b.modelLocator.modelTransform : null;
+                if (!model) return false;
                 SkinnedMeshRenderer src = null;
                 int best = 0;
                 // The enabled skinned renderer with the most vertices wins, but meshes over 16000
                 // vertices are skipped to bound the bake and the triangle scan.
-                foreach (var s in T.GetComponentsInChildren<SkinnedMeshRenderer>())
+                foreach (var s in model.GetComponentsInChildren<SkinnedMeshRenderer>())
                     if (s.enabled && s.sharedMesh && s.sharedMesh.vertexCount <= 16000
                         && s.bones != null && s.bones.Length > 0 && s.sharedMesh.vertexCount > best)
                     { best = s.sharedMesh.vertexCount; src = s; }
@@ -633,8 +633,8 @@ public static class PaperBombFx
                 }
                 if (!hit) return false;
                 // the bone that drives the nearest vertex, or else the nearest bone
-                Transform T1 = null;
-                float bd1 = float.MaxValue;
+                Transform bone = null;
+                float nearDist = float.MaxValue;
                 // Bone weights can only be read from a readable mesh; otherwise the nearest bone
                 // transform is used.
                 bool readable = src.sharedMesh.isReadable;
@@ -647,27 +647,27 @@ public static class PaperBombFx
                     for (int i = 0; i < bv.Count; i++)
                     {
                         float d = (bv[i] - lh).sqrMagnitude;
-                        if (d < bd1) { bd1 = d; vi = i; }
+                        if (d < nearDist) { nearDist = d; vi = i; }
                     }
                     var ws = src.sharedMesh.boneWeights;
                     // Only boneIndex0 is taken, checked against the bone array's length.
                     if (vi >= 0 && vi < ws.Length && ws[vi].boneIndex0 < src.bones.Length)
-                        T1 = src.bones[ws[vi].boneIndex0];
+                        bone = src.bones[ws[vi].boneIndex0];
                 }
                 else
                     foreach (var tr in src.bones)
                     {
                         if (!tr) continue;
                         float d = (tr.position - place).sqrMagnitude;
-                        if (d < bd1) { bd1 = d; T1 = tr; }
+                        if (d < nearDist) { nearDist = d; bone = tr; }
                     }
                 Combat.Trace?.Invoke("TAG ms=" + ((Stopwatch.GetTimestamp() - t0) * 1000.0 / Stopwatch.Frequency).ToString("0.0") + " " + b.name
                     + " mesh=" + src.name + " readable=" + readable
                     + " core=" + c.ToString("F2")
                     + " hit=" + place.ToString("F2") + " n=" + nn.ToString("F2")
-                    + " bone=" + (T1 ? T1.name : "-") + " at=" + (T1 ? T1.position.ToString("F2") : "-"));
+                    + " bone=" + (bone ? bone.name : "-") + " at=" + (bone ? bone.position.ToString("F2") : "-"));
                 pos = place; n = nn;
-                if (T1) anchor = T1;
+                if (bone) anchor = bone;
                 return true;
             }
             catch (Exception e)
