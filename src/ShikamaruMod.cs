@@ -228,10 +228,10 @@ namespace ShikamaruMod
             aMin = lMin = 1e9f; aMax = lMax = -1e9f;
             int got = 0;
             var g = b.hurtBoxGroup;
-            if ((bool)(UnityEngine.Object)g && g.hurtBoxes != null) foreach (var hb in g.hurtBoxes)
+            if (g && g.hurtBoxes != null) foreach (var hb in g.hurtBoxes)
             {
-                Collider c = (bool)(UnityEngine.Object)hb ? hb.collider : null;
-                if (!(bool)(UnityEngine.Object)c || !c.enabled || !hb.gameObject.activeInHierarchy) continue;
+                Collider c = hb ? hb.collider : null;
+                if (!c || !c.enabled || !hb.gameObject.activeInHierarchy) continue;
                 got++;
                 Transform t = c.transform;
                 Vector3 sc = t.lossyScale;
@@ -301,21 +301,21 @@ namespace ShikamaruMod
             var rs = UnityEngine.RenderSettings.sun;
             // A usable RenderSettings.sun wins. Otherwise the brightest directional light above
             // 0.05 that lights the world layer is used, and a culling mask of 0 is also accepted.
-            if ((bool)(UnityEngine.Object)rs && rs.isActiveAndEnabled && rs.type == UnityEngine.LightType.Directional && rs.intensity > 0.05f) pick = rs;
+            if (rs && rs.isActiveAndEnabled && rs.type == UnityEngine.LightType.Directional && rs.intensity > 0.05f) pick = rs;
             else foreach (var l in UnityEngine.Object.FindObjectsOfType<Light>())
-                    if ((bool)(UnityEngine.Object)l && l.type == UnityEngine.LightType.Directional && l.isActiveAndEnabled && l.intensity > pickI
+                    if (l && l.type == UnityEngine.LightType.Directional && l.isActiveAndEnabled && l.intensity > pickI
                         && (l.cullingMask == 0 || (l.cullingMask & (1 << LayerIndex.world.intVal)) != 0)) { pickI = l.intensity; pick = l; }
-            Vector3 dir = (bool)(UnityEngine.Object)pick ? pick.transform.forward : VirtualSun;
-            bool virt = !(bool)(UnityEngine.Object)pick;
+            Vector3 dir = pick ? pick.transform.forward : VirtualSun;
+            bool virt = !pick;
             // A light less than about 12° below the horizon (y above -cos 78° ≈ -0.208), or one
             // pointing upward, would cast near-endless shadows, so the virtual sun is used in its
             // place.
-            if ((bool)(UnityEngine.Object)pick && dir.y > -UnityEngine.Mathf.Cos(MaxSunTilt * 0.017453292f)) { dir = VirtualSun; virt = true; }
+            if (pick && dir.y > -UnityEngine.Mathf.Cos(MaxSunTilt * 0.017453292f)) { dir = VirtualSun; virt = true; }
             if (changed || virt != SunIsVirtual || (dir - sun).sqrMagnitude > 0.0001f)
             {
                 sun = dir.normalized;
                 SunIsVirtual = virt;
-                SunName = (bool)(UnityEngine.Object)pick ? pick.name : "(none)";
+                SunName = pick ? pick.name : "(none)";
                 // Only the point cache is cleared here. Shade fractions can lag for up to a
                 // second.
                 cache.Clear();
@@ -359,15 +359,15 @@ namespace ShikamaruMod
         public static bool NodeOf(CharacterBody b, out ShadowNode node)
         {
             node = default(ShadowNode);
-            if (!(bool)(UnityEngine.Object)b || !(bool)(UnityEngine.Object)b.healthComponent || !b.healthComponent.alive) return false;
+            if (!b || !b.healthComponent || !b.healthComponent.alive) return false;
             Refresh();
             Vector3 drawn = DrawnOffset(b);
             Vector3 foots = b.footPosition + drawn;
             Vector3 core = b.corePosition + drawn;
             float body = Mathf.Max(b.radius, 0.4f);
-            bool hurt = (bool)(UnityEngine.Object)b.hurtBoxGroup && (bool)(UnityEngine.Object)b.mainHurtBox && (bool)(UnityEngine.Object)b.mainHurtBox.collider;
+            bool hurt = b.hurtBoxGroup && b.mainHurtBox && b.mainHurtBox.collider;
             if (hurt) { Vector3 he = b.mainHurtBox.collider.bounds.extents; body = Mathf.Max(body, Mathf.Min(Mathf.Max(he.x, he.z), 6f)); }
-            bool grounded = (bool)(UnityEngine.Object)b.characterMotor && b.characterMotor.isGrounded;
+            bool grounded = b.characterMotor && b.characterMotor.isGrounded;
             // True only for a real sun that the core can see, meaning the body is lit and casts
             // its own shadow. A virtual sun never gives a cast shape.
             bool shaded = !SunIsVirtual && !Ray(core, -sun, RayLength);
@@ -458,7 +458,7 @@ namespace ShikamaruMod
             // shape with one pointing away from the light, anchored at the ground below the body.
             foreach (var l in LowLights)
             {
-                if (!l.active || !(bool)(UnityEngine.Object)l.owner) continue;
+                if (!l.active || !l.owner) continue;
                 Vector3 lo = basePad - l.position; lo.y = 0f;
                 if (lo.sqrMagnitude > l.range * l.range) continue;
                 node.flash = true;
@@ -524,8 +524,8 @@ namespace ShikamaruMod
         }
         public static void Sweep(bool all)
         {
-            Zones.RemoveAll(z => all || !z.active || !(bool)(UnityEngine.Object)z.owner);
-            LowLights.RemoveAll(z => all || !z.active || !(bool)(UnityEngine.Object)z.owner);
+            Zones.RemoveAll(z => all || !z.active || !z.owner);
+            LowLights.RemoveAll(z => all || !z.active || !z.owner);
         }
     }
 
@@ -598,7 +598,7 @@ namespace ShikamaruMod
         }
         public override int GetRechargeStock(RoR2.GenericSkill slot) {
             // A recharge refills to full max stock at once, never less than 1.
-            return UnityEngine.Mathf.Max(1, (bool)(UnityEngine.Object)slot ? slot.maxStock : 1);
+            return UnityEngine.Mathf.Max(1, slot ? slot.maxStock : 1);
         }
     }
 
