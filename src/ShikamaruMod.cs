@@ -310,7 +310,7 @@ namespace ShikamaruMod
             // A light less than about 12° below the horizon (y above -cos 78° ≈ -0.208), or one
             // pointing upward, would cast near-endless shadows, so the virtual sun is used in its
             // place.
-            if (pick && dir.y > -UnityEngine.Mathf.Cos(MaxSunTilt * 0.017453292f)) { dir = VirtualSun; virt = true; }
+            if (pick && dir.y > -UnityEngine.Mathf.Cos(MaxSunTilt * UnityEngine.Mathf.Deg2Rad)) { dir = VirtualSun; virt = true; }
             if (changed || virt != SunIsVirtual || (dir - sun).sqrMagnitude > 0.0001f)
             {
                 sun = dir.normalized;
