@@ -113,10 +113,10 @@ namespace ShikamaruMod
         {
             // Cells here are four times coarser than in At, and answers live for 1 s.
             long k = Key(p * 0.25f);
-            Frac hit;
-            if (fracCache.TryGetValue(k, out hit) && UnityEngine.Time.time - hit.at < 1f) return hit.f;
+            Frac cached;
+            if (fracCache.TryGetValue(k, out cached) && UnityEngine.Time.time - cached.at < 1f) return cached.f;
             if (fracCache.Count > 400) fracCache.Clear();
-            int round = 0;
+            int total = 0;
             int shadowed = 0;
             for (int ring = 0; ring < 2; ring++)
                 for (int i = 0; i < 8; i++)
@@ -130,7 +130,7 @@ namespace ShikamaruMod
                     RaycastHit h;
                     if (UnityEngine.Physics.Raycast(q, UnityEngine.Vector3.down, out h, 9f, LayerIndex.world.mask, UnityEngine.QueryTriggerInteraction.Ignore))
                     {
-                        round++;
+                        total++;
                         bool inside = false;
                         foreach (var z in Zones) if (z.Contains(h.point)) { inside = true; break; }
                         // Samples that hit a zone count toward the total but not as shadowed.
@@ -139,7 +139,7 @@ namespace ShikamaruMod
                         if (!inside && At(h.point) != ShadeKind.None) shadowed++;
                     }
                 }
-            float f = round == 0 ? 0f : (float)shadowed / round;
+            float f = total == 0 ? 0f : (float)shadowed / total;
             fracCache[k] = new Frac { f = f, at = UnityEngine.Time.time };
             return f;
         }
@@ -257,8 +257,8 @@ namespace ShikamaruMod
                 {
                     // Corners are taken at 0.84 of the full box size with zero radius, which trims
                     // boxy colliders slightly.
-                    Vector3 hez = box.size * 0.42f;
-                    for (int i = 0; i < 8; i++) Put(t.TransformPoint(box.center + new Vector3((i & 1) == 0 ? hez.x : -hez.x, (i & 2) == 0 ? hez.y : -hez.y, (i & 4) == 0 ? hez.z : -hez.z)), 0f, o, d, s, gy);
+                    Vector3 corner = box.size * 0.42f;
+                    for (int i = 0; i < 8; i++) Put(t.TransformPoint(box.center + new Vector3((i & 1) == 0 ? corner.x : -corner.x, (i & 2) == 0 ? corner.y : -corner.y, (i & 4) == 0 ? corner.z : -corner.z)), 0f, o, d, s, gy);
                     continue;
                 }
                 Bounds bd = c.bounds; Put(bd.center, Mathf.Min(bd.extents.x, bd.extents.z), o, d, s, gy);
@@ -362,7 +362,7 @@ namespace ShikamaruMod
             if (!b || !b.healthComponent || !b.healthComponent.alive) return false;
             Refresh();
             Vector3 drawn = DrawnOffset(b);
-            Vector3 foots = b.footPosition + drawn;
+            Vector3 feet = b.footPosition + drawn;
             Vector3 core = b.corePosition + drawn;
             float body = Mathf.Max(b.radius, 0.4f);
             bool hurt = b.hurtBoxGroup && b.mainHurtBox && b.mainHurtBox.collider;
@@ -380,7 +380,7 @@ namespace ShikamaruMod
             Count();
             // When grounded, ground must lie within 2 m below the feet. Otherwise the core looks
             // down 80 m, and finding nothing there gives no node.
-            if (grounded && UnityEngine.Physics.Raycast(foots + UnityEngine.Vector3.up * 0.6f, UnityEngine.Vector3.down, out h, 2.6f, LayerIndex.world.mask, UnityEngine.QueryTriggerInteraction.Ignore))
+            if (grounded && UnityEngine.Physics.Raycast(feet + UnityEngine.Vector3.up * 0.6f, UnityEngine.Vector3.down, out h, 2.6f, LayerIndex.world.mask, UnityEngine.QueryTriggerInteraction.Ignore))
             { pad = h.point; up = h.normal; }
             else if (UnityEngine.Physics.Raycast(core, UnityEngine.Vector3.down, out h, 80f, LayerIndex.world.mask, UnityEngine.QueryTriggerInteraction.Ignore))
             { pad = h.point; up = h.normal; airborne = core.y - pad.y > 2f + body; }
@@ -543,7 +543,7 @@ namespace ShikamaruMod
         /// Normal components go out as signed bytes scaled by 127. Read renormalizes any nonzero
         /// one and leaves zero as zero.
         /// </summary>
-        static sbyte B(float x) { return (sbyte)Mathf.RoundToInt(Mathf.Clamp(x, -1f, 1f) * 127f); }
+        static sbyte NormalByte(float x) { return (sbyte)Mathf.RoundToInt(Mathf.Clamp(x, -1f, 1f) * 127f); }
 
         public void Write(NetworkWriter w)
         {
@@ -559,7 +559,7 @@ namespace ShikamaruMod
                 if (kind == 1)
                 {
                     Vector3 nv = normals != null && i < normals.Length ? normals[i] : Vector3.zero;
-                    w.Write(B(nv.x)); w.Write(B(nv.y)); w.Write(B(nv.z));
+                    w.Write(NormalByte(nv.x)); w.Write(NormalByte(nv.y)); w.Write(NormalByte(nv.z));
                 }
             }
             if (kind == 4) w.Write(reach);
