@@ -13,7 +13,7 @@ namespace ShikamaruMod
         public readonly List<Vector3> v = new List<Vector3>(4096);
         public readonly List<Color32> c = new List<Color32>(4096);
         readonly List<int> rim = new List<int>(8192), core = new List<int>(8192);
-        Color32 K, R, L, S;
+        Color32 inkVertex, rimVertex, lineVertex, sheenVertex;
         public static Color Ink = new Color(0.002f, 0.002f, 0.006f);
         public static Color RimColor = new Color(0.033f, 0.027f, 0.17f);
         public static Color LineColor = new Color(0.085f, 0.07f, 0.34f);
@@ -34,20 +34,20 @@ namespace ShikamaruMod
             // Reading Mat first makes sure the material exists and `fogged` is set before the
             // colours below are chosen. Without it, the first Clear could encode colours for the
             // wrong shader.
-            K = fogged ? (Color32)Fx.Enc(Ink) : (Color32)Ink;
-            R = fogged ? (Color32)Fx.Enc(RimColor) : (Color32)RimColor;
-            S = fogged ? (Color32)Fx.Enc(Sheen) : (Color32)Sheen;
-            L = fogged ? (Color32)Fx.Enc(LineColor) : (Color32)LineColor;
+            inkVertex = fogged ? (Color32)Fx.Enc(Ink) : (Color32)Ink;
+            rimVertex = fogged ? (Color32)Fx.Enc(RimColor) : (Color32)RimColor;
+            sheenVertex = fogged ? (Color32)Fx.Enc(Sheen) : (Color32)Sheen;
+            lineVertex = fogged ? (Color32)Fx.Enc(LineColor) : (Color32)LineColor;
         }
 
         int Line(Vector3 p, float a)
         {
             v.Add(p);
-            c.Add(A(L, a));
+            c.Add(WithAlpha(lineVertex, a));
             return v.Count - 1;
         }
 
-        static Color32 A(Color32 x, float a)
+        static Color32 WithAlpha(Color32 x, float a)
         {
             // Alpha is clamped to 0..1 before the byte cast.
             x.a = (byte)(Mathf.Clamp01(a) * 255f);
@@ -57,14 +57,14 @@ namespace ShikamaruMod
         public int Black(Vector3 p, float a = 1f)
         {
             v.Add(p);
-            c.Add(A(K, a));
+            c.Add(WithAlpha(inkVertex, a));
             return v.Count - 1;
         }
 
         public int Indigo(Vector3 p, float a)
         {
             v.Add(p);
-            c.Add(A(R, a));
+            c.Add(WithAlpha(rimVertex, a));
             return v.Count - 1;
         }
 
@@ -139,7 +139,7 @@ namespace ShikamaruMod
             void Black(float x, float l)
             {
                 v.Add(c + side * (x * inn) + f * Mathf.Sqrt(1f - x * x));
-                var q = Mix(this.K, this.S, sheen * l);
+                var q = Mix(this.inkVertex, this.sheenVertex, sheen * l);
                 q.a = (byte)(a * 255f);
                 this.c.Add(q);
             }
@@ -279,13 +279,13 @@ namespace ShikamaruMod
 
     public static class LateDraw
     {
-        sealed class E
+        sealed class Entry
         {
             public UnityEngine.Object o;
             public Action draw;
         }
 
-        static readonly List<E> list = new List<E>();
+        static readonly List<Entry> list = new List<Entry>();
         static int frame = -1;
         static bool hooked, warned;
 
@@ -303,7 +303,7 @@ namespace ShikamaruMod
                     Run();
                 };
             }
-            list.Add(new E { o = o, draw = draw });
+            list.Add(new Entry { o = o, draw = draw });
         }
 
         public static void Remove(UnityEngine.Object o)
