@@ -366,8 +366,8 @@ namespace ShikamaruMod
                     throw new System.IO.InvalidDataException("ShikamaruModels.bin: version " + version);
 
                 // ---- unpack the float and int pools ----
-                ReadHeads(r, out var fLen, out var fStr);
-                ReadHeads(r, out var iLen, out var iStr);
+                ReadPoolTable(r, out var fLen, out var fStride);
+                ReadPoolTable(r, out var iLen, out var iStride);
                 uint[] fp = ReadPlanes(r);
                 uint[] ip = ReadPlanes(r);
                 var fpool = new float[fLen.Length][];
@@ -376,7 +376,7 @@ namespace ShikamaruMod
                 {
                     // Regions lie back to back in the plane array, so at advances by each length.
                     // A region must be undeltaed before its bits are copied out.
-                    Undelta(fp, at, fLen[i], fStr[i]);
+                    Undelta(fp, at, fLen[i], fStride[i]);
                     var f = new float[fLen[i]];
                     // BlockCopy reinterprets the raw bits, and its offsets and counts are in
                     // bytes, hence the factor of 4.
@@ -387,7 +387,7 @@ namespace ShikamaruMod
                 at = 0;
                 for (int i = 0; i < iLen.Length; i++)
                 {
-                    Undelta(ip, at, iLen[i], iStr[i]);
+                    Undelta(ip, at, iLen[i], iStride[i]);
                     var q = new int[iLen[i]];
                     System.Buffer.BlockCopy(ip, at * 4, q, 0, iLen[i] * 4);
                     ipool[i] = q; at += iLen[i];
@@ -415,12 +415,12 @@ namespace ShikamaruMod
                         var me = new MeshData { name = r.ReadString() };
                         if (r.ReadByte() != 0) me.texture = r.ReadString();
                         me.color = Floats(r, r.ReadInt32());
-                        me.v  = CopyF(fpool, r.ReadInt32());
-                        me.n  = CopyF(fpool, r.ReadInt32());
-                        me.uv = CopyF(fpool, r.ReadInt32());
-                        me.bw = CopyF(fpool, r.ReadInt32());
-                        me.bi = CopyI(ipool, r.ReadInt32());
-                        me.tri = CopyI(ipool, r.ReadInt32());
+                        me.v  = PooledF(fpool, r.ReadInt32());
+                        me.n  = PooledF(fpool, r.ReadInt32());
+                        me.uv = PooledF(fpool, r.ReadInt32());
+                        me.bw = PooledF(fpool, r.ReadInt32());
+                        me.bi = PooledI(ipool, r.ReadInt32());
+                        me.tri = PooledI(ipool, r.ReadInt32());
                         md.meshes[i] = me;
                     }
 
@@ -483,7 +483,7 @@ namespace ShikamaruMod
         }
 
         // One length/stride table per pool: unpacking needs both to restore the stream.
-        private static void ReadHeads(System.IO.BinaryReader r, out int[] len, out int[] stride)
+        private static void ReadPoolTable(System.IO.BinaryReader r, out int[] len, out int[] stride)
         {
             int pools = r.ReadInt32();
             len = new int[pools]; stride = new int[pools];
@@ -526,8 +526,8 @@ namespace ShikamaruMod
         /// Returns the pooled array itself, so meshes that name the same pool index share one
         /// array. A negative index gives null.
         /// </summary>
-        private static float[] CopyF(float[][] pool, int index) => index < 0 ? null : pool[index];
-        private static int[] CopyI(int[][] pool, int index) => index < 0 ? null : pool[index];
+        private static float[] PooledF(float[][] pool, int index) => index < 0 ? null : pool[index];
+        private static int[] PooledI(int[][] pool, int index) => index < 0 ? null : pool[index];
     }
 
     public sealed class ShikamaruRemoteMotion : MonoBehaviour
