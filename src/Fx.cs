@@ -648,10 +648,10 @@ namespace ShikamaruMod
         {
             base.OnExecute(slot);
             var b = slot.characterBody;
-            var sp = b ? Possession.For(b) : null;
+            var possession = b ? Possession.For(b) : null;
             // The grace window opens only for a player-controlled body with authority when
             // Possession reports at least one entry.
-            if (sp && sp.Count > 0 && b.isPlayerControlled && b.hasEffectiveAuthority)
+            if (possession && possession.Count > 0 && b.isPlayerControlled && b.hasEffectiveAuthority)
             {
                 grace = Time.time + 0.06f;
                 hideCooldown = true;
@@ -660,14 +660,14 @@ namespace ShikamaruMod
 
         public override void OnFixedUpdate(GenericSkill slot, float dt)
         {
-            bool done = InHold(slot);
+            bool holding = InHold(slot);
             var b = slot.characterBody;
             // Only the local player's authoritative body changes hideCooldown. It stays hidden for
             // 0.06 s after such an execute, even before InHold turns true.
             if (b && b.isPlayerControlled && b.hasEffectiveAuthority)
-                hideCooldown = done || Time.time < grace;
+                hideCooldown = holding || Time.time < grace;
             // Skipping the base update while held is what keeps the cooldown from advancing.
-            if (!done) base.OnFixedUpdate(slot, dt);
+            if (!holding) base.OnFixedUpdate(slot, dt);
         }
 
         public override Sprite GetCurrentIcon(GenericSkill slot)
