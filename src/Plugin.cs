@@ -143,8 +143,7 @@ namespace ShikamaruMod
             {
                 Snd.LoadLengths();
                 PaperBombFx.Prewarm();
-                Type[] types = typeof(Plugin).Assembly.GetTypes();
-                foreach (Type type in types)
+                foreach (Type type in typeof(Plugin).Assembly.GetTypes())
                 {
                     // Open generic types and methods cannot be compiled without type arguments.
                     // Methods with no IL body, such as abstract or extern ones, have nothing to
