@@ -69,18 +69,18 @@ namespace ShikamaruMod
 
         public float Bias => bias;
 
-        private static float K(float pitch)
+        private static float FarScale(float pitch)
         {
             // 1.4 at pitch 10 or below, 1 at 26 or above, smoothed between.
             return Mathf.Lerp(FarBoom, 1f, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(FarFrom, FarTo, pitch)));
         }
 
-        private float M(float pitch)
+        private float BoomScale(float pitch)
         {
-            // The boom multiplier combines wall shrink, K and a 1/near term that undoes the near
+            // The boom multiplier combines wall shrink, FarScale and a 1/near term that undoes the near
             // scaling at low pitch. With near 0.5 and pitch at or below NearFrom, this gives x2,
             // which restores the full Up/Back boom.
-            return Mathf.Lerp(1f, wallScale, wallOn) * K(pitch) * Mathf.Lerp(1f / near, 1f, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(NearFrom, NearTo, pitch)));
+            return Mathf.Lerp(1f, wallScale, wallOn) * FarScale(pitch) * Mathf.Lerp(1f / near, 1f, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(NearFrom, NearTo, pitch)));
         }
 
         public static bool Held(CharacterBody b, out Vector3 g)
@@ -339,7 +339,7 @@ namespace ShikamaruMod
                 // minus the effective camera height. It assumes excess rises with pitch across
                 // -40..80. 22 halvings of 120° narrow that to about 0.00003°.
                 float excess = dist * Mathf.Sin(rad) + rise * Mathf.Cos(rad)
-                    - Eff(L * (1f + (M(mid) - 1f) * w), mid, yaw, wallK).y * Mathf.Sqrt(Mathf.Clamp01((1f + mid / 90f) * 0.5f));
+                    - Eff(L * (1f + (BoomScale(mid) - 1f) * w), mid, yaw, wallK).y * Mathf.Sqrt(Mathf.Clamp01((1f + mid / 90f) * 0.5f));
                 if (excess > 0f) hi = mid;
                 else lo = mid;
             }
@@ -354,7 +354,7 @@ namespace ShikamaruMod
                 return;
             }
             var rig = Rig(body);
-            // With no rig, FarTo is used, where K is 1.
+            // With no rig, FarTo is used, where FarScale is 1.
             float pitch = rig ? Pitch(rig.currentCameraState.rotation) : FarTo;
             float y = ctp.currentCameraParamsData.idealLocalCameraPos.value.y;
             // Fraction of the override height blended in so far. It is 1 once idealLocalCameraPos
@@ -421,7 +421,7 @@ namespace ShikamaruMod
             if (share > 0f)
             {
                 ref var data = ref ctp.currentCameraParamsData;
-                data.idealLocalCameraPos.value *= 1f + (M(pitch) - 1f) * share;
+                data.idealLocalCameraPos.value *= 1f + (BoomScale(pitch) - 1f) * share;
                 if (wallK > 0f) data.idealLocalCameraPos.value = Eff(data.idealLocalCameraPos.value, pitch, yaw, wallK);
             }
         }
