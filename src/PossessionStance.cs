@@ -344,10 +344,10 @@ public sealed class PossessionStance : EntityStates.BaseSkillState
 
     void Steer(float dt)
     {
-        Vector3 hover;
-        bool late = TacticalCamera.Held(characterBody, out hover);
-        Vector3 goal = late ? hover : GoalPoint();
-        if (late)
+        Vector3 heldGoal;
+        bool held = TacticalCamera.Held(characterBody, out heldGoal);
+        Vector3 goal = held ? heldGoal : GoalPoint();
+        if (held)
         {
             // A held camera point has no cursor to sweep or steady.
             swept.Clear();
@@ -361,9 +361,9 @@ public sealed class PossessionStance : EntityStates.BaseSkillState
         }
         tendril.Goal = goal;
         tendril.GoalN = goalN;
-        var wall = tendril.Walk;
+        var walk = tendril.Walk;
         // The trace's heading is state kept on the steer, not derived from where the line happens to end.
-        steer ??= new ShadowSteer { walk = wall, path = tendril.path, heading = heading };
+        steer ??= new ShadowSteer { walk = walk, path = tendril.path, heading = heading };
         steer.keep = tendril.ForkArc;
         float move = 0f, pay = 0f;
         if (tendril.Remaining > 0f)
@@ -383,7 +383,7 @@ public sealed class PossessionStance : EntityStates.BaseSkillState
         if (Combat.Trace != null && Time.time >= headTrace)
         {
             headTrace = Time.time + 0.2f;
-            Combat.Trace("M2_HEAD p=" + tendril.Head.ToString("F1") + " n=" + wall.n.ToString("F2") + " crawl=" + wall.Crawl
+            Combat.Trace("M2_HEAD p=" + tendril.Head.ToString("F1") + " n=" + walk.n.ToString("F2") + " crawl=" + walk.Crawl
                 + " goal=" + goal.ToString("F1") + " goalN.y=" + goalN.y.ToString("0.00")
                 + " total=" + tendril.Total.ToString("0.0") + " since=" + steer.since.ToString("0.0")
                 + " settled=" + steer.settled + " left=" + tendril.Remaining.ToString("0.0") + " loops=" + ShadowSteer.LoopCount);
@@ -449,7 +449,7 @@ public sealed class PossessionStance : EntityStates.BaseSkillState
             }
             wasShade = inShade;
             // No shade spread while crawling a wall.
-            if (inShade && !wall.Crawl)
+            if (inShade && !walk.Crawl)
             {
                 // Every body near and sharing the shade is asked.
                 foreach (var nd in ShadowEnvironment.NodesNear(characterBody, head, spread))
@@ -464,7 +464,7 @@ public sealed class PossessionStance : EntityStates.BaseSkillState
         foreach (var nd in ShadowEnvironment.NodesNear(characterBody, head, TouchReach))
         {
             // Head touches run every tick. The shade and body checks run every 0.1 s.
-            if (nd.Touches(head, TouchReach, wall.Crawl ? WallTouch : 4f)) renew |= Touch(nd.body, "head");
+            if (nd.Touches(head, TouchReach, walk.Crawl ? WallTouch : 4f)) renew |= Touch(nd.body, "head");
         }
         if (Time.time >= bodyNext && tendril.Count > 2)
         {
@@ -509,7 +509,7 @@ public sealed class PossessionStance : EntityStates.BaseSkillState
             // node distance check.
             if (pre > (reach + 25f) * (reach + 25f)) continue;
             if (!ShadowEnvironment.NodeOf(bb, out var nd)) continue;
-            var dv = nd.foot - at; var dist = dv.magnitude;
+            var dist = (nd.foot - at).magnitude;
             if (dist <= reach) cand.Add(new(dist, bb));
         }
         if (cand.Count == 0) { Combat.Trace?.Invoke($"M2_FORK {why} bonus={bonus} targets=0"); return; }
@@ -545,7 +545,7 @@ public sealed class PossessionStance : EntityStates.BaseSkillState
         {
             locked++;
             // A body touched by the trace body forks from where the path passes it; otherwise from the head.
-            Fork(how == "body" && ShadowEnvironment.NodeOf(b, out var on) ? tendril.OnPath(on.foot) : tendril.Head, how, b);
+            Fork(how == "body" && ShadowEnvironment.NodeOf(b, out var node) ? tendril.OnPath(node.foot) : tendril.Head, how, b);
         }
         Combat.Trace?.Invoke($"M2_TOUCH {b.name} via={how} fresh={fresh} rt={Time.realtimeSinceStartup.ToString("0.000")}");
         // Speaks once, when the count reaches exactly 3 here. ForkLock locks also add to the
