@@ -139,7 +139,7 @@ namespace ShikamaruMod
 
             float total = FadeIn + Hold + FadeOut;
             bool paused = RoR2.PauseManager.isPaused, faded = Faded();
-            bool hard = paused || faded;
+            bool frozen = paused || faded;
 
             ended.Clear();
             foreach (var kv in showing)
@@ -187,7 +187,7 @@ namespace ShikamaruMod
 
                 // The timer freezes while paused or while the screen is faded. Each step is capped
                 // at 0.1s so a long frame can't skip the fade-in.
-                if (!hard) s.t += Mathf.Min(Time.deltaTime, 0.1f);
+                if (!frozen) s.t += Mathf.Min(Time.deltaTime, 0.1f);
                 if (s.t >= total) { ended.Add(kv.Key); continue; }
                 // Piecewise ramp, then a smoothstep. With the defaults, t=0.125 gives 0.5, t=0.25
                 // to 5.5 gives 1, and t=6.0 ends the notice.
@@ -382,7 +382,7 @@ namespace ShikamaruMod
             catch { key = null; }
             const string path = "RoR2/Base/SecondarySkillMagazine/texSecondarySkillMagazineIcon.png";
             loading = true;
-            var h = Addressables.LoadAssetAsync<Sprite>(key ?? (object)path);
+            var h = Addressables.LoadAssetAsync<Sprite>(key ?? path);
             h.Completed += (AsyncOperationHandle<Sprite> x) =>
             {
                 // Cleared on every outcome, so a failed load can be retried and waiting IconWait
@@ -402,12 +402,12 @@ namespace ShikamaruMod
         static TextMeshProUGUI Text(RectTransform root, string n, TextMeshProUGUI src, string text, float size, Color c, FontStyles style)
         {
             var go = Rect(n, root).gameObject;
-            var T = go.AddComponent<HGTextMeshProUGUI>();
-            if (src && src.font) { T.font = src.font; T.fontSharedMaterial = src.fontSharedMaterial; }
-            T.text = text; T.fontSize = size; T.color = c; T.fontStyle = style;
-            T.raycastTarget = false; T.enableWordWrapping = true;
-            T.alignment = TextAlignmentOptions.TopLeft; T.overflowMode = TextOverflowModes.Overflow;
-            return T;
+            var label = go.AddComponent<HGTextMeshProUGUI>();
+            if (src && src.font) { label.font = src.font; label.fontSharedMaterial = src.fontSharedMaterial; }
+            label.text = text; label.fontSize = size; label.color = c; label.fontStyle = style;
+            label.raycastTarget = false; label.enableWordWrapping = true;
+            label.alignment = TextAlignmentOptions.TopLeft; label.overflowMode = TextOverflowModes.Overflow;
+            return label;
         }
     }
 }
