@@ -127,9 +127,9 @@ namespace ShikamaruMod
             // camera and 0.275 in passive shade.
             float a = (camOn ? Alpha : PassiveAlpha * Alpha) * (0.78f + 0.22f * Mathf.Sin(time * 3.2f));
             im.Clear();
-            var cam0 = Fx.Cam();
+            var cam = Fx.Cam();
             // Without a camera, line widths are measured from 10 m above the origin.
-            camPos = cam0 ? cam0.transform.position : origin.corePosition + Vector3.up * 10f;
+            camPos = cam ? cam.transform.position : origin.corePosition + Vector3.up * 10f;
             // every lit pool's outline over its own floor
             foreach (var n in ShadowEnvironment.NodesNear(origin, origin.corePosition,
                          camOn ? HeldRange : shared ? 45f : PassiveRange))
@@ -137,18 +137,17 @@ namespace ShikamaruMod
                 // Shared mode outlines flash regions only.
                 if (shared && !n.flash) continue;
                 if (n.body && n.body.HasBuff(ShikaBuffs.Possessed)) continue;
-                var nrm = n.normal;
                 var c = n.center;
-                Outline(n, nrm, a);
+                Outline(n, n.normal, a);
                 // the stick from the pool up to its airborne body
-                if (n.airborne && cam0 && n.body)
+                if (n.airborne && cam && n.body)
                 {
                     var d = n.body.corePosition - c;
                     float dist = d.magnitude;
                     // Under 1 m the stick is skipped, which also keeps d / dist away from zero.
                     if (dist > 1f)
                     {
-                        var pd = Vector3.Cross(d / dist, cam0.transform.forward).normalized; // always visible
+                        var pd = Vector3.Cross(d / dist, cam.transform.forward).normalized; // always visible
                         // The stick fades from 0.7 of the alpha at the pool to 0.25 at the body.
                         int t0 = im.LineSection(c, pd, 0.035f, a * 0.7f), t1 = im.LineSection(c + d, pd, 0.035f, a * 0.25f);
                         im.LineLink(t0, t1);
