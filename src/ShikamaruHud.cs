@@ -82,10 +82,10 @@ namespace ShikamaruMod
             // Scale follows screen height only, so the ring keeps its size across aspect ratios.
             s.matchWidthOrHeight = 1f;
 
-            const float rr = 42f;
+            const float ringSize = 42f;
             // A faint full ring sits behind the filled one, so the drained part stays visible.
-            back = Img("Back", Thin, new Color(1, 1, 1, 0.10f), rr);
-            ring = Img("Ring", Thin, Color.white, rr);
+            back = Img("Back", Thin, new Color(1, 1, 1, 0.10f), ringSize);
+            ring = Img("Ring", Thin, Color.white, ringSize);
             ring.type = Image.Type.Filled;
             ring.fillMethod = Image.FillMethod.Radial360;
             ring.fillOrigin = (int)Image.Origin360.Top;
