@@ -9,14 +9,14 @@ namespace ShikamaruMod
     // apart; it only advances while a sound is playing.
     public sealed class VoiceProbe : MonoBehaviour
     {
-        private readonly List<W> watch = new List<W>();
+        private readonly List<Watched> watch = new List<Watched>();
 
         public static void Watch(CharacterBody b, string ev, uint id)
         {
             if (!b || id == 0) { return; }
             VoiceProbe p = b.GetComponent<VoiceProbe>() ?? b.gameObject.AddComponent<VoiceProbe>();
             // Each post gets its own entry, and a body collects a single probe component.
-            p.watch.Add(new W { ev = ev, id = id, postT = Time.time });
+            p.watch.Add(new Watched { ev = ev, id = id, postT = Time.time });
         }
 
         private void Update()
@@ -24,7 +24,7 @@ namespace ShikamaruMod
             // Walks backward so RemoveAt does not skip entries.
             for (int i = watch.Count - 1; i >= 0; i--)
             {
-                W w = watch[i];
+                Watched w = watch[i];
                 int pos;
                 if (Snd.Playing(w.id, out pos))
                 {
@@ -39,6 +39,6 @@ namespace ShikamaruMod
             }
         }
 
-        private sealed class W { public string ev; public uint id; public float postT; }
+        private sealed class Watched { public string ev; public uint id; public float postT; }
     }
 }
