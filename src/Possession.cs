@@ -132,7 +132,7 @@ namespace ShikamaruMod
             l.until = Mathf.Max(l.until, Time.time + seconds);
             SetDirtyBit(1u);
             // Locked also fires for extensions, with fresh = false.
-            Raise(victim, fresh);
+            RaiseLocked(victim, fresh);
             // Tell clients about the lock so they raise the same event.
             RpcSend(kRpcLock, w =>
             {
@@ -194,7 +194,7 @@ namespace ShikamaruMod
                 + " count=" + Links.Count);
         }
 
-        private void Raise(CharacterBody v, bool fresh)
+        private void RaiseLocked(CharacterBody v, bool fresh)
         {
             // Subscriber exceptions are logged so Possess and DropAt still finish their own
             // bookkeeping.
@@ -254,11 +254,11 @@ namespace ShikamaruMod
             for (int i = 0; i < n; i++)
             {
                 var l = new Link { id = r.ReadNetworkId() };
-                ushort w = r.ReadUInt16();
+                ushort packed = r.ReadUInt16();
                 // Expiry is rebuilt from the local clock when the data arrives, so 34003 becomes
                 // boss = true and until = now + 12.35.
-                l.until = Time.time + (w & 0x7fff) * 0.01f;
-                l.boss = (w & 0x8000) != 0;
+                l.until = Time.time + (packed & 0x7fff) * 0.01f;
+                l.boss = (packed & 0x8000) != 0;
                 var go = ClientScene.FindLocalObject(l.id);
                 l.victim = go ? go.GetComponent<CharacterBody>() : null;
                 next.Add(l);
@@ -312,7 +312,7 @@ namespace ShikamaruMod
                 // The host already raised Locked inside Possess.
                 if (NetworkServer.active || !go) return;
                 var b = go.GetComponent<CharacterBody>();
-                if (b) p.Raise(b, fresh);
+                if (b) p.RaiseLocked(b, fresh);
             });
             RegisterRpcDelegate(typeof(Possession), kRpcTendril, (o, r) =>
             {
@@ -326,7 +326,7 @@ namespace ShikamaruMod
                 var p = (Possession)o;
                 int count = r.ReadByte();
                 var mode = (SewMode)r.ReadByte();
-                int all = r.ReadUInt16();
+                int total = r.ReadUInt16();
                 var list = new List<SewTarget>(count);
                 for (int i = 0; i < count; i++)
                     list.Add(new SewTarget { go = r.ReadGameObject(), p = r.ReadVector3(),
@@ -336,7 +336,7 @@ namespace ShikamaruMod
                 int seed = r.ReadInt32();
                 // The host already built its copy in Part.
                 if (!NetworkServer.active)
-                    SewingFx.Erupt(p.body, list, from, fwd, seed, mode, all);
+                    SewingFx.Erupt(p.body, list, from, fwd, seed, mode, total);
             });
         }
 
@@ -362,9 +362,9 @@ namespace ShikamaruMod
         {
             var m = body.characterMotor;
             bool authority = m && m.hasEffectiveAuthority
-                && ((KinematicCharacterController.BaseCharacterController)m).Motor != null;
+                && m.Motor != null;
             Vector3 at = authority
-                ? ((KinematicCharacterController.BaseCharacterController)m).Motor.TransientPosition
+                ? m.Motor.TransientPosition
                 : transform.position;
 
             // The first sample only records a position, since there is no earlier one to take a
@@ -493,7 +493,7 @@ namespace ShikamaruMod
 
         public bool Owner => body && body.hasEffectiveAuthority;
 
-        // Builds the message header for a hand-registered command (5) or RPC (2).
+        // Builds the message header for a hand-registered command or RPC.
         private NetworkWriter Head(short msg, int hash)
         {
             var w = new NetworkWriter();
@@ -508,7 +508,7 @@ namespace ShikamaruMod
         {
             // Clients return without sending.
             if (!NetworkServer.active) return;
-            var w = Head(2, hash);
+            var w = Head(MsgType.Rpc, hash);
             payload(w);
             SendRPCInternal(w, 0, "ShikamaruRpc");
         }
@@ -523,7 +523,7 @@ namespace ShikamaruMod
                 ServerLock(victim.gameObject, head);
                 return;
             }
-            var w = Head(5, kCmdLock);
+            var w = Head(MsgType.Command, kCmdLock);
             w.Write(victim.gameObject);
             w.Write(head);
             SendCommandInternal(w, 0, "CmdLock");
@@ -541,10 +541,10 @@ namespace ShikamaruMod
                 return;
             }
             // Horizontal distance between the target and the reported tendril head.
-            var shade = v.corePosition - head;
-            shade.y = 0f;
+            var offset = v.corePosition - head;
+            offset.y = 0f;
             // The reported head must be within 32 m of the target horizontally.
-            if (shade.magnitude > 32f)
+            if (offset.magnitude > 32f)
             {
                 Combat.Trace?.Invoke("LOCK_REJECT head " + v.name);
                 return;
@@ -561,7 +561,7 @@ namespace ShikamaruMod
                 ServerTendril(k);
                 return;
             }
-            var w = Head(5, kCmdTendril);
+            var w = Head(MsgType.Command, kCmdTendril);
             k.Write(w);
             SendCommandInternal(w, 0, "CmdTendril");
         }
@@ -572,7 +572,7 @@ namespace ShikamaruMod
             if (NetworkServer.active) ServerReleaseCue();
             else
             {
-                var w = Head(5, kCmdReleaseCue);
+                var w = Head(MsgType.Command, kCmdReleaseCue);
                 SendCommandInternal(w, 0, "CmdReleaseCue");
             }
         }
@@ -631,11 +631,10 @@ namespace ShikamaruMod
                     from, fwd, seed + at);
         }
 
-        private void Part(List<SewTarget> list, int at, int n, int all, SewMode mode,
+        private void Part(List<SewTarget> list, int at, int n, int total, SewMode mode,
             Vector3 from, Vector3 fwd, int seed)
         {
             var part = list.GetRange(at, n);
-            int total = all;
             SewingFx.Erupt(body, part, from, fwd, seed, mode, total);
             RpcSend(kRpcSew, w =>
             {
