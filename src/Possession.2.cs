@@ -172,7 +172,7 @@ namespace ShikamaruMod {
         /// Bit flags: 1 isMoving (bool), 2 walkSpeed, 4 forwardSpeed, 8 rightSpeed; -1 until the
         /// first Update scans the parameters.
         /// </summary>
-        private int pMoving = -1;  // RoR2 walkspeed tree params
+        private int paramBits = -1;  // RoR2 walkspeed tree params
         private int pWalk, pForward, pRight;
 
         public override void OnEnter() {
@@ -232,14 +232,14 @@ namespace ShikamaruMod {
             if (!primed) {
                 primed = true;
                 lastAt = at;
-                pMoving = 0;
+                paramBits = 0;
                 foreach (AnimatorControllerParameter p in anim.parameters) {
-                    if (p.name == "isMoving" && p.type == AnimatorControllerParameterType.Bool) pMoving |= 1;
+                    if (p.name == "isMoving" && p.type == AnimatorControllerParameterType.Bool) paramBits |= 1;
                     else if (p.type == AnimatorControllerParameterType.Float)
                         switch (p.name) {
-                            case "walkSpeed": pMoving |= 2; break;
-                            case "forwardSpeed": pMoving |= 4; break;
-                            case "rightSpeed": pMoving |= 8; break;
+                            case "walkSpeed": paramBits |= 2; break;
+                            case "forwardSpeed": paramBits |= 4; break;
+                            case "rightSpeed": paramBits |= 8; break;
                         }
                 }
             }
@@ -254,18 +254,18 @@ namespace ShikamaruMod {
             // gap.
             speed = Mathf.Lerp(speed, rawM, 1f - Mathf.Exp(-dt * 9f));
             bool moving = speed > 0.7f;
-            if ((pMoving & 1) != 0) anim.SetBool("isMoving", moving);
-            if ((pMoving & 2) != 0) anim.SetFloat("walkSpeed", speed);
-            if ((pMoving & 12) != 0) {
+            if ((paramBits & 1) != 0) anim.SetBool("isMoving", moving);
+            if ((paramBits & 2) != 0) anim.SetFloat("walkSpeed", speed);
+            if ((paramBits & 12) != 0) {
                 Vector3 fwd = characterDirection ? characterDirection.forward : transform.forward;
                 Vector3 dir = speed > 0.1f && rawM > 0.01f ? raw / rawM : Vector3.zero;
-                if ((pMoving & 4) != 0) anim.SetFloat("forwardSpeed", Vector3.Dot(dir, fwd) * Mathf.Clamp01(speed / 3f));
-                if ((pMoving & 8) != 0) anim.SetFloat("rightSpeed", Vector3.Dot(dir, Vector3.Cross(Vector3.up, fwd)) * Mathf.Clamp01(speed / 3f));
+                if ((paramBits & 4) != 0) anim.SetFloat("forwardSpeed", Vector3.Dot(dir, fwd) * Mathf.Clamp01(speed / 3f));
+                if ((paramBits & 8) != 0) anim.SetFloat("rightSpeed", Vector3.Dot(dir, Vector3.Cross(Vector3.up, fwd)) * Mathf.Clamp01(speed / 3f));
             }
             // When walking, speed 5 with moveSpeed 7 plays at 0.71, clamped to 0.55–1.3. Otherwise
             // it slows to HeldSpeed at EaseRate per second.
             anim.speed = Mathf.MoveTowards(anim.speed,
-                moving && (pMoving & 1) != 0 ? Mathf.Clamp(speed / Mathf.Max(3f, characterBody.moveSpeed), 0.55f, 1.3f) : HeldSpeed,
+                moving && (paramBits & 1) != 0 ? Mathf.Clamp(speed / Mathf.Max(3f, characterBody.moveSpeed), 0.55f, 1.3f) : HeldSpeed,
                 EaseRate * dt);
         }
 
@@ -285,7 +285,7 @@ namespace ShikamaruMod {
                 // A stored speed near zero falls back to 1 so the animator is not left frozen.
                 anim.speed = animSpeed > 0.05f ? animSpeed : 1f;
                 // reset isMoving
-                if ((pMoving & 1) != 0 && pMoving > 0) anim.SetBool("isMoving", false);
+                if ((paramBits & 1) != 0 && paramBits > 0) anim.SetBool("isMoving", false);
             }
             base.OnExit();
         }
