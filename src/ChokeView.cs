@@ -15,7 +15,7 @@ namespace ShikamaruMod {
         /// <summary>
         /// Shared point and width buffer for the tube being built, 96 entries.
         /// </summary>
-        static readonly Vector3[] tq = new Vector3[32 * 3]; static readonly float[] tw3 = new float[32 * 3];
+        static readonly Vector3[] tubeP = new Vector3[32 * 3]; static readonly float[] tubeW = new float[32 * 3];
         /// <summary>
         /// Melt state for the hand being drawn. fM is melt progress, or −1 when not melting.
         /// </summary>
@@ -87,7 +87,7 @@ namespace ShikamaruMod {
         /// </summary>
         Victim fw; float fAz, fV, fSize, fSin, fCos, fMir, fRim, fRimA; int secLast; bool fDome;
         Vector3 dB, dR, dBase; float dD, dH1, dCup, dGround, fStag;
-        int tn; float fRim3, fA3, fSeed3; bool lod3; Vector3 camP, camU, camR;
+        int tubeN; float fRim3, fA3, fSeed3; bool lod3; Vector3 camP, camU, camR;
 
         static readonly float[] DomeA = { -12f, -4f, 5f, 13f };
         public static float KnuckleStag = 0.8f, KnuckleCap = 1.55f, DomeJoint = 1.1f, DomeMid = 0.88f;
@@ -812,12 +812,12 @@ namespace ShikamaruMod {
                 : u < 0.65f ? Mathf.Lerp(0.15f, 0.215f, (u - 0.2f) / 0.45f)
                 : u < 0.93f ? Mathf.Lerp(0.215f, 0.18f, (u - 0.65f) / 0.28f) : Mathf.Lerp(0.18f, 0.24f, (u - 0.93f) / 0.07f);
         }
-        void T0() { tn = 0; }
+        void TubeBegin() { tubeN = 0; }
         /// <summary>
         /// The tube buffer holds 96 points. Extra points are dropped silently. Widths are scaled by
         /// wideK, which thins the hands while they melt.
         /// </summary>
-        void TP(Vector3 p, float r) { if (tn < 32 * 3) { tq[tn] = p; tw3[tn++] = r * wideK; } }
+        void TubeAdd(Vector3 p, float r) { if (tubeN < 32 * 3) { tubeP[tubeN] = p; tubeW[tubeN++] = r * wideK; } }
         /// <summary>
         /// Builds a camera-facing tube through the buffered points. The side vector is the tangent
         /// crossed with the direction to the camera. A degenerate point reuses the previous side
@@ -826,9 +826,9 @@ namespace ShikamaruMod {
         void Tube(bool over, float sheen, float t, float rimK = 1f, float a0 = 1f) {
             int a = -1; Vector3 prevN = Vector3.zero; float arc = 0f;
             float A = Mathf.Min(1f, fA3 * rimK);
-            for (int i = 0; i < tn; i++) {
-                if (i > 0) arc += (tq[i] - tq[i - 1]).magnitude;
-                Vector3 tang = tq[Mathf.Min(i + 1, tn - 1)] - tq[Mathf.Max(i - 1, 0)], n = camP - tq[i];
+            for (int i = 0; i < tubeN; i++) {
+                if (i > 0) arc += (tubeP[i] - tubeP[i - 1]).magnitude;
+                Vector3 tang = tubeP[Mathf.Min(i + 1, tubeN - 1)] - tubeP[Mathf.Max(i - 1, 0)], n = camP - tubeP[i];
                 Vector3 right = Vector3.Cross(tang, n); float rl = right.magnitude;
                 if (rl < 1e-5f || tang.sqrMagnitude < 1e-9f) { if (prevN == Vector3.zero) continue; right = prevN; }
                 else right /= rl;
@@ -837,8 +837,8 @@ namespace ShikamaruMod {
                 if (Vector3.Dot(gp, n) < 0f) gp = -gp;
                 float illum = Vector3.Dot(right, camU * 0.75f - camR * 0.66f);
                 float biel = 0.55f + 0.45f * Mathf.Sin(arc * 9f / Mathf.Max(0.2f, fSize) - t * 2.1f + fSeed3);
-                int j = im.Round(tq[i], right, gp, tw3[i], fRim3 * Mathf.Clamp(tw3[i] / Mathf.Max(0.02f, fSize * 0.08f), 0.35f, 1f),
-                    over ? A * Mathf.Clamp01((arc - tw3[i] * 1.2f) / Mathf.Max(0.02f, tw3[i] * 2f)) : A,
+                int j = im.Round(tubeP[i], right, gp, tubeW[i], fRim3 * Mathf.Clamp(tubeW[i] / Mathf.Max(0.02f, fSize * 0.08f), 0.35f, 1f),
+                    over ? A * Mathf.Clamp01((arc - tubeW[i] * 1.2f) / Mathf.Max(0.02f, tubeW[i] * 2f)) : A,
                     sheen * TubeSheen * biel, illum, a0);
                 if (a >= 0) im.RoundLink(a, j, over); a = j;
             }
@@ -852,11 +852,11 @@ namespace ShikamaruMod {
             Vector3 Cp(int k2) => k2 == 0 ? p0 : k2 == 1 ? a : k2 == 2 ? b : c;
             Vector3 MapQ(Vector3 mq) => map ? M3(mq) : mq;
             float SC(float x) => x * (map ? fSize : 1f);
-            T0();
+            TubeBegin();
             Vector3 prime = p0 - (a - p0) * 0.25f;
             // Crowded scenes use fewer samples per bone: 2 at the lowest detail, 4 above 5
             // victims, otherwise 6.
-            int n = lod3 ? 2 : owner && owner.Count > 5 ? 4 : 6; TP(MapQ(prime), SC(r * 0.9f));
+            int n = lod3 ? 2 : owner && owner.Count > 5 ? 4 : 6; TubeAdd(MapQ(prime), SC(r * 0.9f));
             bool cut = false;
             for (int i = 0; i < 3 && !cut; i++) {
                 Vector3 e0 = i == 0 ? prime : Cp(i - 1), e1 = Cp(i), e2 = Cp(i + 1), e3 = i == 2 ? c + (c - b) * 0.5f : Cp(i + 2);
@@ -870,18 +870,18 @@ namespace ShikamaruMod {
                     Vector3 q = Vector3.Lerp(Vector3.Lerp(e1, e2, u), raw, 0.75f);
                     float pulse = 1f - 0.16f * Mathf.Sin(u * Mathf.PI);
                     float keepP = keep * Mathf.Lerp(JR[i], JR[i + 1], u) * (i == 2 && u > 0.5f ? Mathf.Lerp(pulse, 1.04f, (u - 0.5f) * 2f) : pulse) * (s == 0 && i > 0 ? 1.07f : 1f);
-                    TP(MapQ(q), SC(keepP * r));
+                    TubeAdd(MapQ(q), SC(keepP * r));
                 }
             }
             // A cut finger is closed at the cut and drips from there instead of getting a tip cap.
             if (cut) {
-                Vector3 wrist = tn > 0 ? tq[tn - 1] : MapQ(p0);
+                Vector3 wrist = tubeN > 0 ? tubeP[tubeN - 1] : MapQ(p0);
                 Tube(true, 1f, t, OverRim, 1f);
                 Drip(wrist, p0.x * 3.1f + p0.y * 1.7f + fSeed3, fSize, fw.ground.y);
                 return;
             }
             Vector3 dv = (c - b).normalized; float rt = r * JR[3];
-            TP(MapQ(c + dv * rt * 0.55f), SC(rt * 0.84f)); TP(MapQ(c + dv * rt * 0.95f), SC(rt * 0.45f)); TP(MapQ(c + dv * rt * 1.12f), SC(rt * 0.06f));
+            TubeAdd(MapQ(c + dv * rt * 0.55f), SC(rt * 0.84f)); TubeAdd(MapQ(c + dv * rt * 0.95f), SC(rt * 0.45f)); TubeAdd(MapQ(c + dv * rt * 1.12f), SC(rt * 0.06f));
             Tube(true, 1f, t, OverRim);
             if (ball && !lod3) Knuckle3(MapQ(c + dv * rt * 0.35f), SC(rt * 1.06f));
         }
@@ -914,25 +914,25 @@ namespace ShikamaruMod {
             if (lod3 || WispN <= 0 || n < 4) return;
             int wispN = WispN;
             for (int i = 0; i < wispN; i++) {
-                T0();
+                TubeBegin();
                 for (int j = 0; j <= 9; j++) {
                     float u = j / 9f, bs = u * 0.52f * n;
                     int s = Mathf.Min((int)bs, n - 1);
                     Vector3 q2 = Vector3.Lerp(armP[s], armP[s + 1], bs - s), tg = (armP[s + 1] - armP[s]).normalized;
                     Vector3 rt = Vector3.Cross(tg, camP - q2).normalized, bi = Vector3.Cross(rt, tg);
                     float a = u * 5.5f + i * 2.1f + t * 1.1f + fSeed3, rr = size * (Mathf.Lerp(0.30f, 0.16f, u) + 0.10f * u * Mathf.Sin(u * 7f - t * 2f + i));
-                    TP(q2 + (rt * Mathf.Cos(a) + bi * Mathf.Sin(a)) * rr, size * 0.05f * q * Mathf.Sin(Mathf.Clamp01(u * 1.15f + 0.12f) * Mathf.PI) + 0.002f);
+                    TubeAdd(q2 + (rt * Mathf.Cos(a) + bi * Mathf.Sin(a)) * rr, size * 0.05f * q * Mathf.Sin(Mathf.Clamp01(u * 1.15f + 0.12f) * Mathf.PI) + 0.002f);
                 }
                 Tube(false, 0.5f, t, 1f, 1f);
             }
         }
         void Arm3(int n, float size, float t, bool still, float k = 1f) {
-            T0();
+            TubeBegin();
             for (int i = 0; i <= n; i++) { float u = i / (float)n;
                 // The base flare falls off per segment index, not per fraction of the arm. The
                 // first point is 66% wider and the second about 27% wider, whatever n is.
                 float he = 1.9f * Mathf.Exp(-u * n * 0.9f);
-                TP(armP[i], size * Forearm3(u) * (1f + (still ? 0f : 0.05f * (1f - u) * Mathf.Sin(i * 1.7f - t * 4f + fSeed3))) * (1f + he * 0.35f) * k); }
+                TubeAdd(armP[i], size * Forearm3(u) * (1f + (still ? 0f : 0.05f * (1f - u) * Mathf.Sin(i * 1.7f - t * 4f + fSeed3))) * (1f + he * 0.35f) * k); }
             Tube(false, 0.8f, t, 1f, 1f);
         }
         static float Forearm3(float u) { return u < 0.25f ? Mathf.Lerp(0.15f, 0.115f, u / 0.25f) : u < 0.68f ? Mathf.Lerp(0.115f, 0.205f, Mathf.SmoothStep(0, 1, (u - 0.25f) / 0.43f)) : Mathf.Lerp(0.205f, 0.165f, (u - 0.68f) / 0.32f); }
@@ -978,13 +978,13 @@ namespace ShikamaruMod {
                 Arm3(n, size, t, still); Wisps(n, size, t, lu);
             }
             float sq = (1f - 0.13f * tw) * fMerge, phase = lu * 6f, rootZ = 0.13f + 0.03f * ggu;
-            for (int i = 0; i < 4; i++) { float fd = FingerX[i] * sq; T0();
+            for (int i = 0; i < 4; i++) { float fd = FingerX[i] * sq; TubeBegin();
                 for (int s = 0; s <= (lod3 ? 3 : 5); s++) {
                     float u = s / (float)(lod3 ? 3 : 5);
-                    TP(M3(Mathf.Lerp(fd * 0.22f, fd, Mathf.Sqrt(u)), Mathf.Lerp(-0.30f, 0.96f, u), 0.10f + rootZ * 0.55f * u), size * (u < 0.25f ? Mathf.Lerp(0.06f, 0.172f, u * 4f) : Mathf.Lerp(0.172f, 0.142f, (u - 0.25f) / 0.75f)));
+                    TubeAdd(M3(Mathf.Lerp(fd * 0.22f, fd, Mathf.Sqrt(u)), Mathf.Lerp(-0.30f, 0.96f, u), 0.10f + rootZ * 0.55f * u), size * (u < 0.25f ? Mathf.Lerp(0.06f, 0.172f, u * 4f) : Mathf.Lerp(0.172f, 0.142f, (u - 0.25f) / 0.75f)));
                 }
                 Tube(false, 0.75f, t); }
-            T0(); for (int i = 0; i <= 4; i++) { float u = i / 4f; TP(M3(Mathf.Lerp(-0.04f, -0.44f, u) * sq, Mathf.Lerp(-0.14f, 0.42f, u), 0.09f), size * Mathf.Lerp(0.07f, 0.155f, Mathf.Sqrt(u))); }
+            TubeBegin(); for (int i = 0; i <= 4; i++) { float u = i / 4f; TubeAdd(M3(Mathf.Lerp(-0.04f, -0.44f, u) * sq, Mathf.Lerp(-0.14f, 0.42f, u), 0.09f), size * Mathf.Lerp(0.07f, 0.155f, Mathf.Sqrt(u))); }
             Tube(false, 0.6f, t);
             float ob = still ? 0f : 1.3f * Mathf.Min(1f, fx) * Mathf.Sin(t * 31f + h.seed);
             // The pinky is drawn first (gi 3, then 0, 1, 2). Each finger's grip is staggered by
@@ -1120,16 +1120,16 @@ namespace ShikamaruMod {
             for (int i = 0; i < 4; i++) {
                 Vector3 knuck = Kn(i, ggu), base0 = wp + lat * (FingerX[i] * 0.25f * S);
                 Vector3 start = base0 - (knuck - wp).normalized * (0.22f * S);
-                T0();
+                TubeBegin();
                 for (int s = 0; s <= (lod3 ? 3 : 5); s++) {
                     float u = s / (lod3 ? 3f : 5f);
-                    TP(Vector3.Lerp(start, knuck, u) + back * (0.05f * S * Mathf.Sin(u * Mathf.PI)), S * (u < 0.25f ? Mathf.Lerp(0.05f, 0.16f, u * 4f) : Mathf.Lerp(0.16f, 0.122f, (u - 0.25f) / 0.75f)));
+                    TubeAdd(Vector3.Lerp(start, knuck, u) + back * (0.05f * S * Mathf.Sin(u * Mathf.PI)), S * (u < 0.25f ? Mathf.Lerp(0.05f, 0.16f, u * 4f) : Mathf.Lerp(0.16f, 0.122f, (u - 0.25f) / 0.75f)));
                 }
                 Tube(false, 0.75f, t);
             }
             Vector3 thumbRoot = Vector3.Lerp(wp + fwO * (0.4f * S) - lat * (0.46f * S), palm + Dir(GrabThumb) * Mathf.Min(Ro(GrabThumb) * 0.6f, 0.4f * S), ggu);
-            T0();
-            for (int i = 0; i <= 4; i++) { float u = i / 4f; TP(Vector3.Lerp(wp - lat * 0.04f * S, thumbRoot, u), S * Mathf.Lerp(0.07f, 0.14f, Mathf.Sqrt(u))); }
+            TubeBegin();
+            for (int i = 0; i <= 4; i++) { float u = i / 4f; TubeAdd(Vector3.Lerp(wp - lat * 0.04f * S, thumbRoot, u), S * Mathf.Lerp(0.07f, 0.14f, Mathf.Sqrt(u))); }
             Tube(false, 0.6f, t);
             for (int i = 0; i < 4; i++) {
                 float sk = Smooth(Mathf.InverseLerp(0f + 0.13f * (3 - i), 0.5f + 0.16f * (3 - i), gu * 1.02f));
@@ -1321,9 +1321,9 @@ namespace ShikamaruMod {
             float len = size * Mathf.Lerp(0.08f, 0.95f, u * u), top = u < 0.6f ? 0f : Mathf.InverseLerp(0.6f, 1f, u);
             // Drips stop at the ground and are skipped when shorter than 0.03.
             len = Mathf.Min(len, Mathf.Max(0f, p.y - groundY)); if (len < 0.03f) return;
-            T0();
+            TubeBegin();
             for (int s = 0; s <= 6; s++) { float v = s / 6f, dd = Mathf.Lerp(top, 1f, v) * len;
-                TP(p + Vector3.down * dd + camR * (0.02f * size * Mathf.Sin(v * 4f + seed * 9f)),
+                TubeAdd(p + Vector3.down * dd + camR * (0.02f * size * Mathf.Sin(v * 4f + seed * 9f)),
                     size * Mathf.Lerp(0.045f, 0.02f, u) * (v < 0.75f ? Mathf.Lerp(1f - top, 0.55f, v / 0.75f) : Mathf.Lerp(0.95f, 0.05f, (v - 0.75f) * 4f))); }
             Tube(false, 0.5f, Time.time);
         }
