@@ -20,7 +20,7 @@ namespace ShikamaruMod {
         /// Melt state for the hand being drawn. fM is melt progress, or −1 when not melting.
         /// </summary>
         float fM = -1f, fTipK = 1f, fMerge = 1f, wideK = 1f;
-        static readonly float[] gx = new float[9 * 12], gy = new float[9 * 12], gz = new float[9 * 12];
+        static readonly float[] gx = new float[Rows * Cols], gy = new float[Rows * Cols], gz = new float[Rows * Cols];
         static int gN;
         /// <summary>
         /// Finger radius factor at each joint from root to tip.
@@ -43,10 +43,10 @@ namespace ShikamaruMod {
             /// </summary>
             public float Radius(float v, float az) {
                 float j = Mathf.Clamp01(v / height) * 8f; int i = (int)j, i2 = Mathf.Min(i + 1, 8); float u = j - i;
-                // Mathf.Repeat keeps fa below 12; the extra k %= 12 only guards float rounding at
+                // Mathf.Repeat keeps fa below 12; the extra k %= Cols only guards float rounding at
                 // the wrap point.
-                float fa = Mathf.Repeat(az, Mathf.PI * 2f) / (Mathf.PI * 2f / 12f); int k = (int)fa; float w = fa - k; k %= 12; int k2 = (k + 1) % 12;
-                float bot = rad[i * 12 + k] + (rad[i * 12 + k2] - rad[i * 12 + k]) * w, top = rad[i2 * 12 + k] + (rad[i2 * 12 + k2] - rad[i2 * 12 + k]) * w;
+                float fa = Mathf.Repeat(az, Mathf.PI * 2f) / (Mathf.PI * 2f / Cols); int k = (int)fa; float w = fa - k; k %= Cols; int k2 = (k + 1) % Cols;
+                float bot = rad[i * Cols + k] + (rad[i * Cols + k2] - rad[i * Cols + k]) * w, top = rad[i2 * Cols + k] + (rad[i2 * Cols + k2] - rad[i2 * Cols + k]) * w;
                 return bot + (top - bot) * u;
             }
             public float Rref(float v) {
@@ -62,7 +62,7 @@ namespace ShikamaruMod {
             public float height = 2f, reach = 1f, groundR = 1f;
             public float seed, nextSample, lift, drop, camAz, lastS;
             public Vector3 baseOff, basePos, ground, gn = Vector3.up, modelBase0;
-            public readonly float[] rad = new float[9 * 12]; public readonly float[] rowMean = new float[9];
+            public readonly float[] rad = new float[Rows * Cols]; public readonly float[] rowMean = new float[Rows];
             public Hand[] hands; public Transform modelBase;
             public readonly List<Shard> shards = new List<Shard>(); public Vector3[] whip;
         }
@@ -277,7 +277,7 @@ namespace ShikamaruMod {
         }
         static GameObject probeRoot;
         static readonly List<Collider> cols = new List<Collider>();
-        static readonly float[] tmp = new float[9 * 12];
+        static readonly float[] tmp = new float[Rows * Cols];
         static readonly MeshCollider[] probe = new MeshCollider[3];
         static readonly Mesh[] probeMesh = new Mesh[3];
         static int meshFrame = -1;
@@ -339,7 +339,6 @@ namespace ShikamaruMod {
             // Grounded bodies are measured from the floor, but the base is kept at least 0.6 below
             // the top.
             float top = bp.max.y - cal, bot = air ? (bp.min.y - cal) : Mathf.Min(foot.y, top - 0.6f);
-            const int rows = 9, cols2 = 12;
             float span = Mathf.Max(0.6f, top - bot), cx = bp.center.x, cz = bp.center.z;
             // Rays start on a circle of radius qr outside the body and point inward with length
             // qr, so a hit at distance d means radius qr − d. Example: qr 2 and a hit at 1.4 give
@@ -347,12 +346,12 @@ namespace ShikamaruMod {
             // bounds.
             float qr = Mathf.Max(bp.extents.x, bp.extents.z) * (probed > 0 ? 2.3f : 1.45f) + (probed > 0 ? 0.9f : 0.4f);
             float sum = 0f; int nsum = 0;
-            for (int rw = 0; rw < rows; rw++) {
+            for (int rw = 0; rw < Rows; rw++) {
                 // Rows sit from 3% to 97% of the span so the top and bottom rays don't skim past
                 // the ends.
-                float y = bot + cal + span * Mathf.Lerp(0.03f, 0.97f, rw / (float)(rows - 1));
-                for (int i2 = 0; i2 < cols2; i2++) {
-                    float az = i2 / (float)cols2 * Mathf.PI * 2f;
+                float y = bot + cal + span * Mathf.Lerp(0.03f, 0.97f, rw / (float)(Rows - 1));
+                for (int i2 = 0; i2 < Cols; i2++) {
+                    float az = i2 / (float)Cols * Mathf.PI * 2f;
                     Vector3 d = new Vector3(Mathf.Cos(az), 0f, Mathf.Sin(az));
                     var ray = new Ray(new Vector3(cx, y, cz) + d * qr, -d);
                     float best = float.MaxValue;
@@ -362,20 +361,20 @@ namespace ShikamaruMod {
                     if (best == float.MaxValue) for (int i = 0; i < cols.Count; i++)
                             if (cols[i].Raycast(ray, out var h2, qr) && h2.distance < best) best = h2.distance;
                     float r = best < float.MaxValue ? qr - best : 0f;
-                    tmp[rw * cols2 + i2] = r; if (r > 0f) { sum += r; nsum++; }
+                    tmp[rw * Cols + i2] = r; if (r > 0f) { sum += r; nsum++; }
                 }
             }
             // Probes stay disabled between bakes, so they exist in the physics scene only while
             // this method casts against them.
             for (int i = 0; i < probed; i++) probe[i].enabled = false;
             // cap each row at 1.5x its median
-            for (int rw = 0; rw < rows; rw++) {
+            for (int rw = 0; rw < Rows; rw++) {
                 // Rows with fewer than 3 hits are left uncapped. Otherwise the cap is 1.5 times
                 // the upper median hit.
-                int n = 0; for (int i = 0; i < cols2; i++) if (tmp[rw * cols2 + i] > 0f) rowTmp[n++] = tmp[rw * cols2 + i];
+                int n = 0; for (int i = 0; i < Cols; i++) if (tmp[rw * Cols + i] > 0f) rowTmp[n++] = tmp[rw * Cols + i];
                 if (n < 3) continue;
                 System.Array.Sort(rowTmp, 0, n); float md = rowTmp[n / 2] * 1.5f;
-                for (int i = 0; i < cols2; i++) if (tmp[rw * cols2 + i] > md) tmp[rw * cols2 + i] = md;
+                for (int i = 0; i < Cols; i++) if (tmp[rw * Cols + i] > md) tmp[rw * Cols + i] = md;
             }
             float mean = nsum > 0 ? sum / nsum : Mathf.Max(0.4f, cb.radius * 0.7f);
             float minR = mean * 0.38f;
@@ -383,14 +382,14 @@ namespace ShikamaruMod {
             // each distance, at 88% of that value. With no hit in the column it uses 70% of the
             // mean. Filled values are stored negative so the "> 0" checks never use them as
             // sources for later fills.
-            for (int i = 0; i < cols2; i++) for (int rw = 0; rw < rows; rw++) {
-                if (tmp[rw * cols2 + i] > 0f) continue;
+            for (int i = 0; i < Cols; i++) for (int rw = 0; rw < Rows; rw++) {
+                if (tmp[rw * Cols + i] > 0f) continue;
                 float sub = 0f;
-                for (int dd = 1; dd < rows && sub <= 0f; dd++) {
-                    if (rw - dd >= 0 && tmp[(rw - dd) * cols2 + i] > 0f) sub = tmp[(rw - dd) * cols2 + i] * 0.88f;
-                    else if (rw + dd < rows && tmp[(rw + dd) * cols2 + i] > 0f) sub = tmp[(rw + dd) * cols2 + i] * 0.88f;
+                for (int dd = 1; dd < Rows && sub <= 0f; dd++) {
+                    if (rw - dd >= 0 && tmp[(rw - dd) * Cols + i] > 0f) sub = tmp[(rw - dd) * Cols + i] * 0.88f;
+                    else if (rw + dd < Rows && tmp[(rw + dd) * Cols + i] > 0f) sub = tmp[(rw + dd) * Cols + i] * 0.88f;
                 }
-                tmp[rw * cols2 + i] = -(sub > 0f ? sub : mean * 0.7f);
+                tmp[rw * Cols + i] = -(sub > 0f ? sub : mean * 0.7f);
             }
             // Restores the sign and floors every cell at 38% of the mean hit radius, so a bad ray
             // can't pinch the body to nothing.
@@ -400,14 +399,14 @@ namespace ShikamaruMod {
             // jitter between samples.
             float live = first || probed > 0 && !w.meshed ? 1f : 0.5f;
             if (probed > 0) w.meshed = true;
-            for (int rw = 0; rw < rows; rw++) {
+            for (int rw = 0; rw < Rows; rw++) {
                 float rs = 0f;
-                for (int i = 0; i < cols2; i++) {
+                for (int i = 0; i < Cols; i++) {
                     // A 1-2-1 blur around the ring, wrapping column 11 next to column 0.
-                    float sm = 0.25f * tmp[rw * cols2 + (i + cols2 - 1) % cols2] + 0.5f * tmp[rw * cols2 + i] + 0.25f * tmp[rw * cols2 + (i + 1) % cols2];
-                    int cell = rw * cols2 + i; w.rad[cell] += (sm - w.rad[cell]) * live; rs += w.rad[cell];
+                    float sm = 0.25f * tmp[rw * Cols + (i + Cols - 1) % Cols] + 0.5f * tmp[rw * Cols + i] + 0.25f * tmp[rw * Cols + (i + 1) % Cols];
+                    int cell = rw * Cols + i; w.rad[cell] += (sm - w.rad[cell]) * live; rs += w.rad[cell];
                 }
-                w.rowMean[rw] = rs / cols2;
+                w.rowMean[rw] = rs / Cols;
             }
             Vector3 bo = new Vector3(cx, bot, cz) - cb.transform.position;
             // Base offset and height ease halfway toward each new sample after the first.
@@ -420,7 +419,7 @@ namespace ShikamaruMod {
             // at 0.55 of the foot radius, clamped to 0.45..2.5.
             w.reach = air ? Mathf.Max(0.6f, w.drop) : Mathf.Clamp(fr * 0.55f, 0.45f, 2.50f);
             w.sampled = true;
-            for (int i = 0; i < rows; i++) rowTmp[i] = w.rowMean[i];
+            for (int i = 0; i < Rows; i++) rowTmp[i] = w.rowMean[i];
             // The body radius is the 4th smallest of the row means for rows 2..7. This skips the
             // feet and the top row.
             System.Array.Sort(rowTmp, 2, 6); w.rBody = rowTmp[5];
@@ -1043,7 +1042,7 @@ namespace ShikamaruMod {
             for (int rw = 0; rw < Rows; rw++) {
                 float y = w.height * rw / 8f;
                 for (int i = 0; i < Cols; i++) {
-                    float az = i * Mathf.PI * 2f / 12f - w.camAz, r = w.rad[rw * Cols + i];
+                    float az = i * Mathf.PI * 2f / Cols - w.camAz, r = w.rad[rw * Cols + i];
                     // gx is sideways (mirrored), gy is height relative to the neck, and gz is
                     // depth toward the camera. front and backR are the largest depths within ±22%
                     // of the height around the neck, never below 0.2.
