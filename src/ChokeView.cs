@@ -835,10 +835,10 @@ namespace ShikamaruMod {
                 Vector3 gp = Vector3.Cross(right, tang); gp = gp.sqrMagnitude > 1e-9f ? gp.normalized : n.normalized;
                 if (Vector3.Dot(gp, n) < 0f) gp = -gp;
                 float illum = Vector3.Dot(right, camU * 0.75f - camR * 0.66f);
-                float biel = 0.55f + 0.45f * Mathf.Sin(arc * 9f / Mathf.Max(0.2f, fSize) - t * 2.1f + fSeed3);
+                float wave = 0.55f + 0.45f * Mathf.Sin(arc * 9f / Mathf.Max(0.2f, fSize) - t * 2.1f + fSeed3);
                 int j = im.Round(tubeP[i], right, gp, tubeW[i], fRim3 * Mathf.Clamp(tubeW[i] / Mathf.Max(0.02f, fSize * 0.08f), 0.35f, 1f),
                     over ? A * Mathf.Clamp01((arc - tubeW[i] * 1.2f) / Mathf.Max(0.02f, tubeW[i] * 2f)) : A,
-                    sheen * TubeSheen * biel, illum, a0);
+                    sheen * TubeSheen * wave, illum, a0);
                 if (a >= 0) im.RoundLink(a, j, over); a = j;
             }
         }
@@ -874,9 +874,9 @@ namespace ShikamaruMod {
             }
             // A cut finger is closed at the cut and drips from there instead of getting a tip cap.
             if (cut) {
-                Vector3 wrist = tubeN > 0 ? tubeP[tubeN - 1] : MapQ(p0);
+                Vector3 cutAt = tubeN > 0 ? tubeP[tubeN - 1] : MapQ(p0);
                 Tube(true, 1f, t, OverRim, 1f);
-                Drip(wrist, p0.x * 3.1f + p0.y * 1.7f + fSeed3, fSize, fw.ground.y);
+                Drip(cutAt, p0.x * 3.1f + p0.y * 1.7f + fSeed3, fSize, fw.ground.y);
                 return;
             }
             Vector3 dv = (c - b).normalized; float rt = r * JR[3];
@@ -1258,10 +1258,10 @@ namespace ShikamaruMod {
                 float sp = vel.magnitude; if (sp < 0.01f) continue;
                 Vector3 tg = vel / sp, rt = Vector3.Cross(tg, cf); float rl = rt.magnitude; if (rl < 1e-4f) continue; rt /= rl;
                 float rp = s.size * 0.46f * (1f - k * k), L = s.size * (3f + sp * 0.15f) * (1f - 0.6f * k);
-                float fr = Rim * 0.5f, if_ = RimAlpha * 0.7f;
+                float fr = Rim * 0.5f, rimA = RimAlpha * 0.7f;
                 int a = im.Section(pos - tg * L, rt, rp * 0.04f, rp * 0.04f, fr, 0f, 1f),
-                    b = im.Section(pos - tg * L * 0.5f, rt, rp * 0.7f, rp * 0.7f, fr, if_, 1f),
-                    c = im.Section(pos - tg * L * 0.16f, rt, rp, rp, fr, if_, 1f),
+                    b = im.Section(pos - tg * L * 0.5f, rt, rp * 0.7f, rp * 0.7f, fr, rimA, 1f),
+                    c = im.Section(pos - tg * L * 0.16f, rt, rp, rp, fr, rimA, 1f),
                     d = im.Section(pos, rt, rp * 0.06f, rp * 0.06f, fr, 0f, 1f);
                 im.Link(a, b); im.Link(b, c); im.Link(c, d);
             }
@@ -1436,9 +1436,9 @@ namespace ShikamaruMod {
                 {
                     // Tightness step: 0 below GripEnd − 0.03, then 1..3 by thirds of the remaining
                     // squeeze. A spurt fires only when the step rises during a held, linked hold.
-                    int nx = S < GripEnd - 0.03f ? 0 : 1 + Mathf.Min(2, (int)(Mathf.InverseLerp(GripEnd, 1f, S) * 3f));
-                    if (nx > w.step && phase == Phase.Hold && w.gone < 0f && Enabled) Spurt(w, 4 + nx, 2.2f + 0.8f * nx, 0.10f + 0.02f * nx);
-                    w.step = nx;
+                    int step = S < GripEnd - 0.03f ? 0 : 1 + Mathf.Min(2, (int)(Mathf.InverseLerp(GripEnd, 1f, S) * 3f));
+                    if (step > w.step && phase == Phase.Hold && w.gone < 0f && Enabled) Spurt(w, 4 + step, 2.2f + 0.8f * step, 0.10f + 0.02f * step);
+                    w.step = step;
                 }
                 if (w.shards.Count > 0) DrawShards(w, t, cam ? cam.transform.forward : Vector3.forward);
                 // Only grounded, living non-bosses are lifted, up to min(LiftMax, 0.13 × height).
