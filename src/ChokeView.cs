@@ -317,7 +317,7 @@ namespace ShikamaruMod {
                 if (!first) return;
                 bp = new Bounds(cb.corePosition, Vector3.one * Mathf.Max(1f, cb.radius * 2f));
             }
-            int mask = (int)LayerIndex.world.mask;
+            int mask = LayerIndex.world.mask;
             bool air = false;
             var foot = new Vector3(bp.center.x, bp.min.y, bp.center.z);
             float fr = Mathf.Max(0.6f, cb.radius);
@@ -685,22 +685,21 @@ namespace ShikamaruMod {
             float tight = Stair(g, 3) + clench;
             float pulse = StairPulse(g, 3);
             float tw = Mathf.Min(tight, 1.3f);
-            bool foldK = h.grab;
             // Hand size follows the body radius, clamped to MinHand..MaxHand, then capped by a
             // share of the height. Example: rBody 0.5 and height 2 give min(0.875, 0.92) = 0.875.
-            float baseSize = foldK ? Mathf.Min(Mathf.Clamp(GrabSize * w.rBody, MinHand, MaxHand), w.height * GrabOfHeight)
+            float baseSize = h.grab ? Mathf.Min(Mathf.Clamp(GrabSize * w.rBody, MinHand, MaxHand), w.height * GrabOfHeight)
                 : Mathf.Min(Mathf.Clamp(HandSize * w.rBody, MinHand, MaxHand), w.height * (w.air ? 0.6f : MaxOfHeight));
             float size = baseSize * h.size * (0.3f + 0.7f * q1) * (1f - 0.06f * pulse + 0.1f * clench);
             float hv = w.height * h.vFrac;
             float under = -w.reach;
-            float top = foldK ? hv : Mathf.Max(w.height * 0.05f, hv - size) + Creep * size * tw;
+            float top = h.grab ? hv : Mathf.Max(w.height * 0.05f, hv - size) + Creep * size * tw;
             float rTop = Mathf.Max(0.15f, w.Rref(top));
             float wrap = 0.52f * baseSize * h.size / rTop;
             // The same path a little earlier (3% of climb). The step from there to the hand gives
             // the hand's lean.
             float o2 = Mathf.Max(0f, q2 - 0.03f);
             float ca, crl, v0, a0, v1, a1;
-            if (foldK) {
+            if (h.grab) {
                 ca = w.camAz + 3.14159f + h.mirror * wrap; crl = h.mirror * (3.44159f - wrap);
                 // The grab path eases out quadratically and comes around from behind the body
                 // (camAz + π) toward the front.
@@ -716,7 +715,7 @@ namespace ShikamaruMod {
             }
             float lean0 = Mathf.Atan2((a0 - a1) * w.Rref(v0), v0 - v1) * Mathf.Rad2Deg;
             // The climbing lean fades to upright as the grip comes in. Grab hands keep the lean.
-            float lean = (foldK ? lean0 : Mathf.LerpAngle(lean0, 0f, q3)) * Mathf.Deg2Rad;
+            float lean = (h.grab ? lean0 : Mathf.LerpAngle(lean0, 0f, q3)) * Mathf.Deg2Rad;
             float rimW = Rim * Mathf.Clamp(size / 0.8f, 1f, 1.5f) * (1f + 0.5f * w.dark);
             float rimK = Mathf.Min(1f, (RimAlpha + 0.08f + 0.22f * w.dark) * (1f + 0.2f * pulse + 0.3f * clench));
             fw = w; fAz = a0; fV = v0; fSize = size;
@@ -747,7 +746,7 @@ namespace ShikamaruMod {
                     // 0.34 per segment, clamped to 4..18 so armP (20 entries) never overflows.
                     n = Mathf.Clamp(Mathf.CeilToInt((v0 - under + Mathf.Abs(a0 - (ca + crl)) * w.Rref(Mathf.Max(0f, v0))) / 0.34f), 4, 18);
                     for (int i = 0; i <= n; i++) { float qq = q2 * i / n, vi, ai;
-                        if (foldK) { vi = Mathf.Lerp(under, top, 1f - (1f - qq) * (1f - qq)); ai = ca + crl * (1f - qq); }
+                        if (h.grab) { vi = Mathf.Lerp(under, top, 1f - (1f - qq) * (1f - qq)); ai = ca + crl * (1f - qq); }
                         else { float oo = 1f - qq; vi = Mathf.Lerp(under, top, qq); ai = ca + crl * oo * oo; }
                         armP[i] = MapOn(w, ai, vi);
                         // Section normals face outward on the body and follow the ground normal on
@@ -911,8 +910,7 @@ namespace ShikamaruMod {
         /// </summary>
         void Wisps(int n, float size, float t, float q) {
             if (lod3 || WispN <= 0 || n < 4) return;
-            int wispN = WispN;
-            for (int i = 0; i < wispN; i++) {
+            for (int i = 0; i < WispN; i++) {
                 TubeBegin();
                 for (int j = 0; j <= 9; j++) {
                     float u = j / 9f, bs = u * 0.52f * n;
@@ -1185,8 +1183,6 @@ namespace ShikamaruMod {
                 w.shards.Add(new Shard { p = p, v = (d * UnityEngine.Random.Range(2.5f, 7.5f) + Vector3.up * UnityEngine.Random.Range(0.5f, 5f) + UnityEngine.Random.insideUnitSphere * 1.5f) * s2 * power,
                     size = UnityEngine.Random.Range(0.06f, 0.15f) * s2 * (UnityEngine.Random.value < 0.15f ? 1.6f : 1f), life = UnityEngine.Random.Range(0.3f, BurstSeconds), born = now });
             }
-            w.whip = null;
-            if (!whip) return;
             var tend = owner ? ShadowTendril.For(owner) : null;
             if (tend && tend.LinkPath(w.b, pathTmp)) {
                 w.whip = pathTmp.ToArray();
@@ -1194,7 +1190,7 @@ namespace ShikamaruMod {
                 return;
             }
             Vector3 from = w.ground, dv = home - from; int m = Mathf.Clamp(Mathf.CeilToInt(dv.magnitude / 0.6f), 4, 44);
-            w.whip = new Vector3[m + 1]; int mask = (int)LayerIndex.world.mask;
+            w.whip = new Vector3[m + 1]; int mask = LayerIndex.world.mask;
             for (int i = 0; i <= m; i++) { Vector3 p = Vector3.Lerp(from, home, i / (float)m);
                 // Each whip point is found by a ray from 2.5 above, up to 9 long. A miss keeps the
                 // straight-line point.
